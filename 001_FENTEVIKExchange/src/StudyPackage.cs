@@ -95,7 +95,7 @@ namespace FENTEVIK.Exchange
                 string.Equals(e.ReferenceStreamId ?? "", i.ReferenceStreamId ?? "", StringComparison.OrdinalIgnoreCase) &&
                 e.SolidsTonnes == i.SolidsTonnes && e.WaterTonnes == i.WaterTonnes)))
                 throw new System.IO.InvalidDataException("The native Full initial inventories disagree with the Developer manifest.");
-            InitialInventoryPolicy.Validate(imported, requireFullInventories: false);
+            InitialInventoryPolicy.Validate(imported, validateComposition: false);
         }
     }
 
