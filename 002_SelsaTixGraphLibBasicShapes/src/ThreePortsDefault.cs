@@ -3,7 +3,6 @@ using SelsaTix.GraphLib;
 using SelsaTix.GraphLib.Attributes;
 using SelsaTix.GraphLib.Interfaces;
 using System.Drawing;
-using FENTEVIK.Player.Graph;
 
 namespace SelsaTix.GraphLib.BasicShapes
 {

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using App.Results;
+using App.Strings;
 using FENTEVIK.Player;
 
 /// <summary>Composes saved plots into one chart image with stacked or overlaid panels.</summary>
@@ -20,9 +21,9 @@ internal sealed class ChartCompositionForm : Form
     private readonly Func<IWin32Window, SavedPlot, CancellationToken, Task<ReadBatch>> selectSeries;
     private readonly Func<SavedPlot, double, double, CancellationToken, Task<PlotLoadResult>> transform;
     private readonly double sessionEnd;
-    private readonly ToolStripButton preview = new ToolStripButton(Resources.Labels.kZ()) { Enabled = false };
+    private readonly ToolStripButton preview = new ToolStripButton(StringTable.kZ()) { Enabled = false };
     private readonly ListBox panels = new ListBox { Height = 224, IntegralHeight = false, BorderStyle = BorderStyle.FixedSingle };
-    private readonly ToolStripDropDownButton seriesButton = new ToolStripDropDownButton(Resources.Labels.FB()) { ToolTipText = Resources.Labels.kz(), Enabled = false };
+    private readonly ToolStripDropDownButton seriesButton = new ToolStripDropDownButton(StringTable.FB()) { ToolTipText = StringTable.kz(), Enabled = false };
     private readonly ListBox bands = new ListBox { Height = 180, IntegralHeight = false, BorderStyle = BorderStyle.FixedSingle };
     private readonly PictureBox image = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = WidgetFactory.Surface };
     private readonly Label status = new Label { Dock = DockStyle.Bottom, Height = 44, Padding = new Padding(12), AutoEllipsis = true, BackColor = WidgetFactory.Surface, ForeColor = WidgetFactory.Muted };
@@ -41,8 +42,8 @@ internal sealed class ChartCompositionForm : Form
         this.selectSeries = selectSeries;
         this.sessionEnd = sessionEnd;
         this.transform = transform;
-        Text = Resources.Labels.LA();
-        Font = new Font(Resources.Labels.Bi(), 9f);
+        Text = StringTable.LA();
+        Font = new Font(StringTable.Bi(), 9f);
         ClientSize = new Size(1380, 840);
         MinimumSize = new Size(1000, 660);
         StartPosition = FormStartPosition.CenterParent;
@@ -57,17 +58,17 @@ internal sealed class ChartCompositionForm : Form
             FixedPanel = FixedPanel.Panel1
         };
         var tabs = new TabControl { Dock = DockStyle.Fill };
-        var panelsPage = new TabPage(Resources.Labels.La());
-        var layoutPage = new TabPage(Resources.Labels.LB());
-        var bandsPage = new TabPage(Resources.Labels.Lb());
+        var panelsPage = new TabPage(StringTable.La());
+        var layoutPage = new TabPage(StringTable.LB());
+        var bandsPage = new TabPage(StringTable.Lb());
         tabs.TabPages.AddRange(new[] { panelsPage, layoutPage, bandsPage });
 
         var panel = WidgetFactory.Stack();
-        panel.Controls.Add(WidgetFactory.Section(Resources.Labels.LC()));
-        AddText(panel, Resources.Labels.Lc(), composition.Title, 200, value => composition.Title = value);
-        AddText(panel, Resources.Labels.LD(), composition.Subtitle, 300, value => composition.Subtitle = value);
-        AddText(panel, Resources.Labels.Ld(), composition.Notes, 500, value => composition.Notes = value, true);
-        var align = new CheckBox { Text = Resources.Labels.LE(), Checked = composition.AlignTime, AutoSize = true };
+        panel.Controls.Add(WidgetFactory.Section(StringTable.LC()));
+        AddText(panel, StringTable.Lc(), composition.Title, 200, value => composition.Title = value);
+        AddText(panel, StringTable.LD(), composition.Subtitle, 300, value => composition.Subtitle = value);
+        AddText(panel, StringTable.Ld(), composition.Notes, 500, value => composition.Notes = value, true);
+        var align = new CheckBox { Text = StringTable.LE(), Checked = composition.AlignTime, AutoSize = true };
         align.CheckedChanged += (_, _) =>
         {
             composition.AlignTime = align.Checked;
@@ -78,12 +79,12 @@ internal sealed class ChartCompositionForm : Form
 
         panel = WidgetFactory.Stack();
         var layoutMode = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
-        layoutMode.Items.AddRange(new object[] { Resources.Labels.Le(), Resources.Labels.LF() });
+        layoutMode.Items.AddRange(new object[] { StringTable.Le(), StringTable.LF() });
         // The combo order must match the CompositionLayout values, because the index is cast both
         // ways.
         layoutMode.SelectedIndex = (int)composition.Layout;
-        WidgetFactory.Field(panel, Resources.Labels.Es(), layoutMode);
-        var autoColors = new CheckBox { Text = Resources.Labels.Lf(), AutoSize = true, Checked = composition.OverlayAutoColors, Enabled = composition.Layout == CompositionLayout.Overlay };
+        WidgetFactory.Field(panel, StringTable.Es(), layoutMode);
+        var autoColors = new CheckBox { Text = StringTable.Lf(), AutoSize = true, Checked = composition.OverlayAutoColors, Enabled = composition.Layout == CompositionLayout.Overlay };
         autoColors.CheckedChanged += (_, _) =>
         {
             composition.OverlayAutoColors = autoColors.Checked;
@@ -100,43 +101,43 @@ internal sealed class ChartCompositionForm : Form
             autoColors.Enabled = composition.Layout == CompositionLayout.Overlay;
             RefreshPreview();
         };
-        panel.Controls.Add(WidgetFactory.Section(Resources.Labels.La()));
+        panel.Controls.Add(WidgetFactory.Section(StringTable.La()));
         WidgetFactory.CardList(panels, x => x.ToString(), x =>
         {
             var plot = ((CompositionPanel)x).Plot;
-            return plot.Series.Count + Resources.Labels.Og() + (plot.IsTimeSeries ? Resources.Labels.Oh() : Resources.Labels.OH());
+            return plot.Series.Count + StringTable.Og() + (plot.IsTimeSeries ? StringTable.Oh() : StringTable.OH());
         });
         panel.Controls.Add(panels);
         panels.DoubleClick += (_, _) => Act(() => EditPlot());
         var seriesTools = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden, Height = 30 };
-        var add = new ToolStripDropDownButton(Resources.Labels.LG(), WidgetFactory.RenderGlyph(Resources.Labels.dZ()))
+        var add = new ToolStripDropDownButton(StringTable.LG(), WidgetFactory.RenderGlyph(StringTable.dZ()))
         {
             DisplayStyle = ToolStripItemDisplayStyle.Image,
-            ToolTipText = Resources.Labels.LG(),
-            AccessibleName = Resources.Labels.LG()
+            ToolTipText = StringTable.LG(),
+            AccessibleName = StringTable.LG()
         };
         add.Disposed += (_, _) => add.Image?.Dispose();
-        add.DropDownItems.Add(Resources.Labels.Lg(), null, async (_, _) => await SelectSeriesAsync(null));
-        add.DropDownItems.Add(Resources.Labels.LH(), null, (_, _) => Act(() => AddPanel(startPlotting())));
-        var savedMenu = new ToolStripMenuItem(Resources.Labels.Lh()) { Enabled = savedPlots.Count > 0 };
+        add.DropDownItems.Add(StringTable.Lg(), null, async (_, _) => await SelectSeriesAsync(null));
+        add.DropDownItems.Add(StringTable.LH(), null, (_, _) => Act(() => AddPanel(startPlotting())));
+        var savedMenu = new ToolStripMenuItem(StringTable.Lh()) { Enabled = savedPlots.Count > 0 };
         foreach (var plot in savedPlots)
-            savedMenu.DropDownItems.Add(plot.Name ?? plot.Title ?? Resources.Labels.kd(), null, (_, _) => Act(() => AddPanel(plot)));
+            savedMenu.DropDownItems.Add(plot.Name ?? plot.Title ?? StringTable.kd(), null, (_, _) => Act(() => AddPanel(plot)));
         add.DropDownItems.Add(savedMenu);
-        var move_up = WidgetFactory.CreateToolButton(Resources.Labels.LI(), Resources.Labels.@is(), (_, _) => Act(() => MovePanel(-1)));
-        var moveDown = WidgetFactory.CreateToolButton(Resources.Labels.Li(), Resources.Labels.@do(), (_, _) => Act(() => MovePanel(1)));
-        var remove = new ToolStripButton(Resources.Labels.LJ(), IconFactory.Create(Resources.Labels.Bp()), (_, _) => Act(() =>
+        var move_up = WidgetFactory.CreateToolButton(StringTable.LI(), StringTable.@is(), (_, _) => Act(() => MovePanel(-1)));
+        var moveDown = WidgetFactory.CreateToolButton(StringTable.Li(), StringTable.@do(), (_, _) => Act(() => MovePanel(1)));
+        var remove = new ToolStripButton(StringTable.LJ(), MenuIcons.GetMenuIcon(StringTable.Bp()), (_, _) => Act(() =>
         {
             var index = panels.SelectedIndex;
             if (index < 0)
                 return;
             this.composition.Panels.RemoveAt(index);
             Refresh_ComposerForm(index);
-        })) { DisplayStyle = ToolStripItemDisplayStyle.Image, AccessibleName = Resources.Labels.LJ(), ToolTipText = Resources.Labels.LJ() };
+        })) { DisplayStyle = ToolStripItemDisplayStyle.Image, AccessibleName = StringTable.LJ(), ToolTipText = StringTable.LJ() };
         remove.Disposed += (_, _) => remove.Image?.Dispose();
-        var edit = WidgetFactory.CreateToolButton(Resources.Labels.Lj(), Resources.Labels.dn(), (_, _) => Act(() => EditPlot()));
-        var reference = WidgetFactory.CreateToolButton(Resources.Labels.LK(), Resources.Labels.bE(), (_, _) => Act(EditReference));
-        var addSeries = WidgetFactory.CreateToolButton(Resources.Labels.Lk(), Resources.Labels.LL(), async (_, _) => await SelectSeriesAsync(panels.SelectedItem as CompositionPanel));
-        var panelOverlay = new CheckBox { Text = Resources.Labels.Ll(), AutoSize = true, Enabled = false };
+        var edit = WidgetFactory.CreateToolButton(StringTable.Lj(), StringTable.dn(), (_, _) => Act(() => EditPlot()));
+        var reference = WidgetFactory.CreateToolButton(StringTable.LK(), StringTable.bE(), (_, _) => Act(EditReference));
+        var addSeries = WidgetFactory.CreateToolButton(StringTable.Lk(), StringTable.LL(), async (_, _) => await SelectSeriesAsync(panels.SelectedItem as CompositionPanel));
+        var panelOverlay = new CheckBox { Text = StringTable.Ll(), AutoSize = true, Enabled = false };
         // Click is handled rather than CheckedChanged, so setting Checked from the selection
         // handler does not write back to the plot.
         panelOverlay.Click += (_, _) =>
@@ -168,16 +169,16 @@ internal sealed class ChartCompositionForm : Form
         panelsPage.Controls.Add(panel);
 
         panel = WidgetFactory.Stack();
-        panel.Controls.Add(WidgetFactory.Section(Resources.Labels.Lb()));
+        panel.Controls.Add(WidgetFactory.Section(StringTable.Lb()));
         WidgetFactory.CardList(bands, x => ((CompositionBand)x).Label, x =>
         {
             var band = (CompositionBand)x;
-            return band.StartSeconds.ToString(Resources.Labels.Ez(), System.Globalization.CultureInfo.CurrentCulture) + Resources.Labels.Ia() +
-                   band.EndSeconds.ToString(Resources.Labels.Ez(), System.Globalization.CultureInfo.CurrentCulture) + Resources.Labels.ef();
+            return band.StartSeconds.ToString(StringTable.Ez(), System.Globalization.CultureInfo.CurrentCulture) + StringTable.Ia() +
+                   band.EndSeconds.ToString(StringTable.Ez(), System.Globalization.CultureInfo.CurrentCulture) + StringTable.ef();
         });
         panel.Controls.Add(bands);
-        AddButton(panel, Resources.Labels.LM(), AddBand);
-        AddButton(panel, Resources.Labels.Lm(), () =>
+        AddButton(panel, StringTable.LM(), AddBand);
+        AddButton(panel, StringTable.Lm(), () =>
         {
             if (bands.SelectedIndex < 0) return;
             this.composition.Bands.RemoveAt(bands.SelectedIndex);
@@ -191,11 +192,11 @@ internal sealed class ChartCompositionForm : Form
         split.Panel2.Controls.Add(previewPanel);
         split.Panel2.Controls.Add(status);
         var toolbar = new ToolStrip { Dock = DockStyle.Top };
-        preview.ToolTipText = Resources.Labels.LN();
+        preview.ToolTipText = StringTable.LN();
         preview.Click += async (_, _) => await RescaleAsync();
         toolbar.Items.Add(preview);
-        toolbar.Items.Add(Resources.Labels.Ln(), null, (_, _) => RefreshPreview());
-        toolbar.Items.Add(Resources.Labels.LO(), null, (_, _) => Act(Save));
+        toolbar.Items.Add(StringTable.Ln(), null, (_, _) => RefreshPreview());
+        toolbar.Items.Add(StringTable.LO(), null, (_, _) => Act(Save));
         split.Panel2.Controls.Add(toolbar);
         Controls.Add(split);
         ControlTheme.StyleControls(this);
@@ -206,9 +207,9 @@ internal sealed class ChartCompositionForm : Form
 
     private void AddText(FlowLayoutPanel panel, string label, string value, int max, Action<string> change, bool multiline = false)
     {
-        var box = new TextBox { Text = value ?? Resources.Labels.l(), MaxLength = max, Multiline = multiline };
+        var box = new TextBox { Text = value ?? StringTable.l(), MaxLength = max, Multiline = multiline };
         if (multiline) box.Height = 54;
-        box.TextChanged += (_, _) => { change(box.Text); status.Text = Resources.Labels.OI(); };
+        box.TextChanged += (_, _) => { change(box.Text); status.Text = StringTable.OI(); };
         WidgetFactory.Field(panel, label, box);
     }
 
@@ -278,17 +279,17 @@ internal sealed class ChartCompositionForm : Form
             unitIndex = unit.SelectedIndex;
             UpdateBounds((double)start.Value * seconds, (double)end.Value * seconds);
         };
-        if (!Show(Resources.Labels.Oj(), fields =>
+        if (!Show(StringTable.Oj(), fields =>
         {
-            WidgetFactory.Field(fields, Resources.Labels.iw(), unit);
-            WidgetFactory.Field(fields, Resources.Labels.Oi(), start);
-            WidgetFactory.Field(fields, Resources.Labels.OJ(), end);
-            AddButton(fields, Resources.Labels.iY(), () =>
+            WidgetFactory.Field(fields, StringTable.iw(), unit);
+            WidgetFactory.Field(fields, StringTable.Oi(), start);
+            WidgetFactory.Field(fields, StringTable.OJ(), end);
+            AddButton(fields, StringTable.iY(), () =>
             {
                 var current = captureReference();
                 UpdateBounds(current.FromSeconds, current.ToSeconds);
             });
-            AddButton(fields, Resources.Labels.iy(), () => UpdateBounds(0, sessionEnd));
+            AddButton(fields, StringTable.iy(), () => UpdateBounds(0, sessionEnd));
         })) return;
         var unitSeconds = TimeUnit.All[unitIndex].Seconds;
         var proposedStart = (double)start.Value * unitSeconds;
@@ -314,7 +315,7 @@ internal sealed class ChartCompositionForm : Form
             {
                 // Progress shows the 1-based index of the panel being transformed out of the
                 // eligible count. replacements.Count is the number of panels already done.
-                status.Text = Resources.Labels.OK() + (replacements.Count + 1) + Resources.Labels.Ok() + eligible.Length + Resources.Labels.OL();
+                status.Text = StringTable.OK() + (replacements.Count + 1) + StringTable.Ok() + eligible.Length + StringTable.OL();
                 var result = await transform(target.Plot, proposedStart, proposedEnd, cancellation.Token);
                 // A closed form cancels the token. Stop before touching disposed controls, and
                 // leave every panel unchanged because nothing has been committed yet.
@@ -346,8 +347,8 @@ internal sealed class ChartCompositionForm : Form
                 pair.Key.Plot = pair.Value;
             SetPreview(bitmap);
             Refresh_ComposerForm(panels.SelectedIndex, false);
-            status.Text = Resources.Labels.Ol() + eligible.Length + Resources.Labels.OM() +
-                          (skipped == 0 ? Resources.Labels.l() : Resources.Labels.Om() + skipped + Resources.Labels.ON());
+            status.Text = StringTable.Ol() + eligible.Length + StringTable.OM() +
+                          (skipped == 0 ? StringTable.l() : StringTable.Om() + skipped + StringTable.ON());
         }
         catch (OperationCanceledException) { }
         catch (Exception error)
@@ -372,7 +373,7 @@ internal sealed class ChartCompositionForm : Form
             // Adding a new panel is capped at 8 panels. Replacing an existing panel's series does
             // not add one, so that path skips the check.
             if (panel == null && composition.Panels.Count >= 8)
-                throw new InvalidOperationException(Resources.Labels.Lp());
+                throw new InvalidOperationException(StringTable.Lp());
             var source = panel?.Plot ?? captureReference();
             var pending = selectSeries(this, source, cancellation.Token);
             // The button is disabled and the status text set only if the selection is still
@@ -380,7 +381,7 @@ internal sealed class ChartCompositionForm : Form
             if (!pending.IsCompleted)
             {
                 button.Enabled = false;
-                status.Text = Resources.Labels.On();
+                status.Text = StringTable.On();
             }
 
             var selected = await pending;
@@ -391,7 +392,7 @@ internal sealed class ChartCompositionForm : Form
 
             if (selected.Series.Count == 0)
             {
-                status.Text = Resources.Labels.OO();
+                status.Text = StringTable.OO();
                 return;
             }
 
@@ -409,8 +410,8 @@ internal sealed class ChartCompositionForm : Form
                 panel.Plot = plot;
                 Refresh_ComposerForm(panels.SelectedIndex);
             }
-            status.Text = Resources.Labels.nf() + selected.Series.Count + Resources.Labels.ON() +
-                          (selected.Unavailable.Count == 0 ? Resources.Labels.l() : Resources.Labels.nh() + selected.Unavailable.Count + Resources.Labels.nI());
+            status.Text = StringTable.nf() + selected.Series.Count + StringTable.ON() +
+                          (selected.Unavailable.Count == 0 ? StringTable.l() : StringTable.nh() + selected.Unavailable.Count + StringTable.nI());
         }
         catch (OperationCanceledException)
         {
@@ -441,7 +442,7 @@ internal sealed class ChartCompositionForm : Form
             var fits_right = right_units.Any(existing => ResultLabeling.UnitName(existing) == unit);
             // Both axes already hold other units, so a third unit has no axis to go on.
             if (!fits_left && !fits_right && left_units.Count > 0 && right_units.Count > 0)
-                throw new InvalidOperationException(Resources.Labels.LP());
+                throw new InvalidOperationException(StringTable.LP());
             // Goes to the right axis when the unit does not match the left. The exception is an
             // empty left axis with no right match, which takes the series. When the unit matches
             // both axes, left wins.
@@ -465,7 +466,7 @@ internal sealed class ChartCompositionForm : Form
     private void AddPanel(SavedPlot plot)
     {
         if (composition.Panels.Count >= 8)
-            throw new InvalidOperationException(Resources.Labels.Lp());
+            throw new InvalidOperationException(StringTable.Lp());
         // Validates the existing plots together with the new one before adding. A rejected plot
         // throws, and the list is not changed.
         PlotRenderer.Validate(composition.Panels.Select(candidate => candidate.Plot).Concat(new[] { plot }).ToList());
@@ -504,8 +505,8 @@ internal sealed class ChartCompositionForm : Form
     private void EditReference()
     {
         if (panels.SelectedItem is not CompositionPanel selected) return;
-        var value = new TextBox { Text = selected.Reference?.ToString(System.Globalization.CultureInfo.CurrentCulture) ?? Resources.Labels.l() };
-        if (!Show(Resources.Labels.LQ(), fields => WidgetFactory.Field(fields, Resources.Labels.Oo(), value))) return;
+        var value = new TextBox { Text = selected.Reference?.ToString(System.Globalization.CultureInfo.CurrentCulture) ?? StringTable.l() };
+        if (!Show(StringTable.LQ(), fields => WidgetFactory.Field(fields, StringTable.Oo(), value))) return;
         if (string.IsNullOrWhiteSpace(value.Text))
             selected.Reference = null;
         else
@@ -513,7 +514,7 @@ internal sealed class ChartCompositionForm : Form
             // Parses in the current culture, which matches how the value is shown above. NaN and
             // infinity are rejected because they cannot be drawn.
             if (!double.TryParse(value.Text, out var parsed) || double.IsNaN(parsed) || double.IsInfinity(parsed))
-                throw new InvalidOperationException(Resources.Labels.Lq());
+                throw new InvalidOperationException(StringTable.Lq());
             selected.Reference = parsed;
         }
         RefreshPreview();
@@ -524,7 +525,7 @@ internal sealed class ChartCompositionForm : Form
     private void RenderPreview()
     {
         SetPreview(composition.RenderBitmap());
-        status.Text = composition.Panels.Count == 0 ? Resources.Labels.LV() : Resources.Labels.Lu();
+        status.Text = composition.Panels.Count == 0 ? StringTable.LV() : StringTable.Lu();
     }
 
     /// <summary>
@@ -541,17 +542,17 @@ internal sealed class ChartCompositionForm : Form
     private void Save()
     {
         if (composition.Panels.Count == 0)
-            throw new InvalidOperationException(Resources.Labels.LT());
-        using var dialog = new SaveFileDialog { Filter = Resources.Labels.gp(), DefaultExt = Resources.Labels.IU(), FileName = Resources.Labels.Lt() };
+            throw new InvalidOperationException(StringTable.LT());
+        using var dialog = new SaveFileDialog { Filter = StringTable.gp(), DefaultExt = StringTable.IU(), FileName = StringTable.Lt() };
         if (dialog.ShowDialog(this) != DialogResult.OK)
             return;
         // Only the expected image extension is accepted, whatever the user typed.
-        if (!Path.GetExtension(dialog.FileName).Equals(Resources.Labels.gq(), StringComparison.OrdinalIgnoreCase))
-            throw new InvalidDataException(Resources.Labels.IV());
+        if (!Path.GetExtension(dialog.FileName).Equals(StringTable.gq(), StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException(StringTable.IV());
         using var bitmap = composition.RenderBitmap();
         // Writes to a uniquely named temporary file next to the target, then replaces or moves it.
         // A failed write never leaves a partial PNG under the chosen name.
-        var temporary = dialog.FileName + Resources.Labels.aV() + Guid.NewGuid().ToString(Resources.Labels.J()) + Resources.Labels.ax();
+        var temporary = dialog.FileName + StringTable.aV() + Guid.NewGuid().ToString(StringTable.J()) + StringTable.ax();
         try
         {
             bitmap.Save(temporary, ImageFormat.Png);
@@ -563,14 +564,14 @@ internal sealed class ChartCompositionForm : Form
             // Removes the temporary file when Save, Replace or Move threw before it was consumed.
             if (File.Exists(temporary)) File.Delete(temporary);
         }
-        status.Text = Resources.Labels.LU();
+        status.Text = StringTable.LU();
     }
 
     private void AddBand()
     {
         // The number of bands is capped at 12.
-        if (composition.Bands.Count >= 12) throw new InvalidOperationException(Resources.Labels.LR());
-        var label = new TextBox { MaxLength = 200, Text = Resources.Labels.Lr() };
+        if (composition.Bands.Count >= 12) throw new InvalidOperationException(StringTable.LR());
+        var label = new TextBox { MaxLength = 200, Text = StringTable.Lr() };
         var start = WidgetFactory.Number(0m, decimal.MaxValue, 3);
         var end = WidgetFactory.Number(0m, decimal.MaxValue, 3);
         var unit = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
@@ -582,11 +583,11 @@ internal sealed class ChartCompositionForm : Form
         var chosen = colors[composition.Bands.Count % colors.Length];
         void Add_Control(FlowLayoutPanel panel)
         {
-            WidgetFactory.Field(panel, Resources.Labels.Ky(), label);
-            WidgetFactory.Field(panel, Resources.Labels.iw(), unit);
-            WidgetFactory.Field(panel, Resources.Labels.Oi(), start);
-            WidgetFactory.Field(panel, Resources.Labels.OJ(), end);
-            var color = WidgetFactory.Button(Resources.Labels.OP(), false);
+            WidgetFactory.Field(panel, StringTable.Ky(), label);
+            WidgetFactory.Field(panel, StringTable.iw(), unit);
+            WidgetFactory.Field(panel, StringTable.Oi(), start);
+            WidgetFactory.Field(panel, StringTable.OJ(), end);
+            var color = WidgetFactory.Button(StringTable.OP(), false);
             WidgetFactory.ColorButton(color, chosen);
             color.Click += (_, _) =>
             {
@@ -599,9 +600,9 @@ internal sealed class ChartCompositionForm : Form
             };
             panel.Controls.Add(color);
         }
-        if (!Show(Resources.Labels.LS(), Add_Control)) return;
+        if (!Show(StringTable.LS(), Add_Control)) return;
         // The end must be strictly after the start. A zero-width band is rejected.
-        if (end.Value <= start.Value) throw new InvalidOperationException(Resources.Labels.Ls());
+        if (end.Value <= start.Value) throw new InvalidOperationException(StringTable.Ls());
         var seconds = TimeUnit.All[unit.SelectedIndex].Seconds;
         composition.Bands.Add(new CompositionBand
         {
@@ -626,9 +627,9 @@ internal sealed class ChartCompositionForm : Form
         };
         var panel = WidgetFactory.Stack();
         add_action(panel);
-        var ok = WidgetFactory.Button(Resources.Labels.HZ(), true);
+        var ok = WidgetFactory.Button(StringTable.HZ(), true);
         ok.DialogResult = DialogResult.OK;
-        var cancel = WidgetFactory.Button(Resources.Labels.gd(), false);
+        var cancel = WidgetFactory.Button(StringTable.gd(), false);
         cancel.DialogResult = DialogResult.Cancel;
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 52, FlowDirection = FlowDirection.RightToLeft };
         buttons.Controls.AddRange(new Control[] { cancel, ok });
@@ -642,7 +643,7 @@ internal sealed class ChartCompositionForm : Form
     private void UpdateSeriesCount()
     {
         var count = (panels.SelectedItem as CompositionPanel)?.Plot.Series.Count ?? 0;
-        seriesButton.Text = Resources.Labels.FQ() + count + Resources.Labels.dK();
+        seriesButton.Text = StringTable.FQ() + count + StringTable.dK();
         seriesButton.Enabled = count > 0;
     }
 
@@ -659,18 +660,18 @@ internal sealed class ChartCompositionForm : Form
             using (var graphics = Graphics.FromImage(swatch))
             using (var brush = new SolidBrush(selected.Color))
                 graphics.FillRectangle(brush, 2, 6, 12, 4);
-            var item = new ToolStripMenuItem((selected.Label ?? Resources.Labels.Ik()) + (selected.Visible ? Resources.Labels.l() : Resources.Labels.HF()), swatch);
+            var item = new ToolStripMenuItem((selected.Label ?? StringTable.Ik()) + (selected.Visible ? StringTable.l() : StringTable.HF()), swatch);
             item.Disposed += (_, _) => swatch.Dispose();
             // The series index is looked up at click time because earlier removals can shift
             // positions.
-            item.DropDownItems.Add(Resources.Labels.Hf(), null, (_, _) =>
+            item.DropDownItems.Add(StringTable.Hf(), null, (_, _) =>
                 Act(() => EditPlot(panel.Plot.Series.IndexOf(selected))));
-            item.DropDownItems.Add(selected.Visible ? Resources.Labels.Hg() : Resources.Labels.HG(), null, (_, _) =>
+            item.DropDownItems.Add(selected.Visible ? StringTable.Hg() : StringTable.HG(), null, (_, _) =>
             {
                 selected.Visible = !selected.Visible;
                 RefreshPreview();
             });
-            var remove = new ToolStripMenuItem(Resources.Labels.HI(), null, (_, _) =>
+            var remove = new ToolStripMenuItem(StringTable.HI(), null, (_, _) =>
             {
                 // A plot always keeps at least one series. The menu item is also disabled, but the
                 // count is checked again here.
@@ -678,7 +679,7 @@ internal sealed class ChartCompositionForm : Form
                 panel.Plot.Series.Remove(selected);
                 UpdateSeriesCount();
                 RefreshPreview();
-            }) { Enabled = panel.Plot.Series.Count > 1, ToolTipText = Resources.Labels.Lo() };
+            }) { Enabled = panel.Plot.Series.Count > 1, ToolTipText = StringTable.Lo() };
             item.DropDownItems.Add(remove);
             seriesButton.DropDownItems.Add(item);
         }

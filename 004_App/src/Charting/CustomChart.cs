@@ -105,8 +105,8 @@ namespace Charting
             if (f != null) { e.Element = ChartElement.Series; e.ElementIndex = Series.IndexOf(f); return e; }
             if (d.Axis != null)
             {
-                // X and X2 both report as XAxis; any Y axis other than Y2 reports as YAxis.
-                e.Element = d.Axis.AxisName == AxisName.X || d.Axis.AxisName == AxisName.X2 ? ChartElement.XAxis : d.Axis.AxisName == AxisName.Y2 ? ChartElement.YAxis2 : ChartElement.YAxis;
+                // X and X2 both report as XAxis; any Y axis other than Y2 reports as LeftAxis.
+                e.Element = d.Axis.AxisName == AxisName.X || d.Axis.AxisName == AxisName.X2 ? ChartElement.XAxis : d.Axis.AxisName == AxisName.Y2 ? ChartElement.RightAxis : ChartElement.LeftAxis;
                 return e;
             }
             if (d.Object is Legend || d.ChartElementType == ChartElementType.LegendArea || d.ChartElementType == ChartElementType.LegendTitle)

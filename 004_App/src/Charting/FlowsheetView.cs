@@ -176,16 +176,16 @@ namespace Charting
                     // splitter shape key, gives the splitter shape; otherwise the shape has three,
                     // two or one ports.
                     if (ports.Count > 3 || unit.ShapeKey == StringTable.StringAt1055())
-                        shape = new BasicShapes.StreamSplitter01();
+                        shape = new SelsaTix.GraphLib.BasicShapes.StreamSplitter01();
                     else if (ports.Count == 3)
-                        shape = new BasicShapes.ThreePortsDefault();
+                        shape = new SelsaTix.GraphLib.BasicShapes.ThreePortsDefault();
                     else if (ports.Count == 2)
-                        shape = new BasicShapes.TwoPortsDefault();
+                        shape = new SelsaTix.GraphLib.BasicShapes.TwoPortsDefault();
                     else
-                        shape = new BasicShapes.OnePortDefault();
+                        shape = new SelsaTix.GraphLib.BasicShapes.OnePortDefault();
                     shape.Tag = wrapper;
                     shape.Flip = unit.IconFlip;
-                    if (shape is BasicShapes.StreamSplitter01 splitter)
+                    if (shape is SelsaTix.GraphLib.BasicShapes.StreamSplitter01 splitter)
                         splitter.LinkedToFENTEVIK();
                     shape.Rectangle = new RectangleF(unit.X, unit.Y, unit.Width > 0 ? unit.Width : 32, unit.Height > 0 ? unit.Height : 32);
                     shape.Resizable = false;

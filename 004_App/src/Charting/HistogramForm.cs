@@ -12,7 +12,6 @@ using App.Results;
 using App.Strings;
 using FENTEVIK.Exchange;
 using FENTEVIK.Player;
-using FENTEVIK.Player.Shapes;
 
 namespace Charting
 {
@@ -153,15 +152,15 @@ namespace Charting
             _low.Minimum = _high.Minimum = decimal.MinValue;
             _high.Value = 1;
             _low.Enabled = _high.Enabled = false;
-            _scale.Items.AddRange(new object[] { StringTable.Linear(), StringTable.Semilogarithmic(), StringTable.Logarithmic() });
+            _scale.Items.AddRange(new object[] { StringTable.Count(), StringTable.Percentage(), StringTable.Density() });
             _scale.SelectedIndex = 0;
             _scale.FormattingEnabled = true;
-            // Only the displayed text changes; SelectedItem stays the plain string that Calculate
-            // compares against Linear, Semilogarithmic and Logarithmic.
+            // Only the displayed text changes; SelectedItem stays the plain string that
+            // ResultAnalysis.Histogram accepts: Count, Percentage or Density.
             _scale.Format += (s, e) => {
-                if (Equals(e.ListItem, StringTable.Semilogarithmic()))
+                if (Equals(e.ListItem, StringTable.Percentage()))
                     e.Value = StringTable.SemilogarithmicPlot();
-                else if (Equals(e.ListItem, StringTable.Logarithmic()))
+                else if (Equals(e.ListItem, StringTable.Density()))
                     e.Value = StringTable.LogarithmicPlot();
             };
             _separator.Items.AddRange(new object[] { StringTable.SemicolonColumn(), StringTable.CommaColumn(), StringTable.TabColumn() });
@@ -437,11 +436,11 @@ namespace Charting
                     StringTable.HistogramBinLabel() :
                     variable.Variable.Unit;
                 area.AxisY.Title = options.Cumulative ?
-                    (options.Scale == StringTable.Linear() ? StringTable.CumulativeProbability() :
-                    (options.Scale == StringTable.Semilogarithmic() ? StringTable.CumulativeLog10Linear() :
+                    (options.Scale == StringTable.Count() ? StringTable.CumulativeProbability() :
+                    (options.Scale == StringTable.Percentage() ? StringTable.CumulativeLog10Linear() :
                     StringTable.CumulativeLog10Log10()))
-                    : (options.Scale == StringTable.Semilogarithmic() ? StringTable.SemilogarithmicPlot() :
-                    (options.Scale == StringTable.Logarithmic() ? StringTable.LogarithmicPlot() :
+                    : (options.Scale == StringTable.Percentage() ? StringTable.SemilogarithmicPlot() :
+                    (options.Scale == StringTable.Density() ? StringTable.LogarithmicPlot() :
                     StringTable.Linear()));
                 area.RecalculateAxesScale();
                 _chart.DataChanged();

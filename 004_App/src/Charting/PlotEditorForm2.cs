@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
+using App.Results;
 using FENTEVIK.Player;
 
 namespace Charting
@@ -57,13 +58,13 @@ namespace Charting
             // The dialog edits a clone, so pressing Cancel leaves the caller's plot untouched.
             // Only the OK path returns the edited copy through Plot.
             Plot = plot.Clone();
-            Text = L.Tr("Configure graph");
-            Font = new Font(L.S("ﺵﻮﻣ"), 9F);
+            Text = TextTranslator.Translate("Configure graph");
+            Font = new Font(TextTranslator.Translate("ﺵﻮﻣ"), 9F);
             ClientSize = new Size(1380, 820);
             MinimumSize = new Size(1120, 680);
             StartPosition = FormStartPosition.CenterParent;
             Preview = new CustomChart { Dock = DockStyle.Fill };
-            SeriesList = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false, DisplayMember = L.Tr("Label"), DrawMode = DrawMode.OwnerDrawFixed, ItemHeight = 48, BorderStyle = BorderStyle.None, AccessibleName = L.Tr("Plot series") };
+            SeriesList = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false, DisplayMember = TextTranslator.Translate("Label"), DrawMode = DrawMode.OwnerDrawFixed, ItemHeight = 48, BorderStyle = BorderStyle.None, AccessibleName = TextTranslator.Translate("Plot series") };
             SeriesSubtitle = new Label { AutoSize = true, ForeColor = WidgetFactory.Muted, Margin = new Padding(0, 8, 0, 6) };
             SeriesLabel = new TextBox();
             Title = new TextBox();
@@ -77,26 +78,26 @@ namespace Charting
             Trendline = WidgetFactory.Options(typeof(PlotTrendline));
             MovingAverage = WidgetFactory.Number(new decimal(2), new decimal(1000));
             Dash = WidgetFactory.Options(typeof(ChartDashStyle));
-            Values = new CheckBox { Text = L.Tr("Show values"), AutoSize = true };
-            ShowTitle = new CheckBox { Text = L.Tr("Title"), AutoSize = true };
-            LogX = new CheckBox { Text = L.Tr("Log x-axis"), AutoSize = true };
-            AutoX = new CheckBox { Text = L.Tr("Auto-scale X"), AutoSize = true };
+            Values = new CheckBox { Text = TextTranslator.Translate("Show values"), AutoSize = true };
+            ShowTitle = new CheckBox { Text = TextTranslator.Translate("Title"), AutoSize = true };
+            LogX = new CheckBox { Text = TextTranslator.Translate("Log x-axis"), AutoSize = true };
+            AutoX = new CheckBox { Text = TextTranslator.Translate("Auto-scale X"), AutoSize = true };
             XMinimum = WidgetFactory.Number(decimal.MinValue, decimal.MaxValue, 9);
             XMaximum = WidgetFactory.Number(decimal.MinValue, decimal.MaxValue, 9);
             Width = WidgetFactory.Number(new decimal(1), new decimal(12));
             FontSize = WidgetFactory.Number(new decimal(6), new decimal(48));
             MarkerSize = WidgetFactory.Number(decimal.Zero, new decimal(30));
-            Visible = new CheckBox { Text = L.Tr("Visible"), AutoSize = true };
-            ShowLegend = new CheckBox { Text = L.Tr("Legend"), AutoSize = true };
-            LegendInside = new CheckBox { Text = L.Tr("Region"), AutoSize = true };
-            AutoY = new CheckBox { Text = L.Tr("Auto-scale"), AutoSize = true };
-            AutoY2 = new CheckBox { Text = L.Tr("Auto-scale"), AutoSize = true };
+            Visible = new CheckBox { Text = TextTranslator.Translate("Visible"), AutoSize = true };
+            ShowLegend = new CheckBox { Text = TextTranslator.Translate("Legend"), AutoSize = true };
+            LegendInside = new CheckBox { Text = TextTranslator.Translate("Region"), AutoSize = true };
+            AutoY = new CheckBox { Text = TextTranslator.Translate("Auto-scale"), AutoSize = true };
+            AutoY2 = new CheckBox { Text = TextTranslator.Translate("Auto-scale"), AutoSize = true };
             YMinimum = WidgetFactory.Number(decimal.MinValue, decimal.MaxValue, 6);
             YMaximum = WidgetFactory.Number(decimal.MinValue, decimal.MaxValue, 6);
             Y2Minimum = WidgetFactory.Number(decimal.MinValue, decimal.MaxValue, 6);
             Y2Maximum = WidgetFactory.Number(decimal.MinValue, decimal.MaxValue, 6);
-            SeriesColor = WidgetFactory.Button(L.Tr("Pick"), false);
-            Apply = WidgetFactory.Button(L.Tr("OK"), true);
+            SeriesColor = WidgetFactory.Button(TextTranslator.Translate("Pick"), false);
+            Apply = WidgetFactory.Button(TextTranslator.Translate("OK"), true);
             Message = new Label { Dock = DockStyle.Bottom, Height = 44, Padding = new Padding(12), ForeColor = WidgetFactory.Muted };
             // This timer debounces edits. Every change restarts it, so Commit and a full preview
             // render run once, 100 ms after the last change, rather than on every keystroke.
@@ -108,30 +109,30 @@ namespace Charting
             var split = new SplitContainer { Dock = DockStyle.Fill, Size = ClientSize, SplitterDistance = 680, Panel1MinSize = 400, Panel2MinSize = 620, FixedPanel = FixedPanel.Panel2 };
             split.Panel1.Controls.Add(Preview);
             split.Panel1.Controls.Add(Message);
-            split.Panel1.Controls.Add(new Label { Text = L.Tr("Preview"), Dock = DockStyle.Top, Height = 64, Padding = new Padding(16), ForeColor = WidgetFactory.Ink });
+            split.Panel1.Controls.Add(new Label { Text = TextTranslator.Translate("Preview"), Dock = DockStyle.Top, Height = 64, Padding = new Padding(16), ForeColor = WidgetFactory.Ink });
             RightTabs = new TabControl { Dock = DockStyle.Fill };
-            var document = new TabPage(L.Tr("Document")), data = new TabPage(L.Tr("Data")), appearance = new TabPage(L.Tr("Appearance")), legend = new TabPage(L.Tr("Legend"));
+            TabPage document = new TabPage(TextTranslator.Translate("Document")), data = new TabPage(TextTranslator.Translate("Data")), appearance = new TabPage(TextTranslator.Translate("Appearance")), legend = new TabPage(TextTranslator.Translate("Legend"));
             RightTabs.TabPages.AddRange(new[] { document, data, appearance, legend });
             var documentFields = WidgetFactory.Stack();
-            documentFields.Controls.Add(WidgetFactory.Section(L.Tr("Document")));
+            documentFields.Controls.Add(WidgetFactory.Section(TextTranslator.Translate("Document")));
             documentFields.Controls.Add(ShowTitle);
-            WidgetFactory.Field(documentFields, L.Tr("Title"), Title);
-            WidgetFactory.Field(documentFields, L.Tr("Font Size"), FontSize);
-            documentFields.Controls.Add(WidgetFactory.Section(L.Tr("Colors")));
-            Dc(documentFields, L.Tr("Marker"), () => Plot.TitleColor, value => Plot.TitleColor = value, Color.Black);
-            Dc(documentFields, L.Tr("Mark"), () => Plot.ChartFill, value => Plot.ChartFill = value, Color.White);
-            Dc(documentFields, L.Tr("Marker"), () => Plot.PlotFill, value => Plot.PlotFill = value, Color.White);
+            WidgetFactory.Field(documentFields, TextTranslator.Translate("Title"), Title);
+            WidgetFactory.Field(documentFields, TextTranslator.Translate("Font Size"), FontSize);
+            documentFields.Controls.Add(WidgetFactory.Section(TextTranslator.Translate("Colors")));
+            Dc(documentFields, TextTranslator.Translate("Marker"), () => Plot.TitleColor, value => Plot.TitleColor = value, Color.Black);
+            Dc(documentFields, TextTranslator.Translate("Mark"), () => Plot.ChartFill, value => Plot.ChartFill = value, Color.White);
+            Dc(documentFields, TextTranslator.Translate("Marker"), () => Plot.PlotFill, value => Plot.PlotFill = value, Color.White);
             document.Controls.Add(documentFields);
             var legendFields = WidgetFactory.Stack();
             legendFields.Controls.Add(ShowLegend);
             legendFields.Controls.Add(LegendInside);
-            Dc(legendFields, L.Tr("Color"), () => Plot.LegendFill, value => Plot.LegendFill = value, Color.White);
-            WidgetFactory.Field(legendFields, L.Tr("Position"), LegendPosition);
-            legendFields.Controls.Add(new Label { Text = L.Tr("Legend settings apply to the saved plot."), AutoSize = true, ForeColor = WidgetFactory.Muted });
+            Dc(legendFields, TextTranslator.Translate("Color"), () => Plot.LegendFill, value => Plot.LegendFill = value, Color.White);
+            WidgetFactory.Field(legendFields, TextTranslator.Translate("Position"), LegendPosition);
+            legendFields.Controls.Add(new Label { Text = TextTranslator.Translate("Legend settings apply to the saved plot."), AutoSize = true, ForeColor = WidgetFactory.Muted });
             legend.Controls.Add(legendFields);
             var dataSplit = new SplitContainer { Dock = DockStyle.Fill, Size = new Size(680, 700), SplitterDistance = 220, Panel1MinSize = 200, Panel2MinSize = 300, FixedPanel = FixedPanel.Panel1 };
             var toolbar = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 44 };
-            var remove = WidgetFactory.Button(L.Tr("Remove"), false);
+            var remove = WidgetFactory.Button(TextTranslator.Translate("Remove"), false);
             // Pending field edits go into the selected series before it is removed. Reload then
             // selects the new first item, or disables OK when the list becomes empty.
             remove.Click += (_, __) => { CommitSeries(); if (selected != null) { Plot.Series.Remove(selected); selected = null; Reload(); Commit(); } };
@@ -141,12 +142,12 @@ namespace Charting
             for (var m = 0; m < 2; m++)
             {
                 var direction = m == 0 ? -1 : 1;
-                var move = WidgetFactory.Button(direction < 0 ? L.Tr("Up") : L.Tr("Down"), false);
-                move.Width = 36; move.AccessibleName = direction < 0 ? L.Tr("Move selected series up") : L.Tr("Move selected series down");
+                var move = WidgetFactory.Button(direction < 0 ? TextTranslator.Translate("Up") : TextTranslator.Translate("Down"), false);
+                move.Width = 36; move.AccessibleName = direction < 0 ? TextTranslator.Translate("Move selected series up") : TextTranslator.Translate("Move selected series down");
                 move.Click += (_, __) => MoveSelected(direction); toolbar.Controls.Add(move);
             }
-            dataSplit.Panel1.Controls.Add(SeriesList); dataSplit.Panel1.Controls.Add(toolbar); dataSplit.Panel1.Controls.Add(new Label { Text = L.Tr("Data"), Dock = DockStyle.Top, Height = 32, Padding = new Padding(6) });
-            var panel = WidgetFactory.Stack(); panel.Controls.Add(SeriesSubtitle); WidgetFactory.Field(panel, L.Tr("Name"), SeriesLabel); SeriesAxis.Items.AddRange(new object[] { L.Tr("Left"), L.Tr("Right") }); WidgetFactory.Field(panel, L.Tr("Axis"), SeriesAxis); panel.Controls.Add(Visible); WidgetFactory.Field(panel, L.Tr("Type"), SeriesType); WidgetFactory.Field(panel, L.Tr("Color"), SeriesColor); WidgetFactory.Field(panel, L.Tr("Thickness"), Width); WidgetFactory.Field(panel, L.Tr("Marker"), Marker); WidgetFactory.Field(panel, L.Tr("Marker Size"), MarkerSize); WidgetFactory.Field(panel, L.Tr("Line"), Dash); panel.Controls.Add(Values); WidgetFactory.Field(panel, L.Tr("Trend"), Trendline); WidgetFactory.Field(panel, L.Tr("Marker"), MovingAverage); dataSplit.Panel2.Controls.Add(panel);
+            dataSplit.Panel1.Controls.Add(SeriesList); dataSplit.Panel1.Controls.Add(toolbar); dataSplit.Panel1.Controls.Add(new Label { Text = TextTranslator.Translate("Data"), Dock = DockStyle.Top, Height = 32, Padding = new Padding(6) });
+            var panel = WidgetFactory.Stack(); panel.Controls.Add(SeriesSubtitle); WidgetFactory.Field(panel, TextTranslator.Translate("Name"), SeriesLabel); SeriesAxis.Items.AddRange(new object[] { TextTranslator.Translate("Left"), TextTranslator.Translate("Right") }); WidgetFactory.Field(panel, TextTranslator.Translate("Axis"), SeriesAxis); panel.Controls.Add(Visible); WidgetFactory.Field(panel, TextTranslator.Translate("Type"), SeriesType); WidgetFactory.Field(panel, TextTranslator.Translate("Color"), SeriesColor); WidgetFactory.Field(panel, TextTranslator.Translate("Thickness"), Width); WidgetFactory.Field(panel, TextTranslator.Translate("Marker"), Marker); WidgetFactory.Field(panel, TextTranslator.Translate("Marker Size"), MarkerSize); WidgetFactory.Field(panel, TextTranslator.Translate("Line"), Dash); panel.Controls.Add(Values); WidgetFactory.Field(panel, TextTranslator.Translate("Trend"), Trendline); WidgetFactory.Field(panel, TextTranslator.Translate("Marker"), MovingAverage); dataSplit.Panel2.Controls.Add(panel);
             data.Controls.Add(dataSplit);
             var statistics = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2 };
             statistics.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
@@ -154,33 +155,33 @@ namespace Charting
             statistics.RowStyles.Add(new RowStyle(SizeType.Absolute, 85));
             statistics.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             var statisticsHeader = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, Padding = new Padding(12) };
-            statisticsHeader.Controls.Add(new Label { Text = Plot.IsTimeSeries ? L.Tr("These statistics update automatically with the active plot bounds.") : L.Tr("These statistics update with the plot bounds.") , AutoSize = true });
+            statisticsHeader.Controls.Add(new Label { Text = Plot.IsTimeSeries ? TextTranslator.Translate("These statistics update automatically with the active plot bounds.") : TextTranslator.Translate("These statistics update with the plot bounds.") , AutoSize = true });
             XTitle.Width = 500;
             statisticsHeader.Controls.Add(XTitle);
             statistics.Controls.Add(statisticsHeader, 0, 0);
             statistics.SetColumnSpan(statisticsHeader, 2);
             foreach (var isRight in new[] { false, true }) {
                 var card = WidgetFactory.Stack();
-                card.Controls.Add(WidgetFactory.Section(isRight ? L.Tr("Right") : L.Tr("Left")));
-                WidgetFactory.Field(card, L.Tr("Title"), isRight ? Y2Title : YTitle);
+                card.Controls.Add(WidgetFactory.Section(isRight ? TextTranslator.Translate("Right") : TextTranslator.Translate("Left")));
+                WidgetFactory.Field(card, TextTranslator.Translate("Title"), isRight ? Y2Title : YTitle);
                 card.Controls.Add(isRight ? AutoY2 : AutoY);
-                WidgetFactory.Field(card, L.Tr("Minimum"), isRight ? Y2Minimum : YMinimum);
-                WidgetFactory.Field(card, L.Tr("Maximum"), isRight ? Y2Maximum : YMaximum);
+                WidgetFactory.Field(card, TextTranslator.Translate("Minimum"), isRight ? Y2Minimum : YMinimum);
+                WidgetFactory.Field(card, TextTranslator.Translate("Maximum"), isRight ? Y2Maximum : YMaximum);
                 statistics.Controls.Add(card, isRight ? 1 : 0, 1);
             }
             appearance.Controls.Add(statistics);
             split.Panel2.Controls.Add(RightTabs);
             Controls.Add(split);
-            var cancel = WidgetFactory.Button(L.Tr("Cancel"), false);
+            var cancel = WidgetFactory.Button(TextTranslator.Translate("Cancel"), false);
             cancel.DialogResult = DialogResult.Cancel;
-            Controls.Add(WidgetFactory.Footer(Apply, cancel, L.Tr("Changes update the preview immediately.")));
+            Controls.Add(WidgetFactory.Footer(Apply, cancel, TextTranslator.Translate("Changes update the preview immediately.")));
             CancelButton = cancel;
-            var axes = new TabPage(L.Tr("Axes")); var axesHost = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1 };
+            var axes = new TabPage(TextTranslator.Translate("Axes")); var axesHost = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1 };
             for (var i = 0; i < 3; i++) axesHost.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F / 3));
             // The axis formats must not be null before AxisControl binds its checkboxes and fields
             // to them. The right axis defaults to having no major grid.
-            Plot.XFormat = Plot.XFormat ?? new PlotAxisFormat(); Plot.YFormat = Plot.YFormat ?? new PlotAxisFormat(); Plot.Y2Format = Plot.Y2Format ?? new PlotAxisFormat { MajorGrid = false, NumberFormat = L.Tr("") };
-            axesHost.Controls.Add(AxisControl(L.Tr("X"), Plot.XFormat, true), 0, 0); axesHost.Controls.Add(AxisControl(L.Tr("Left"), Plot.YFormat, false), 1, 0); axesHost.Controls.Add(AxisControl(L.Tr("Right"), Plot.Y2Format, false), 2, 0); axes.Controls.Add(axesHost); RightTabs.TabPages.Add(axes);
+            Plot.XFormat = Plot.XFormat ?? new PlotAxisFormat(); Plot.YFormat = Plot.YFormat ?? new PlotAxisFormat(); Plot.Y2Format = Plot.Y2Format ?? new PlotAxisFormat { MajorGrid = false, NumberFormat = TextTranslator.Translate("") };
+            axesHost.Controls.Add(AxisControl(TextTranslator.Translate("X"), Plot.XFormat, true), 0, 0); axesHost.Controls.Add(AxisControl(TextTranslator.Translate("Left"), Plot.YFormat, false), 1, 0); axesHost.Controls.Add(AxisControl(TextTranslator.Translate("Right"), Plot.Y2Format, false), 2, 0); axes.Controls.Add(axesHost); RightTabs.TabPages.Add(axes);
             // While loading is set, Refresh, Commit and CommitSeries all return early. This stops
             // the plot's own values from being written back half-loaded during setup.
             loading = true;
@@ -220,9 +221,9 @@ namespace Charting
                 // Each 48 px row holds two 21 px text lines, starting 28 px in, beside the 14 px
                 // colour stroke.
                 var primary = new Rectangle(e.Bounds.Left + 28, e.Bounds.Top + 5, Math.Max(1, e.Bounds.Width - 32), 21);
-                TextRenderer.DrawText(e.Graphics, item.Label ?? L.Tr("Data"), SeriesList.Font, primary, WidgetFactory.Ink, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
+                TextRenderer.DrawText(e.Graphics, item.Label ?? TextTranslator.Translate("Data"), SeriesList.Font, primary, WidgetFactory.Ink, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
                 primary.Y += 21;
-                TextRenderer.DrawText(e.Graphics, (item.RightAxis ? L.Tr("Right") : L.Tr("Left")) + L.Tr(" · ") + (string.IsNullOrEmpty(item.Unit) ? L.Tr("values") : item.Unit) + (item.Visible ? L.Tr("") : L.Tr(" · hidden")), SeriesList.Font, primary, WidgetFactory.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
+                TextRenderer.DrawText(e.Graphics, (item.RightAxis ? TextTranslator.Translate("Right") : TextTranslator.Translate("Left")) + TextTranslator.Translate(" · ") + (string.IsNullOrEmpty(item.Unit) ? TextTranslator.Translate("values") : item.Unit) + (item.Visible ? TextTranslator.Translate("") : TextTranslator.Translate(" · hidden")), SeriesList.Font, primary, WidgetFactory.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
                 e.DrawFocusRectangle();
             };
             SeriesColor.Click += (_, __) => { if (selected == null) return; using (var dialog = new ColorDialog { Color = selected.Color, FullOpen = true }) { if (dialog.ShowDialog(this) == DialogResult.OK) { selected.Color = dialog.Color; WidgetFactory.ColorButton(SeriesColor, dialog.Color); Commit(); } } };
@@ -284,7 +285,7 @@ namespace Charting
             try
             {
                 if (selected == null) return;
-                SeriesSubtitle.Text = L.Tr("Data · ") + (String.IsNullOrEmpty(selected.Unit) ? L.Tr("values") : selected.Unit);
+                SeriesSubtitle.Text = TextTranslator.Translate("Data · ") + (String.IsNullOrEmpty(selected.Unit) ? TextTranslator.Translate("values") : selected.Unit);
                 SeriesLabel.Text = selected.Label;
                 SeriesAxis.SelectedIndex = selected.RightAxis ? 1 : 0;
                 SeriesType.SelectedItem = selected.Type;
@@ -372,24 +373,24 @@ namespace Charting
         {
             var fields = WidgetFactory.Stack();
             fields.Controls.Add(WidgetFactory.Section(title));
-            ShowCheck(fields, L.Tr("Labels"), format.ShowLabels, value => format.ShowLabels = value);
-            ShowCheck(fields, L.Tr("Major grid"), format.MajorGrid, value => format.MajorGrid = value);
-            ShowCheck(fields, L.Tr("Minor"), format.MinorGrid, value => format.MinorGrid = value);
-            ShowCheck(fields, L.Tr("Reverse"), format.Reversed, value => format.Reversed = value);
+            ShowCheck(fields, TextTranslator.Translate("Labels"), format.ShowLabels, value => format.ShowLabels = value);
+            ShowCheck(fields, TextTranslator.Translate("Major grid"), format.MajorGrid, value => format.MajorGrid = value);
+            ShowCheck(fields, TextTranslator.Translate("Minor"), format.MinorGrid, value => format.MinorGrid = value);
+            ShowCheck(fields, TextTranslator.Translate("Reverse"), format.Reversed, value => format.Reversed = value);
             // The interval cannot go below zero. Values are shown with up to 9 decimals.
             var step = WidgetFactory.Number(Decimal.Zero, Decimal.MaxValue, 9); step.Value = N(format.Interval);
             step.ValueChanged += (_, __) => { format.Interval = (double)step.Value; Refresh(); };
-            WidgetFactory.Field(fields, L.Tr("Interval"), step);
+            WidgetFactory.Field(fields, TextTranslator.Translate("Interval"), step);
             // The format box is editable, so any format string up to 40 characters is stored, and
             // not just the listed presets.
             var numberFormat = new ComboBox { MaxLength = 40 };
-            numberFormat.Items.AddRange(new object[] { L.Tr("0.###"), L.Tr("0.0"), L.Tr("0"), L.Tr("0.00E+00"), L.Tr("HH:mm"), L.Tr("MM-dd") });
-            numberFormat.Text = format.NumberFormat ?? L.Tr("");
+            numberFormat.Items.AddRange(new object[] { TextTranslator.Translate("0.###"), TextTranslator.Translate("0.0"), TextTranslator.Translate("0"), TextTranslator.Translate("0.00E+00"), TextTranslator.Translate("HH:mm"), TextTranslator.Translate("MM-dd") });
+            numberFormat.Text = format.NumberFormat ?? TextTranslator.Translate("");
             numberFormat.TextChanged += (_, __) => { format.NumberFormat = numberFormat.Text; Refresh(); };
-            WidgetFactory.Field(fields, L.Tr("Format"), numberFormat);
+            WidgetFactory.Field(fields, TextTranslator.Translate("Format"), numberFormat);
             // The X range and log controls are placed only for plots that are not time series.
             // Commit writes them back only in that case too.
-            if (isX && !Plot.IsTimeSeries) { fields.Controls.Add(LogX); fields.Controls.Add(AutoX); WidgetFactory.Field(fields, L.Tr("Minimum"), XMinimum); WidgetFactory.Field(fields, L.Tr("Maximum"), XMaximum); }
+            if (isX && !Plot.IsTimeSeries) { fields.Controls.Add(LogX); fields.Controls.Add(AutoX); WidgetFactory.Field(fields, TextTranslator.Translate("Minimum"), XMinimum); WidgetFactory.Field(fields, TextTranslator.Translate("Maximum"), XMaximum); }
             return fields;
         }
 
@@ -434,7 +435,7 @@ namespace Charting
             // The preview is rendered from the same Plot object that will be returned. A render
             // error therefore blocks OK instead of being saved. Invalidating the list repaints the
             // colour and label changes in the rows.
-            try { if (Plot.Series.Count == 0) throw new InvalidOperationException(L.Tr("Add at least one data series.")); PlotRenderer.Render(Preview, Plot); Apply.Enabled = true; Message.Text = L.Tr("The preview matches the plot when it is saved."); SeriesList.Invalidate(); return true; }
+            try { if (Plot.Series.Count == 0) throw new InvalidOperationException(TextTranslator.Translate("Add at least one data series.")); PlotRenderer.Render(Preview, Plot); Apply.Enabled = true; Message.Text = TextTranslator.Translate("The preview matches the plot when it is saved."); SeriesList.Invalidate(); return true; }
             catch (Exception ex) { Apply.Enabled = false; Message.Text = ex.Message; return false; }
         }
     }

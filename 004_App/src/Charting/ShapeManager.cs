@@ -164,7 +164,7 @@ namespace Charting
             if (layout.TrendStartSeconds.HasValue != layout.TrendEndSeconds.HasValue || (layout.TrendStartSeconds.HasValue && (double.IsNaN(layout.TrendStartSeconds.Value) || double.IsNaN(layout.TrendEndSeconds.Value) || layout.TrendStartSeconds.Value < 0.0 || layout.TrendEndSeconds.Value > manifest.DurationSeconds || layout.TrendEndSeconds.Value < layout.TrendStartSeconds.Value)))
                 throw new InvalidDataException(StringTable.LayoutTrendRangeInvalid());
             PlotRenderer.Validate(layout.Charts);
-            layout.Composition?.Validate();
+            layout.Composition?.ValidateComposition();
             // A zero-width view is rejected only when the run has a positive duration. With a
             // duration of 0, start = end = 0 is the only range that fits.
             if (layout.TimelineViewStartSeconds.HasValue != layout.TimelineViewEndSeconds.HasValue || (layout.TimelineViewStartSeconds.HasValue && (double.IsNaN(layout.TimelineViewStartSeconds.Value) || double.IsNaN(layout.TimelineViewEndSeconds.Value) || double.IsInfinity(layout.TimelineViewStartSeconds.Value) || double.IsInfinity(layout.TimelineViewEndSeconds.Value) || layout.TimelineViewStartSeconds.Value < 0.0 || layout.TimelineViewEndSeconds.Value > manifest.DurationSeconds || layout.TimelineViewEndSeconds.Value < layout.TimelineViewStartSeconds.Value || (manifest.DurationSeconds > 0.0 && layout.TimelineViewEndSeconds.Value == layout.TimelineViewStartSeconds.Value))))

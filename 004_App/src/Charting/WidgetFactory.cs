@@ -58,11 +58,11 @@ namespace Charting
                             // These two texts take a bitmap from r.A ahead of any glyph match.
                             if (button.Text == StringTable.iH())
                             {
-                                button.Image = r.A(StringTable.fc());
+                                button.Image = MenuIcons.GetMenuIcon(StringTable.fc());
                             }
                             else if (button.Text == StringTable.Ln())
                             {
-                                button.Image = r.A(StringTable.StringAt136());
+                                button.Image = MenuIcons.GetMenuIcon(StringTable.StringAt136());
                             }
                             else if (glyph != null)
                             {
@@ -85,7 +85,7 @@ namespace Charting
                 foreach (Control child in control.Controls) style(child);
             };
             style(form);
-            R.A(form);
+            FormStyler.Apply(form);
         }
 
         public static void CardList(ListBox list, Func<object, string> title, Func<object, string> detail)

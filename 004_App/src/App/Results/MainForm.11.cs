@@ -1,7 +1,6 @@
 using App.Strings;
 using FENTEVIK.Exchange;
 using FENTEVIK.Player;
-using FENTEVIK.Player.Graph;
 using Charting;
 using System;
 using System.Collections.Generic;
@@ -94,7 +93,7 @@ namespace App.Results
             await SaveWorkspaceAsync(path, false);
         }
 
-        private async Task SaveWorkspaceAsync(string path, bool accessible)
+        private async Task LoadPathAsync(string path)
         {
             await CreateContext();
             ResetPlayback();
@@ -152,11 +151,11 @@ namespace App.Results
                 ReportStatus?.Invoke(StringTable.NB());
                 UpdateFingerprint(null);
                 successful = true;
-                legendView.a(path);
+                legendView.AddRecent(path);
                 // The old plots, chart window, session and view are released only after the new
                 // state is fully in place, so a failure before this point can still restore them.
                 CloseAllPlots();
-                if (placement.ChartWindow != null) placement.ChartWindow.k();
+                if (placement.ChartWindow != null) placement.ChartWindow.CloseDialog();
                 if (placement.Session != null) placement.Session.Retire();
                 placement.NativeView.Dispose();
             }
@@ -200,7 +199,7 @@ namespace App.Results
             }
         }
 
-        private async void RefreshAsync()
+        private async void InitializeAsync()
         {
             // Each call takes a new playback token; a stop or another start during the await
             // changes playbackIndex, and this call then quits without starting the timer.
@@ -350,7 +349,7 @@ namespace App.Results
 
             internal void ResetClick(object sender, EventArgs e)
             {
-                playerForm.PlaybackLoopAsync();
+                playerForm.OnPlaybackTick(sender, e);
             }
 
             internal void OnFormLoad(object sender, EventArgs e)
@@ -441,7 +440,7 @@ namespace App.Results
         {
             public MainForm owner7;
 
-            public aF window;
+            public HistogramForm window;
 
             internal bool MatchesVariable(ResultEntry entry)
             {
@@ -564,7 +563,7 @@ namespace App.Results
 
             internal void OnCellValueNeeded(object sender, DataGridViewCellValueEventArgs e)
             {
-                e.Value = pane.Components.FP(e.RowIndex, e.ColumnIndex);
+                e.Value = pane.Components.CellValueGetter(e.RowIndex, e.ColumnIndex);
             }
         }
     }

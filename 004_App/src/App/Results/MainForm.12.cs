@@ -6,8 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using FENTEVIK.Player.Shapes;
-using FENTEVIK.Player.Graph;
 using Dv = System.Windows.Forms.DataVisualization.Charting;
 using FENTEVIK.Exchange;
 using App.Strings;
@@ -544,7 +542,7 @@ private sealed class NameKindFilter
                 };
                 CustomChart.SetSeriesPoints(series,
                                          data.Times.Select(
-                                             ToDisplayTime).ToArray(),
+                                             ToSelectedUnit).ToArray(),
                                          data.Values);
                 detailChart.Series.Add(series);
                 var area = detailChart.ChartAreas[0];

@@ -326,7 +326,7 @@ namespace App.Results
                     if (form.ShowDialog(this.Editor) != DialogResult.OK) return;
                     try
                     {
-                        await this.Editor.AddVariablesAsync(form.Selection.Select((SeriesCandidate selected) => selected.VariableId).ToArray(), true);
+                        await this.Editor.AddVariablesAsync(form.Selection.Select((SeriesCandidate selected) => selected.Variable.Id).ToArray(), true);
                     }
                     catch (OperationCanceledException) { }
                     catch (Exception ex) { this.Editor.ShowError(ex); }

@@ -65,7 +65,7 @@ namespace App.Results {
 
             internal void OnSecondaryAction(object sender, EventArgs e) { Owner2.OpenResultDialog(); }
 
-            internal async void OnLoadedAsync(object sender, EventArgs e) { await Owner2.LoadResultsAsync(); }
+            internal async void OnLoadedAsync(object sender, EventArgs e) { await Owner2.DownloadRecordingAsync(); }
 
             internal void OnLayoutChanged(object sender, EventArgs e)
             {
@@ -101,9 +101,9 @@ namespace App.Results {
         {
             public MainForm Owner4;
             public ToolStripMenuItem signIn;
-            internal async void OnRefreshAsync(object sender, EventArgs e) { await Owner4.LoadResultsAsync(); }
+            internal async void OnRefreshAsync(object sender, EventArgs e) { await Owner4.DownloadRecordingAsync(); }
 
-            internal async void OnReloadAsync(object sender, EventArgs e) { await Owner4.ReloadAsync(); }
+            internal async void OnReloadAsync(object sender, EventArgs e) { await Owner4.UploadRecordingAsync(); }
 
             internal async void OnSignInToggleAsync(object sender, EventArgs e)
             {
@@ -125,7 +125,7 @@ namespace App.Results {
 
             internal async void OnRecheckConnectionAsync(object sender, EventArgs e) { await Owner4.controller.CheckConnection(); }
 
-            internal async void OnLoadAccountAsync(object sender, EventArgs e) { await Owner4.ExecuteAsync(); }
+            internal async void OnLoadAccountAsync(object sender, EventArgs e) { await Owner4.SaveArchiveAsAsync(); }
 
             internal void OnFormClosed(object sender, FormClosedEventArgs e)
             {
@@ -133,7 +133,7 @@ namespace App.Results {
                 Owner4.pollTimer.Dispose();
                 // Unsubscribing first keeps status callbacks from reaching the form while it is
                 // being torn down.
-                Owner4.controller.Unsubscribe(new Action(Owner4.UpdateConnectionStatus));
+                Owner4.controller.StateChanged -= Owner4.UpdateConnectionStatus;
                 // Cancelling comes before disposing the controller and client so pending work sees
                 // cancellation before the objects it uses are released; the source itself is
                 // disposed last.
@@ -172,7 +172,7 @@ namespace App.Results {
             // Appending starts from a copy, so plotSeries stays untouched until every variable has
             // loaded and the checks have passed.
             var series = append ? new List<ComparedTrend>(plotSeries) : new List<ComparedTrend>();
-            var descriptors = ResultLabeling.Create(reader.Manifest).ToDictionary(entry => entry.Id, StringComparer.Ordinal);
+            var descriptors = ResultLabeling.Create(reader.Manifest).ToDictionary(entry => entry.Variable.Id, StringComparer.Ordinal);
             foreach (var id in ids.Distinct())
             {
                 var filter = new VariableIdFilter { id = id };

@@ -137,9 +137,9 @@ namespace App.Results
 				AccessibleName = global::App.Strings.StringTable.StringAt401()
 			};
 			this.disposables = new global::System.Collections.Generic.List<global::System.IDisposable>();
-			this.panelList = new global::System.Collections.Generic.List<global::Charting.PanelView>();
-			this.overviewChart = this.CreateTrendChart(global::App.Strings.StringTable.StringAt306(), global::App.Strings.StringTable.StringAt310(), true);
-			this.mainChart = this.CreateTrendChart(global::App.Strings.StringTable.StringAt402(), global::App.Strings.StringTable.StringAt403(), false);
+			this.panelList = new global::System.Collections.Generic.List<global::Charting.HistogramForm>();
+			this.overviewChart = MainForm.CreateTrendChart(global::App.Strings.StringTable.StringAt306(), global::App.Strings.StringTable.StringAt310(), true);
+			this.mainChart = MainForm.CreateTrendChart(global::App.Strings.StringTable.StringAt402(), global::App.Strings.StringTable.StringAt403(), false);
 			this.hintLabel = new global::System.Windows.Forms.Label
 			{
 				Dock = global::System.Windows.Forms.DockStyle.Bottom,
@@ -157,9 +157,9 @@ namespace App.Results
 			this.labelsByKey = new global::System.Collections.Generic.Dictionary<string, string>(global::System.StringComparer.Ordinal);
 			this.overlays = new global::System.Collections.Generic.List<global::App.Results.MainForm.SampleValue>();
 			this.annotations = new global::System.Collections.Generic.List<global::App.Results.MainForm.SampleValue>();
-			this.gridView = this.CreateGrid(global::App.Strings.StringTable.StringAt404());
-			this.rightPalette = this.CreateGrid(global::App.Strings.StringTable.StringAt405());
-			this.detailChart = this.CreateTrendChart(global::App.Strings.StringTable.StringAt402(), global::App.Strings.StringTable.StringAt406(), false);
+			this.gridView = MainForm.CreateGrid(global::App.Strings.StringTable.StringAt404());
+			this.rightPalette = MainForm.CreateGrid(global::App.Strings.StringTable.StringAt405());
+			this.detailChart = MainForm.CreateTrendChart(global::App.Strings.StringTable.StringAt402(), global::App.Strings.StringTable.StringAt406(), false);
 			this.searchBox = new global::System.Windows.Forms.TextBox
 			{
 				Width = 160
@@ -649,7 +649,7 @@ namespace App.Results
 				global::App.Results.MainForm.PlotOption[] array;
 				// A null owner is looked up under a fixed fallback key. Only variables whose
 				// canonical kind matches are considered.
-				if (this.cachedSeries.TryGetValue(resultVariable.OwnerId ?? global::App.Strings.StringTable.StringAt23(), out array) && string.Equals(this.CanonicalName(resultVariable.Kind), global::App.Strings.StringTable.StringAt462(), global::System.StringComparison.OrdinalIgnoreCase))
+				if (this.cachedSeries.TryGetValue(resultVariable.OwnerId ?? global::App.Strings.StringTable.StringAt23(), out array) && string.Equals(MainForm.CanonicalName(resultVariable.Kind), global::App.Strings.StringTable.StringAt462(), global::System.StringComparison.OrdinalIgnoreCase))
 				{
 					foreach (global::App.Results.MainForm.PlotOption plotOption in array)
 					{

@@ -218,10 +218,10 @@ namespace App.Results
             }
             // With no variable, the window still opens for the diagram's selected component.
             var ownerId = (ay != null ? ay.OwnerId : null) ?? Diagram.SelectedId;
-            var window = new PanelView(archiveSession.Path, archiveReader.Manifest, ay?.Id, ownerId, autoSyncButton.Checked, columnBox.SelectedIndex);
+            var window = new HistogramForm(archiveSession.Path, archiveReader.Manifest, ay?.Id, ownerId, autoSyncButton.Checked, columnBox.SelectedIndex);
             // 表示期間を本体の時間範囲と揃える。
             window.SetTimeRange(timeRange.RangeStart, timeRange.RangeEnd);
-            window.AddPlotSaved(m => AddSavedPlot(m));
+            window.PlotSaved += m => AddSavedPlot(m);
             panelList.Add(window);
             // Closed windows are removed from the list, so CloseAllPlots only closes open ones.
             window.FormClosed += (bb, be) => panelList.Remove(window);

@@ -281,7 +281,7 @@ namespace App.Results
             // Handled shortcuts return true so they never reach the focused control.
             if (keyData == (Keys.O | Keys.Control)) { OpenResultDialog(); return true; }
             if (keyData == (Keys.S | Keys.Control)) { SaveLayout(false); return true; }
-            if (keyData == (Keys.S | Keys.Shift | Keys.Control)) { ExecuteAsync(); return true; }
+            if (keyData == (Keys.S | Keys.Shift | Keys.Control)) { SaveArchiveAsAsync(); return true; }
             if (keyData == (Keys.G | Keys.Control)) { exportMenuItem.Checked = !exportMenuItem.Checked; return true; }
             if (keyData == (Keys.G | Keys.Shift | Keys.Control)) { minorGridToggle.Checked = !minorGridToggle.Checked; return true; }
             return base.ProcessCmdKey(ref msg, keyData);
@@ -289,7 +289,7 @@ namespace App.Results
 
         private static Bitmap LoadIcon(string name)
         {
-            if (name == StringTable.StringAt140() || name == StringTable.fc() || name == StringTable.fg() || name == StringTable.dC() || name == StringTable.dD()) return BuiltInIcons.A(name);
+            if (name == StringTable.StringAt140() || name == StringTable.fc() || name == StringTable.fg() || name == StringTable.dC() || name == StringTable.dD()) return MenuIcons.GetMenuIcon(name);
             var resources = new ResourceManager(StringTable.fH(), typeof(MainForm).Assembly);
             var resource = resources.GetObject(name);
             // A copy of the resource bitmap is returned, so the caller owns it and can dispose it.

@@ -171,23 +171,25 @@ namespace App.Results
             ToolStripMenuItem arrangeMenu = new ToolStripMenuItem("排布工具");
             // Each command gets its own ArrangeHandler carrying its command string, so every menu
             // item knows which arrangement it triggers.
-            foreach (string command in new string[] { "全部设备向上对齐", "全部设备向下对齐", "全部设备向左对齐", "全部设备向右对齐", "全部设备水平排列", "选中设备水平排列", "全部设备垂直排列", "选中设备垂直排列", "设水平间距", "设垂直间距" })
+            foreach (string command in new string[] { StringTable.StringAt641(), StringTable.StringAt642(), StringTable.StringAt639(), StringTable.StringAt640(), StringTable.StringAt644(), StringTable.StringAt648(), StringTable.StringAt643(), StringTable.StringAt647(), StringTable.StringAt1061() + StringTable.StringAt1062(), StringTable.StringAt1061() })
             {
                 ArrangeHandler arrange = new ArrangeHandler();
                 arrange.menu = handlers;
                 arrange.command = command;
                 arrangeMenu.DropDownItems.Add(command, null, new EventHandler(arrange.ArrangeSelection));
             }
-            handlers.arrangeTools = new ToolStripMenuItem("排布工具", this.LoadIcon("arrange"))
+            handlers.arrangeTools = new ToolStripMenuItem("排布工具", LoadIcon("arrange"))
             {
                 ToolTipText = "排布与图形编辑工具（注释/逻辑/连接点/连线）"
             };
-            // Adding an item to another collection removes it from its current owner, so index 0
-            // is taken on every pass until the temporary menu is empty. It is then disposed, since
-            // none of its items remain in it.
+            // Each item is removed from the temporary menu before it is added to the tools menu, so
+            // index 0 is taken on every pass until the temporary menu is empty. It is then
+            // disposed, since none of its items remain in it.
             while (arrangeMenu.DropDownItems.Count > 0)
             {
-                handlers.arrangeTools.DropDownItems.Add(arrangeMenu.DropDownItems[0]);
+                ToolStripItem item = arrangeMenu.DropDownItems[0];
+                arrangeMenu.DropDownItems.Remove(item);
+                handlers.arrangeTools.DropDownItems.Add(item);
             }
 
             arrangeMenu.Dispose();
@@ -242,7 +244,7 @@ namespace App.Results
             exportMenu.DropDownItems.Add("保存源文件（Ctrl+S）", null, new EventHandler(handlers.HideFlyoutWithTab));
             exportMenu.DropDownItems.Add("导出图片（Ctrl+Shift+I）...", null, new EventHandler(handlers.ResetFlyoutPositionsDocked));
             exportMenu.DropDownItems.Add("打印（Ctrl+P）...", null, new EventHandler(handlers.ResetFlyoutPositionsFloating));
-            exportMenu.Image = this.LoadIcon("export");
+            exportMenu.Image = LoadIcon("export");
             menu.DropDownItems.Add(exportMenu);
             this.toolStrip.Items.Add(sourceButton);
             menu.DropDownItems.Add(handlers.arrangeTools);

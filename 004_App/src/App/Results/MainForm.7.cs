@@ -103,11 +103,11 @@ namespace App.Results
         private void SaveLayout(bool ask)
         {
             if (archiveReader == null) return;
-            // Passing false skips the dialog and hands off to RefreshAsync. Only passing true
+            // Passing false skips the dialog and hands off to ConfirmCloseDeferred. Only passing true
             // reaches the file-writing path below.
             if (!ask)
             {
-                RefreshAsync();
+                ConfirmCloseDeferred();
                 return;
             }
             try
@@ -187,7 +187,7 @@ namespace App.Results
         private bool HasUnsavedChanges()
         {
             if (archiveSession == null) return false;
-            if (activeDocument != null && activeDocument.HasUnsavedChanges()) return true;
+            if (activeDocument != null && activeDocument.HasUnsavedEdits()) return true;
             try
             {
                 return selectedName == null || selectedName != ComputeFingerprint(PlayerLayoutStore.Serialize(BuildLayout()));
@@ -286,7 +286,7 @@ namespace App.Results
             var handler = new ViewRefreshHandler();
             handler.view = view;
             handler.owner15 = this;
-            handler.view.AddFlyoutMoved(new Action<string>(handler.ApplyText));
+            handler.view.SelectionChanged += handler.ApplyText;
         }
 
         /// <summary>

@@ -161,7 +161,7 @@ namespace App.Results
             moreButton = new ToolStripDropDownButton(StringTable.StringAt522()) { ToolTipText = StringTable.StringAt746() };
             moreButton.DropDownOpening += new EventHandler(handlers.OnSettingsClicked);
 
-            clearSeriesButton = new ToolStripButton(StringTable.StringAt747(), BuiltInIcons.Get(StringTable.StringAt135()),
+            clearSeriesButton = new ToolStripButton(StringTable.StringAt747(), MenuIcons.GetMenuIcon(StringTable.StringAt135()),
                 new EventHandler(handlers.OnClearClicked)) { DisplayStyle = ToolStripItemDisplayStyle.Image, ToolTipText = StringTable.StringAt748() };
 
             handlers.chart = new ToolStripDropDownButton(StringTable.StringAt749(), WidgetFactory.RenderGlyph(StringTable.StringAt391()))
@@ -178,7 +178,7 @@ namespace App.Results
             ToolStripButton splitButton = WidgetFactory.CreateToolButton(StringTable.StringAt755(), StringTable.StringAt756(), new EventHandler(handlers.OnToggleSplitClicked));
             ToolStripButton syncButton = WidgetFactory.CreateToolButton(StringTable.StringAt751(), StringTable.StringAt757(), new EventHandler(handlers.OnSyncClicked));
             copyButton = WidgetFactory.CreateToolButton(StringTable.StringAt758(), StringTable.StringAt759(), new EventHandler(handlers.OnToggleFlagClicked)); copyButton.Name = StringTable.StringAt760();
-            ToolStripButton operationButton = WidgetFactory.CreateToolButton(StringTable.StringAt752(), StringTable.StringAt761(), new EventHandler(handlers.OnPlotOperationClicked));
+            ToolStripButton operationButton = WidgetFactory.CreateToolButton(StringTable.StringAt752(), StringTable.StringAt761(), new EventHandler(handlers.OnPlotOperationThreeClicked));
             ToolStripButton exportSeriesButton = WidgetFactory.CreateToolButton(StringTable.StringAt390(), StringTable.StringAt393(), new EventHandler(handlers.OnExportWithSeriesClicked));
 
             toolStrip.Items.AddRange(new ToolStripItem[]

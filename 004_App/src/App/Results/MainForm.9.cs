@@ -16,48 +16,6 @@ namespace App.Results
 {
     internal sealed partial class MainForm : Form
     {
-        private readonly Label statusLabel2;
-        private readonly TimelineControl timeRange;
-        private readonly ComboBox modeBox;
-        private ResultArchiveReader archiveReader;
-        private int decimalPlaces;
-        private readonly ComboBox columnBox;
-        private readonly List<IDisposable> disposables = new List<IDisposable>();
-        private ToolStripDropDownButton menuButton;
-        private ToolStripMenuItem exportMenuItem;
-        private ToolStripMenuItem minorGridToggle;
-        private NumericUpDown gridSizeInput;
-        private bool isRefreshing;
-        private ToolStrip toolStrip;
-        private SplitContainer mainSplit;
-        private ToolStripMenuItem autoFitItem;
-        private AnalysisPane leftPane;
-        private AnalysisPane bottomGroup;
-        private AnalysisPane activeGroup;
-        private ToolStripButton autoSyncButton;
-        private readonly Dictionary<string, List<SizeEntry>> markersByGroup;
-        private readonly AccessibleDataGridView gridView;
-        private ResultArchive archiveSession;
-        private bool isClosing2;
-        private bool refreshPending;
-        private bool isAttached;
-        private TabPage chartTab;
-        private Panel bottomPanel;
-        private readonly RecentFiles legendView;
-        private Client controller;
-        private ExchangeClient serverClient;
-        private CancellationTokenSource cancellation;
-        private bool isRefreshPending;
-        private ToolStripDropDownButton accountMenu;
-        private ToolStripButton copyButton2;
-        private ToolStripButton newButton;
-        private ToolStripItem signOutItem;
-        private bool canRefresh;
-        private ToolStripLabel connectionLabel;
-        private System.Windows.Forms.Timer pollTimer;
-        private PlotEditorForm activeDocument;
-        private bool isBusy;
-        private FlowsheetView Diagram;
         private void ShowDecimalsDialog()
         {
             using (Form dialog = new Form { Text = StringTable.AutomaticCalculationSettings(), ClientSize = new Size(500, 265), Font = Font, StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false })
@@ -114,9 +72,7 @@ namespace App.Results
                 // Adding an item to another ToolStrip removes it from its old owner, so the
                 // snapshot is required here too.
                 foreach (ToolStripItem item in menu.Items.Cast<ToolStripItem>().ToArray()) toolStrip.Items.Add(item);
-                // MainMenuStrip is cleared before the menu is disposed, so the form does not keep
-                // a reference to a disposed strip.
-                MainMenuStrip = null;
+                // MainMenuStrip keeps the emptied strip: Mono's Form throws when it is set to null.
                 Controls.Remove(menu);
                 menu.Dispose();
             }
@@ -237,12 +193,12 @@ namespace App.Results
             serverClient = new ExchangeClient(server);
             accountMenu = new ToolStripDropDownButton(StringTable.StringAt103());
             accountMenu.DropDownItems.Add(StringTable.SignInOrRegister(), null, delegate { EnsureSignedIn(); });
-            signOutItem = accountMenu.DropDownItems.Add(StringTable.ManageDeviceAccess(), null, delegate { using (LoginForm dialog = new LoginForm(controller, serverClient)) dialog.ShowDialog(this); });
+            signOutItem = accountMenu.DropDownItems.Add(StringTable.ManageDeviceAccess(), null, delegate { using (LoginForm dialog = new LoginForm(controller, null)) dialog.ShowDialog(this); });
             // Device management stays hidden until the drop-down confirms a signed-in session.
             signOutItem.Available = false;
             accountMenu.DropDown.ShowItemToolTips = true;
             accountMenu.DropDownItems.Add(new ToolStripSeparator());
-            ToolStripMenuItem signIn = new ToolStripMenuItem(StringTable.SignIn(), null, delegate { using (LoginForm dialog = new LoginForm(controller, serverClient)) dialog.ShowDialog(this); });
+            ToolStripMenuItem signIn = new ToolStripMenuItem(StringTable.SignIn(), null, delegate { using (LoginForm dialog = new LoginForm(controller, null)) dialog.ShowDialog(this); });
             accountMenu.DropDownItems.Add(signIn);
             // Text and visibility are recomputed on every opening, so they follow sign-ins made
             // elsewhere without extra events.
@@ -257,11 +213,11 @@ namespace App.Results
             // Every 30 s the session is refreshed. The task is not awaited, so a failed refresh
             // does not reach this handler.
             pollTimer = new System.Windows.Forms.Timer { Interval = 30000 };
-            pollTimer.Tick += delegate { controller.RefreshAsync(); };
+            pollTimer.Tick += delegate { controller.CheckConnection(); };
             pollTimer.Start();
             // Stored-session validation waits until the form is shown, so startup is not blocked.
             // The status, title and button states are then recomputed from the validated session.
-            Shown += async delegate { await controller.ValidateStoredSessionAsync(cancellation.Token); UpdateConnectionStatus(); UpdateSectionTitle(); UpdateButtonStates(); };
+            Shown += async delegate { await controller.CheckConnection(); UpdateConnectionStatus(); UpdateSectionTitle(); UpdateButtonStates(); };
             UpdateConnectionStatus();
             newButton = new ToolStripButton(StringTable.AccountMenu(), (Image)LoadIcon(StringTable.UserGlyph()), delegate { accountMenu.ShowDropDown(); }) { DisplayStyle = ToolStripItemDisplayStyle.ImageAndText, ToolTipText = StringTable.AccountStatusAndSwitching() };
             // Insert at 2 and 3 needs at least two items already on the toolbar, or it throws.

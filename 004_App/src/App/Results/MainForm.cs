@@ -63,7 +63,7 @@ namespace App.Results
         readonly ComboBox columnBox;
         ResultArchive.TrendSeries plotData;
         readonly List<IDisposable> disposables;
-        readonly List<PanelView> panelList;
+        readonly List<HistogramForm> panelList;
         ResultVariable selectedVariable;
         readonly Chart overviewChart;
         readonly Chart mainChart;
@@ -433,7 +433,7 @@ namespace App.Results
             foreach (Chart chart in new[] { overviewChart, mainChart, detailChart })
             {
                 ExportHandlers handlers = new ExportHandlers { ChartForm = this };
-                ((CustomChart)chart).AddActivated(OnConnectionStateChanged);
+                ((CustomChart)chart).AddActivated(OnChartExportRequested);
                 handlers.target = chart;
                 ContextMenuStrip menu = new ContextMenuStrip();
                 menu.Items.Add(StringTable.StringAt388(), null, handlers.ExportTrendAsync);
@@ -469,7 +469,7 @@ namespace App.Results
             builder.composition = composition2 ?? new ChartComposition { Title = title };
             builder.manifest = archiveReader.Manifest;
             builder.path = archiveSession.Path;
-            using (ChartCompositionForm dialog = new ChartCompositionForm(builder.composition, savedPlots, CaptureSavedPlot, builder.CreatePanel, ShowCompositionDialogAsync, builder.manifest.DurationSeconds, builder.ReadPanelDataAsync))
+            using (ChartCompositionForm dialog = new ChartCompositionForm(builder.composition, savedPlots, CaptureSavedPlot, builder.CreatePanel, (owner, panel, token) => PickSeriesAsync(panel, owner, token), builder.manifest.DurationSeconds, builder.ReadPanelDataAsync))
             {
                 dialog.ShowDialog(this);
             }
@@ -478,7 +478,7 @@ namespace App.Results
             // current title. Once a composition exists, it is always kept.
             if (composition2 != null || builder.composition.Panels.Count != 0 || builder.composition.Bands.Count != 0
                 || builder.composition.Title != title || !string.IsNullOrEmpty(builder.composition.Subtitle) || !string.IsNullOrEmpty(builder.composition.Notes)
-                || !builder.composition.AlignTime || builder.composition.Layout != LayoutMode.Independent || !builder.composition.OverlayAutoColors)
+                || !builder.composition.AlignTime || builder.composition.Layout != CompositionLayout.Stacked || !builder.composition.OverlayAutoColors)
             {
                 composition2 = builder.composition;
             }
@@ -493,7 +493,7 @@ namespace App.Results
             // activated afterwards.
             if (activeDocument == null)
             {
-                activeDocument = new PlotEditorForm(savedPlots, CaptureSavedPlot, RefreshAsync, archiveSession.Path, archiveReader.Manifest, GetTimeRangeState, autoSyncButton.Checked);
+                activeDocument = new PlotEditorForm(savedPlots, CaptureSavedPlot, ConfirmCloseDeferred, archiveSession.Path, archiveReader.Manifest, GetTimeRangeState, autoSyncButton.Checked);
                 activeDocument.FormClosed += OnFormClosed;
                 activeDocument.Show(this);
                 return;

@@ -73,8 +73,8 @@ namespace App.Results
             actions.Controls.Add(RefreshButton);
             actions.Controls.Add(DeleteButton);
 
-            RefreshButton.Image = FentevikIcons.Render(StringTable.StringAt136());
-            DeleteButton.Image = FentevikIcons.Render(StringTable.StringAt135());
+            RefreshButton.Image = MenuIcons.GetMenuIcon(StringTable.StringAt136());
+            DeleteButton.Image = MenuIcons.GetMenuIcon(StringTable.StringAt135());
             foreach (Button button in new[] { RefreshButton, DeleteButton })
             {
                 button.TextImageRelation = TextImageRelation.ImageBeforeText;

@@ -26,13 +26,13 @@ namespace App.Results
         {
             client = state;
             Text = StringTable.StringAt134(); Font = new System.Drawing.Font(StringTable.StringAt121(), 9F); Size = new System.Drawing.Size(1240, 640); MinimumSize = new System.Drawing.Size(780, 420); BackColor = System.Drawing.Color.White;
-            deleteOnlineItem.Image = r.A(StringTable.StringAt135()); pollButton.Image = r.A(StringTable.StringAt136()); retryButton.Image = r.A(StringTable.StringAt137()); openButton.Image = r.A(StringTable.StringAt138()); removeItem.Image = r.A(StringTable.StringAt135());
-            ToolStripMenuItem folder = new ToolStripMenuItem(StringTable.StringAt139(), r.A(StringTable.StringAt140())); folder.Click += OpenDownloadsFolder;
-            deleteLocalItem.Image = r.A(StringTable.StringAt135()); deleteLocalItem.Click += DeleteLocalResultClicked;
-            ToolStripMenuItem delete = new ToolStripMenuItem(StringTable.StringAt141(), r.A(StringTable.StringAt140())); delete.Click += ShowOnlineFiles;
-            ToolStripDropDownButton files = new ToolStripDropDownButton(StringTable.StringAt142(), r.A(StringTable.StringAt140()));
+            deleteOnlineItem.Image = MenuIcons.GetMenuIcon(StringTable.StringAt135()); pollButton.Image = MenuIcons.GetMenuIcon(StringTable.StringAt136()); retryButton.Image = MenuIcons.GetMenuIcon(StringTable.StringAt137()); openButton.Image = MenuIcons.GetMenuIcon(StringTable.StringAt138()); removeItem.Image = MenuIcons.GetMenuIcon(StringTable.StringAt135());
+            ToolStripMenuItem folder = new ToolStripMenuItem(StringTable.StringAt139(), MenuIcons.GetMenuIcon(StringTable.StringAt140())); folder.Click += OpenDownloadsFolder;
+            deleteLocalItem.Image = MenuIcons.GetMenuIcon(StringTable.StringAt135()); deleteLocalItem.Click += DeleteLocalResultClicked;
+            ToolStripMenuItem delete = new ToolStripMenuItem(StringTable.StringAt141(), MenuIcons.GetMenuIcon(StringTable.StringAt140())); delete.Click += ShowOnlineFiles;
+            ToolStripDropDownButton files = new ToolStripDropDownButton(StringTable.StringAt142(), MenuIcons.GetMenuIcon(StringTable.StringAt140()));
             files.DropDownItems.AddRange(new ToolStripItem[] { folder, delete });
-            ToolStripDropDownButton actions = new ToolStripDropDownButton(StringTable.StringAt143(), r.A(StringTable.StringAt135()));
+            ToolStripDropDownButton actions = new ToolStripDropDownButton(StringTable.StringAt143(), MenuIcons.GetMenuIcon(StringTable.StringAt135()));
             actions.DropDownItems.AddRange(new ToolStripItem[] { deleteLocalItem, deleteOnlineItem, new ToolStripSeparator(), removeItem });
             var toolbar = new ToolStrip { Dock = DockStyle.Top, AutoSize = false, Height = 42, ImageScalingSize = new System.Drawing.Size(20, 20), CanOverflow = true };
             toolbar.Items.AddRange(new ToolStripItem[] { pollButton, retryButton, new ToolStripSeparator(), openButton, new ToolStripSeparator(), files, actions });

@@ -71,7 +71,7 @@ namespace App.Results
             // required, one text is used. When an update is required, the text depends first on
             // whether a manifest resource exists, then on whether currentVersion equals a
             // particular string.
-            messageLabel.Text = decision.Message + StringTable.StringAt258() + (decision.UpdateRequired ? UpdateLauncher.HasManifestResource() ? StringTable.StringAt262() : currentVersion == StringTable.StringAt216() ? StringTable.StringAt261() : StringTable.StringAt260() : StringTable.StringAt259());
+            messageLabel.Text = decision.Message + StringTable.StringAt258() + (decision.UpdateRequired ? UpdateLauncher.HasManifestResource ? StringTable.StringAt262() : currentVersion == StringTable.StringAt216() ? StringTable.StringAt261() : StringTable.StringAt260() : StringTable.StringAt259());
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 45, FlowDirection = FlowDirection.RightToLeft };
             buttons.Controls.Add(cancelButton);
             buttons.Controls.Add(installButton);
@@ -85,7 +85,7 @@ namespace App.Results
                 : StringTable.StringAt263();
             // This must stay in step with the first branch of Install, which opens a page instead
             // of downloading under the same condition.
-            if (decision.UpdateRequired && UpdateLauncher.HasManifestResource())
+            if (decision.UpdateRequired && UpdateLauncher.HasManifestResource)
             {
                 installButton.Text = StringTable.StringAt265();
             }
@@ -101,7 +101,7 @@ namespace App.Results
                     return;
                 }
 
-                if (decision.UpdateRequired && UpdateLauncher.HasManifestResource())
+                if (decision.UpdateRequired && UpdateLauncher.HasManifestResource)
                 {
                     try
                     {

@@ -25,7 +25,7 @@ namespace App.Results {
         private readonly ApplicationContext applicationContext;
         private readonly CancellationTokenSource cancellation;
         private readonly System.Windows.Forms.Timer updateCheckTimer;
-        private readonly UpdateSplashForm updateForm;
+        private readonly SplashForm updateForm;
         private Form MainForm;
         private bool isUpdating;
         private bool isDisposed;
@@ -61,7 +61,7 @@ namespace App.Results {
                 UpdateLauncher2.StartUpdateHelper(_product, zipUpdate, manifestHash, _args);
             });
 
-            updateForm = new UpdateSplashForm(product, StringTable.StringAt242());
+            updateForm = new SplashForm(product, StringTable.StringAt242());
             updateForm.Shown += UpdateForm_Shown;
             updateForm.FormClosed += UpdateForm_FormClosed;
             updateCheckTimer.Tick += UpdateCheckTimer_Tick;
@@ -297,7 +297,7 @@ namespace App.Results {
                         return false;
                     }
                     else if (result == DialogResult.OK
-                     && updateDecisionForm.DownloadedPath() != null)
+                     && updateDecisionForm.DownloadedPath != null)
                     {
                         // Installing over a running copy is refused. The loop goes back to the
                         // dialog with the same status, so the user can close the other copy and
@@ -308,7 +308,7 @@ namespace App.Results {
                             continue;
                         }
 
-                        zipUpdate = updateDecisionForm.DownloadedPath();
+                        zipUpdate = updateDecisionForm.DownloadedPath;
                         manifestHash = status.Manifest.sha256;
                         // At startup there is no main window to close, so the installer runs at
                         // once. Returning false makes the caller exit the message loop.

@@ -128,7 +128,7 @@ namespace FENTEVIK.Player
                         foreach (SavedPlotSeries s in plot.Series) s.X = s.X.Select(x => x * factor).ToArray();
                         // The axis title is rewritten only when it still equals the generated "in
                         // seconds (unit)" text, so a custom title survives the unit change.
-                        if (plot.XTitle == L("ctxInSeconds") + TimeUnit.All[plot.TimeUnitIndex].Symbol + L("trackParenClose")) plot.XTitle = L("ctxInSeconds") + TimeUnit.All[unit].Symbol + L("trackParenClose");
+                        if (plot.XTitle == TextTranslator.Translate("ctxInSeconds") + TimeUnit.All[plot.TimeUnitIndex].Symbol + TextTranslator.Translate("trackParenClose")) plot.XTitle = TextTranslator.Translate("ctxInSeconds") + TimeUnit.All[unit].Symbol + TextTranslator.Translate("trackParenClose");
                         if (plot.XFormat != null) plot.XFormat.Interval *= factor;
                         // precise keeps the plot's own lower bound in the shared unit before
                         // XMinimum is replaced by the common start, so a log axis can fall back to
@@ -180,7 +180,7 @@ namespace FENTEVIK.Player
                 // Captions start 10 pixels below the last panel slot, with the notes 50 pixels
                 // below them.
                 int captionY = head + 310 * Math.Max(1, Panels.Count) + 10;
-                string used = string.Join(L("sepDot"), Bands.Select(band => (band.Label ?? L("compEvent")) + L("arrowRight") + band.StartSeconds.ToString("0.###", System.Globalization.CultureInfo.CurrentCulture) + L("unitS") + L("arrowRight") + band.EndSeconds.ToString("0.###", System.Globalization.CultureInfo.CurrentCulture) + L("unitS")));
+                string used = string.Join(TextTranslator.Translate("sepDot"), Bands.Select(band => (band.Label ?? TextTranslator.Translate("compEvent")) + TextTranslator.Translate("arrowRight") + band.StartSeconds.ToString("0.###", System.Globalization.CultureInfo.CurrentCulture) + TextTranslator.Translate("unitS") + TextTranslator.Translate("arrowRight") + band.EndSeconds.ToString("0.###", System.Globalization.CultureInfo.CurrentCulture) + TextTranslator.Translate("unitS")));
                 g.DrawString(used, sub, ink, new RectangleF(35, captionY, 1630, 50), center);
                 g.DrawString(Notes ?? "", sub, ink, new RectangleF(35, captionY + 50, 1630, 62), center);
             }
@@ -274,7 +274,7 @@ namespace FENTEVIK.Player
             // Time plots may have different titles, since their units are unified next. Other
             // plots must have identical X titles.
             if (plots.Any(p => p.IsTimeSeries != time || p.LogX != logarithmic || (p.XFormat != null && p.XFormat.Reversed) != reversed || (!time && p.XTitle != xTitle)))
-                throw new InvalidDataException(L("ctxOverlayAxesMismatch"));
+                throw new InvalidDataException(TextTranslator.Translate("ctxOverlayAxesMismatch"));
             if (time) foreach (SavedPlot p in plots)
             {
                 double factor = TimeUnit.All[p.TimeUnitIndex].Seconds / TimeUnit.All[unit].Seconds;
@@ -349,7 +349,7 @@ namespace FENTEVIK.Player
                         // View limits are read only after SaveImage, when the chart has computed
                         // its scales.
                         foreach (LegendEntry item in legend.Skip(start)) { item.ViewMin = item.Axis.ScaleView.ViewMinimum; item.ViewMax = item.Axis.ScaleView.ViewMaximum; }
-                        foreach (SavedPlotSeries s in p.Series.Where(s => s.Visible)) key.Add(Tuple.Create(panels[pi].ToString() == s.Label ? s.Label : panels[pi] + L("sepColon") + s.Label, s.Color));
+                        foreach (SavedPlotSeries s in p.Series.Where(s => s.Visible)) key.Add(Tuple.Create(panels[pi].ToString() == s.Label ? s.Label : panels[pi] + TextTranslator.Translate("sepColon") + s.Label, s.Color));
                     }
                 }
                 // Legend columns grow from four to eight above sixteen entries. Each row holds a
@@ -373,7 +373,7 @@ namespace FENTEVIK.Player
                     int y = head + rowHeight * 2 + 570;
                     for (int i = 0; i < key.Count; i++) { float x0 = 36 + 1628f / keyColumns * (i % keyColumns), yy = y + i / keyColumns * 24; using (Pen pen = new Pen(key[i].Item2, 3)) g.DrawLine(pen, x0, yy + 9, x0 + 22, yy + 9); using (StringFormat left = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap }) g.DrawString(key[i].Item1, item, ink, new RectangleF(x0 + 28, yy, 1628f / keyColumns - 36, 23), left); }
                     y += keyRows * 24 + 12;
-                    string used = string.Join(L("sepDot"), Bands.Select(band => (band.Label ?? L("compEvent")) + L("arrowRight") + band.StartSeconds.ToString(L("fmtG6"), System.Globalization.CultureInfo.CurrentCulture) + L("unitS") + L("arrowRight") + band.EndSeconds.ToString(L("fmtG6"), System.Globalization.CultureInfo.CurrentCulture) + L("unitS")));
+                    string used = string.Join(TextTranslator.Translate("sepDot"), Bands.Select(band => (band.Label ?? TextTranslator.Translate("compEvent")) + TextTranslator.Translate("arrowRight") + band.StartSeconds.ToString(TextTranslator.Translate("fmtG6"), System.Globalization.CultureInfo.CurrentCulture) + TextTranslator.Translate("unitS") + TextTranslator.Translate("arrowRight") + band.EndSeconds.ToString(TextTranslator.Translate("fmtG6"), System.Globalization.CultureInfo.CurrentCulture) + TextTranslator.Translate("unitS")));
                     g.DrawString(used, item, ink, new RectangleF(35, y, 1630, 45), center); g.DrawString(Notes ?? "", item, ink, new RectangleF(35, y + 46, 1630, 76), center);
                 }
                     return result;
@@ -391,7 +391,7 @@ namespace FENTEVIK.Player
                 // The upper row shows the axis maximum unless the axis is reversed, since the top
                 // then holds the minimum.
                 bool showMax = upper != entry.IsReversed; double value = showMax ? entry.ViewMax : entry.ViewMin;
-                string range = entry.HasGaps && Finite(value) ? (showMax ? L("annArrowAscend") : L("annArrowDescend")) + value.ToString(L("fmtG6"), System.Globalization.CultureInfo.CurrentCulture) + (string.IsNullOrEmpty(entry.UnitText) ? "" : L("unitParen") + entry.UnitText) : L("compNoNumericData");
+                string range = entry.HasGaps && Finite(value) ? (showMax ? TextTranslator.Translate("annArrowAscend") : TextTranslator.Translate("annArrowDescend")) + value.ToString(TextTranslator.Translate("fmtG6"), System.Globalization.CultureInfo.CurrentCulture) + (string.IsNullOrEmpty(entry.UnitText) ? "" : TextTranslator.Translate("unitParen") + entry.UnitText) : TextTranslator.Translate("compNoNumericData");
                 // With more than one column, the last column is right-aligned so its text ends at
                 // the image edge.
                 using (SolidBrush brush = new SolidBrush(entry.LineColor)) using (StringFormat format = new StringFormat { Alignment = k % columns == columns - 1 && columns > 1 ? StringAlignment.Far : StringAlignment.Near, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
