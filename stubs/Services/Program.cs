@@ -1,4 +1,5 @@
-// Stand-in for the player's update service, for running and testing the player on this machine.
+// Stand-in for the player's update service (and, in OnlineService.cs, its online service), for
+// running and testing the player on this machine.
 // It listens on 127.0.0.1 only, serves the update manifest for the installer file it is given
 // (computing its SHA-256 and size itself, and server_utc from its clock) and serves that file at
 // the manifest's installer_url. The names it serves under come from its App.config and match the
@@ -22,6 +23,7 @@ namespace Services
             string baseUrl = settings["BaseUrl"], product = settings["Product"];
             var updates = new UpdateService(baseUrl + product, settings["ManifestPath"], settings["InstallerPath"], settings["Format"], settings["MediaType"],
                 args[0], args.Length > 1 ? args[1] : settings["Version"]);
+            var online = new OnlineService(baseUrl, settings);
             var listener = new HttpListener();
             listener.Prefixes.Add(baseUrl);
             listener.Start();
@@ -31,7 +33,7 @@ namespace Services
                 HttpListenerContext context = listener.GetContext();
                 try
                 {
-                    if (!updates.Serve(context)) Reply(context.Response, 404, "text/plain", Encoding.UTF8.GetBytes("Not found"));
+                    if (!updates.Serve(context) && !online.Serve(context)) Reply(context.Response, 404, "text/plain", Encoding.UTF8.GetBytes("Not found"));
                 }
                 catch (Exception error) { Console.WriteLine(error); try { context.Response.StatusCode = 500; } catch { } }
                 finally { context.Response.Close(); }

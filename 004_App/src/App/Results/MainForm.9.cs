@@ -198,15 +198,15 @@ namespace App.Results
             signOutItem.Available = false;
             accountMenu.DropDown.ShowItemToolTips = true;
             accountMenu.DropDownItems.Add(new ToolStripSeparator());
-            ToolStripMenuItem signIn = new ToolStripMenuItem(StringTable.SignIn(), null, delegate { using (LoginForm dialog = new LoginForm(controller, null)) dialog.ShowDialog(this); });
+            ToolStripMenuItem signIn = new ToolStripMenuItem(StringTable.SignIn());
+            // The item signs out a signed-in account and signs in otherwise (guests sign in).
+            SignInMenuHandlers handlers = new SignInMenuHandlers { Owner4 = this, signIn = signIn };
+            signIn.Click += handlers.OnSignInToggleAsync;
             accountMenu.DropDownItems.Add(signIn);
             // Text and visibility are recomputed on every opening, so they follow sign-ins made
             // elsewhere without extra events.
-            accountMenu.DropDownOpening += delegate
-            {
-                signIn.Text = controller.SignedIn ? StringTable.ManageAccount() : StringTable.SignInOrRegister();
-                signOutItem.Available = controller.SignedIn;
-            };
+            accountMenu.DropDownOpening += handlers.UpdateSignInText;
+            accountMenu.DropDownOpening += delegate { signOutItem.Available = controller.SignedIn; };
             connectionLabel = new ToolStripLabel { Alignment = ToolStripItemAlignment.Right, Overflow = ToolStripItemOverflow.Never, AccessibleName = StringTable.SessionStatus() };
             toolStrip.Items.Add(connectionLabel);
             controller.StateChanged += UpdateConnectionStatus;
@@ -231,6 +231,8 @@ namespace App.Results
                     // The item with the release-mode text must be a ToolStripButton, or this cast
                     // throws.
                     copyButton2 = (ToolStripButton)item;
+                    // It shares the open result as a recording (UploadRecordingAsync).
+                    copyButton2.Click += handlers.OnReloadAsync;
                     item.ToolTipText = StringTable.ReleaseModeHint();
                 }
             }

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using FENTEVIK.Exchange;
+using App.Strings;
 
 namespace App.Results
 {
@@ -375,7 +376,7 @@ namespace App.Results
             {
                 // The request id is created on the client so a submission can be resent after an
                 // interrupted upload without a new id.
-                run = new RunRecord { RequestId = Guid.NewGuid().ToString("N"), Title = Path.GetFileName(title), SubmittedUtc = DateTime.UtcNow.ToString("s"), AutoOpen = true, RequireSourceHash = true, RequireTagHistory = true };
+                run = new RunRecord { RequestId = Guid.NewGuid().ToString("D"), Title = Path.GetFileName(title), SubmittedUtc = DateTime.UtcNow.ToString("s"), AutoOpen = true, RequireSourceHash = true, RequireTagHistory = true };
                 // The project is copied into the run directory so later edits to the original
                 // cannot change what was submitted or how results are checked.
                 snapshot = Path.Combine(RunDirectory(run), "input.dps");
@@ -459,10 +460,10 @@ namespace App.Results
                         }
                         // The operator precedence matters here: && binds tighter than ||, so a
                         // forced poll refreshes every run whose result is still stored, while
-                        // FAILED, QUEUED and PROCESSING runs are refreshed on every poll
+                        // failed, queued and running runs are refreshed on every poll
                         // regardless of force or deletion.
-                        if(force && !run.Remote.result_deleted || run.Remote.status == "FAILED" ||
-                                run.Remote.status == "QUEUED" || run.Remote.status == "PROCESSING")
+                        if(force && !run.Remote.result_deleted || run.Remote.status == StringTable.StringAt64() ||
+                                run.Remote.status == StringTable.StringAt60() || run.Remote.status == StringTable.StringAt61())
                         {
                             run.Remote = await exchange.Status(Session, run, cancellation.Token);
                             Save();
@@ -472,7 +473,7 @@ namespace App.Results
                         // the result, the user has not deleted the local copy, the server is not
                         // keeping results online, and an earlier download attempt has not left the
                         // run marked "opening".
-                        if(run.Remote.status == "SUCCEEDED" && !run.Remote.result_deleted &&
+                        if(run.Remote.status == StringTable.StringAt63() && !run.Remote.result_deleted &&
                             run.ResultFile == null && !run.Remote.keep_results_online && !run.DownloadSuppressed &&
                             run.Transfer != "opening")
                             await DownloadResult(run);
@@ -506,7 +507,7 @@ namespace App.Results
                 // any per-run failure forces the 30-second backoff.
                 nextPoll = DateTime.UtcNow.AddSeconds(failed ? 30 :
                     (Runs.Any(a => a.Remote != null &&
-                        (a.Remote.status == "PROCESSING" || a.Remote.status == "QUEUED")) ? 3 : 30));
+                        (a.Remote.status == StringTable.StringAt61() || a.Remote.status == StringTable.StringAt60())) ? 3 : 30));
                 if(SignedIn) Notice = failed ? "Retrying sync shortly." : "Queue synchronized.";
             }
             catch(Exception exception)
@@ -674,7 +675,7 @@ namespace App.Results
                         await ConfirmDownload(run);
                         if(run.AutoOpen) await LaunchResult(run);
                     }
-                    else if(run.Remote.status == "SUCCEEDED" && !run.Remote.result_deleted)
+                    else if(run.Remote.status == StringTable.StringAt63() && !run.Remote.result_deleted)
                     {
                         await DownloadResult(run);
                         await ConfirmDownload(run);
@@ -696,7 +697,7 @@ namespace App.Results
             Busy = true; Raise();
             try
             {
-                if(run.ResultFile == null && run.Remote?.status == "SUCCEEDED" && !run.Remote.result_deleted)
+                if(run.ResultFile == null && run.Remote?.status == StringTable.StringAt63() && !run.Remote.result_deleted)
                 {
                     await DownloadResult(run);
                     await ConfirmDownload(run);

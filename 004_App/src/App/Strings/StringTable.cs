@@ -920,7 +920,7 @@ namespace App.Strings
         internal static string StringAt597() => "StringAt597";
         internal static string StringAt598() => "StringAt598";
         internal static string StringAt599() => "StringAt599";
-        internal static string StringAt60() => "StringAt60";
+        internal static string StringAt60() => "queued"; // caller: MasterForm.lab.cs, CloudClient.cs: a run status; the six of ExchangeClient.ValidateRunStatus, in its order
         internal static string StringAt600() => "StringAt600";
         internal static string StringAt601() => "StringAt601";
         internal static string StringAt602() => "StringAt602";
@@ -931,7 +931,7 @@ namespace App.Strings
         internal static string StringAt607() => "StringAt607";
         internal static string StringAt608() => "StringAt608";
         internal static string StringAt609() => "StringAt609";
-        internal static string StringAt61() => "StringAt61";
+        internal static string StringAt61() => "running"; // caller: MasterForm.lab.cs, CloudClient.cs: a run status; the six of ExchangeClient.ValidateRunStatus, in its order
         internal static string StringAt610() => "StringAt610";
         internal static string StringAt611() => "StringAt611";
         internal static string StringAt612() => "StringAt612";
@@ -942,14 +942,15 @@ namespace App.Strings
         internal static string StringAt617() => "StringAt617";
         internal static string StringAt618() => "StringAt618";
         internal static string StringAt619() => "StringAt619";
-        internal static string StringAt62() => "StringAt62";
+        internal static string StringAt62() => "result_ready"; // caller: CloudClient.cs: a run status; the six of ExchangeClient.ValidateRunStatus, in its order
         internal static string StringAt620() => "/value"; // caller: MainForm.5.cs: id suffix of a tag value variable, which part 001 requires
         internal static string StringAt621() => "/quality"; // caller: MainForm.5.cs: id suffix of a tag quality variable, as part 001 writes it
         internal static string StringAt622() => "StringAt622";
         internal static string StringAt623() => "StringAt623";
-        internal static string StringAt63() => "StringAt63";
+        internal static string StringAt63() => "completed"; // caller: MasterForm.lab.cs, CloudClient.cs, RunBrowserForm.cs: a run status; the six of ExchangeClient.ValidateRunStatus, in its order
         internal static string StringAt637() => "StringAt637";
         internal static string StringAt639() => "StringAt639";
+        internal static string StringAt64() => "failed"; // caller: MasterForm.lab.cs: a run status; the six of ExchangeClient.ValidateRunStatus, in its order
         internal static string StringAt640() => "StringAt640";
         internal static string StringAt641() => "StringAt641";
         internal static string StringAt642() => "StringAt642";
@@ -957,7 +958,7 @@ namespace App.Strings
         internal static string StringAt644() => "StringAt644";
         internal static string StringAt647() => "StringAt647";
         internal static string StringAt648() => "StringAt648";
-        internal static string StringAt65() => "StringAt65";
+        internal static string StringAt65() => "expired"; // caller: CloudClient.cs: a run status; the six of ExchangeClient.ValidateRunStatus, in its order
         internal static string StringAt657() => "StringAt657";
         internal static string StringAt666() => "StringAt666";
         internal static string StringAt683() => "StringAt683";
