@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
@@ -50,35 +51,51 @@ namespace Tests
 
         public void Dispose() { listener.Close(); Directory.Delete(dir, true); }
 
-        static void Pump(Func<bool> done) { for (int i = 0; i < 300 && !done(); i++) { Application.DoEvents(); Thread.Sleep(20); } }
+        // Runs the form's await continuations on the test thread (Mono's own WinForms context may
+        // post them to the thread that first touched WinForms).
+        sealed class TestThreadContext : SynchronizationContext
+        {
+            internal readonly BlockingCollection<Action> Posted = new BlockingCollection<Action>();
+            public override void Post(SendOrPostCallback callback, object state) { Posted.Add(() => callback(state)); }
+        }
+
+        static void Pump(TestThreadContext context, Func<bool> done)
+        {
+            for (int i = 0; i < 300 && !done(); i++) { Action next; while (context.Posted.TryTake(out next)) next(); Application.DoEvents(); Thread.Sleep(20); }
+        }
 
         [Fact]
         public void LoginFormSignsInRemembersAndShowsTheServicesRefusal()
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            using (var client = new Client(server, dir))
-            using (var form = new LoginForm(client))
+            SynchronizationContext previous = SynchronizationContext.Current;
+            var context = new TestThreadContext();
+            try
             {
-                form.Show();
-                var panel = form.Controls[0];
-                TextBox[] boxes = panel.Controls.OfType<TextBox>().ToArray();
-                Button signIn = panel.Controls.OfType<Button>().First();
-                var checkBox = panel.Controls.OfType<CheckBox>().Single();
-                Control status = panel.Controls[panel.Controls.IndexOf(signIn) + 1];
-                signIn.PerformClick();
-                Assert.Equal(StringTable.StringAt1490(), status.Text);
-                boxes[0].Text = "u"; boxes[1].Text = "wrong";
-                signIn.PerformClick();
-                Pump(() => signIn.Enabled);
-                Assert.Equal("The user name or password is wrong.", status.Text);
-                Assert.False(client.SignedIn);
-                boxes[1].Text = "p"; checkBox.Checked = true;
-                signIn.PerformClick();
-                Pump(() => form.DialogResult == DialogResult.OK);
-                Assert.True(client.SignedIn && client.Connected);
-                Assert.EndsWith("u", client.ConnectionText);
+                using (var client = new Client(server, dir))
+                using (var form = new LoginForm(client))
+                {
+                    form.Show();
+                    SynchronizationContext.SetSynchronizationContext(context);
+                    var panel = form.Controls[0];
+                    TextBox[] boxes = panel.Controls.OfType<TextBox>().ToArray();
+                    Button signIn = panel.Controls.OfType<Button>().First();
+                    Control status = panel.Controls[panel.Controls.IndexOf(signIn) + 1];
+                    signIn.PerformClick();
+                    Assert.Equal(StringTable.StringAt1490(), status.Text);
+                    boxes[0].Text = "u"; boxes[1].Text = "wrong";
+                    signIn.PerformClick();
+                    Pump(context, () => signIn.Enabled);
+                    Assert.Equal("The user name or password is wrong.", status.Text);
+                    Assert.False(client.SignedIn);
+                    boxes[1].Text = "p"; panel.Controls.OfType<CheckBox>().Single().Checked = true;
+                    signIn.PerformClick();
+                    Pump(context, () => form.DialogResult == DialogResult.OK);
+                    Assert.True(client.SignedIn && client.Connected);
+                    Assert.EndsWith("u", client.ConnectionText);
+                }
+                using (var again = new Client(server, dir)) Assert.Equal("u", again.Session.user.id);
             }
-            using (var again = new Client(server, dir)) Assert.Equal("u", again.Session.user.id);
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
         }
 
         [Fact]

@@ -263,7 +263,6 @@ namespace App.Strings
         internal static string Lt() => "Lt";
         internal static string Lu() => "Lu";
         internal static string Lw() => "Lw";
-        internal static string ManageAccount() => "ManageAccount";
         internal static string ManageDeviceAccess() => "ManageDeviceAccess";
         internal static string ManifestConnectionOwnerPrefix() => "ManifestConnectionOwnerPrefix";
         internal static string ManifestTagOwnerPrefix() => "ManifestTagOwnerPrefix";
