@@ -107,7 +107,7 @@ namespace App.Results
             FlowLayoutPanel actions = new FlowLayoutPanel { Width = 420, Height = 48 };
             Button open = new Button { Text = StringTable.OpenResults(), AutoSize = true, Height = 34 };
             Button back = new Button { Text = StringTable.BackToEditor(), AutoSize = true, Height = 34 };
-            open.Click += delegate { OpenLayout(); };
+            open.Click += new WelcomePanelHandlers { Owner2 = this }.OnSecondaryAction;
             back.Click += delegate { Close(); };
             actions.Controls.Add(open);
             actions.Controls.Add(back);
@@ -141,9 +141,8 @@ namespace App.Results
                 // an access key.
                 Button item = new Button { Text = Path.GetFileName(path) + Environment.NewLine + Path.GetDirectoryName(path), Width = 414, Height = 46, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true, UseMnemonic = false, AccessibleName = StringTable.OpenResultsPage() + path, Margin = new Padding(0, 0, 0, 4) };
                 tips.SetToolTip(item, path);
-                // Each handler captures its own path, because foreach gives each iteration a fresh
-                // variable.
-                item.Click += async delegate { await LoadPathAsync(path); };
+                // Each button gets its own handler holding its path.
+                item.Click += new OpenFileHandler { path = path, Owner13 = this }.OnOpenAsync;
                 panel.Controls.Add(item);
             }
             ControlTheme.StyleControls(panel);

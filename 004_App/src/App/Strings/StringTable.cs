@@ -774,11 +774,11 @@ namespace App.Strings
         internal static string StringAt413() => "StringAt413";
         internal static string StringAt414() => "StringAt414";
         internal static string StringAt415() => "StringAt415";
-        internal static string StringAt416() => "StringAt416";
-        internal static string StringAt417() => "StringAt417";
-        internal static string StringAt418() => "StringAt418";
-        internal static string StringAt419() => "StringAt419";
-        internal static string StringAt420() => "StringAt420";
+        internal static string StringAt416() => "1×"; // caller: MainForm.13.cs: playback speed, parsed after TrimEnd('×'); the presets of SetIntervalFromSeconds
+        internal static string StringAt417() => "10×"; // caller: MainForm.13.cs: playback speed, parsed after TrimEnd('×'); the presets of SetIntervalFromSeconds
+        internal static string StringAt418() => "60×"; // caller: MainForm.13.cs: playback speed, parsed after TrimEnd('×'); the presets of SetIntervalFromSeconds
+        internal static string StringAt419() => "300×"; // caller: MainForm.13.cs: playback speed, parsed after TrimEnd('×'); the presets of SetIntervalFromSeconds
+        internal static string StringAt420() => "3600×"; // caller: MainForm.13.cs: playback speed, parsed after TrimEnd('×'); the presets of SetIntervalFromSeconds
         internal static string StringAt421() => "StringAt421";
         internal static string StringAt422() => "StringAt422";
         internal static string StringAt423() => "StringAt423";
