@@ -37,99 +37,111 @@ namespace Tests
         [Fact]
         public void ClickOnShapeSelectsIt()
         {
-            using (TestCanvas canvas = new TestCanvas { Size = new Size(400, 300) })
+            UiThread.Run(() =>
             {
-                TwoPortsDefault shape = Unit("A");
-                canvas.AddShape(shape, new PointF(40, 60));
-                int changes = 0;
-                canvas.OnSelectionChanged += delegate { changes++; };
+                using (TestCanvas canvas = new TestCanvas { Size = new Size(400, 300) })
+                {
+                    TwoPortsDefault shape = Unit("A");
+                    canvas.AddShape(shape, new PointF(40, 60));
+                    int changes = 0;
+                    canvas.OnSelectionChanged += delegate { changes++; };
 
-                canvas.Press(56, 76);
-                canvas.Release(56, 76);
+                    canvas.Press(56, 76);
+                    canvas.Release(56, 76);
 
-                Assert.Same(shape, canvas.Hover);
-                Assert.True(shape.Selected);
-                Assert.Equal(new Shape[] { shape }, canvas.SelectedShapes.Cast<Shape>());
-                Assert.Equal(1, changes);
-            }
+                    Assert.Same(shape, canvas.Hover);
+                    Assert.True(shape.Selected);
+                    Assert.Equal(new Shape[] { shape }, canvas.SelectedShapes.Cast<Shape>());
+                    Assert.Equal(1, changes);
+                }
+            });
         }
 
         [Fact]
         public void DraggedShapeSnapsToGrid()
         {
-            using (TestCanvas canvas = new TestCanvas { Size = new Size(400, 300), GridSize = 10, Snap = true })
+            UiThread.Run(() =>
             {
-                TwoPortsDefault shape = Unit("A");
-                canvas.AddShape(shape, new PointF(10, 10));
-                int layouts = 0;
-                canvas.OnGraphLayoutChanged += delegate { layouts++; };
+                using (TestCanvas canvas = new TestCanvas { Size = new Size(400, 300), GridSize = 10, Snap = true })
+                {
+                    TwoPortsDefault shape = Unit("A");
+                    canvas.AddShape(shape, new PointF(10, 10));
+                    int layouts = 0;
+                    canvas.OnGraphLayoutChanged += delegate { layouts++; };
 
-                // Dragging by (23, 17) would put the corner at (33, 27); the grid takes it to (30, 30).
-                canvas.Press(20, 20);
-                canvas.Drag(43, 37);
-                canvas.Release(43, 37);
+                    // Dragging by (23, 17) would put the corner at (33, 27); the grid takes it to (30, 30).
+                    canvas.Press(20, 20);
+                    canvas.Drag(43, 37);
+                    canvas.Release(43, 37);
 
-                Assert.Equal(new RectangleF(30, 30, 32, 32), shape.Rectangle);
-                Assert.Equal(1, layouts);
-            }
+                    Assert.Equal(new RectangleF(30, 30, 32, 32), shape.Rectangle);
+                    Assert.Equal(1, layouts);
+                }
+            });
         }
 
         [Fact]
         public void ConnectionRunsThroughConnectorsAndBendPoints()
         {
-            using (TestCanvas canvas = new TestCanvas())
+            UiThread.Run(() =>
             {
-                TwoPortsDefault a = Unit("A"), b = Unit("B");
-                canvas.AddShape(a, new PointF(0, 0));
-                canvas.AddShape(b, new PointF(200, 100));
-                Connection edge = canvas.AddEdge(a.Connectors[1], b.Connectors[0]);
-
-                PointF start = a.ConnectionPoint(a.Connectors[1]), end = b.ConnectionPoint(b.Connectors[0]);
-                Assert.Equal(new PointF(32, 16), start);
-                Assert.Equal(new PointF(200, 116), end);
-                Assert.Equal(new[] { start, end }, edge.GetConnectionPoints());
-
-                edge.AddConnectionPointAtLongestSegment();
-                Assert.Equal(new[] { start, new PointF(116, 66), end }, edge.GetConnectionPoints());
-                Assert.Equal(new[] { new PointF(116, 66) }, edge.GetInsertionPoints());
-
-                edge.RemoveConnectionPointNearestCenter();
-                Assert.Equal(new[] { start, end }, edge.GetConnectionPoints());
-                Assert.Empty(edge.GetInsertionPoints());
-            }
-        }
-
-        [Fact]
-        public void SaveBitmapWritesCanvasSizedImage()
-        {
-            string path = Path.Combine(Path.GetTempPath(), "graph-" + Guid.NewGuid().ToString("N") + ".png");
-            try
-            {
-                using (TestCanvas canvas = new TestCanvas { Size = new Size(300, 200), ShowGrid = true, Zoom = 1.5f })
+                using (TestCanvas canvas = new TestCanvas())
                 {
                     TwoPortsDefault a = Unit("A"), b = Unit("B");
                     canvas.AddShape(a, new PointF(0, 0));
                     canvas.AddShape(b, new PointF(200, 100));
                     Connection edge = canvas.AddEdge(a.Connectors[1], b.Connectors[0]);
-                    edge.Tag = new StreamWarp { FlowsheetStreamId = 7 };
-                    edge.ShowLabel = true;
-                    edge.Text = "7";
 
-                    canvas.SaveBitmap(path);
+                    PointF start = a.ConnectionPoint(a.Connectors[1]), end = b.ConnectionPoint(b.Connectors[0]);
+                    Assert.Equal(new PointF(32, 16), start);
+                    Assert.Equal(new PointF(200, 116), end);
+                    Assert.Equal(new[] { start, end }, edge.GetConnectionPoints());
 
-                    // The canvas reaches the lowest, rightmost shape corner (232, 132) plus a margin
-                    // of 40, at zoom 1.5.
-                    using (Image image = Image.FromFile(path))
+                    edge.AddConnectionPointAtLongestSegment();
+                    Assert.Equal(new[] { start, new PointF(116, 66), end }, edge.GetConnectionPoints());
+                    Assert.Equal(new[] { new PointF(116, 66) }, edge.GetInsertionPoints());
+
+                    edge.RemoveConnectionPointNearestCenter();
+                    Assert.Equal(new[] { start, end }, edge.GetConnectionPoints());
+                    Assert.Empty(edge.GetInsertionPoints());
+                }
+            });
+        }
+
+        [Fact]
+        public void SaveBitmapWritesCanvasSizedImage()
+        {
+            UiThread.Run(() =>
+            {
+                string path = Path.Combine(Path.GetTempPath(), "graph-" + Guid.NewGuid().ToString("N") + ".png");
+                try
+                {
+                    using (TestCanvas canvas = new TestCanvas { Size = new Size(300, 200), ShowGrid = true, Zoom = 1.5f })
                     {
-                        Assert.Equal(new Size(408, 258), image.Size);
-                        Assert.Equal(canvas.AutoScrollMinSize, image.Size);
+                        TwoPortsDefault a = Unit("A"), b = Unit("B");
+                        canvas.AddShape(a, new PointF(0, 0));
+                        canvas.AddShape(b, new PointF(200, 100));
+                        Connection edge = canvas.AddEdge(a.Connectors[1], b.Connectors[0]);
+                        edge.Tag = new StreamWarp { FlowsheetStreamId = 7 };
+                        edge.ShowLabel = true;
+                        edge.Text = "7";
+
+                        canvas.SaveBitmap(path);
+
+                        // The canvas reaches the lowest, rightmost shape corner (232, 132) plus a margin
+                        // of 40, at zoom 1.5.
+                        using (Image image = Image.FromFile(path))
+                        {
+                            Assert.Equal(new Size(408, 258), image.Size);
+                            Assert.Equal(canvas.AutoScrollMinSize, image.Size);
+                        }
                     }
                 }
-            }
-            finally
-            {
-                File.Delete(path);
-            }
+                finally
+                {
+                    File.Delete(path);
+                }
+            });
         }
     }
 }

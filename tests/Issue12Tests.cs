@@ -67,35 +67,38 @@ namespace Tests
         [Fact]
         public void LoginFormSignsInRemembersAndShowsTheServicesRefusal()
         {
-            SynchronizationContext previous = SynchronizationContext.Current;
-            var context = new TestThreadContext();
-            try
+            UiThread.Run(() =>
             {
-                using (var client = new Client(server, dir))
-                using (var form = new LoginForm(client))
+                SynchronizationContext previous = SynchronizationContext.Current;
+                var context = new TestThreadContext();
+                try
                 {
-                    form.Show();
-                    SynchronizationContext.SetSynchronizationContext(context);
-                    var panel = form.Controls[0];
-                    TextBox[] boxes = panel.Controls.OfType<TextBox>().ToArray();
-                    Button signIn = panel.Controls.OfType<Button>().First();
-                    Control status = panel.Controls[panel.Controls.IndexOf(signIn) + 1];
-                    signIn.PerformClick();
-                    Assert.Equal(StringTable.StringAt1490(), status.Text);
-                    boxes[0].Text = "u"; boxes[1].Text = "wrong";
-                    signIn.PerformClick();
-                    Pump(context, () => signIn.Enabled);
-                    Assert.Equal("The user name or password is wrong.", status.Text);
-                    Assert.False(client.SignedIn);
-                    boxes[1].Text = "p"; panel.Controls.OfType<CheckBox>().Single().Checked = true;
-                    signIn.PerformClick();
-                    Pump(context, () => form.DialogResult == DialogResult.OK);
-                    Assert.True(client.SignedIn && client.Connected);
-                    Assert.EndsWith("u", client.ConnectionText);
+                    using (var client = new Client(server, dir))
+                    using (var form = new LoginForm(client))
+                    {
+                        form.Show();
+                        SynchronizationContext.SetSynchronizationContext(context);
+                        var panel = form.Controls[0];
+                        TextBox[] boxes = panel.Controls.OfType<TextBox>().ToArray();
+                        Button signIn = panel.Controls.OfType<Button>().First();
+                        Control status = panel.Controls[panel.Controls.IndexOf(signIn) + 1];
+                        signIn.PerformClick();
+                        Assert.Equal(StringTable.StringAt1490(), status.Text);
+                        boxes[0].Text = "u"; boxes[1].Text = "wrong";
+                        signIn.PerformClick();
+                        Pump(context, () => signIn.Enabled);
+                        Assert.Equal("The user name or password is wrong.", status.Text);
+                        Assert.False(client.SignedIn);
+                        boxes[1].Text = "p"; panel.Controls.OfType<CheckBox>().Single().Checked = true;
+                        signIn.PerformClick();
+                        Pump(context, () => form.DialogResult == DialogResult.OK);
+                        Assert.True(client.SignedIn && client.Connected);
+                        Assert.EndsWith("u", client.ConnectionText);
+                    }
+                    using (var again = new Client(server, dir)) Assert.Equal("u", again.Session.user.id);
                 }
-                using (var again = new Client(server, dir)) Assert.Equal("u", again.Session.user.id);
-            }
-            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+                finally { SynchronizationContext.SetSynchronizationContext(previous); }
+            });
         }
 
         [Fact]

@@ -62,104 +62,122 @@ namespace Tests
         [Fact]
         public void OpenedArchiveShowsItsFlowsheetAndFirstSample()
         {
-            using (MainForm form = Open(Archive()))
+            UiThread.Run(() =>
             {
-                FlowsheetView diagram = Get<FlowsheetView>(form, "Diagram");
-                // One shape per unit, its class by port count (one, two, three ports).
-                Assert.Equal(new[] { typeof(OnePortDefault), typeof(TwoPortsDefault), typeof(ThreePortsDefault) }, diagram.EquipmentShapes.Select(s => s.GetType()));
-                Assert.All(diagram.StreamConnections, c => Assert.Equal(ConnectionEnds.RightFilledArrow, c.LineEnd));
-                Assert.Equal(2, diagram.StreamConnections.Count());
-                // The first unit is selected and the grid shows its output at sample 0.
-                Assert.Equal(ResultFixture.UnitIds[0], diagram.SelectedId);
-                Assert.Equal(ResultFixture.Value(0, 0).ToString("F6", System.Globalization.CultureInfo.InvariantCulture), GridValue(form));
-            }
+                using (MainForm form = Open(Archive()))
+                {
+                    FlowsheetView diagram = Get<FlowsheetView>(form, "Diagram");
+                    // One shape per unit, its class by port count (one, two, three ports).
+                    Assert.Equal(new[] { typeof(OnePortDefault), typeof(TwoPortsDefault), typeof(ThreePortsDefault) }, diagram.EquipmentShapes.Select(s => s.GetType()));
+                    Assert.All(diagram.StreamConnections, c => Assert.Equal(ConnectionEnds.RightFilledArrow, c.LineEnd));
+                    Assert.Equal(2, diagram.StreamConnections.Count());
+                    // The first unit is selected and the grid shows its output at sample 0.
+                    Assert.Equal(ResultFixture.UnitIds[0], diagram.SelectedId);
+                    Assert.Equal(ResultFixture.Value(0, 0).ToString("F6", System.Globalization.CultureInfo.InvariantCulture), GridValue(form));
+                }
+            });
         }
 
         [Fact]
         public void StepForwardShowsTheNextSample()
         {
-            using (MainForm form = Open(Archive()))
+            UiThread.Run(() =>
             {
-                Get<Button>(form, "nextButton").PerformClick();
-                Assert.True(PumpUntil(() => Get<ResultSample>(form, "currentSample").TimeSeconds == 10));
-                Assert.Equal(ResultFixture.Value(0, 1).ToString("F6", System.Globalization.CultureInfo.InvariantCulture), GridValue(form));
-                Get<Button>(form, "closeButton").PerformClick();
-                Assert.True(PumpUntil(() => Get<ResultSample>(form, "currentSample").TimeSeconds == 0));
-            }
+                using (MainForm form = Open(Archive()))
+                {
+                    Get<Button>(form, "nextButton").PerformClick();
+                    Assert.True(PumpUntil(() => Get<ResultSample>(form, "currentSample").TimeSeconds == 10));
+                    Assert.Equal(ResultFixture.Value(0, 1).ToString("F6", System.Globalization.CultureInfo.InvariantCulture), GridValue(form));
+                    Get<Button>(form, "closeButton").PerformClick();
+                    Assert.True(PumpUntil(() => Get<ResultSample>(form, "currentSample").TimeSeconds == 0));
+                }
+            });
         }
 
         [Fact]
         public void FileThatIsNotAnArchiveIsRefusedAndTheOpenOneStays()
         {
-            string good = Archive();
-            string bad = Path.Combine(Path.GetDirectoryName(good), "bad" + ResultFixture.ResultArchiveExtension);
-            File.WriteAllText(bad, "not an archive");
-            using (MainForm form = Open(good))
+            UiThread.Run(() =>
             {
-                Exception reported = null;
-                form.ReportError = ex => reported = ex;
-                typeof(MainForm).GetMethod("LoadResultAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { bad });
-                Assert.True(PumpUntil(() => reported != null));
-                Assert.StartsWith(StringTable.NC(), Get<Label>(form, "statusLabel2").Text);
-                Assert.Equal(good, Get<ResultArchive>(form, "archiveSession").Path);
-                Assert.Equal(3, Get<FlowsheetView>(form, "Diagram").EquipmentShapes.Count());
-            }
+                string good = Archive();
+                string bad = Path.Combine(Path.GetDirectoryName(good), "bad" + ResultFixture.ResultArchiveExtension);
+                File.WriteAllText(bad, "not an archive");
+                using (MainForm form = Open(good))
+                {
+                    Exception reported = null;
+                    form.ReportError = ex => reported = ex;
+                    typeof(MainForm).GetMethod("LoadResultAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { bad });
+                    Assert.True(PumpUntil(() => reported != null));
+                    Assert.StartsWith(StringTable.NC(), Get<Label>(form, "statusLabel2").Text);
+                    Assert.Equal(good, Get<ResultArchive>(form, "archiveSession").Path);
+                    Assert.Equal(3, Get<FlowsheetView>(form, "Diagram").EquipmentShapes.Count());
+                }
+            });
         }
 
         [Fact]
         public void RecentFileButtonOfTheWelcomePanelOpensIt()
         {
-            string path = Archive();
-            using (Open(path)) { }
-            using (MainForm form = new MainForm(null) { ReportError = ex => throw new Exception("unexpected", ex) })
+            UiThread.Run(() =>
             {
-                form.Show();
-                Button recent = Get<Panel>(form, "bottomPanel").Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).SelectMany(c => c.Controls.Cast<Control>()).OfType<Button>().First(b => b.AccessibleName == StringTable.OpenResultsPage() + path);
-                recent.PerformClick();
-                Assert.True(PumpUntil(() => Get<ResultArchive>(form, "archiveSession")?.Path == path));
-            }
+                string path = Archive();
+                using (Open(path)) { }
+                using (MainForm form = new MainForm(null) { ReportError = ex => throw new Exception("unexpected", ex) })
+                {
+                    form.Show();
+                    Button recent = Get<Panel>(form, "bottomPanel").Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).SelectMany(c => c.Controls.Cast<Control>()).OfType<Button>().First(b => b.AccessibleName == StringTable.OpenResultsPage() + path);
+                    recent.PerformClick();
+                    Assert.True(PumpUntil(() => Get<ResultArchive>(form, "archiveSession")?.Path == path));
+                }
+            });
         }
 
         [Fact]
         public void PlaybackRunsToTheEndOrLoops()
         {
-            using (MainForm form = Open(Archive()))
+            UiThread.Run(() =>
             {
-                TimelineControl timeline = Get<TimelineControl>(form, "timeRange");
-                Get<ComboBox>(form, "chartTypeBox").SelectedIndex = 4;
-                Get<Button>(form, "openButton").PerformClick();
-                // The timer parses the speed item; without looping playback stops at the last sample.
-                Assert.True(PumpUntil(() => !Get<bool>(form, "isPlaying")));
-                Assert.Equal(timeline.Maximum, timeline.Value);
-                Assert.Equal(ResultFixture.Value(0, ResultFixture.Samples - 1).ToString("F6", System.Globalization.CultureInfo.InvariantCulture), GridValue(form));
-                // Looping goes back to the start and keeps playing.
-                Get<CheckBox>(form, "gridCheck").Checked = true;
-                Get<Button>(form, "openButton").PerformClick();
-                PumpUntil(() => false, 1000);
-                Assert.True(Get<bool>(form, "isPlaying"));
-                Get<Button>(form, "openButton").PerformClick();
-                Assert.False(Get<bool>(form, "isPlaying"));
-            }
+                using (MainForm form = Open(Archive()))
+                {
+                    TimelineControl timeline = Get<TimelineControl>(form, "timeRange");
+                    Get<ComboBox>(form, "chartTypeBox").SelectedIndex = 4;
+                    Get<Button>(form, "openButton").PerformClick();
+                    // The timer parses the speed item; without looping playback stops at the last sample.
+                    Assert.True(PumpUntil(() => !Get<bool>(form, "isPlaying")));
+                    Assert.Equal(timeline.Maximum, timeline.Value);
+                    Assert.Equal(ResultFixture.Value(0, ResultFixture.Samples - 1).ToString("F6", System.Globalization.CultureInfo.InvariantCulture), GridValue(form));
+                    // Looping goes back to the start and keeps playing.
+                    Get<CheckBox>(form, "gridCheck").Checked = true;
+                    Get<Button>(form, "openButton").PerformClick();
+                    PumpUntil(() => false, 1000);
+                    Assert.True(Get<bool>(form, "isPlaying"));
+                    Get<Button>(form, "openButton").PerformClick();
+                    Assert.False(Get<bool>(form, "isPlaying"));
+                }
+            });
         }
 
         [Fact]
         public void SelectionStaysInStepBetweenDiagramAndUnitBox()
         {
-            using (MainForm form = Open(Archive()))
+            UiThread.Run(() =>
             {
-                FlowsheetView diagram = Get<FlowsheetView>(form, "Diagram");
-                ComboBox units = Get<ComboBox>(form, "modeBox");
-                // Picking the stream in the box selects it in the diagram and fills the grid with its values.
-                units.SelectedIndex = 3;
-                Assert.Equal(ResultFixture.StreamIds[0], diagram.SelectedId);
-                Assert.Equal(ResultFixture.Value(6, 0).ToString("F6", System.Globalization.CultureInfo.InvariantCulture), GridValue(form));
-                // A click on the third unit in the diagram selects it in the box.
-                Shape third = diagram.EquipmentShapes.Last();
-                Point click = Point.Round(new PointF((third.Rectangle.X + third.Rectangle.Width / 2) * diagram.Zoom + diagram.AutoScrollPosition.X, (third.Rectangle.Y + third.Rectangle.Height / 2) * diagram.Zoom + diagram.AutoScrollPosition.Y));
-                typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(diagram, new object[] { new MouseEventArgs(MouseButtons.Left, 1, click.X, click.Y, 0) });
-                typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(diagram, new object[] { new MouseEventArgs(MouseButtons.Left, 1, click.X, click.Y, 0) });
-                Assert.Equal(ResultFixture.UnitIds[2], units.SelectedItem.GetType().GetProperty("Id").GetValue(units.SelectedItem));
-            }
+                using (MainForm form = Open(Archive()))
+                {
+                    FlowsheetView diagram = Get<FlowsheetView>(form, "Diagram");
+                    ComboBox units = Get<ComboBox>(form, "modeBox");
+                    // Picking the stream in the box selects it in the diagram and fills the grid with its values.
+                    units.SelectedIndex = 3;
+                    Assert.Equal(ResultFixture.StreamIds[0], diagram.SelectedId);
+                    Assert.Equal(ResultFixture.Value(6, 0).ToString("F6", System.Globalization.CultureInfo.InvariantCulture), GridValue(form));
+                    // A click on the third unit in the diagram selects it in the box.
+                    Shape third = diagram.EquipmentShapes.Last();
+                    Point click = Point.Round(new PointF((third.Rectangle.X + third.Rectangle.Width / 2) * diagram.Zoom + diagram.AutoScrollPosition.X, (third.Rectangle.Y + third.Rectangle.Height / 2) * diagram.Zoom + diagram.AutoScrollPosition.Y));
+                    typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(diagram, new object[] { new MouseEventArgs(MouseButtons.Left, 1, click.X, click.Y, 0) });
+                    typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(diagram, new object[] { new MouseEventArgs(MouseButtons.Left, 1, click.X, click.Y, 0) });
+                    Assert.Equal(ResultFixture.UnitIds[2], units.SelectedItem.GetType().GetProperty("Id").GetValue(units.SelectedItem));
+                }
+            });
         }
     }
 }
