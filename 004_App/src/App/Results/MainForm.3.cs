@@ -345,7 +345,7 @@ namespace App.Results
             activeGroup.ChartHost.Controls.Add(analyses); sideSplitter = activeGroup.Split;
             foreach (AnalysisPane pane in new[] { leftPane, bottomGroup })
             {
-                pane.Grid.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) OpenPlotWindow(); };
+                pane.Grid.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) OpenPlotWindow(null as ResultVariable); };
             }
             WireGridAndChartEvents();
             mainChart.Titles.Add(StringTable.StringAt526());
