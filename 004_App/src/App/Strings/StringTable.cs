@@ -711,7 +711,7 @@ namespace App.Strings
         internal static string StringAt350() => "StringAt350";
         internal static string StringAt351() => "StringAt351";
         internal static string StringAt352() => "StringAt352";
-        internal static string StringAt353() => "G"; // caller: PlotAxisFormat.cs, PlotRenderer.cs, HistogramForm.cs, CustomChart.cs, TimelineControl.cs: numeric format
+        internal static string StringAt353() => "G"; // caller: PlotAxisFormat.cs, PlotRenderer.cs, HistogramForm.cs, CustomChart.cs, TimelineControl.cs, ChartComposition.cs: numeric format
         internal static string StringAt354() => "StringAt354";
         internal static string StringAt355() => "StringAt355";
         internal static string StringAt356() => "StringAt356";

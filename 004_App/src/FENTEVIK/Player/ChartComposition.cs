@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms.DataVisualization.Charting;
 using App.Results;
+using App.Strings;
 using Charting;
 
 namespace FENTEVIK.Player
@@ -373,7 +374,7 @@ namespace FENTEVIK.Player
                     int y = head + rowHeight * 2 + 570;
                     for (int i = 0; i < key.Count; i++) { float x0 = 36 + 1628f / keyColumns * (i % keyColumns), yy = y + i / keyColumns * 24; using (Pen pen = new Pen(key[i].Item2, 3)) g.DrawLine(pen, x0, yy + 9, x0 + 22, yy + 9); using (StringFormat left = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap }) g.DrawString(key[i].Item1, item, ink, new RectangleF(x0 + 28, yy, 1628f / keyColumns - 36, 23), left); }
                     y += keyRows * 24 + 12;
-                    string used = string.Join(TextTranslator.Translate("sepDot"), Bands.Select(band => (band.Label ?? TextTranslator.Translate("compEvent")) + TextTranslator.Translate("arrowRight") + band.StartSeconds.ToString(TextTranslator.Translate("fmtG6"), System.Globalization.CultureInfo.CurrentCulture) + TextTranslator.Translate("unitS") + TextTranslator.Translate("arrowRight") + band.EndSeconds.ToString(TextTranslator.Translate("fmtG6"), System.Globalization.CultureInfo.CurrentCulture) + TextTranslator.Translate("unitS")));
+                    string used = string.Join(TextTranslator.Translate("sepDot"), Bands.Select(band => (band.Label ?? TextTranslator.Translate("compEvent")) + TextTranslator.Translate("arrowRight") + band.StartSeconds.ToString(StringTable.StringAt353(), System.Globalization.CultureInfo.CurrentCulture) + TextTranslator.Translate("unitS") + TextTranslator.Translate("arrowRight") + band.EndSeconds.ToString(StringTable.StringAt353(), System.Globalization.CultureInfo.CurrentCulture) + TextTranslator.Translate("unitS")));
                     g.DrawString(used, item, ink, new RectangleF(35, y, 1630, 45), center); g.DrawString(Notes ?? "", item, ink, new RectangleF(35, y + 46, 1630, 76), center);
                 }
                     return result;
@@ -391,7 +392,7 @@ namespace FENTEVIK.Player
                 // The upper row shows the axis maximum unless the axis is reversed, since the top
                 // then holds the minimum.
                 bool showMax = upper != entry.IsReversed; double value = showMax ? entry.ViewMax : entry.ViewMin;
-                string range = entry.HasGaps && Finite(value) ? (showMax ? TextTranslator.Translate("annArrowAscend") : TextTranslator.Translate("annArrowDescend")) + value.ToString(TextTranslator.Translate("fmtG6"), System.Globalization.CultureInfo.CurrentCulture) + (string.IsNullOrEmpty(entry.UnitText) ? "" : TextTranslator.Translate("unitParen") + entry.UnitText) : TextTranslator.Translate("compNoNumericData");
+                string range = entry.HasGaps && Finite(value) ? (showMax ? TextTranslator.Translate("annArrowAscend") : TextTranslator.Translate("annArrowDescend")) + value.ToString(StringTable.StringAt353(), System.Globalization.CultureInfo.CurrentCulture) + (string.IsNullOrEmpty(entry.UnitText) ? "" : TextTranslator.Translate("unitParen") + entry.UnitText) : TextTranslator.Translate("compNoNumericData");
                 // With more than one column, the last column is right-aligned so its text ends at
                 // the image edge.
                 using (SolidBrush brush = new SolidBrush(entry.LineColor)) using (StringFormat format = new StringFormat { Alignment = k % columns == columns - 1 && columns > 1 ? StringAlignment.Far : StringAlignment.Near, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
