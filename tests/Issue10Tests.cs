@@ -19,16 +19,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>Trend plots, the plot editor, saved plots, compositions, histograms and image export.</summary>
-    public class Issue10Tests : IDisposable
+    public class Issue10Tests
     {
-        // xunit runs tests under its own synchronization context, which a new form does not
-        // replace; the windows' awaits must come back to this thread, where Pump runs the loop.
-        private readonly SynchronizationContext previous = SynchronizationContext.Current;
-
-        public Issue10Tests() { SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); }
-
-        public void Dispose() { SynchronizationContext.SetSynchronizationContext(previous); }
-
         private static T Get<T>(object owner, string field) =>
             (T)owner.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
 
@@ -66,171 +58,198 @@ namespace Tests
         [Fact]
         public void TwoSeriesAddedToTheTrendPlotCarryTheArchivePoints()
         {
-            var manifest = ResultFixture.Manifest();
-            using (MainForm form = OpenPlayer(ResultFixture.Write(ResultFixture.NewDirectory())))
+            UiThread.Run(() =>
             {
-                var added = form.AddVariablesAsync(new[] { manifest.Variables[0].Id, manifest.Variables[6].Id }, true);
-                Pump(() => added.IsCompleted);
-                Chart chart = Get<Chart>(form, "mainChart");
-                Assert.Equal(2, chart.Series.Count);
-                for (int i = 0; i < 2; i++)
+                var manifest = ResultFixture.Manifest();
+                using (MainForm form = OpenPlayer(ResultFixture.Write(ResultFixture.NewDirectory())))
                 {
-                    int column = i == 0 ? 0 : 6;
-                    Assert.Equal(Enumerable.Range(0, ResultFixture.Samples).Select(s => s * 10.0), chart.Series[i].Points.Select(p => p.XValue));
-                    Assert.Equal(Enumerable.Range(0, ResultFixture.Samples).Select(s => ResultFixture.Value(column, s)), chart.Series[i].Points.Select(p => p.YValues[0]));
+                    var added = form.AddVariablesAsync(new[] { manifest.Variables[0].Id, manifest.Variables[6].Id }, true);
+                    Pump(() => added.IsCompleted);
+                    Chart chart = Get<Chart>(form, "mainChart");
+                    Assert.Equal(2, chart.Series.Count);
+                    for (int i = 0; i < 2; i++)
+                    {
+                        int column = i == 0 ? 0 : 6;
+                        Assert.Equal(Enumerable.Range(0, ResultFixture.Samples).Select(s => s * 10.0), chart.Series[i].Points.Select(p => p.XValue));
+                        Assert.Equal(Enumerable.Range(0, ResultFixture.Samples).Select(s => ResultFixture.Value(column, s)), chart.Series[i].Points.Select(p => p.YValues[0]));
+                    }
                 }
-            }
+            });
         }
 
         [Fact]
         public void DoubleClickOnAGridRowOpensTheHistogramOfThatRowNotTheSavedPlotsWindow()
         {
-            // Ids holding the marker the first section lists, so the selected unit's grid has a row.
-            ResultManifest manifest = ResultFixture.Manifest();
-            foreach (ResultVariable variable in manifest.Variables.Where(v => v.Name == "Flow"))
-                variable.Id = variable.OwnerId + "/" + StringTable.StringAt283() + "/flow";
-            using (MainForm form = OpenPlayer(ResultFixture.Write(ResultFixture.NewDirectory(), manifest)))
+            UiThread.Run(() =>
             {
-                DataGridView grid = Get<DataGridView>(form, "sampleGrid");
-                Pump(() => grid.RowCount > 0);
-                grid.CurrentCell = grid[0, 0];
-                typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, 0) });
-                HistogramForm window = Assert.Single(Get<List<HistogramForm>>(form, "panelList"));
-                object item = Get<ComboBox>(window, "_variable").SelectedItem;
-                Assert.Equal(manifest.Variables[0].Id, ((ResultVariable)item.GetType().GetField("Variable").GetValue(item)).Id);
-                Assert.Null(Get<PlotEditorForm>(form, "activeDocument"));
-            }
+                // Ids holding the marker the first section lists, so the selected unit's grid has a row.
+                ResultManifest manifest = ResultFixture.Manifest();
+                foreach (ResultVariable variable in manifest.Variables.Where(v => v.Name == "Flow"))
+                    variable.Id = variable.OwnerId + "/" + StringTable.StringAt283() + "/flow";
+                using (MainForm form = OpenPlayer(ResultFixture.Write(ResultFixture.NewDirectory(), manifest)))
+                {
+                    DataGridView grid = Get<DataGridView>(form, "sampleGrid");
+                    Pump(() => grid.RowCount > 0);
+                    grid.CurrentCell = grid[0, 0];
+                    typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, 0) });
+                    HistogramForm window = Assert.Single(Get<List<HistogramForm>>(form, "panelList"));
+                    object item = Get<ComboBox>(window, "_variable").SelectedItem;
+                    Assert.Equal(manifest.Variables[0].Id, ((ResultVariable)item.GetType().GetField("Variable").GetValue(item)).Id);
+                    Assert.Null(Get<PlotEditorForm>(form, "activeDocument"));
+                }
+            });
         }
 
         [Fact]
         public void HistogramOfAKnownColumnHasItsCountsAndStatisticsAndTheCsvHoldsItsValues()
         {
-            string path = ResultFixture.Write(ResultFixture.NewDirectory());
-            ResultManifest manifest = ResultFixture.Manifest();
-            ResultVariable variable = manifest.Variables[2];
-            using (var window = new HistogramForm(path, manifest, variable.Id, variable.OwnerId, false, 0))
+            UiThread.Run(() =>
             {
-                window.Show();
-                Get<Button>(window, "_plot").PerformClick();
-                Chart chart = Get<Chart>(window, "_chart");
-                Pump(() => chart.Series.Count == 1 && !Get<bool>(window, "_busy"));
-                // Values 200, 201.5 .. 245 in 20 bins of 2.25: two, one, two, ... and the maximum joins the last bin.
-                Assert.Equal(Enumerable.Range(0, 20).Select(k => k == 19 || k % 2 == 0 ? 2.0 : 1.0), chart.Series[0].Points.Select(p => p.YValues[0]));
-                string details = Get<Label>(window, "_details").Text;
-                double[] values = Enumerable.Range(0, ResultFixture.Samples).Select(s => ResultFixture.Value(2, s)).ToArray();
-                double deviation = Math.Sqrt(values.Sum(v => (v - values.Average()) * (v - values.Average())) / (values.Length - 1));
-                Assert.Contains(StringTable.IncludedCount() + "31", details);
-                Assert.Contains(StringTable.MeanValuePrefix() + "222.5" + StringTable.StandardDeviationPrefix(), details);
-                int start = details.IndexOf(StringTable.StandardDeviationPrefix()) + StringTable.StandardDeviationPrefix().Length;
-                Assert.Equal(deviation, double.Parse(details.Substring(start, details.IndexOf(StringTable.StatisticExportStatistics()) - start), CultureInfo.InvariantCulture), 9);
+                string path = ResultFixture.Write(ResultFixture.NewDirectory());
+                ResultManifest manifest = ResultFixture.Manifest();
+                ResultVariable variable = manifest.Variables[2];
+                using (var window = new HistogramForm(path, manifest, variable.Id, variable.OwnerId, false, 0))
+                {
+                    window.Show();
+                    Get<Button>(window, "_plot").PerformClick();
+                    Chart chart = Get<Chart>(window, "_chart");
+                    Pump(() => chart.Series.Count == 1 && !Get<bool>(window, "_busy"));
+                    // Values 200, 201.5 .. 245 in 20 bins of 2.25: two, one, two, ... and the maximum joins the last bin.
+                    Assert.Equal(Enumerable.Range(0, 20).Select(k => k == 19 || k % 2 == 0 ? 2.0 : 1.0), chart.Series[0].Points.Select(p => p.YValues[0]));
+                    string details = Get<Label>(window, "_details").Text;
+                    double[] values = Enumerable.Range(0, ResultFixture.Samples).Select(s => ResultFixture.Value(2, s)).ToArray();
+                    double deviation = Math.Sqrt(values.Sum(v => (v - values.Average()) * (v - values.Average())) / (values.Length - 1));
+                    Assert.Contains(StringTable.IncludedCount() + "31", details);
+                    Assert.Contains(StringTable.MeanValuePrefix() + "222.5" + StringTable.StandardDeviationPrefix(), details);
+                    int start = details.IndexOf(StringTable.StandardDeviationPrefix()) + StringTable.StandardDeviationPrefix().Length;
+                    Assert.Equal(deviation, double.Parse(details.Substring(start, details.IndexOf(StringTable.StatisticExportStatistics()) - start), CultureInfo.InvariantCulture), 9);
 
-                // The export step the form runs after its file dialog, with its default separator and decimal comma.
-                string csv = Path.Combine(Path.GetDirectoryName(path), "h.csv");
-                Assert.Equal(31, ResultAnalysis.ExportCsv(path, manifest.RunId, 2, csv, 0, 300, 1, "s", ';', true, CancellationToken.None));
-                string[] lines = File.ReadAllLines(csv);
-                Assert.Equal(32, lines.Length);
-                Assert.Equal(values.Select((v, s) => (s * 10).ToString(CultureInfo.InvariantCulture) + ";" + v.ToString("R", CultureInfo.InvariantCulture).Replace('.', ',')), lines.Skip(1));
-            }
+                    // The export step the form runs after its file dialog, with its default separator and decimal comma.
+                    string csv = Path.Combine(Path.GetDirectoryName(path), "h.csv");
+                    Assert.Equal(31, ResultAnalysis.ExportCsv(path, manifest.RunId, 2, csv, 0, 300, 1, "s", ';', true, CancellationToken.None));
+                    string[] lines = File.ReadAllLines(csv);
+                    Assert.Equal(32, lines.Length);
+                    Assert.Equal(values.Select((v, s) => (s * 10).ToString(CultureInfo.InvariantCulture) + ";" + v.ToString("R", CultureInfo.InvariantCulture).Replace('.', ',')), lines.Skip(1));
+                }
+            });
         }
 
         [Fact]
         public void HistogramWithNoValuesInItsRangeShowsTheProgramsMessage()
         {
-            string path = ResultFixture.Write(ResultFixture.NewDirectory());
-            ResultManifest manifest = ResultFixture.Manifest();
-            using (var window = new HistogramForm(path, manifest, manifest.Variables[2].Id, manifest.Variables[2].OwnerId, false, 0))
+            UiThread.Run(() =>
             {
-                window.Show();
-                window.SetTimeRange(1, 9);
-                Get<Button>(window, "_plot").PerformClick();
-                Pump(() => Get<Label>(window, "_status").Text == StringTable.NoValidHistogramValues());
-                Assert.Empty(Get<Chart>(window, "_chart").Series);
-            }
+                string path = ResultFixture.Write(ResultFixture.NewDirectory());
+                ResultManifest manifest = ResultFixture.Manifest();
+                using (var window = new HistogramForm(path, manifest, manifest.Variables[2].Id, manifest.Variables[2].OwnerId, false, 0))
+                {
+                    window.Show();
+                    window.SetTimeRange(1, 9);
+                    Get<Button>(window, "_plot").PerformClick();
+                    Pump(() => Get<Label>(window, "_status").Text == StringTable.NoValidHistogramValues());
+                    Assert.Empty(Get<Chart>(window, "_chart").Series);
+                }
+            });
         }
 
         [Fact]
         public void SavedPlotRendersToAPngOfTheAskedSize()
         {
-            string file = Path.Combine(ResultFixture.NewDirectory(), "plot.png");
-            // The steps PlotRenderer.ExportImage takes after its size and file dialogs.
-            using (var image = new CustomChart { Size = new Size(900, 420) })
+            UiThread.Run(() =>
             {
-                PlotRenderer.Render(image, TwoSeriesPlot());
-                image.SaveImage(file, ChartImageFormat.Png);
-            }
-            using (var png = Image.FromFile(file))
-                Assert.Equal(new Size(900, 420), png.Size);
+                string file = Path.Combine(ResultFixture.NewDirectory(), "plot.png");
+                // The steps PlotRenderer.ExportImage takes after its size and file dialogs.
+                using (var image = new CustomChart { Size = new Size(900, 420) })
+                {
+                    PlotRenderer.Render(image, TwoSeriesPlot());
+                    image.SaveImage(file, ChartImageFormat.Png);
+                }
+                using (var png = Image.FromFile(file))
+                    Assert.Equal(new Size(900, 420), png.Size);
+            });
         }
 
         [Fact]
         public void InvalidAxisRangeIsRefusedByTheEditorAndTheRenderer()
         {
-            using (var editor = new PlotEditorForm2(TwoSeriesPlot(), 2))
+            UiThread.Run(() =>
             {
-                Get<CheckBox>(editor, "AutoY").Checked = false;
-                Get<NumericUpDown>(editor, "YMinimum").Value = 5;
-                Get<NumericUpDown>(editor, "YMaximum").Value = 5;
-                Assert.False((bool)typeof(PlotEditorForm2).GetMethod("Commit", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor, null));
-                Assert.False(Get<Button>(editor, "Apply").Enabled);
-                Assert.Equal(StringTable.InvalidAxisRangeMessage(), Get<Label>(editor, "Message").Text);
-            }
-            var plot = TwoSeriesPlot(); plot.AutoY2 = false; plot.Y2Minimum = 2; plot.Y2Maximum = 1;
-            Assert.Equal(StringTable.InvalidSecondaryAxisRangeMessage(), Assert.Throws<InvalidDataException>(() => PlotRenderer.Validate(new List<SavedPlot> { plot })).Message);
-            plot = TwoSeriesPlot(); plot.LogX = true; plot.XMinimum = 0;
-            Assert.Equal(StringTable.InvalidAxisRangeMessage(), Assert.Throws<InvalidDataException>(() => PlotRenderer.Validate(new List<SavedPlot> { plot })).Message);
-            plot = TwoSeriesPlot(); plot.Series.AddRange(Enumerable.Range(0, 63).Select(_ => plot.Series[0]));
-            Assert.Equal(StringTable.InvalidPlotMessage(), Assert.Throws<InvalidDataException>(() => PlotRenderer.Validate(new List<SavedPlot> { plot })).Message);
+                using (var editor = new PlotEditorForm2(TwoSeriesPlot(), 2))
+                {
+                    Get<CheckBox>(editor, "AutoY").Checked = false;
+                    Get<NumericUpDown>(editor, "YMinimum").Value = 5;
+                    Get<NumericUpDown>(editor, "YMaximum").Value = 5;
+                    Assert.False((bool)typeof(PlotEditorForm2).GetMethod("Commit", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor, null));
+                    Assert.False(Get<Button>(editor, "Apply").Enabled);
+                    Assert.Equal(StringTable.InvalidAxisRangeMessage(), Get<Label>(editor, "Message").Text);
+                }
+                var plot = TwoSeriesPlot(); plot.AutoY2 = false; plot.Y2Minimum = 2; plot.Y2Maximum = 1;
+                Assert.Equal(StringTable.InvalidSecondaryAxisRangeMessage(), Assert.Throws<InvalidDataException>(() => PlotRenderer.Validate(new List<SavedPlot> { plot })).Message);
+                plot = TwoSeriesPlot(); plot.LogX = true; plot.XMinimum = 0;
+                Assert.Equal(StringTable.InvalidAxisRangeMessage(), Assert.Throws<InvalidDataException>(() => PlotRenderer.Validate(new List<SavedPlot> { plot })).Message);
+                plot = TwoSeriesPlot(); plot.Series.AddRange(Enumerable.Range(0, 63).Select(_ => plot.Series[0]));
+                Assert.Equal(StringTable.InvalidPlotMessage(), Assert.Throws<InvalidDataException>(() => PlotRenderer.Validate(new List<SavedPlot> { plot })).Message);
+            });
         }
 
         [Fact]
         public void EditorTrendlineAndMovingAverageAreDrawnAndKept()
         {
-            var plot = TwoSeriesPlot();
-            plot.Series[0].Trendline = PlotTrendline.Linear;
-            plot.Series[1].Trendline = PlotTrendline.MovingAverage; plot.Series[1].MovingAveragePeriod = 3;
-            using (var editor = new PlotEditorForm2(plot, 1))
+            UiThread.Run(() =>
             {
-                Chart preview = Get<Chart>(editor, "Preview");
-                TrendlineSeries[] trends = preview.Series.OfType<TrendlineSeries>().ToArray();
-                Assert.Equal(2, trends.Length);
-                // Column 0 rises 1.5 per 10 s, so the fitted line runs from 0 to 45.
-                Assert.Equal(new[] { 0.0, 45.0 }, trends[0].Points.Select(p => Math.Round(p.YValues[0], 9)));
-                // The third point is the first full window: (600 + 601.5 + 603) / 3.
-                Assert.Equal(new[] { true, true, false }, trends[1].Points.Take(3).Select(p => p.IsEmpty));
-                Assert.Equal(601.5, trends[1].Points[2].YValues[0], 9);
-                Assert.Equal(PlotTrendline.MovingAverage, SavedPlot.Capture(preview, "c", 0, 300).Series[1].Trendline);
-            }
+                var plot = TwoSeriesPlot();
+                plot.Series[0].Trendline = PlotTrendline.Linear;
+                plot.Series[1].Trendline = PlotTrendline.MovingAverage; plot.Series[1].MovingAveragePeriod = 3;
+                using (var editor = new PlotEditorForm2(plot, 1))
+                {
+                    Chart preview = Get<Chart>(editor, "Preview");
+                    TrendlineSeries[] trends = preview.Series.OfType<TrendlineSeries>().ToArray();
+                    Assert.Equal(2, trends.Length);
+                    // Column 0 rises 1.5 per 10 s, so the fitted line runs from 0 to 45.
+                    Assert.Equal(new[] { 0.0, 45.0 }, trends[0].Points.Select(p => Math.Round(p.YValues[0], 9)));
+                    // The third point is the first full window: (600 + 601.5 + 603) / 3.
+                    Assert.Equal(new[] { true, true, false }, trends[1].Points.Take(3).Select(p => p.IsEmpty));
+                    Assert.Equal(601.5, trends[1].Points[2].YValues[0], 9);
+                    Assert.Equal(PlotTrendline.MovingAverage, SavedPlot.Capture(preview, "c", 0, 300).Series[1].Trendline);
+                }
+            });
         }
 
         [Fact]
         public void SavedPlotRereadForAShorterRangeHoldsTheArchivePoints()
         {
-            string path = ResultFixture.Write(ResultFixture.NewDirectory());
-            ResultManifest manifest;
-            using (var reader = new ResultArchiveReader(path)) manifest = reader.Manifest;
-            var read = PlotReader.ReadAsync(path, manifest, TwoSeriesPlot(), 0, 100, 0, CancellationToken.None);
-            Pump(() => read.IsCompleted);
-            SavedPlotSeries series = read.Result.Plot.Series[1];
-            Assert.Equal(Enumerable.Range(0, 11).Select(s => s * 10.0), series.X);
-            Assert.Equal(Enumerable.Range(0, 11).Select(s => ResultFixture.Value(6, s)), series.Y);
-            Assert.Equal(100, read.Result.Plot.XMaximum);
+            UiThread.Run(() =>
+            {
+                string path = ResultFixture.Write(ResultFixture.NewDirectory());
+                ResultManifest manifest;
+                using (var reader = new ResultArchiveReader(path)) manifest = reader.Manifest;
+                var read = PlotReader.ReadAsync(path, manifest, TwoSeriesPlot(), 0, 100, 0, CancellationToken.None);
+                Pump(() => read.IsCompleted);
+                SavedPlotSeries series = read.Result.Plot.Series[1];
+                Assert.Equal(Enumerable.Range(0, 11).Select(s => s * 10.0), series.X);
+                Assert.Equal(Enumerable.Range(0, 11).Select(s => ResultFixture.Value(6, s)), series.Y);
+                Assert.Equal(100, read.Result.Plot.XMaximum);
+            });
         }
 
         [Fact]
         public void CompositionStacksAndOverlaysSavedPlotsWithinItsLimits()
         {
-            var composition = new ChartComposition { Title = "c", Panels = { new CompositionPanel { Plot = TwoSeriesPlot() }, new CompositionPanel { Plot = TwoSeriesPlot() } } };
-            composition.Bands.Add(new CompositionBand { Label = "b", StartSeconds = 50, EndSeconds = 120, ColorArgb = Color.SlateGray.ToArgb() });
-            using (Bitmap stacked = composition.RenderBitmap())
-                Assert.Equal(new Size(1700, 70 + 310 * 2 + 130), stacked.Size);
-            composition.Layout = CompositionLayout.Overlay;
-            using (Bitmap overlay = composition.RenderBitmap())
-                Assert.Equal(1700, overlay.Width);
-            composition.Bands.AddRange(Enumerable.Range(0, 12).Select(_ => composition.Bands[0]));
-            Assert.Throws<InvalidDataException>(() => composition.RenderBitmap());
-            composition.Bands.RemoveRange(1, 12);
-            composition.Panels.AddRange(Enumerable.Range(0, 7).Select(_ => new CompositionPanel { Plot = TwoSeriesPlot() }));
-            Assert.Throws<InvalidDataException>(() => composition.RenderBitmap());
+            UiThread.Run(() =>
+            {
+                var composition = new ChartComposition { Title = "c", Panels = { new CompositionPanel { Plot = TwoSeriesPlot() }, new CompositionPanel { Plot = TwoSeriesPlot() } } };
+                composition.Bands.Add(new CompositionBand { Label = "b", StartSeconds = 50, EndSeconds = 120, ColorArgb = Color.SlateGray.ToArgb() });
+                using (Bitmap stacked = composition.RenderBitmap())
+                    Assert.Equal(new Size(1700, 70 + 310 * 2 + 130), stacked.Size);
+                composition.Layout = CompositionLayout.Overlay;
+                using (Bitmap overlay = composition.RenderBitmap())
+                    Assert.Equal(1700, overlay.Width);
+                composition.Bands.AddRange(Enumerable.Range(0, 12).Select(_ => composition.Bands[0]));
+                Assert.Throws<InvalidDataException>(() => composition.RenderBitmap());
+                composition.Bands.RemoveRange(1, 12);
+                composition.Panels.AddRange(Enumerable.Range(0, 7).Select(_ => new CompositionPanel { Plot = TwoSeriesPlot() }));
+                Assert.Throws<InvalidDataException>(() => composition.RenderBitmap());
+            });
         }
     }
 }

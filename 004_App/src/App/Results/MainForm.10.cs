@@ -832,7 +832,7 @@ namespace App.Results
                     FromSeconds = ChartForm.timeRange.RangeStart,
                     ToSeconds = ChartForm.timeRange.RangeEnd,
                     TimeUnitIndex = ChartForm.columnBox.SelectedIndex,
-                    XTitle = StringTable.TimeAxisPrefix() + ChartForm.SelectedUnitSymbol() + StringTable.TimeAxisSuffix(),
+                    XTitle = StringTable.StringAt383() + ChartForm.SelectedUnitSymbol() + StringTable.StringAt384(),
                     Source = StringTable.PanelTitle()
                 };
             }

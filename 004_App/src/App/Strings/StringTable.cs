@@ -1062,8 +1062,6 @@ namespace App.Strings
         internal static string SystemSection() => "SystemSection";
         internal static string TabColumn() => "TabColumn";
         internal static string TagPlotName() => "TagPlotName";
-        internal static string TimeAxisPrefix() => "TimeAxisPrefix";
-        internal static string TimeAxisSuffix() => "TimeAxisSuffix";
         internal static string TimeRangeInvalid() => "TimeRangeInvalid";
         internal static string ToLabel() => "ToLabel";
         internal static string TooManyPlotsMessage() => "TooManyPlotsMessage";
