@@ -1,4 +1,5 @@
 using System.Windows.Forms;
+using App.Strings;
 
 namespace App.Results
 {
@@ -9,8 +10,16 @@ namespace App.Results
     {
         internal static ToolStripMenuItem A(MainForm form, string product) => WindowIconHelper.CreateAboutMenuItem(form, product);
 
-        internal static void Initialize(MainForm form)
+        /// <summary>
+        /// Puts the shared command items on the tool strip before MainForm.InitializeConnection
+        /// looks for them: it turns ReleaseMode into the public-result button (copyButton2, so it
+        /// must be a ToolStripButton) and renames Dark; InitializeLayout then removes InvertColors
+        /// and gives Calculate and Reset their icons.
+        /// </summary>
+        internal static void Initialize(ToolStrip toolStrip)
         {
+            foreach (string text in new[] { StringTable.Calculate(), StringTable.Reset(), StringTable.InvertColors(), StringTable.ReleaseMode(), StringTable.Dark() })
+                toolStrip.Items.Add(new ToolStripButton(text));
         }
     }
 }

@@ -366,12 +366,12 @@ namespace App.Results
             /// </summary>
             internal bool IsFirstKind(ResultVariable variable)
             {
-                return MainForm.CanonicalName(variable.Kind) == StringTable.FirstKindName();
+                return MainForm.CanonicalName(variable.Kind) == StringTable.StringAt509();
             }
 
             internal bool IsSecondKind(ResultVariable variable)
             {
-                return MainForm.CanonicalName(variable.Kind) == StringTable.SecondKindName();
+                return MainForm.CanonicalName(variable.Kind) == StringTable.StringAt462();
             }
 
             internal string GetVariableId(ResultVariable variable)

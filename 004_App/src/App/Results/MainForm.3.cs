@@ -302,8 +302,11 @@ namespace App.Results
             units.Items.AddRange(new object[] { StringTable.StringAt306(), StringTable.StringAt308() }); units.SelectedIndex = 0;
             ToolStripButton components = pauseButton = WidgetFactory.CreateToolButton(StringTable.StringAt513(), StringTable.StringAt520(), null); components.CheckOnClick = true;
             components.ToolTipText = StringTable.StringAt521();
-            units.SelectedIndexChanged += (be, bb) => RefreshResults();
-            components.CheckedChanged += (be, bb) => SetComponentsVisible(components.Checked);
+            // The units combo switches the size axis (isDirty) and the toggle the component curves
+            // (aggregateMode); both are saved in the layout as SizesInMillimeters and ComponentCurves.
+            AnalysisHandlers handlers = new AnalysisHandlers { owner9 = this, units = units, components = components, analyses = analyses };
+            units.SelectedIndexChanged += handlers.OnUnitsChanged;
+            components.CheckedChanged += handlers.OnComponentsToggled;
             bc.Items.Add(units); bc.Items.Add(components);
             menuButton = new ToolStripDropDownButton(StringTable.StringAt522()) { Enabled = false, ToolTipText = StringTable.StringAt523() };
             // Images on drop-down items are disposed along with the button.
@@ -331,8 +334,9 @@ namespace App.Results
                 pane.TableHost.Controls.Add(pane.Components);
                 pane.Sections = new TabControl { Dock = DockStyle.Fill };
                 // Tag holds the untranslated section key, and the tab text is used only when Tag
-                // is absent.
-                pane.Sections.SelectedIndexChanged += (s, e) => { if (pane.Sections.SelectedTab == null) return; pane.Section = pane.Sections.SelectedTab.Tag as string ?? pane.Sections.SelectedTab.Text; RefreshResults(); };
+                // is absent. The shared table host moves into the selected tab and the rows are
+                // rebuilt for the new section.
+                pane.Sections.SelectedIndexChanged += new ComponentGridSource { pane = pane, Form = handlers }.OnTabSelected;
                 // An explicit size is given so SplitterDistance 300 and the 120 minimums are valid
                 // before docking resizes the control.
                 pane.Split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, Size = new System.Drawing.Size(480, 600), SplitterDistance = 300, Panel1MinSize = 120, Panel2MinSize = 120 };

@@ -77,7 +77,7 @@ namespace App.Results
             var selected = new List<SeriesData>();
             foreach (var connection in GetConnectionsForSelection())
             {
-                if (markersByGroup.TryGetValue(activeGroup.Kind + "/" + connection.Id, out List<SizeEntry> sizes))
+                if (markersByGroup.TryGetValue(activeGroup.Kind + StringTable.StringAt514() + connection.Id, out List<SizeEntry> sizes))
                 {
                     var xs = new List<double>();
                     var ys = new List<double>();
@@ -157,7 +157,7 @@ namespace App.Results
             RebuildSeriesMenu();
             hintLabel.Text = selected.Count == 0
                 ? StringTable.Fr()
-                : (activeGroup.Kind == StringTable.eu() ? StringTable.ev() : StringTable.eV()) + StringTable.eW() + FormatTime(currentSample.TimeSeconds) + StringTable.eU() + (GetConnectionsForSelection().Any(MatchesSelectedConnection) ? StringTable.FR() : StringTable.Fq());
+                : (activeGroup.Kind == StringTable.StringAt509() ? StringTable.StringAt511() : StringTable.StringAt510()) + StringTable.StringAt512() + FormatTime(currentSample.TimeSeconds) + StringTable.StringAt508() + (GetConnectionsForSelection().Any(MatchesSelectedConnection) ? StringTable.FR() : StringTable.Fq());
         }
 
         private void AddAggregatedSeries(List<SeriesData> selected, ResultConnection connection, List<SizeEntry> sizes)
@@ -242,7 +242,8 @@ namespace App.Results
             buttons.Controls.Remove(open); open.Dispose(); layout.Controls.Remove(audits); audits.Dispose(); layout.RowCount = 1; Controls.Add(toolStrip);
             var menu = new MenuStrip(); menu.Items.Add(AppInitializer.A(this, StringTable.StringAt216())); Controls.Add(menu); MainMenuStrip = menu; BuildUnitSelector(buttons); WireUpControls();
             toolStrip.Items.Add(new ToolStripButton(StringTable.ff(), null, OnClearSelection) { ToolTipText = "Save the current diagram as a PNG image." });
-            InitializeConnection(); AddScriptsButton();
+            // The shared command items must be on the strip before InitializeConnection looks for them.
+            AppInitializer.Initialize(toolStrip); InitializeConnection(); AddScriptsButton();
             InitializeLayout();
         }
 

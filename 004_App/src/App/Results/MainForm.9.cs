@@ -51,7 +51,6 @@ namespace App.Results
         }
         private void InitializeLayout()
         {
-            AppInitializer.Initialize(this);
             // ToArray takes a snapshot of the items, so removing from the live collection does not
             // break the enumeration.
             foreach (ToolStripItem item in toolStrip.Items.Cast<ToolStripItem>().ToArray()) if (item.Text == StringTable.InvertColors()) { toolStrip.Items.Remove(item); item.Dispose(); }
@@ -77,6 +76,10 @@ namespace App.Results
                 menu.Dispose();
             }
             toolStrip.CanOverflow = true;
+            // Mono: an item that comes back from the overflow in a layout pass is then placed by
+            // the overflow drop-down's layout and drawn over the first buttons, so the strip's
+            // items are placed once more after each pass (PerformLayout is ignored inside one).
+            toolStrip.LayoutCompleted += delegate { toolStrip.LayoutEngine.Layout(toolStrip, new LayoutEventArgs(toolStrip, null)); };
             TableLayoutPanel commands = new TableLayoutPanel { Name = StringTable.CommandControlRoot(), Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1, RowCount = 1, Margin = Padding.Empty, Padding = Padding.Empty, BackColor = Color.White };
             commands.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
             commands.RowStyles.Add(new RowStyle(SizeType.AutoSize));
@@ -363,7 +366,7 @@ namespace App.Results
         {
             // Keys are pane kind + connection marker + connection id. A match needs at least one
             // entry that is not exact.
-            return markersByGroup.ContainsKey(activeGroup.Kind + StringTable.ConnectionId() + connection.Id) && markersByGroup[activeGroup.Kind + StringTable.ConnectionId() + connection.Id].Any(entry => !entry.Exact);
+            return markersByGroup.ContainsKey(activeGroup.Kind + StringTable.StringAt514() + connection.Id) && markersByGroup[activeGroup.Kind + StringTable.StringAt514() + connection.Id].Any(entry => !entry.Exact);
         }
         private bool MatchesSectionKind(ResultEntry entry)
         {

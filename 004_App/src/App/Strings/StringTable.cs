@@ -76,7 +76,6 @@ namespace App.Strings
         internal static string ConfirmSaveMessage() => "ConfirmSaveMessage";
         internal static string ConfirmSaveTitle() => "ConfirmSaveTitle";
         internal static string ConnectionCurrents() => "ConnectionCurrents";
-        internal static string ConnectionId() => "ConnectionId";
         internal static string ConstraintKind() => "ConstraintKind";
         internal static string ContainsToken() => "ContainsToken";
         internal static string Count() => "Count";
@@ -132,7 +131,6 @@ namespace App.Strings
         internal static string FileWorkspaceDefault() => "FileWorkspaceDefault";
         internal static string FilterPrimaryToken() => "FilterPrimaryToken";
         internal static string FilterSecondaryToken() => "FilterSecondaryToken";
-        internal static string FirstKindName() => "FirstKindName";
         internal static string FirstLabelKey() => "FirstLabelKey";
         internal static string FirstLabelText() => "FirstLabelText";
         internal static string Fl() => "Fl";
@@ -388,7 +386,6 @@ namespace App.Strings
         internal static string SaveButtonText() => "SaveButtonText";
         internal static string SaveChart() => "SaveChart";
         internal static string SavedArchiveStatus() => "SavedArchiveStatus";
-        internal static string SecondKindName() => "SecondKindName";
         internal static string SecondLabelKey() => "SecondLabelKey";
         internal static string SecondLabelText() => "SecondLabelText";
         internal static string SecondaryLegendName() => "SecondaryLegendName";
@@ -844,7 +841,7 @@ namespace App.Strings
         internal static string StringAt482() => "StringAt482";
         internal static string StringAt483() => "StringAt483";
         internal static string StringAt484() => "StringAt484";
-        internal static string StringAt485() => "F"; // caller: MainForm.3.cs: numeric format prefix, decimal places appended
+        internal static string StringAt485() => "G"; // caller: MainForm.3.cs: numeric format prefix, significant digits appended (MainForm.7.cs stores them as DisplaySignificantDigits)
         internal static string StringAt486() => "StringAt486";
         internal static string StringAt487() => "StringAt487";
         internal static string StringAt488() => "StringAt488";
@@ -1098,13 +1095,8 @@ namespace App.Strings
         internal static string dn() => "dn";
         internal static string @do() => "do";
         internal static string eD() => "eD";
-        internal static string eU() => "eU";
-        internal static string eV() => "eV";
-        internal static string eW() => "eW";
         internal static string ef() => "ef";
         internal static string eo() => "eo";
-        internal static string eu() => "eu";
-        internal static string ev() => "ev";
         internal static string fH() => "fH";
         internal static string fI() => "fI";
         internal static string fc() => "fc";
