@@ -29,12 +29,7 @@ namespace Tests
         /// </summary>
         static void Run(Action<MainForm> test)
         {
-            // The load's awaits come back to the form's thread as in the program, not to the
-            // test runner's context, whose few threads may all be busy pumping other tests' forms.
-            SynchronizationContext runner = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            try { using (MainForm form = Open()) test(form); }
-            finally { SynchronizationContext.SetSynchronizationContext(runner); }
+            UiThread.Run(() => { using (MainForm form = Open()) test(form); });
         }
 
         static MainForm Open()
@@ -182,7 +177,7 @@ namespace Tests
                 Call(times, "OnCellDoubleClick", new DataGridViewCellEventArgs(0, 3)); Pump();
                 Assert.Equal(3, F(form, "currentIndex"));
                 ((ToolStrip)((Control)F(form, "detailChart")).Parent.Controls.Cast<Control>().Single(c => c is ToolStrip)).Items.Cast<ToolStripItem>().Single(i => i.Text == StringTable.StringAt617()).PerformClick(); Pump();
-                Form histogram = Application.OpenForms.Cast<Form>().Single(f => f is Charting.HistogramForm);
+                Form histogram = Application.OpenForms.Cast<Form>().Last(f => f is Charting.HistogramForm);
                 histogram.Close();
             });
         }

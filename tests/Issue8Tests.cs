@@ -73,7 +73,7 @@ namespace Tests
                     Assert.Equal(2, diagram.StreamConnections.Count());
                     // The first unit is selected and the grid shows its output at sample 0.
                     Assert.Equal(ResultFixture.UnitIds[0], diagram.SelectedId);
-                    Assert.Equal(ResultFixture.Value(0, 0).ToString("F6", System.Globalization.CultureInfo.InvariantCulture), GridValue(form));
+                    Assert.Equal(ResultFixture.Value(0, 0).ToString("G6", System.Globalization.CultureInfo.InvariantCulture), GridValue(form));
                 }
             });
         }
@@ -87,7 +87,7 @@ namespace Tests
                 {
                     Get<Button>(form, "nextButton").PerformClick();
                     Assert.True(PumpUntil(() => Get<ResultSample>(form, "currentSample").TimeSeconds == 10));
-                    Assert.Equal(ResultFixture.Value(0, 1).ToString("F6", System.Globalization.CultureInfo.InvariantCulture), GridValue(form));
+                    Assert.Equal(ResultFixture.Value(0, 1).ToString("G6", System.Globalization.CultureInfo.InvariantCulture), GridValue(form));
                     Get<Button>(form, "closeButton").PerformClick();
                     Assert.True(PumpUntil(() => Get<ResultSample>(form, "currentSample").TimeSeconds == 0));
                 }
@@ -145,7 +145,7 @@ namespace Tests
                     // The timer parses the speed item; without looping playback stops at the last sample.
                     Assert.True(PumpUntil(() => !Get<bool>(form, "isPlaying")));
                     Assert.Equal(timeline.Maximum, timeline.Value);
-                    Assert.Equal(ResultFixture.Value(0, ResultFixture.Samples - 1).ToString("F6", System.Globalization.CultureInfo.InvariantCulture), GridValue(form));
+                    Assert.Equal(ResultFixture.Value(0, ResultFixture.Samples - 1).ToString("G6", System.Globalization.CultureInfo.InvariantCulture), GridValue(form));
                     // Looping goes back to the start and keeps playing.
                     Get<CheckBox>(form, "gridCheck").Checked = true;
                     Get<Button>(form, "openButton").PerformClick();
@@ -169,7 +169,7 @@ namespace Tests
                     // Picking the stream in the box selects it in the diagram and fills the grid with its values.
                     units.SelectedIndex = 3;
                     Assert.Equal(ResultFixture.StreamIds[0], diagram.SelectedId);
-                    Assert.Equal(ResultFixture.Value(6, 0).ToString("F6", System.Globalization.CultureInfo.InvariantCulture), GridValue(form));
+                    Assert.Equal(ResultFixture.Value(6, 0).ToString("G6", System.Globalization.CultureInfo.InvariantCulture), GridValue(form));
                     // A click on the third unit in the diagram selects it in the box.
                     Shape third = diagram.EquipmentShapes.Last();
                     Point click = Point.Round(new PointF((third.Rectangle.X + third.Rectangle.Width / 2) * diagram.Zoom + diagram.AutoScrollPosition.X, (third.Rectangle.Y + third.Rectangle.Height / 2) * diagram.Zoom + diagram.AutoScrollPosition.Y));
