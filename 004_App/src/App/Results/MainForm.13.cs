@@ -248,9 +248,9 @@ namespace App.Results
 				int selectedCount = owner10.Diagram.SelectedEquipment.Count;
 				foreach (ToolStripItem dropDownItem in arrangeTools.DropDownItems)
 				{
-					// Items whose text starts with the given prefix need at least three selected
-					// shapes, the others at least two.
-					dropDownItem.Enabled = selectedCount >= ((!dropDownItem.Text.StartsWith(StringTable.Kk())) ? 2 : 3);
+					// Items whose text starts with the distribute prefix (the one ArrangeSelection
+					// tests) need at least three selected shapes, the others at least two.
+					dropDownItem.Enabled = selectedCount >= ((!dropDownItem.Text.StartsWith(StringTable.StringAt1061())) ? 2 : 3);
 				}
 			}
 

@@ -302,8 +302,12 @@ namespace App.Results
             units.Items.AddRange(new object[] { StringTable.StringAt306(), StringTable.StringAt308() }); units.SelectedIndex = 0;
             ToolStripButton components = pauseButton = WidgetFactory.CreateToolButton(StringTable.StringAt513(), StringTable.StringAt520(), null); components.CheckOnClick = true;
             components.ToolTipText = StringTable.StringAt521();
-            units.SelectedIndexChanged += (be, bb) => RefreshResults();
-            components.CheckedChanged += (be, bb) => SetComponentsVisible(components.Checked);
+            // The units box and the components button drive the overview's size scale and
+            // aggregate curves through AnalysisHandlers, which holds the only writes of isDirty and
+            // aggregateMode.
+            AnalysisHandlers handlers = new AnalysisHandlers { owner9 = this, units = units, components = components, analyses = analyses };
+            units.SelectedIndexChanged += handlers.OnUnitsChanged;
+            components.CheckedChanged += handlers.OnComponentsToggled;
             bc.Items.Add(units); bc.Items.Add(components);
             menuButton = new ToolStripDropDownButton(StringTable.StringAt522()) { Enabled = false, ToolTipText = StringTable.StringAt523() };
             // Images on drop-down items are disposed along with the button.

@@ -290,8 +290,8 @@ namespace App.Results
         }
 
         /// <summary>
-        /// The new view copies size, icons and unit movement from the source and gets the same
-        /// flyout-text handler that AttachView wires up.
+        /// The new view copies size, icons, unit movement and the diagram's context menu from the
+        /// source and gets the same flyout-text handler that AttachView wires up.
         /// </summary>
         private FlowsheetView CreateView(FlowsheetView source)
         {
@@ -299,7 +299,8 @@ namespace App.Results
                 Dock = DockStyle.Fill,
                 Size = source.Size,
                 Icons = source.Icons,
-                CanMoveUnits = source.CanMoveUnits
+                CanMoveUnits = source.CanMoveUnits,
+                ContextMenuStrip = source.ContextMenuStrip
             };
             AttachView(view);
             return view;

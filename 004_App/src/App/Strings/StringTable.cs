@@ -199,7 +199,6 @@ namespace App.Strings
         internal static string KindGnnNativeScalar() => "KindGnnNativeScalar";
         internal static string KindMlpFeatureExtraction() => "KindMlpFeatureExtraction";
         internal static string KindMlpNetSum() => "KindMlpNetSum";
-        internal static string Kk() => "Kk";
         internal static string Ky() => "Ky";
         internal static string LA() => "LA";
         internal static string LB() => "LB";
@@ -424,7 +423,7 @@ namespace App.Strings
         internal static string StringAt1054() => "StringAt1054";
         internal static string StringAt1055() => "StringAt1055";
         internal static string StringAt1056() => "StringAt1056";
-        internal static string StringAt1057() => "StringAt1057";
+        internal static string StringAt1057() => "At1057"; // caller: FlowsheetView.cs UpdateBindings: grade-key suffix that EndsWith finds and Substring cuts as 6 characters
         internal static string StringAt1058() => "StringAt1058";
         internal static string StringAt1059() => "StringAt1059";
         internal static string StringAt1060() => "StringAt1060";
@@ -924,7 +923,7 @@ namespace App.Strings
         internal static string StringAt600() => "StringAt600";
         internal static string StringAt601() => "StringAt601";
         internal static string StringAt602() => "StringAt602";
-        internal static string StringAt603() => "StringAt603";
+        internal static string StringAt603() => "StringAt603_"; // caller: FlowsheetView.cs UpdateBindings: size-key prefix that StartsWith finds and Substring(12) skips
         internal static string StringAt604() => "StringAt604";
         internal static string StringAt605() => "StringAt605";
         internal static string StringAt606() => "StringAt606";
