@@ -24,9 +24,26 @@ namespace Tests
 
         private static object Call(object owner, string name, params object[] args) => owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, args);
 
+        /// <summary>
+        /// Mono's WinForms context posts every await continuation to the thread that first touched
+        /// it, which under a parallel test run is another test's thread; this one keeps them on the
+        /// test thread, run while it pumps.
+        /// </summary>
+        private sealed class PumpedContext : System.Threading.SynchronizationContext
+        {
+            internal readonly System.Collections.Concurrent.ConcurrentQueue<Tuple<System.Threading.SendOrPostCallback, object>> Queue = new System.Collections.Concurrent.ConcurrentQueue<Tuple<System.Threading.SendOrPostCallback, object>>();
+            public override void Post(System.Threading.SendOrPostCallback d, object state) { Queue.Enqueue(Tuple.Create(d, state)); }
+        }
+
         private static void Pump(Func<bool> done)
         {
-            for (int i = 0; i < 500 && !done(); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+            for (int i = 0; i < 500 && !done(); i++)
+            {
+                Application.DoEvents();
+                Tuple<System.Threading.SendOrPostCallback, object> item;
+                while ((System.Threading.SynchronizationContext.Current as PumpedContext)?.Queue.TryDequeue(out item) == true) item.Item1(item.Item2);
+                System.Threading.Thread.Sleep(20);
+            }
             Assert.True(done());
         }
 
@@ -34,6 +51,7 @@ namespace Tests
         private static MainForm Open(string path)
         {
             MainForm form = new MainForm(path) { ReportError = ex => throw ex };
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new PumpedContext());
             form.Show();
             Pump(() => Get(form, "archiveReader") != null && !(bool)Get(form, "isClosing"));
             return form;
@@ -113,6 +131,40 @@ namespace Tests
                 view.SaveBitmap(file);
                 using (Bitmap bitmap = new Bitmap(file))
                     Assert.Equal(view.AutoScrollMinSize, bitmap.Size);
+            }
+        }
+        [Fact]
+        public void ArrangeMenuAlignsTheSelectedUnitsAndDistributesOnlyThreeOrMore()
+        {
+            using (MainForm form = Open(ResultFixture.Write(ResultFixture.NewDirectory())))
+            {
+                FlowsheetView view = Diagram(form);
+                // The diagram's context menu moves to the view that opening a result puts in place.
+                Assert.NotNull(view.ContextMenuStrip);
+                ToolStripMenuItem arrange = ((ToolStrip)Get(form, "toolStrip")).Items.OfType<ToolStripDropDownItem>().SelectMany(i => i.DropDownItems.OfType<ToolStripMenuItem>())
+                    .Single(i => i.DropDownItems.Cast<ToolStripItem>().Any(c => c.Text == App.Strings.StringTable.StringAt639()));
+                view.SelectShape(Unit(view, 2));
+                view.InvertSelection();
+                arrange.ShowDropDown();
+                Assert.Equal(new[] { true, true, true, true, true, true, true, true, false, false }, arrange.DropDownItems.Cast<ToolStripItem>().Select(i => i.Enabled));
+                arrange.HideDropDown();
+                arrange.DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == App.Strings.StringTable.StringAt639()).PerformClick();
+                Assert.Equal(new[] { 40f, 40f, 440f }, Enumerable.Range(0, 3).Select(i => Unit(view, i).Rectangle.X));
+            }
+        }
+
+        [Fact]
+        public void UnitsBoxAndComponentsButtonSwitchTheOverviewScaleAndAggregateCurves()
+        {
+            using (MainForm form = Open(ResultFixture.Write(ResultFixture.NewDirectory())))
+            {
+                var axis = ((System.Windows.Forms.DataVisualization.Charting.Chart)Get(form, "overviewChart")).ChartAreas[0].AxisX;
+                Pump(() => axis.Title.Contains("kVA"));
+                ((ToolStripComboBox)Get(form, "zoomBox")).SelectedIndex = 1;
+                Pump(() => axis.Title.Contains("MVA"));
+                Assert.True((bool)Get(form, "isDirty"));
+                ((ToolStripButton)Get(form, "pauseButton")).PerformClick();
+                Assert.True((bool)Get(form, "aggregateMode"));
             }
         }
     }
