@@ -126,12 +126,7 @@ namespace SelsaTix.GraphLib
                 }
 
                 fontSize = value;
-                Font old = font;
-                font = new Font(FontFamily.GenericSansSerif, value);
-                if (old != null)
-                {
-                    old.Dispose();
-                }
+                Resize(ref font, value);
             }
         }
 

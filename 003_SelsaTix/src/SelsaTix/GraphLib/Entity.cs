@@ -22,6 +22,19 @@ namespace SelsaTix.GraphLib
         /// Set by the canvas when the item joins or leaves its selection.
         /// </summary>
         public bool Selected { get; internal set; }
+
+        /// <summary>
+        /// Replaces a label font with one of the given size and disposes the old one.
+        /// </summary>
+        internal static void Resize(ref Font font, float size)
+        {
+            Font old = font;
+            font = new Font(FontFamily.GenericSansSerif, size);
+            if (old != null)
+            {
+                old.Dispose();
+            }
+        }
     }
 
     /// <summary>

@@ -112,12 +112,7 @@ namespace SelsaTix.GraphLib
                 }
 
                 fontSize = value;
-                Font old = mFont;
-                mFont = new Font(FontFamily.GenericSansSerif, value);
-                if (old != null)
-                {
-                    old.Dispose();
-                }
+                Resize(ref mFont, value);
             }
         }
 
