@@ -248,7 +248,7 @@ namespace Charting
                     ResultVariable variable = reader.Manifest.Variables[column];
                     writer.WriteLine(CsvField("Time[" + timeSymbol + "]", delimiter) + delimiter +
                         CsvField(SpreadsheetText(variable.Name + " (" + KindNames.Caption(variable.Kind) + ")" +
-                        (string.IsNullOrEmpty(variable.Unit) ? StringTable.StringAt23() : ", " + variable.Unit + "]")), delimiter));
+                        (string.IsNullOrEmpty(variable.Unit) ? StringTable.StringAt23() : " [" + variable.Unit + "]")), delimiter));
                     for (int sample = 0; sample < reader.Manifest.SampleCount; sample++)
                     {
                         token.ThrowIfCancellationRequested();
