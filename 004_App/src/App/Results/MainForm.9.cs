@@ -69,8 +69,9 @@ namespace App.Results
             {
                 MenuStrip menu = MainMenuStrip;
                 // Adding an item to another ToolStrip removes it from its old owner, so the
-                // snapshot is required here too.
-                foreach (ToolStripItem item in menu.Items.Cast<ToolStripItem>().ToArray()) toolStrip.Items.Add(item);
+                // snapshot is required here too. Mono keeps the item in the old strip as well, and
+                // disposing the menu below would dispose it, so it is removed from the menu first.
+                foreach (ToolStripItem item in menu.Items.Cast<ToolStripItem>().ToArray()) { menu.Items.Remove(item); toolStrip.Items.Add(item); }
                 // MainMenuStrip keeps the emptied strip: Mono's Form throws when it is set to null.
                 Controls.Remove(menu);
                 menu.Dispose();

@@ -135,6 +135,9 @@ namespace App.Results
                     // directly afterwards.
                     string downloadedPath = await service.DownloadInstallerAsync(decision.Manifest, cancellation.Token);
                     DownloadedPath = downloadedPath;
+                    // Mono's DialogResult setter raises FormClosing at once; cleared first so the
+                    // handler below does not turn this close into a cancel.
+                    updating = false;
                     DialogResult = DialogResult.OK;
                 }
                 catch (OperationCanceledException)

@@ -485,6 +485,9 @@ namespace App.Results {
 
             if (zipUpdate != null)
             {
+                // Mono repaints the closing window behind Run's error box, with the images its own
+                // FormClosed handler already disposed, so the window is hidden first.
+                MainForm.Hide();
                 Run(zipUpdate, manifestHash);
             }
         }

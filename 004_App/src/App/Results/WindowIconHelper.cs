@@ -135,7 +135,9 @@ static class WindowIconHelper {
   // Set before hooking, so the hook is attempted at most once, even if installing fails.
   applicationHookInstalled = true;
   // Only window messages of the calling thread are hooked.
-  hook = SetWindowsHookEx(WH_CALLWNDPROC, hookProcedure, IntPtr.Zero, GetCurrentThreadId());
+  // Mono has neither entry point; the form then gets its icon from the idle pass below.
+  try { hook = SetWindowsHookEx(WH_CALLWNDPROC, hookProcedure, IntPtr.Zero, GetCurrentThreadId()); }
+  catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) { }
   Application.ThreadExit += (s,e)=>{ if (hook != IntPtr.Zero) UnhookWindowsHookEx(hook); hook=IntPtr.Zero; };
   // Every idle pass rechecks all open forms. Forms that are already decorated return early in
   // ApplyIcon.
