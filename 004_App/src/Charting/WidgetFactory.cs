@@ -85,7 +85,7 @@ namespace Charting
                 foreach (Control child in control.Controls) style(child);
             };
             style(form);
-            FormStyler.Apply(form);
+            WindowIconHelper.ApplyIcon(form);
         }
 
         public static void CardList(ListBox list, Func<object, string> title, Func<object, string> detail)

@@ -65,7 +65,7 @@ namespace App.Results
             Form form = control as Form;
             if (form != null)
             {
-                FormStyler.Apply(form);
+                WindowIconHelper.ApplyIcon(form);
             }
             ToolStrip toolStrip = control as ToolStrip;
             if (toolStrip != null)

@@ -49,7 +49,7 @@ namespace App.Results {
             cancellation = new CancellationTokenSource();
             updateCheckTimer = new System.Windows.Forms.Timer { Interval = 60000 };
 
-            FormStyler.Initialize();
+            WindowIconHelper.InstallHook();
 
             updateClient = client ?? new UpdateClient(product, Assembly.GetExecutingAssembly().GetName().Version, null, null, null);
             this.getClient = getClient;
