@@ -34,10 +34,13 @@ namespace Tests
         /// </summary>
         private static IDisposable Serve(string dir, string version)
         {
+            return Serve(dir, () => version);
+        }
+
+        private static IDisposable Serve(string dir, Func<string> version)
+        {
             string installer = Path.Combine(dir, "installer.exe");
             if (!File.Exists(installer)) File.Copy(typeof(UpdateLauncher).Assembly.Location, installer);
-            var service = new UpdateService(StringTable.StringAt224() + Product, StringTable.StringAt1319(), StringTable.StringAt232(),
-                StringTable.StringAt230(), StringTable.StringAt1214(), installer, version);
             var listener = new HttpListener();
             listener.Prefixes.Add(StringTable.StringAt224());
             listener.Start();
@@ -48,6 +51,8 @@ namespace Tests
                     while (true)
                     {
                         HttpListenerContext context = listener.GetContext();
+                        var service = new UpdateService(StringTable.StringAt224() + Product, StringTable.StringAt1319(), StringTable.StringAt232(),
+                            StringTable.StringAt230(), StringTable.StringAt1214(), installer, version());
                         try { if (!service.Serve(context)) context.Response.StatusCode = 404; }
                         finally { context.Response.Close(); }
                     }
@@ -63,16 +68,19 @@ namespace Tests
         }
 
         /// <summary>
-        /// Starts the launcher as AppLauncher does, with the real main form; accepts the update
-        /// dialog, opens About from the main window, then closes that window and any other.
-        /// Returns the dialog's install button text, the caption of the last other window and the
-        /// main window's tool strip texts (each null when it never came up).
+        /// Starts the launcher as AppLauncher does, with the real main form; presses the update
+        /// dialog's button (1 accepts, 0 cancels), opens About from the main window, then closes
+        /// that window and any other. With raise, the main window instead raises the served version
+        /// and checks from the update drop-down. Returns the install button texts of all offers, the
+        /// caption of the last other window and the main window's tool strip texts (each null when
+        /// it never came up).
         /// </summary>
-        private static Tuple<string, string, string[]> Start(string dir)
+        private static Tuple<string, string, string[]> Start(string dir, int press = 1, Action raise = null)
         {
             string offer = null, box = null;
             string[] items = null;
             MainForm main = null;
+            Form offered = null;
             using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
             using (var launcher = new UpdateLauncher(Product, () => main = new MainForm(null), new string[0], Client(dir)))
             {
@@ -82,16 +90,29 @@ namespace Tests
                     {
                         if (form is UpdateDialog)
                         {
-                            if (offer != null) continue;
+                            if (form == offered) continue;
                             Control.ControlCollection buttons = form.Controls.OfType<FlowLayoutPanel>().Single().Controls;
-                            offer = buttons[1].Text;
-                            ((Button)buttons[1]).PerformClick();
+                            offer += buttons[1].Text;
+                            // An offer that comes back was not acted on; it is closed unanswered.
+                            if (offered != null)
+                            {
+                                form.Close();
+                                continue;
+                            }
+                            offered = form;
+                            ((Button)buttons[press]).PerformClick();
                         }
                         else if (form == main)
                         {
                             if (items != null || !main.Visible) continue;
                             ToolStripItem[] strip = main.Controls.Find(StringTable.StringAt557(), true).OfType<ToolStrip>().Single().Items.Cast<ToolStripItem>().ToArray();
                             items = strip.Select(i => i.Text).ToArray();
+                            if (raise != null)
+                            {
+                                raise();
+                                ((ToolStripDropDownButton)strip.Single(i => i.Text == StringTable.StringAt243())).DropDownItems[0].PerformClick();
+                                continue;
+                            }
                             // The About item opens its window, which a later tick closes; posted,
                             // because a tick does not come while the previous one runs.
                             main.BeginInvoke(new Action(() => { try { strip.Single(i => i.Text == StringTable.StringAt200()).PerformClick(); } finally { main.Dispose(); } }));
@@ -131,6 +152,17 @@ namespace Tests
                 // The update drop-down and the merged About item are on the main tool strip.
                 Assert.Contains(StringTable.StringAt243(), started.Item3);
                 Assert.Equal(StringTable.AboutTitlePrefix() + Product, started.Item2);
+
+                // A higher version offered while the main window runs: one Accept closes the
+                // window and reaches the hand-off, one Cancel ends the launcher.
+                foreach (int press in new[] { 1, 0 })
+                {
+                    dir = NewDir();
+                    string served = "1.0.0.0";
+                    using (Serve(dir, () => served)) started = Start(dir, press, () => served = "2.0.0.0");
+                    Assert.Equal(StringTable.StringAt264(), started.Item1);
+                    Assert.Equal(press == 1 ? StringTable.StringAt252() : null, started.Item2);
+                }
             });
         }
 

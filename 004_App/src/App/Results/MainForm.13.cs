@@ -654,8 +654,9 @@ namespace App.Results
 		}
 
 		/// <summary>
-		/// The close is always cancelled first because the confirmation is asynchronous; the event
-		/// returns before the await finishes, so the form is closed later through CloseForm.
+		/// A confirmation that has already finished (nothing unsaved, or the user declined to save)
+		/// decides the close inside this event. One that awaits a save returns before the await
+		/// finishes, so the close is cancelled and the form is closed later through CloseForm.
 		/// </summary>
 		private async void HandleFormClosingAsync(object sender, FormClosingEventArgs e)
 		{
@@ -673,12 +674,18 @@ namespace App.Results
 				statusLabel2.Text = StringTable.NM();
 				return;
 			}
-			if (await ConfirmCloseAsync2())
+			Task<bool> confirmation = ConfirmCloseAsync2();
+			bool decidedNow = confirmation.IsCompleted;
+			if (await confirmation)
 			{
 				isFirstShow = true;
 				CloseAllPlots();
 				UpdatePlotWindow();
-				if (!IsDisposed)
+				if (decidedNow)
+				{
+					e.Cancel = false;
+				}
+				else if (!IsDisposed)
 				{
 					// Posted through BeginInvoke so the close runs after this handler has
 					// returned, not inside the FormClosing event.
