@@ -1,7 +1,7 @@
 // Stand-in for the player's online service (sign-in and storage), for running and testing the
 // player on this machine. Written from the player's ExchangeClient calls and the fields it reads:
 // it signs in the one user and password of its settings (others get 401 and an errorText), issues
-// random tokens with an expiry, answers the connection check, keeps uploaded recordings in a folder
+// random tokens with an expiry (kept in its storage folder, so a restart still knows them), answers the connection check, keeps uploaded recordings in a folder
 // (list with next_cursor paging, download, download confirmation, delete) and answers storage
 // usage from what it holds. Runs come from a server that simulates; this one keeps a submitted run
 // and answers its status plainly (the RunStatus setting), it does not simulate.
@@ -21,10 +21,10 @@ namespace Services
     internal sealed class OnlineService
     {
         private const string Api = "api/player/v1/";
-        private readonly string basePath, folder;
+        private readonly string basePath, folder, sessionsFile;
         private readonly NameValueCollection settings;
         private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-        private readonly Dictionary<string, DateTime> sessions = new Dictionary<string, DateTime>();
+        private readonly Dictionary<string, DateTime> sessions;
         private readonly Dictionary<string, Dictionary<string, object>> runs = new Dictionary<string, Dictionary<string, object>>();
         private readonly Dictionary<string, long> runSizes = new Dictionary<string, long>();
 
@@ -36,6 +36,8 @@ namespace Services
             this.settings = settings;
             folder = string.IsNullOrEmpty(settings["StorageFolder"]) ? Path.Combine(Path.GetTempPath(), "online-stand-in") : settings["StorageFolder"];
             Directory.CreateDirectory(folder);
+            sessionsFile = Path.Combine(folder, "sessions");
+            sessions = File.Exists(sessionsFile) ? json.Deserialize<Dictionary<string, DateTime>>(File.ReadAllText(sessionsFile)) : new Dictionary<string, DateTime>();
         }
 
         internal bool Serve(HttpListenerContext context)
@@ -51,7 +53,7 @@ namespace Services
             if (parts[0] == "connection" && request.Headers["Authorization"] == null) return Json(context, 200, new { online = true });
             string token = Token(request);
             if (token == null) return Json(context, 401, new { errorText = "The session is not valid." });
-            if (parts[0] == "session" && method == "DELETE") { sessions.Remove(token); return Json(context, 200, new { signed_out = true }); }
+            if (parts[0] == "session" && method == "DELETE") { sessions.Remove(token); SaveSessions(); return Json(context, 200, new { signed_out = true }); }
             if (parts[0] == "connection") return Json(context, 200, new { online = true });
             if (parts[0] == "processing-limits")
                 return Json(context, 200, settings.AllKeys.Where(k => k.StartsWith("Limit.")).ToDictionary(k => k.Substring(6), k => (object)long.Parse(settings[k])));
@@ -114,7 +116,13 @@ namespace Services
             string token = BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
             DateTime expires = DateTime.UtcNow.AddMinutes(double.Parse(settings["SessionMinutes"]));
             sessions[token] = expires;
+            SaveSessions();
             return Json(context, 200, new { access_token = token, token_type = settings["TokenType"], expires_at = expires.ToString("o"), user = new { id = settings["User"], display_name = settings["User"], is_guest = false } });
+        }
+
+        private void SaveSessions()
+        {
+            File.WriteAllText(sessionsFile, json.Serialize(sessions));
         }
 
         private string Token(HttpListenerRequest request)
