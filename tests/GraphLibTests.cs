@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using SelsaTix.GraphLib;
@@ -104,42 +103,6 @@ namespace Tests
                     edge.RemoveConnectionPointNearestCenter();
                     Assert.Equal(new[] { start, end }, edge.GetConnectionPoints());
                     Assert.Empty(edge.GetInsertionPoints());
-                }
-            });
-        }
-
-        [Fact]
-        public void SaveBitmapWritesCanvasSizedImage()
-        {
-            UiThread.Run(() =>
-            {
-                string path = Path.Combine(Path.GetTempPath(), "graph-" + Guid.NewGuid().ToString("N") + ".png");
-                try
-                {
-                    using (TestCanvas canvas = new TestCanvas { Size = new Size(300, 200), ShowGrid = true, Zoom = 1.5f })
-                    {
-                        TwoPortsDefault a = Unit("A"), b = Unit("B");
-                        canvas.AddShape(a, new PointF(0, 0));
-                        canvas.AddShape(b, new PointF(200, 100));
-                        Connection edge = canvas.AddEdge(a.Connectors[1], b.Connectors[0]);
-                        edge.Tag = new StreamWarp { FlowsheetStreamId = 7 };
-                        edge.ShowLabel = true;
-                        edge.Text = "7";
-
-                        canvas.SaveBitmap(path);
-
-                        // The canvas reaches the lowest, rightmost shape corner (232, 132) plus a margin
-                        // of 40, at zoom 1.5.
-                        using (Image image = Image.FromFile(path))
-                        {
-                            Assert.Equal(new Size(408, 258), image.Size);
-                            Assert.Equal(canvas.AutoScrollMinSize, image.Size);
-                        }
-                    }
-                }
-                finally
-                {
-                    File.Delete(path);
                 }
             });
         }

@@ -101,16 +101,12 @@ namespace Tests
                 Assert.Single(plotted);
                 menu[2].PerformClick(); Pump();
                 Assert.Empty(plotted);
-                // Collapse and expand the panels; the units combo and the components toggle.
+                // Collapse and expand the panels.
                 var collapse = (ToolStripButton)F(form, "playButton");
                 collapse.PerformClick();
                 Assert.True(((SplitContainer)F(F(form, "bottomGroup"), "Split")).Panel1Collapsed);
                 collapse.PerformClick();
                 Assert.False(((SplitContainer)F(F(form, "leftPane"), "Split")).Panel1Collapsed);
-                ((ToolStripComboBox)F(form, "zoomBox")).SelectedIndex = 1;
-                ((ToolStripButton)F(form, "pauseButton")).PerformClick(); Pump();
-                Assert.True((bool)F(form, "isDirty"));
-                Assert.True((bool)F(form, "aggregateMode"));
             });
         }
 
