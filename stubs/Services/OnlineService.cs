@@ -1,10 +1,11 @@
 // Stand-in for the player's online service (sign-in and storage), for running and testing the
 // player on this machine. Written from the player's ExchangeClient calls and the fields it reads:
 // it signs in the one user and password of its settings (others get 401 and an errorText), issues
-// random tokens with an expiry (kept in its storage folder, so a restart still knows them), answers the connection check, keeps uploaded recordings in a folder
-// (list with next_cursor paging, download, download confirmation, delete) and answers storage
-// usage from what it holds. Runs come from a server that simulates; this one keeps a submitted run
-// and answers its status plainly (the RunStatus setting), it does not simulate.
+// random tokens with an expiry (kept in its storage folder, so a restart still knows them),
+// answers the connection check, keeps uploaded recordings in a folder (list with next_cursor
+// paging, download, download confirmation, delete) and answers storage usage from what it holds.
+// Runs come from a server that simulates; this one keeps a submitted run and answers its status
+// plainly (the RunStatus setting), it does not simulate.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
