@@ -343,6 +343,8 @@ namespace SelsaTix.GraphLib.BasicShapes
                         path.CloseFigure();
                         current = start;
                         hasPreviousControl = false;
+                        while (HasNumber(tokens, index))
+                            index++;
                         break;
                     // The letter was already consumed, so this skips one number at a time until
                     // the next command letter.
@@ -409,6 +411,11 @@ namespace SelsaTix.GraphLib.BasicShapes
                         index++;
                     while (index < data.Length && char.IsDigit(data[index]))
                         index++;
+                }
+                if (index == start)
+                {
+                    index++;
+                    continue;
                 }
                 tokens.Add(data.Substring(start, index - start));
             }
