@@ -103,6 +103,11 @@ namespace Tests
                     edge.RemoveConnectionPointNearestCenter();
                     Assert.Equal(new[] { start, end }, edge.GetConnectionPoints());
                     Assert.Empty(edge.GetInsertionPoints());
+
+                    // A flipped unit's connector without a port keeps its side from call to call.
+                    OnePortDefault flipped = new OnePortDefault { Tag = new EquipmentWarp { Id = "C" }, Flip = true };
+                    PointF first = flipped.ConnectionPoint(flipped.Connectors[0]);
+                    Assert.Equal(first, flipped.ConnectionPoint(flipped.Connectors[0]));
                 }
             });
         }

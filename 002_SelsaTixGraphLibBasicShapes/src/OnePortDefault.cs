@@ -181,8 +181,8 @@ namespace SelsaTix.GraphLib.BasicShapes
                 // The 5 by 5 dot sits a quarter width left of the shape, at its bottom edge. For a
                 // 32 by 32 rectangle at (0, 0) its corner is at (-8, 32).
                 g.FillEllipse(brush, Rectangle.X - 0.5f * (Rectangle.Width / 2), Rectangle.Y + 2 * (Rectangle.Height / 2), 5, 5);
-                base.Paint(g);
             }
+            base.Paint(g);
 
         }
 
@@ -208,12 +208,13 @@ namespace SelsaTix.GraphLib.BasicShapes
                     // not integer zero. With bounds (10, 20, 40, 30) the top point is (30, 20).
                     return new PointF(bounds.Left + bounds.Width * 1 / 2, bounds.Top);
                 case ConnectorLocations.Right:
-                    // With Flip set, Left and Right ports swap sides. The connector's own value is
-                    // overwritten with the side actually used, but a bound PortWarp stays the
-                    // source for the next call.
+                    // With Flip set, Left and Right ports swap sides. A connector bound to a
+                    // PortWarp has its own value overwritten with the side actually used, and the
+                    // PortWarp stays the source for the next call; an unbound connector keeps its
+                    // own side as that source.
                     if (Flip)
                     {
-                        if (c != null)
+                        if (c != null && c.Tag is SelsaTixWarp.PortWarp)
                             c.ConnectorLocation = ConnectorLocations.Left;
 
                         return new PointF(bounds.Left, bounds.Top + bounds.Height * 1 / 2);
@@ -230,7 +231,7 @@ namespace SelsaTix.GraphLib.BasicShapes
                 case ConnectorLocations.Left:
                     if (Flip)
                     {
-                        if (c != null)
+                        if (c != null && c.Tag is SelsaTixWarp.PortWarp)
                             c.ConnectorLocation = ConnectorLocations.Right;
 
                         return new PointF(bounds.Right, bounds.Top + bounds.Height * 1 / 2);
