@@ -162,11 +162,16 @@ namespace App.Results
             catch (Exception ex)
             {
                 await CreateContext();
-                // A superseded or closing load cleans up only its own candidate and reports
-                // nothing, because the newer operation owns the status line.
+                // A superseded or closing load rolls back its own install if it is still live,
+                // cleans up only its own candidate and reports nothing, because the newer
+                // operation owns the status line.
                 if (isClosing2 || IsDisposed || operation != loadProgress)
                 {
-                    if (candidate != null) candidate.Retire();
+                    if (nativeInstalled && !successful && ReferenceEquals(candidate, archiveSession))
+                    {
+                        try { RestoreWorkspace(placement); } catch (Exception) { }
+                    }
+                    if (candidate != null && !ReferenceEquals(candidate, archiveSession)) candidate.Retire();
                     return;
                 }
                 if (nativeInstalled && !successful)
