@@ -195,9 +195,9 @@ namespace App.Results
                 analysis.YValues = new double[energies.Count];
                 // Each point is the share of total energy held by sizes at or below this one,
                 // because sizes are walked largest first. For energies 2, 3, 5 (total 10),
-                // cumulative 2, 5, 10 gives 80, 50 and 0 percent. The value is clamped to the
-                // range 0 to 100.
-                for (int i = 0; i < analysis.YValues.Length; i++) { cumulative += energies[i]; analysis.YValues[i] = Math.Max(0, Math.Min(100, 100 * (1 - cumulative / total))); }
+                // cumulative 0, 2, 5 before each size gives 100, 80 and 50 percent. The value is
+                // clamped to the range 0 to 100.
+                for (int i = 0; i < analysis.YValues.Length; i++) { analysis.YValues[i] = Math.Max(0, Math.Min(100, 100 * (1 - cumulative / total))); cumulative += energies[i]; }
                 // The sizes were walked largest first, so both arrays are reversed together to put
                 // X in ascending order for the chart. X and Y must stay index-aligned through this
                 // step.
