@@ -349,7 +349,9 @@ namespace App.Results
             catch { }
             finally
             {
-                store.SaveSession(null);
+                try { store.SaveSession(null); }
+                catch(IOException) { }
+                catch(UnauthorizedAccessException) { }
                 Session = null;
                 Runs = new List<RunRecord>();
                 Busy = false;
