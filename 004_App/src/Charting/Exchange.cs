@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.IO.Compression;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -294,7 +295,8 @@ namespace Charting
                return null;
             using (MemoryStream output = new MemoryStream())
             {
-               stream.CopyTo(output);
+               using (GZipStream gzip = new GZipStream(stream, CompressionMode.Decompress))
+                  gzip.CopyTo(output);
                Assembly assembly = Assembly.Load(output.ToArray());
                // A loaded assembly whose identity does not match the requested reference is
                // rejected instead of being returned.
