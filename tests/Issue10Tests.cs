@@ -166,6 +166,14 @@ namespace Tests
                 }
                 using (var png = Image.FromFile(file))
                     Assert.Equal(new Size(900, 420), png.Size);
+                // Independent panes with an automatic x range share the range of the data, not
+                // the stored limits.
+                var independent = TwoSeriesPlot(); independent.AutoX = true; independent.XMaximum = 1; independent.IndependentScales = true;
+                using (var chart = new CustomChart())
+                {
+                    PlotRenderer.Render(chart, independent);
+                    Assert.All(chart.ChartAreas, area => Assert.Equal(new[] { 0.0, 300.0 }, new[] { area.AxisX.Minimum, area.AxisX.Maximum }));
+                }
             });
         }
 

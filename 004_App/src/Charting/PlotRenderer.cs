@@ -351,6 +351,10 @@ namespace Charting
             // the first visible curve, or to the first curve when none is visible.
             int xLabel = plot.Series.FindIndex(s => s.Visible);
             if (xLabel < 0) xLabel = 0;
+            // With automatic x scaling every pane takes the range of all visible curves, so the
+            // panes still share one x-axis; without two distinct values NaN leaves it automatic.
+            double[] domain = plot.Series.Where(s => s.Visible).SelectMany(s => s.X).Where(x => !plot.LogX || x > 0).DefaultIfEmpty(double.NaN).ToArray();
+            double low = domain.Min(), high = domain.Max();
             for (int index = 0; index < plot.Series.Count; index++)
             {
                 // The series from Render sit in saved order at the front of the collection, and
@@ -359,7 +363,7 @@ namespace Charting
                 ChartArea area = index == 0 ? primary : new ChartArea(StringTable.IndependentAreaPrefix() + index);
                 if (index > 0) chart.ChartAreas.Add(area);
                 area.BackColor = Color.Transparent;
-                area.AxisX.Minimum = plot.XMinimum; area.AxisX.Maximum = plot.XMaximum;
+                area.AxisX.Minimum = !plot.AutoX ? plot.XMinimum : high > low ? low : double.NaN; area.AxisX.Maximum = !plot.AutoX ? plot.XMaximum : high > low ? high : double.NaN;
                 area.AxisX.IsLogarithmic = plot.LogX;
                 plot.XFormat?.ApplyTo(area.AxisX);
                 PlotAxisFormat format = saved.RightAxis ? plot.Y2Format : plot.YFormat;
