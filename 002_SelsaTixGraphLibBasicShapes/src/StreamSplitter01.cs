@@ -182,8 +182,8 @@ namespace SelsaTix.GraphLib.BasicShapes
                 }
 
                 g.FillEllipse(brush, Rectangle.X - 0.5f * (Rectangle.Width / 2), Rectangle.Y + 2 * (Rectangle.Height / 2), 5, 5);
-                base.Paint(g);
             }
+            base.Paint(g);
 
         }
 
