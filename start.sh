@@ -4,7 +4,7 @@
 set -e
 cd "$(dirname "$0")"
 dotnet build FENTEVIK.sln -nologo -v q >/dev/null
-player=004_App/bin/Debug/net48/FENTEVIK.Player.exe
+player=App/bin/Debug/net48/FENTEVIK.Player.exe
 mono stubs/Services/bin/Debug/net48/Services.exe "$player" &
 trap 'kill $!' EXIT
 sleep 1
