@@ -16,14 +16,14 @@ using Xunit;
 
 namespace Tests
 {
-    public class Issue12Tests : IDisposable
+    public class OnlineTests : IDisposable
     {
         readonly string dir = ResultFixture.NewDirectory();
         readonly HttpListener listener = new HttpListener();
         readonly Uri server;
 
         // The online stand-in, in-process on 127.0.0.1 at a free port, signing in user "u" with "p".
-        public Issue12Tests()
+        public OnlineTests()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();

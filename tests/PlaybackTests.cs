@@ -16,10 +16,10 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Issue 8: open a result archive, see its flowsheet and values, play it back, keep the
+    /// Open a result archive, see its flowsheet and values, play it back, keep the
     /// selection in step. Each test drives the real main form the way its buttons do.
     /// </summary>
-    public class Issue8Tests
+    public class PlaybackTests
     {
         private static T Get<T>(MainForm form, string field) => (T)typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 

@@ -13,18 +13,18 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Updates while running, the update dialog and the crash log (issue 13), and the update
-    /// check against the stand-in update service (issue 7). The stand-in runs in-process on the
+    /// Updates while running, the update dialog and the crash log, and the update check
+    /// against the stand-in update service. The stand-in runs in-process on the
     /// update address tests/App.config gives; every client keeps its state in a temporary folder.
     /// </summary>
-    public class Issue13Tests
+    public class UpdateTests
     {
         private static readonly string Product = StringTable.StringAt216();
         private static readonly Version Current = typeof(UpdateLauncher).Assembly.GetName().Version;
 
         private static string NewDir()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "issue13-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Path.GetTempPath(), "update-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
         }
@@ -241,14 +241,14 @@ namespace Tests
                     foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Text == "FenteVik Network").ToArray()) { shown = form.Text; form.Close(); }
                 };
                 timer.Start();
-                Application.OnThreadException(new InvalidOperationException("issue13 boom"));
+                Application.OnThreadException(new InvalidOperationException("update test boom"));
                 }
                 Assert.NotNull(shown);
-                Assert.Contains("issue13 boom", File.ReadAllText(log));
+                Assert.Contains("update test boom", File.ReadAllText(log));
 
                 // Past 1 MiB the entries move to .current and a fresh file goes on under the same name.
                 for (int i = 0; i < 17; i++) CrashReporter.WriteLog(new string('x', 65536));
-                Assert.Contains("issue13 boom", File.ReadAllText(log + ".current"));
+                Assert.Contains("update test boom", File.ReadAllText(log + ".current"));
                 Assert.True(new FileInfo(log).Length < 1024 * 1024);
                 Assert.Equal(20, Directory.GetFiles(dir, "*.log").Length);
             });

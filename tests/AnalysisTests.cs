@@ -13,10 +13,10 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Issue 11: the analysis grids, the tag inspector, scripts, the display settings and the
+    /// The analysis grids, the tag inspector, scripts, the display settings and the
     /// tool strip's shared items, each on a result opened through the form's own load path.
     /// </summary>
-    public class Issue11Tests
+    public class AnalysisTests
     {
         static object F(object owner, string name) => owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(owner);
         static object Call(object owner, string name, params object[] args) => owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, args);

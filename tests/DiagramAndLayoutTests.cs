@@ -15,10 +15,10 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Issue 9: the diagram's look, layouts, save archive as and export, each on a result opened
+    /// The diagram's look, layouts, save archive as and export, each on a result opened
     /// the way the program opens it (the form's argument).
     /// </summary>
-    public class Issue9Tests
+    public class DiagramAndLayoutTests
     {
         private static object Get(object owner, string name) => owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
 

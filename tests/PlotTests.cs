@@ -19,7 +19,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>Trend plots, the plot editor, saved plots, compositions, histograms and image export.</summary>
-    public class Issue10Tests
+    public class PlotTests
     {
         private static T Get<T>(object owner, string field) =>
             (T)owner.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
