@@ -26,9 +26,9 @@ namespace Charting
         /// </summary>
         private EventHandler<ChartElementEventArgs> activated;
         /// <summary>
-        /// Index of the last series.
+        /// The time unit index of a rendered time plot; null for other plots.
         /// </summary>
-        internal int? lastSeriesIndex;
+        internal int? timeUnitIndex;
         /// <summary>
         /// The saved plot being displayed.
         /// </summary>

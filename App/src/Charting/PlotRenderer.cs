@@ -77,7 +77,7 @@ namespace Charting
             ((CustomChart)chart).areaBindings.Clear();
 
             SavedPlot source = plot;
-            ((CustomChart)chart).lastSeriesIndex = plot.IsTimeSeries ? (int?)plot.TimeUnitIndex : null;
+            ((CustomChart)chart).timeUnitIndex = plot.IsTimeSeries ? (int?)plot.TimeUnitIndex : null;
             chart.BeginInit();
             try
             {

@@ -126,7 +126,7 @@ namespace FENTEVIK.Player
 			var area = chart.ChartAreas[0];
 			// The time unit: declared by the chart when it knows it, otherwise derived from
 			// the axis title.
-			int? timeUnit = (chart as CustomChart)?.lastSeriesIndex;
+			int? timeUnit = (chart as CustomChart)?.timeUnitIndex;
 			var copyPlot = new SavedPlot
 			{
 				Name = chart.Titles.Count == 0 ? source : chart.Titles[0].Text,
