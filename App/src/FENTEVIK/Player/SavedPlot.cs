@@ -1,193 +1,229 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Drawing;
-using System.IO;
 using System.Linq;
-using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
-using System.Xml.Serialization;
-using PlotWorkbench;
+using App.Strings;
+using Charting;
 
 namespace FENTEVIK.Player
 {
-    public sealed class SavedPlot
-    {
-        string name=ResourceStrings.IL();
-        string title=ResourceStrings.IL();
-        bool showTitle=true;
-        float fontSize=10f;
-        bool showLegend=true;
-        Docking legendPosition=Docking.Bottom;
-        bool autoX=true;
-        double xMinimum;
-        bool autoY=true;
-        double yMinimum;
-        bool autoY2=true;
-        double y2Minimum;
-        List<SavedPlotSeries> series=new List<SavedPlotSeries>();
+	/// <summary>A saved plot: properties a library entry wraps. The top level is editable in
+	/// the model library; <see cref="Series"/> carries the full data to re-render a preview
+	/// and to re-plot it.</summary>
+	public sealed class SavedPlot
+	{
+		private string name = StringTable.PlotDefaultName();
+		private string title = StringTable.PlotDefaultName();
+		private bool showTitle = true;
+		private string xTitle;
+		private string yTitle;
+		private string y2Title;
+		private PlotAxisFormat xFormat;
+		private PlotAxisFormat yFormat;
+		private PlotAxisFormat y2Format;
+		private int? chartFill;
+		private int? plotFill;
+		private int? titleColor;
+		private int? legendFill;
+		private bool legendInside;
+		private bool isTimeSeries;
+		private bool independentScales;
+		private int timeUnitIndex;
+		private float fontSize = 10f;
+		private bool showLegend = true;
+		private Docking legendPosition = Docking.Bottom;
+		private bool logX;
+		private bool autoX = true;
+		private double xMinimum;
+		private double xMaximum = 1;
+		private bool autoY = true;
+		private double yMinimum;
+		private double yMaximum = 1;
+		private bool autoY2 = true;
+		private double y2Minimum;
+		private double y2Maximum = 1;
+		private string notes;
+		private string source;
+		private double fromSeconds;
+		private double toSeconds;
+		private List<SavedPlotSeries> series = new List<SavedPlotSeries>();
 
-        [Category("Library")]
-        [DisplayName("Name")]
-        public string Name { get { return name; } set { name=value; } }
-        [Category("Chart")] public string Title { get { return title; } set { title=value; } }
-        [DefaultValue(true)] public bool ShowTitle { get { return showTitle; } set { showTitle=value; } }
-        [Category("Chart")][DisplayName("X axis title")] public string XTitle { get; set; }
-        [Category("Chart")][DisplayName("Y axis title")] public string YTitle { get; set; }
-        public string Y2Title { get; set; }
-        public PlotAxisFormat XFormat { get; set; }
-        public PlotAxisFormat YFormat { get; set; }
-        public PlotAxisFormat Y2Format { get; set; }
-        public int? ChartFill { get; set; }
-        public int? PlotFill { get; set; }
-        public int? TitleColor { get; set; }
-        public int? LegendFill { get; set; }
-        public bool LegendInside { get; set; }
-        public bool IsTimeSeries { get; set; }
-        public bool IndependentScales { get; set; }
-        public bool Stacked { get; set; }
+		/// <summary>
+		/// A null name falls back to the default name, so the library list never shows a blank
+		/// entry.
+		/// </summary>
+		public override string ToString() { return Name ?? StringTable.PlotDefaultName(); }
 
-        /// <summary>0 independent, 1 stacked, 2 single.</summary>
-        [XmlIgnore]
-        public int DisplayMode => !IndependentScales ? 2 : (Stacked ? 1 : 0);
+		/// <summary>Library display name, editable in the property grid.</summary>
+		[Category("Library"), DisplayName("Name")] public string Name { get => name; set => name = value; }
 
-        public void SetDisplayMode(int mode)
-        {
-            // Mode 2 also clears Stacked, so DisplayMode reads back 2 whatever Stacked was before.
-            IndependentScales=mode!=2;
-            Stacked          =mode==1;
-            // With more than one series, single-scale mode keeps at least one series on each axis.
-            // If every series is on the right, the first moves left; if none is, the last moves
-            // right. A lone series is left where it is.
-            if(mode==2&&Series.Count>1 && Series.All(b => b.RightAxis))
-                Series[0].RightAxis=false;
-            if(mode==2&&Series.Count>1 && !Series.Any(b => b.RightAxis))
-                Series[Series.Count-1].RightAxis=true;
-        }
-        internal static ComboBox CreateDisplayModeComboBox() => new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList, AccessibleName=ResourceStrings.IJ(), Items={ResourceStrings.Ij(), ResourceStrings.IK(), ResourceStrings.Ik()}};
-        public int TimeUnitIndex { get; set; }
-        [Category("Chart")][DisplayName("Font size")] public float FontSize { get { return fontSize; } set { fontSize=value; } }
-        [Category("Legend")][DisplayName("Show legend")] public bool ShowLegend { get { return showLegend; } set { showLegend=value; } }
-        [Category("Legend")][DisplayName("Position")] public Docking LegendPosition { get { return legendPosition; } set { legendPosition=value; } }
-        [Category("Axes")][DisplayName("Logarithmic X")] public bool LogX { get; set; }
-        [Category("Axes")][DisplayName("Automatic X range")] public bool AutoX { get { return autoX; } set { autoX=value; } }
-        [Category("Axes")][DisplayName("X minimum")] public double XMinimum { get { return xMinimum; } set { xMinimum=value; } }
-        [Category("Axes")][DisplayName("X maximum")] public double XMaximum { get; set; } = 1;
-        [Category("Axes")][DisplayName("Automatic Y range")] public bool AutoY { get { return autoY; } set { autoY=value; } }
-        [Category("Axes")][DisplayName("Y minimum")] public double YMinimum { get { return yMinimum; } set { yMinimum=value; } }
-        [Category("Axes")][DisplayName("Y maximum")] public double YMaximum { get; set; } = 1;
-        public bool AutoY2 { get { return autoY2; } set { autoY2=value; } }
-        public double Y2Minimum { get { return y2Minimum; } set { y2Minimum=value; } }
-        public double Y2Maximum { get; set; } = 1;
-        [Category("Library")]
-        [DisplayName("Notes")]
-        [Description("Annotations saved with this selected result view.")]
-        public string Notes { get; set; }
-        [Browsable(false)] public string Source { get; set; }
-        [Browsable(false)] public double FromSeconds { get; set; }
-        [Browsable(false)] public double ToSeconds { get; set; }
-        [Browsable(false)] public List<SavedPlotSeries> Series { get { return series; } set { series=value; } }
-        /// <summary>
-        /// A null Name falls back to the default resource string.
-        /// </summary>
-        public override string ToString() { return Name ?? ResourceStrings.IL(); }
+		[Category("Chart")] public string Title { get => title; set => title = value; }
+		[DefaultValue(true)] public bool ShowTitle { get => showTitle; set => showTitle = value; }
+		[Category("Chart"), DisplayName("X axis title")] public string XTitle { get => xTitle; set => xTitle = value; }
+		[Category("Chart"), DisplayName("Y axis title")] public string YTitle { get => yTitle; set => yTitle = value; }
+		public string Y2Title { get => y2Title; set => y2Title = value; }
 
-        /// <summary>Capture the displayed chart, including any manual axis, annotation, and series selections.</summary>
-        public static SavedPlot Capture(Chart chart, string source, double from, double to)
-        {
-            // When the chart already shows a saved view, its copy is returned with only the source
-            // and time window replaced, so manual edits survive. The chart's series are not read
-            // on this path, and the empty-chart check below does not apply.
-            if(chart is SimulationChart simulation&&simulation.SelectedView is SavedPlot captured) {
-                SavedPlot copy=captured.Clone();
-                copy.Source=source;
-                copy.FromSeconds=from;
-                copy.ToSeconds=to;
-                return copy;
-            }
-            // A chart with no series cannot be captured and throws here.
-            if(chart.Series.Count==0)
-                throw new InvalidOperationException(ResourceStrings.Il());
-            ChartArea area=chart.ChartAreas[0];
-            int? sourceTime=(chart as SimulationChart)?.TimeUnit;
-            // NaN axis limits mean automatic range; the stored limits then fall back to 0 and 1,
-            // matching the property defaults.
-            var plot=new SavedPlot{
-                Name=chart.Titles.Count==0 ? source : chart.Titles[0].Text,
-                Title=chart.Titles.Count==0 ? source : chart.Titles[0].Text,
-                ShowTitle=chart.Titles.Count==0 || chart.Titles[0].Visible,
-                XTitle=area.AxisX.Title,
-                YTitle=area.AxisY.Title,
-                Y2Title=area.AxisY2.Title,
-                IsTimeSeries=sourceTime.HasValue||area.AxisX.Title.StartsWith(ResourceStrings.dj(), StringComparison.Ordinal),
-                TimeUnitIndex=sourceTime??Math.Max(0, Array.FindIndex(TimeUnit.All, b => area.AxisX.Title==ResourceStrings.dj()+b.Symbol+ResourceStrings.dK())),
-                AutoY2=double.IsNaN(area.AxisY2.Minimum)||double.IsNaN(area.AxisY2.Maximum),
-                Y2Minimum=double.IsNaN(area.AxisY2.Minimum) ?0 : area.AxisY2.Minimum,
-                Y2Maximum=double.IsNaN(area.AxisY2.Maximum) ?1 : area.AxisY2.Maximum,
-                LogX=(chart as SimulationChart)?.LogarithmicX(area) ?? area.AxisX.IsLogarithmic,
-                FontSize=area.AxisX.TitleFont.Size,
-                ShowLegend=chart.Legends.Count>0 && chart.Legends[0].Enabled,
-                LegendPosition=chart.Legends.Count>0 ? chart.Legends[0].Docking : Docking.Bottom,
-                Source=source,FromSeconds=from,ToSeconds=to,
-                AutoX=double.IsNaN(area.AxisX.Minimum)||double.IsNaN(area.AxisX.Maximum), AutoY=double.IsNaN(area.AxisY.Minimum)||double.IsNaN(area.AxisY.Maximum),
-                XMinimum=double.IsNaN(area.AxisX.Minimum) ?0 : area.AxisX.Minimum, XMaximum=double.IsNaN(area.AxisX.Maximum) ?1 : area.AxisX.Maximum,
-                YMinimum=double.IsNaN(area.AxisY.Minimum) ?0 : area.AxisY.Minimum, YMaximum=double.IsNaN(area.AxisY.Maximum) ?1 : area.AxisY.Maximum,
-            };
-            // The chart's own automatic-range flags take precedence over the NaN-derived values
-            // set above.
-            if((chart as SimulationChart)?.AutoY.HasValue==true)
-                plot.AutoY=((SimulationChart)chart).AutoY.Value;
-            if((chart as SimulationChart)?.Y2Auto.HasValue==true)
-                plot.AutoY2=((SimulationChart)chart).Y2Auto.Value;
-            // A logarithmic axis cannot start at zero or below, so a stored minimum of 0 or less
-            // would be unusable once log X is applied; automatic X is forced instead.
-            if(plot.LogX && !area.AxisX.IsLogarithmic && area.AxisX.Minimum<=0)
-                plot.AutoX=true;
-            plot.XFormat=PlotAxisFormat.From(area.AxisX);
-            plot.YFormat=PlotAxisFormat.From(area.AxisY);
-            plot.Y2Format=PlotAxisFormat.From(area.AxisY2);
-            plot.ChartFill=chart.BackColor.ToArgb();
-            plot.PlotFill=area.BackColor.ToArgb();
-            if(chart.Titles.Count>0)
-                plot.TitleColor=chart.Titles[0].ForeColor.ToArgb();
-            if(chart.Legends.Count>0) {
-                plot.LegendFill=chart.Legends[0].BackColor.ToArgb();
-                plot.LegendInside=chart.Legends[0].IsDockedInsideChartArea;
-            }
-            foreach(Series source_series in chart.Series) {
-                // Reference series are not saved themselves. Their trendline and moving-average
-                // settings are folded into the series named by their Tag.
-                if(source_series is ReferenceSeries)
-                    continue;
-                var reference=chart.Series.OfType<ReferenceSeries>().FirstOrDefault(b => b.Tag==(object)source_series);
-                // Without a reference series the trendline is None and the moving-average period
-                // is 5. An empty colour becomes SteelBlue and the width is at least 1. The unit
-                // falls back to the title of the axis the series is drawn on.
-                plot.Series.Add(new SavedPlotSeries{VariableId=plot.IsTimeSeries ? (source_series.Tag as FENTEVIK.Exchange.ResultVariable)?.Id ?? source_series.Tag as string : null,
-                    Label=string.IsNullOrEmpty(source_series.LegendText)?source_series.Name:source_series.LegendText,Type=(PlotSeriesStyle)Enum.Parse(typeof(PlotSeriesStyle), source_series.ChartType.ToString()),
-                    ColorArgb=source_series.Color.IsEmpty?Color.SteelBlue.ToArgb():source_series.Color.ToArgb(),Width=Math.Max(1,source_series.BorderWidth),Dash=source_series.BorderDashStyle,
-                    ShowValues=source_series.IsValueShownAsLabel,Trendline=reference==null ? PlotTrendline.None : reference.Trendline,MovingAveragePeriod=reference==null ? 5 : reference.MovingAveragePeriod,
-                    MarkerSize=source_series.MarkerSize,Marker=source_series.MarkerStyle,Visible=source_series.Enabled,
-                    Unit=(source_series.Tag as FENTEVIK.Exchange.ResultVariable)?.Unit ?? (source_series.YAxisType==AxisType.Secondary ? area.AxisY2.Title : area.AxisY.Title),
-                    RightAxis=source_series.YAxisType==AxisType.Secondary,
-                    X=source_series.Points.Select(b => b.XValue).ToArray(),Y=source_series.Points.Select(b => b.YValues[0]).ToArray(),Empty=source_series.Points.Select(b => b.IsEmpty).ToArray()});
-            }
-            PlotChart.Validate(new List<SavedPlot> { plot });
-            return plot;
-        }
-        /// <summary>
-        /// The XML round trip copies only public read/write properties, including the series list,
-        /// so the copy shares no list with this instance. DisplayMode is excluded because it is
-        /// derived from IndependentScales and Stacked.
-        /// </summary>
-        public SavedPlot Clone()
-        {
-            using(var stream=new MemoryStream()) {
-                var serializer=new XmlSerializer(typeof(SavedPlot));
-                serializer.Serialize(stream, this);
-                stream.Position=0;
-                return (SavedPlot)serializer.Deserialize(stream);
-            }
-        }
-    }
+		public PlotAxisFormat XFormat { get => xFormat; set => xFormat = value; }
+		public PlotAxisFormat YFormat { get => yFormat; set => yFormat = value; }
+		public PlotAxisFormat Y2Format { get => y2Format; set => y2Format = value; }
+		public int? ChartFill { get => chartFill; set => chartFill = value; }
+		public int? PlotFill { get => plotFill; set => plotFill = value; }
+		public int? TitleColor { get => titleColor; set => titleColor = value; }
+		public int? LegendFill { get => legendFill; set => legendFill = value; }
+		public bool LegendInside { get => legendInside; set => legendInside = value; }
+		public bool IsTimeSeries { get => isTimeSeries; set => isTimeSeries = value; }
+		public bool IndependentScales { get => independentScales; set => independentScales = value; }
+		public int TimeUnitIndex { get => timeUnitIndex; set => timeUnitIndex = value; }
+		[Category("Chart"), DisplayName("Font size")] public float FontSize { get => fontSize; set => fontSize = value; }
+		[Category("Legend"), DisplayName("Show legend")] public bool ShowLegend { get => showLegend; set => showLegend = value; }
+		[Category("Legend"), DisplayName("Position")] public Docking LegendPosition { get => legendPosition; set => legendPosition = value; }
+		[Category("Axes"), DisplayName("Logarithmic X")] public bool LogX { get => logX; set => logX = value; }
+		[Category("Axes"), DisplayName("Automatic X range")] public bool AutoX { get => autoX; set => autoX = value; }
+		[Category("Axes"), DisplayName("X minimum")] public double XMinimum { get => xMinimum; set => xMinimum = value; }
+		[Category("Axes"), DisplayName("X maximum")] public double XMaximum { get => xMaximum; set => xMaximum = value; }
+		[Category("Axes"), DisplayName("Automatic Y range")] public bool AutoY { get => autoY; set => autoY = value; }
+		[Category("Axes"), DisplayName("Y minimum")] public double YMinimum { get => yMinimum; set => yMinimum = value; }
+		[Category("Axes"), DisplayName("Y maximum")] public double YMaximum { get => yMaximum; set => yMaximum = value; }
+		public bool AutoY2 { get => autoY2; set => autoY2 = value; }
+		public double Y2Minimum { get => y2Minimum; set => y2Minimum = value; }
+		public double Y2Maximum { get => y2Maximum; set => y2Maximum = value; }
+
+		/// <summary>Free-form notes saved with the selected result view, editable in the
+		/// property grid.</summary>
+		[Category("Library"), DisplayName("Notes"),
+			Description("Annotations saved with this selected result view.")]
+		public string Notes { get => notes; set => notes = value; }
+
+		// The result the view was captured from and the captured time span.
+		[Browsable(false)] public string Source { get => source; set => source = value; }
+		[Browsable(false)] public double FromSeconds { get => fromSeconds; set => fromSeconds = value; }
+		[Browsable(false)] public double ToSeconds { get => toSeconds; set => toSeconds = value; }
+
+		[Browsable(false)] public List<SavedPlotSeries> Series { get => series; set => series = value; }
+
+		/// <summary>Capture a chart's complete display format and the plotted data. A chart that
+		/// already carries a saved format is copied; any other chart falls back to a format
+		/// seeded from the chart itself.</summary>
+		public static SavedPlot Capture(Chart chart, string source, double from, double to)
+		{
+			var format = (chart as CustomChart)?.savedPlot as SavedPlot;
+			if (format != null)
+			{
+				// A chart that carries a saved format is cloned rather than shared, so editing the
+				// library entry never changes the format held by the chart; only the source and
+				// time span are replaced.
+				var copy = format.Clone();
+				copy.Source = source;
+				copy.FromSeconds = from;
+				copy.ToSeconds = to;
+				return copy;
+			}
+			// A chart with no saved format and no series has nothing to record, so capture stops
+			// here rather than store an empty view.
+			if (chart.Series.Count == 0)
+				throw new InvalidOperationException(StringTable.PlotEmpty());
+			var area = chart.ChartAreas[0];
+			// The time unit: declared by the chart when it knows it, otherwise derived from
+			// the axis title.
+			int? timeUnit = (chart as CustomChart)?.timeUnitIndex;
+			var copyPlot = new SavedPlot
+			{
+				Name = chart.Titles.Count == 0 ? source : chart.Titles[0].Text,
+				Title = chart.Titles.Count == 0 ? source : chart.Titles[0].Text,
+				ShowTitle = chart.Titles.Count == 0 || chart.Titles[0].Visible,
+				XTitle = area.AxisX.Title,
+				YTitle = area.AxisY.Title,
+				Y2Title = area.AxisY2.Title,
+				IsTimeSeries = timeUnit != null || area.AxisX.Title.StartsWith(StringTable.StringAt383(), StringComparison.Ordinal),
+				TimeUnitIndex = timeUnit ?? Math.Max(0, Array.FindIndex(TimeUnit.All,
+					u => area.AxisX.Title == StringTable.StringAt383() + u.Symbol + StringTable.StringAt384())),
+				AutoY2 = double.IsNaN(area.AxisY2.Minimum) || double.IsNaN(area.AxisY2.Maximum),
+				Y2Minimum = double.IsNaN(area.AxisY2.Minimum) ? 0 : area.AxisY2.Minimum,
+				Y2Maximum = double.IsNaN(area.AxisY2.Maximum) ? 1 : area.AxisY2.Maximum,
+				LogX = (chart as CustomChart)?.IsLogScaled(area) ?? area.AxisX.IsLogarithmic,
+				FontSize = area.AxisX.TitleFont.Size,
+				ShowLegend = chart.Legends.Count > 0 && chart.Legends[0].Enabled,
+				LegendPosition = chart.Legends.Count > 0 ? chart.Legends[0].Docking : Docking.Bottom,
+				Source = source,
+				FromSeconds = from,
+				ToSeconds = to,
+				AutoX = double.IsNaN(area.AxisX.Minimum) || double.IsNaN(area.AxisX.Maximum),
+				AutoY = double.IsNaN(area.AxisY.Minimum) || double.IsNaN(area.AxisY.Maximum),
+				XMinimum = double.IsNaN(area.AxisX.Minimum) ? 0 : area.AxisX.Minimum,
+				XMaximum = double.IsNaN(area.AxisX.Maximum) ? 1 : area.AxisX.Maximum,
+				YMinimum = double.IsNaN(area.AxisY.Minimum) ? 0 : area.AxisY.Minimum,
+				YMaximum = double.IsNaN(area.AxisY.Maximum) ? 1 : area.AxisY.Maximum,
+			};
+			// Auto-log may reject invalid finite bounds while the live chart remains
+			// linear. Preserve positive finite values if enough data were available.
+			if (copyPlot.LogX && !area.AxisX.IsLogarithmic && area.AxisX.Minimum <= 0)
+				copyPlot.AutoX = true;
+			copyPlot.XFormat = PlotAxisFormat.FromAxis(area.AxisX);
+			copyPlot.YFormat = PlotAxisFormat.FromAxis(area.AxisY);
+			copyPlot.Y2Format = PlotAxisFormat.FromAxis(area.AxisY2);
+			// Colours are kept as ARGB integers so they survive XML serialization and cloning.
+			copyPlot.ChartFill = chart.BackColor.ToArgb();
+			copyPlot.PlotFill = area.BackColor.ToArgb();
+			if (chart.Titles.Count > 0) copyPlot.TitleColor = chart.Titles[0].ForeColor.ToArgb();
+			if (chart.Legends.Count > 0)
+			{
+				copyPlot.LegendFill = chart.Legends[0].BackColor.ToArgb();
+				copyPlot.LegendInside = chart.Legends[0].IsDockedInsideChartArea;
+			}
+			foreach (var s in chart.Series)
+			{
+				// Trendline series are not saved as data; they are folded into the series they are
+				// tagged with through its Trendline and MovingAveragePeriod.
+				if (s is TrendlineSeries) continue;
+				// The match is by reference on Tag, so a trendline belongs to exactly the series
+				// object it was created for.
+				var peak = chart.Series.OfType<TrendlineSeries>().FirstOrDefault(p => p.Tag == (object)s);
+				copyPlot.Series.Add(new SavedPlotSeries
+				{
+					VariableId = copyPlot.IsTimeSeries
+						? ((s.Tag as FENTEVIK.Exchange.ResultVariable)?.Id ?? s.Tag as string) : null,
+					Label = string.IsNullOrEmpty(s.LegendText) ? s.Name : s.LegendText,
+					Type = (PlotSeriesStyle)Enum.Parse(typeof(PlotSeriesStyle), s.ChartType.ToString()),
+					ColorArgb = (s.Color.IsEmpty ? System.Drawing.Color.SteelBlue : s.Color).ToArgb(),
+					Width = Math.Max(1, s.BorderWidth),
+					Dash = s.BorderDashStyle,
+					ShowValues = s.IsValueShownAsLabel,
+					Trendline = peak == null ? PlotTrendline.None : peak.Trendline,
+					MovingAveragePeriod = peak == null ? 5 : peak.Period,
+					MarkerSize = s.MarkerSize,
+					Marker = s.MarkerStyle,
+					Visible = s.Enabled,
+					Unit = (s.Tag as FENTEVIK.Exchange.ResultVariable)?.Unit
+						?? (s.YAxisType == AxisType.Secondary ? area.AxisY2.Title : area.AxisY.Title),
+					RightAxis = s.YAxisType == AxisType.Secondary,
+					X = s.Points.Select(p => p.XValue).ToArray(),
+					Y = s.Points.Select(p => p.YValues[0]).ToArray(),
+					Empty = s.Points.Select(p => p.IsEmpty).ToArray(),
+				});
+			}
+			// A recorded plot must reconstruct, so a malformed one is caught now, when the
+			// message names the capture rather than a later load of the file.
+			PlotRenderer.Validate(new List<SavedPlot> { copyPlot });
+			return copyPlot;
+		}
+
+		/// <summary>A deep, independent copy of this plot, for placing it somewhere else without
+		/// two charts sharing one mutable format.</summary>
+		/// <returns>The copy.</returns>
+		public SavedPlot Clone()
+		{
+			using (var copiedData = new System.IO.MemoryStream())
+			{
+				// The copy is made by an XML round trip, so only public read/write members reach
+				// it; anything the serializer cannot write is lost or makes the clone fail.
+				var copySerializer = new System.Xml.Serialization.XmlSerializer(typeof(SavedPlot));
+				copySerializer.Serialize(copiedData, this);
+				// Rewind before reading back, since Serialize leaves the stream positioned at its
+				// end and Deserialize would find no data.
+				copiedData.Position = 0;
+				return (SavedPlot)copySerializer.Deserialize(copiedData);
+			}
+		}
+	}
 }
