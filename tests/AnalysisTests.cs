@@ -50,8 +50,8 @@ namespace Tests
             var form = new MainForm(path);
             form.ReportError = error => throw error;
             form.Show();
-            // The reader is installed while the load is still attached; it ends when isAttached clears.
-            for (int i = 0; i < 750 && (F(form, "archiveReader") == null || (bool)F(form, "isAttached")); i++) Pump(1);
+            // The reader is installed while the load is still attached; it ends when isLoadingArchive clears.
+            for (int i = 0; i < 750 && (F(form, "archiveReader") == null || (bool)F(form, "isLoadingArchive")); i++) Pump(1);
             Call(form, "SelectUnit", Unit);
             Pump();
             return form;
@@ -102,11 +102,11 @@ namespace Tests
                 menu[2].PerformClick(); Pump();
                 Assert.Empty(plotted);
                 // Collapse and expand the panels.
-                var collapse = (ToolStripButton)F(form, "playButton");
+                var collapse = (ToolStripButton)F(form, "collapsePanelsButton");
                 collapse.PerformClick();
-                Assert.True(((SplitContainer)F(F(form, "bottomGroup"), "Split")).Panel1Collapsed);
+                Assert.True(((SplitContainer)F(F(form, "outputPane"), "Split")).Panel1Collapsed);
                 collapse.PerformClick();
-                Assert.False(((SplitContainer)F(F(form, "leftPane"), "Split")).Panel1Collapsed);
+                Assert.False(((SplitContainer)F(F(form, "inputPane"), "Split")).Panel1Collapsed);
             });
         }
 
@@ -125,7 +125,7 @@ namespace Tests
                 Assert.True(offered);
                 // Experimental data shows the input pane, whose rows use the same digits.
                 Assert.Equal(2, tabs.TabPages.Count);
-                tabs.SelectedTab = (TabPage)F(F(form, "leftPane"), "Page"); Pump();
+                tabs.SelectedTab = (TabPage)F(F(form, "inputPane"), "Page"); Pump();
                 Assert.Equal("0", Cell(ActiveGrid(form), "Beta", 2));
             });
         }
@@ -153,7 +153,7 @@ namespace Tests
         {
             Run(form =>
             {
-                var inspector = (TabPage)F(form, "mainTab");
+                var inspector = (TabPage)F(form, "tagsTab");
                 ((TabControl)inspector.Parent).SelectedTab = inspector; Pump();
                 var tags = (DataGridView)F(form, "gridView");
                 Assert.Equal(2, tags.RowCount);
@@ -166,7 +166,7 @@ namespace Tests
                 search.Text = "nothing"; Pump();
                 Assert.Equal(0, tags.RowCount);
                 search.Text = ""; Pump();
-                var times = (DataGridView)F(form, "rightPalette");
+                var times = (DataGridView)F(form, "tagValuesGrid");
                 Assert.Equal(ResultFixture.Samples, times.RowCount);
                 tags.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == StringTable.StringAt600()).PerformClick();
                 Assert.Equal(ResultFixture.Value(ResultFixture.Manifest().Variables.Count + 3 - 2, 0).ToString(CultureInfo.InvariantCulture), Clipboard.GetText());
@@ -202,7 +202,7 @@ namespace Tests
                 Assert.All(items.Where(i => i.Text == StringTable.Calculate() || i.Text == StringTable.Reset()), i => Assert.NotNull(i.Image));
                 Assert.Equal(2, items.Count(i => i.Text == StringTable.Calculate() || i.Text == StringTable.Reset()));
                 Assert.Single(items, i => i.Text == StringTable.Mode());
-                var release = (ToolStripButton)F(form, "copyButton2");
+                var release = (ToolStripButton)F(form, "publishButton");
                 Assert.Equal(StringTable.PublicResult(), release.Text);
                 Assert.True(release.Enabled);
             });

@@ -39,7 +39,7 @@ namespace Tests
         {
             MainForm form = new MainForm(path) { ReportError = ex => throw ex };
             form.Show();
-            Pump(() => Get(form, "archiveReader") != null && !(bool)Get(form, "isClosing"));
+            Pump(() => Get(form, "archiveReader") != null && !(bool)Get(form, "isOpeningWorkspace"));
             return form;
         }
 
@@ -59,7 +59,7 @@ namespace Tests
                     unit.Rectangle = new RectangleF(333, 222, unit.Width, unit.Height);
                     // Ctrl+S
                     Call(form, "SaveLayout", false);
-                    Pump(() => Get(form, "pendingConfirm") == null);
+                    Pump(() => Get(form, "pendingSave") == null);
                     Assert.False((bool)Call(form, "HasUnsavedChanges"));
                 }
                 Assert.Equal(333, PlayerLayoutStore.Read(path).Equipment.Single(e => e.Id == ResultFixture.UnitIds[1]).X);
@@ -163,10 +163,10 @@ namespace Tests
                 {
                     var axis = ((System.Windows.Forms.DataVisualization.Charting.Chart)Get(form, "overviewChart")).ChartAreas[0].AxisX;
                     Pump(() => axis.Title.Contains("kVA"));
-                    ((ToolStripComboBox)Get(form, "zoomBox")).SelectedIndex = 1;
+                    ((ToolStripComboBox)Get(form, "sizeUnitBox")).SelectedIndex = 1;
                     Pump(() => axis.Title.Contains("MVA"));
-                    Assert.True((bool)Get(form, "isDirty"));
-                    ((ToolStripButton)Get(form, "pauseButton")).PerformClick();
+                    Assert.True((bool)Get(form, "sizesInMva"));
+                    ((ToolStripButton)Get(form, "componentCurvesButton")).PerformClick();
                     Assert.True((bool)Get(form, "aggregateMode"));
                 }
             });

@@ -88,7 +88,7 @@ namespace Tests
                     Get<Button>(form, "nextButton").PerformClick();
                     Assert.True(PumpUntil(() => Get<ResultSample>(form, "currentSample").TimeSeconds == 10));
                     Assert.Equal(ResultFixture.Value(0, 1).ToString("G6", System.Globalization.CultureInfo.InvariantCulture), GridValue(form));
-                    Get<Button>(form, "closeButton").PerformClick();
+                    Get<Button>(form, "stepBackButton").PerformClick();
                     Assert.True(PumpUntil(() => Get<ResultSample>(form, "currentSample").TimeSeconds == 0));
                 }
             });
@@ -125,7 +125,7 @@ namespace Tests
                 using (MainForm form = new MainForm(null) { ReportError = ex => throw new Exception("unexpected", ex) })
                 {
                     form.Show();
-                    Button recent = Get<Panel>(form, "bottomPanel").Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).SelectMany(c => c.Controls.Cast<Control>()).OfType<Button>().First(b => b.AccessibleName == StringTable.OpenResultsPage() + path);
+                    Button recent = Get<Panel>(form, "welcomePanel").Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).SelectMany(c => c.Controls.Cast<Control>()).OfType<Button>().First(b => b.AccessibleName == StringTable.OpenResultsPage() + path);
                     recent.PerformClick();
                     Assert.True(PumpUntil(() => Get<ResultArchive>(form, "archiveSession")?.Path == path));
                 }
@@ -140,18 +140,18 @@ namespace Tests
                 using (MainForm form = Open(Archive()))
                 {
                     TimelineControl timeline = Get<TimelineControl>(form, "timeRange");
-                    Get<ComboBox>(form, "chartTypeBox").SelectedIndex = 4;
-                    Get<Button>(form, "openButton").PerformClick();
+                    Get<ComboBox>(form, "speedBox").SelectedIndex = 4;
+                    Get<Button>(form, "playPauseButton").PerformClick();
                     // The timer parses the speed item; without looping playback stops at the last sample.
                     Assert.True(PumpUntil(() => !Get<bool>(form, "isPlaying")));
                     Assert.Equal(timeline.Maximum, timeline.Value);
                     Assert.Equal(ResultFixture.Value(0, ResultFixture.Samples - 1).ToString("G6", System.Globalization.CultureInfo.InvariantCulture), GridValue(form));
                     // Looping goes back to the start and keeps playing.
-                    Get<CheckBox>(form, "gridCheck").Checked = true;
-                    Get<Button>(form, "openButton").PerformClick();
+                    Get<CheckBox>(form, "loopCheck").Checked = true;
+                    Get<Button>(form, "playPauseButton").PerformClick();
                     PumpUntil(() => false, 1000);
                     Assert.True(Get<bool>(form, "isPlaying"));
-                    Get<Button>(form, "openButton").PerformClick();
+                    Get<Button>(form, "playPauseButton").PerformClick();
                     Assert.False(Get<bool>(form, "isPlaying"));
                 }
             });
@@ -165,7 +165,7 @@ namespace Tests
                 using (MainForm form = Open(Archive()))
                 {
                     FlowsheetView diagram = Get<FlowsheetView>(form, "Diagram");
-                    ComboBox units = Get<ComboBox>(form, "modeBox");
+                    ComboBox units = Get<ComboBox>(form, "selectionBox");
                     // Picking the stream in the box selects it in the diagram and fills the grid with its values.
                     units.SelectedIndex = 3;
                     Assert.Equal(ResultFixture.StreamIds[0], diagram.SelectedId);

@@ -12,7 +12,7 @@ namespace App.Results
 
         /// <summary>
         /// Puts the shared command items on the tool strip before MainForm.InitializeConnection
-        /// looks for them: it turns ReleaseMode into the public-result button (copyButton2, so it
+        /// looks for them: it turns ReleaseMode into the public-result button (publishButton, so it
         /// must be a ToolStripButton) and renames Dark; InitializeLayout then removes InvertColors
         /// and gives Calculate and Reset their icons.
         /// </summary>

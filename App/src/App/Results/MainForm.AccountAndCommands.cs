@@ -20,7 +20,7 @@ namespace App.Results
         {
             using (Form dialog = new Form { Text = StringTable.AutomaticCalculationSettings(), ClientSize = new Size(500, 265), Font = Font, StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false })
             using (ComboBox file = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Bounds = new Rectangle(245, 35, 220, 28) })
-            using (CheckBox enabled = new CheckBox { Text = StringTable.StartCalculationOnOpen(), Checked = autoSyncButton.Checked, Enabled = autoSyncButton.Enabled, Bounds = new Rectangle(25, 90, 450, 30) })
+            using (CheckBox enabled = new CheckBox { Text = StringTable.StartCalculationOnOpen(), Checked = inputPaneButton.Checked, Enabled = inputPaneButton.Enabled, Bounds = new Rectangle(25, 90, 450, 30) })
             using (Label notice = new Label { Text = StringTable.AutomaticCalculationNote(), Bounds = new Rectangle(25, 132, 440, 58), ForeColor = Color.DimGray })
             using (Button ok = new Button { Text = StringTable.Ok(), DialogResult = DialogResult.OK, Bounds = new Rectangle(290, 215, 85, 30) })
             using (Button cancel = new Button { Text = StringTable.Cancel(), DialogResult = DialogResult.Cancel, Bounds = new Rectangle(385, 215, 85, 30) })
@@ -38,7 +38,7 @@ namespace App.Results
                     // The chosen places go through ApplyDecimalPlaces, which normalises the value
                     // and refreshes both panes.
                     ApplyDecimalPlaces((int)file.SelectedItem);
-                    autoSyncButton.Checked = enabled.Checked;
+                    inputPaneButton.Checked = enabled.Checked;
                 }
             }
         }
@@ -47,7 +47,7 @@ namespace App.Results
             // The tab may not exist yet when this is called early, for example from the Shown
             // handler.
             if (chartTab != null)
-                chartTab.Text = StringTable.Results() + (activeGroup == leftPane ? StringTable.Input() : StringTable.Output()) + StringTable.ResultsSuffix();
+                chartTab.Text = StringTable.Results() + (activeGroup == inputPane ? StringTable.Input() : StringTable.Output()) + StringTable.ResultsSuffix();
         }
         private void InitializeLayout()
         {
@@ -56,8 +56,8 @@ namespace App.Results
             foreach (ToolStripItem item in toolStrip.Items.Cast<ToolStripItem>().ToArray()) if (item.Text == StringTable.InvertColors()) { toolStrip.Items.Remove(item); item.Dispose(); }
             // The button is detached from whatever strip owns it but kept alive. It still backs
             // the checkbox in the decimals dialog, so it is disposed with the form instead.
-            autoSyncButton.Owner?.Items.Remove(autoSyncButton);
-            disposables.Add(autoSyncButton);
+            inputPaneButton.Owner?.Items.Remove(inputPaneButton);
+            disposables.Add(inputPaneButton);
             foreach (ToolStripItem item in toolStrip.Items)
             {
                 if (item.Text == StringTable.Calculate()) { item.Image = LoadIcon(StringTable.PlayArrowGlyph()); item.DisplayStyle = ToolStripItemDisplayStyle.ImageAndText; }
@@ -97,12 +97,12 @@ namespace App.Results
             foreach (ToolStripItem item in toolStrip.Items)
                 if (string.IsNullOrEmpty(item.ToolTipText)) item.ToolTipText = item.Text;
             ToolTip tips = new ToolTip();
-            tips.SetToolTip(modeBox, StringTable.ComponentLevelHint());
+            tips.SetToolTip(selectionBox, StringTable.ComponentLevelHint());
             disposables.Add(tips);
             mainSplit.BackColor = ControlTheme.BorderColor;
             mainSplit.SplitterWidth = 6;
             statusLabel2.ForeColor = ControlTheme.MutedColor;
-            bottomPanel = new Panel { Name = StringTable.WelcomeScreen(), Dock = DockStyle.Fill, AutoScroll = true, BackColor = Color.FromArgb(248, 250, 253) };
+            welcomePanel = new Panel { Name = StringTable.WelcomeScreen(), Dock = DockStyle.Fill, AutoScroll = true, BackColor = Color.FromArgb(248, 250, 253) };
             FlowLayoutPanel welcome = new FlowLayoutPanel { Width = 430, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Color.Transparent };
             Label title = new Label { Text = StringTable.WelcomeTitle(), Width = 420, Height = 42, Font = new Font(StringTable.StringAt121(), 18), ForeColor = ControlTheme.TextColor };
             welcome.Controls.Add(title);
@@ -118,25 +118,25 @@ namespace App.Results
             welcome.Controls.Add(actions);
             FlowLayoutPanel history = BuildRecentPanel(tips);
             welcome.Controls.Add(history);
-            bottomPanel.Controls.Add(welcome);
+            welcomePanel.Controls.Add(welcome);
             // The welcome block is centred but never placed nearer than 30 px to the edge. For a
             // client width of 1000 and a block width of 430, Left is (1000 - 430) / 2 = 285. A
             // narrow panel falls back to 30 and scrolls instead.
-            bottomPanel.Resize += delegate { welcome.Left = Math.Max(30, (bottomPanel.ClientSize.Width - welcome.Width) / 2); welcome.Top = Math.Max(30, (bottomPanel.ClientSize.Height - welcome.PreferredSize.Height) / 2); };
+            welcomePanel.Resize += delegate { welcome.Left = Math.Max(30, (welcomePanel.ClientSize.Width - welcome.Width) / 2); welcome.Top = Math.Max(30, (welcomePanel.ClientSize.Height - welcome.PreferredSize.Height) / 2); };
             ControlTheme.StyleControls(actions);
             open.BackColor = ControlTheme.AccentColor;
             open.ForeColor = Color.White;
-            Diagram.Controls.Add(bottomPanel);
+            Diagram.Controls.Add(welcomePanel);
             // The welcome screen is brought in front of the diagram content so it covers the
             // diagram until results are opened.
-            bottomPanel.BringToFront();
+            welcomePanel.BringToFront();
             ControlLocalizer.LocalizeControl(this);
         }
         private FlowLayoutPanel BuildRecentPanel(ToolTip tips)
         {
             FlowLayoutPanel panel = new FlowLayoutPanel { Name = StringTable.RecentResults(), Width = 420, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown, WrapContents = false, Margin = new Padding(3, 12, 3, 3) };
             panel.Controls.Add(new Label { Text = StringTable.RecentResultsTitle(), AutoSize = true, ForeColor = ControlTheme.TextColor, Margin = new Padding(0, 0, 0, 8) });
-            string[] recent = legendView.ReadEntries();
+            string[] recent = recentFiles.ReadEntries();
             // An empty history shows a single placeholder label and still returns a styled panel.
             if (recent.Length == 0) { panel.Controls.Add(new Label { Text = StringTable.NoRecentResults(), AutoSize = true, ForeColor = ControlTheme.MutedColor, Margin = Padding.Empty }); ControlTheme.StyleControls(panel);return panel; }
             foreach (string path in recent)
@@ -157,7 +157,7 @@ namespace App.Results
             // Only 4, 10 and 15 pass through unchanged; anything else, including 0 or 8, becomes
             // 6. This keeps the value within the choices the decimals dialog offers.
             decimalPlaces = places == 4 || places == 10 || places == 15 ? places : 6;
-            foreach (AnalysisPane grid in new[] { leftPane, bottomGroup })
+            foreach (AnalysisPane grid in new[] { inputPane, outputPane })
             {
                 foreach (GridRow row in grid.Rows)
                 {
@@ -180,10 +180,10 @@ namespace App.Results
             // Actions that need a loaded archive stay disabled while a job is busy, a refresh is
             // pending or a merge is attached. Each button is null-checked because some are created
             // only in InitializeConnection.
-            bool available = canRefresh && archiveSession != null && !isBusy && !isRefreshPending && !isAttached;
-            if (copyButton2 != null) copyButton2.Enabled = available;
-            if (newButton != null) newButton.Enabled = available;
-            if (signOutItem != null) signOutItem.Enabled = available;
+            bool available = controlsEnabled && archiveSession != null && !isBusy && !isOnlineBusy && !isLoadingArchive;
+            if (publishButton != null) publishButton.Enabled = available;
+            if (accountButton != null) accountButton.Enabled = available;
+            if (manageDevicesItem != null) manageDevicesItem.Enabled = available;
         }
         private void InitializeConnection()
         {
@@ -196,9 +196,9 @@ namespace App.Results
             serverClient = new ExchangeClient(server);
             accountMenu = new ToolStripDropDownButton(StringTable.StringAt103());
             accountMenu.DropDownItems.Add(StringTable.SignInOrRegister(), null, delegate { EnsureSignedIn(); });
-            signOutItem = accountMenu.DropDownItems.Add(StringTable.ManageDeviceAccess(), null, delegate { using (LoginForm dialog = new LoginForm(controller, null)) dialog.ShowDialog(this); });
+            manageDevicesItem = accountMenu.DropDownItems.Add(StringTable.ManageDeviceAccess(), null, delegate { using (LoginForm dialog = new LoginForm(controller, null)) dialog.ShowDialog(this); });
             // Device management stays hidden until the drop-down confirms a signed-in session.
-            signOutItem.Available = false;
+            manageDevicesItem.Available = false;
             accountMenu.DropDown.ShowItemToolTips = true;
             accountMenu.DropDownItems.Add(new ToolStripSeparator());
             ToolStripMenuItem signIn = new ToolStripMenuItem(StringTable.SignIn());
@@ -209,7 +209,7 @@ namespace App.Results
             // Text and visibility are recomputed on every opening, so they follow sign-ins made
             // elsewhere without extra events.
             accountMenu.DropDownOpening += handlers.UpdateSignInText;
-            accountMenu.DropDownOpening += delegate { signOutItem.Available = controller.SignedIn; };
+            accountMenu.DropDownOpening += delegate { manageDevicesItem.Available = controller.SignedIn; };
             connectionLabel = new ToolStripLabel { Alignment = ToolStripItemAlignment.Right, Overflow = ToolStripItemOverflow.Never, AccessibleName = StringTable.SessionStatus() };
             toolStrip.Items.Add(connectionLabel);
             controller.StateChanged += UpdateConnectionStatus;
@@ -222,9 +222,9 @@ namespace App.Results
             // The status, title and button states are then recomputed from the validated session.
             Shown += async delegate { await controller.CheckConnection(); UpdateConnectionStatus(); UpdateSectionTitle(); UpdateButtonStates(); };
             UpdateConnectionStatus();
-            newButton = new ToolStripButton(StringTable.AccountMenu(), (Image)LoadIcon(StringTable.UserGlyph()), delegate { accountMenu.ShowDropDown(); }) { DisplayStyle = ToolStripItemDisplayStyle.ImageAndText, ToolTipText = StringTable.AccountStatusAndSwitching() };
+            accountButton = new ToolStripButton(StringTable.AccountMenu(), (Image)LoadIcon(StringTable.UserGlyph()), delegate { accountMenu.ShowDropDown(); }) { DisplayStyle = ToolStripItemDisplayStyle.ImageAndText, ToolTipText = StringTable.AccountStatusAndSwitching() };
             // Insert at 2 and 3 needs at least two items already on the toolbar, or it throws.
-            toolStrip.Items.Insert(2, newButton);
+            toolStrip.Items.Insert(2, accountButton);
             toolStrip.Items.Insert(3, accountMenu);
             foreach (ToolStripItem item in toolStrip.Items)
             {
@@ -233,9 +233,9 @@ namespace App.Results
                     item.Text = StringTable.PublicResult();
                     // The item with the release-mode text must be a ToolStripButton, or this cast
                     // throws.
-                    copyButton2 = (ToolStripButton)item;
+                    publishButton = (ToolStripButton)item;
                     // It shares the open result as a recording (UploadRecordingAsync).
-                    copyButton2.Click += handlers.OnReloadAsync;
+                    publishButton.Click += handlers.OnReloadAsync;
                     item.ToolTipText = StringTable.ReleaseModeHint();
                 }
             }
@@ -263,7 +263,7 @@ namespace App.Results
         {
             // Saving is refused while a merge is attached, and when the active plot editor fails
             // validation.
-            if (isAttached) throw new InvalidOperationException(StringTable.MergingResultsRunning());
+            if (isLoadingArchive) throw new InvalidOperationException(StringTable.MergingResultsRunning());
             if (activeDocument != null && !activeDocument.ValidateForSave()) throw new InvalidOperationException(StringTable.ResetResultBeforeReleasing());
             FENTEVIK.Player.PlayerLayout metadata = BuildLayout();
             LayoutFile.Validate(metadata, archiveReader.Manifest);
@@ -305,7 +305,7 @@ namespace App.Results
         {
             // The busy state feeds UpdateButtonStates. The field is set even after disposal, but
             // controls are touched only while the form is alive.
-            isRefreshPending = busy;
+            isOnlineBusy = busy;
             if (!IsDisposed) { accountMenu.Enabled = !busy; UpdateButtonStates(); }
         }
         private string CreateRunDirectory()
@@ -317,7 +317,7 @@ namespace App.Results
         }
         private void HandleError(Exception error)
         {
-            if (isClosing2 || IsDisposed) return;
+            if (isShuttingDown || IsDisposed) return;
             ApiException apiError = error as ApiException;
             // A 401 drops the stored session so the next call asks for sign-in. The error is still
             // shown afterwards.
@@ -336,7 +336,7 @@ namespace App.Results
         }
         private Tuple<double, double, int> GetTimeRangeState()
         {
-            return Tuple.Create(timeRange.RangeStart, timeRange.RangeEnd, columnBox.SelectedIndex);
+            return Tuple.Create(timeRange.RangeStart, timeRange.RangeEnd, timeUnitBox.SelectedIndex);
         }
         private void OnFormClosed(object sender, FormClosedEventArgs e)
         {
@@ -362,13 +362,13 @@ namespace App.Results
         {
             // The menu item's Tag holds the series colour as an ARGB int. Equals compares the
             // boxed values, so both label and colour must match.
-            return menuButton.DropDownItems[index].Text == series.LegendText && Equals(menuButton.DropDownItems[index].Tag, series.Color.ToArgb());
+            return overviewSeriesButton.DropDownItems[index].Text == series.LegendText && Equals(overviewSeriesButton.DropDownItems[index].Tag, series.Color.ToArgb());
         }
         private bool MatchesSelectedConnection(ResultConnection connection)
         {
             // Keys are pane kind + connection marker + connection id. A match needs at least one
             // entry that is not exact.
-            return markersByGroup.ContainsKey(activeGroup.Kind + StringTable.StringAt514() + connection.Id) && markersByGroup[activeGroup.Kind + StringTable.StringAt514() + connection.Id].Any(entry => !entry.Exact);
+            return sizesByGroup.ContainsKey(activeGroup.Kind + StringTable.StringAt514() + connection.Id) && sizesByGroup[activeGroup.Kind + StringTable.StringAt514() + connection.Id].Any(entry => !entry.Exact);
         }
         private bool MatchesSectionKind(ResultEntry entry)
         {
@@ -388,7 +388,7 @@ namespace App.Results
         }
         private void OnDetailsToggled(object sender, EventArgs e)
         {
-            mainSplit.Panel2Collapsed = !autoFitItem.Checked;
+            mainSplit.Panel2Collapsed = !showAnalysisItem.Checked;
         }
         private void OnSaveRequested(object sender, EventArgs e)
         {
@@ -411,11 +411,11 @@ namespace App.Results
         {
             // Changes are ignored while isRefreshing is set, so programmatic updates of the
             // controls are not written back to the diagram.
-            if (!isRefreshing) Diagram.ShowGrid = exportMenuItem.Checked;
+            if (!isRefreshing) Diagram.ShowGrid = showGridItem.Checked;
         }
         private void OnSnapChanged(object sender, EventArgs e)
         {
-            if (!isRefreshing) Diagram.Snap = minorGridToggle.Checked;
+            if (!isRefreshing) Diagram.Snap = snapItem.Checked;
         }
         private void OnGridSizeChanged(object sender, EventArgs e)
         {
@@ -455,7 +455,7 @@ namespace App.Results
             // The pending flag is cleared before the disposal check, so a later request can
             // schedule a new refresh.
             refreshPending = false;
-            if (isClosing2 || IsDisposed) return;
+            if (isShuttingDown || IsDisposed) return;
             try { RefreshAll(); } catch (Exception exception) { ShowError(exception); }
         }
         private void CloseForm()
@@ -616,7 +616,7 @@ namespace App.Results
             {
                 get
                 {
-                    return form.IsDisposed || Thread.CurrentThread.ManagedThreadId == form.maxRows;
+                    return form.IsDisposed || Thread.CurrentThread.ManagedThreadId == form.uiThreadId;
                 }
             }
             public FormAwaiter(MainForm form)

@@ -19,8 +19,8 @@ namespace App.Results
             // Stops both the refresh timer and the playback clock, so neither keeps advancing once
             // playback is marked as not playing. The open button text and play image are reset to
             // match.
-            playbackIndex++; isPlaying = false; refreshTimer.Stop();
-            playClock.Stop(); openButton.Text = StringTable.StringAt397(); UpdatePlayImage();
+            playbackIndex++; isPlaying = false; playbackTimer.Stop();
+            playClock.Stop(); playPauseButton.Text = StringTable.StringAt397(); UpdatePlayImage();
         }
         /// <summary>ノード名・コンポーネント名を照合用に正規化する。</summary>
         private static string CanonicalName(string ay) { return KindNames.Canonical(ay); }
@@ -70,11 +70,11 @@ namespace App.Results
 
         private void SetControlsEnabled(bool ay)
         {
-            canRefresh = ay; UpdateButtonStates(); UpdateScriptsState(ay);
+            controlsEnabled = ay; UpdateButtonStates(); UpdateScriptsState(ay);
             // This visibility depends only on whether an archive is open, not on the enabled flag.
-            if (bottomPanel != null) bottomPanel.Visible = archiveReader == null;
-            modeBox.Enabled = openButton.Enabled = nextButton.Enabled = chartTypeBox.Enabled = timeRange.Enabled = ay;
-            closeButton.Enabled = ay; if (startUpDown != null) startUpDown.Enabled = endUpDown.Enabled = ay;
+            if (welcomePanel != null) welcomePanel.Visible = archiveReader == null;
+            selectionBox.Enabled = playPauseButton.Enabled = nextButton.Enabled = speedBox.Enabled = timeRange.Enabled = ay;
+            stepBackButton.Enabled = ay; if (startUpDown != null) startUpDown.Enabled = endUpDown.Enabled = ay;
         }
 
         private void ShowError(Exception ay)
@@ -86,28 +86,28 @@ namespace App.Results
         private double SelectedUnitSeconds()
         {
             // When nothing is selected, times are treated as plain seconds, with a factor of 1.0.
-            return columnBox.SelectedIndex >= 0 ? TimeUnit.All[columnBox.SelectedIndex].Seconds : 1.0;
+            return timeUnitBox.SelectedIndex >= 0 ? TimeUnit.All[timeUnitBox.SelectedIndex].Seconds : 1.0;
         }
 
         private string SelectedUnitSymbol()
         {
-            return columnBox.SelectedIndex >= 0 ? TimeUnit.All[columnBox.SelectedIndex].Symbol : StringTable.StringAt493();
+            return timeUnitBox.SelectedIndex >= 0 ? TimeUnit.All[timeUnitBox.SelectedIndex].Symbol : StringTable.StringAt493();
         }
 
         private void BuildUnitSelector(FlowLayoutPanel ay)
         {
-            columnBox.Items.AddRange(TimeUnit.All);
+            timeUnitBox.Items.AddRange(TimeUnit.All);
             // The first unit is selected before the change handler is attached, so this initial
             // selection does not trigger a refresh.
-            columnBox.SelectedIndex = 0;
+            timeUnitBox.SelectedIndex = 0;
             ay.Controls.Add(new Label { Text = StringTable.StringAt494(), AutoSize = true, Padding = new Padding(6, 6, 0, 0) });
-            ay.Controls.Add(columnBox);
+            ay.Controls.Add(timeUnitBox);
             ToolTip az = new ToolTip();
-            az.SetToolTip(columnBox, StringTable.StringAt495());
+            az.SetToolTip(timeUnitBox, StringTable.StringAt495());
             // The tooltip is kept in the disposables list so it is released together with the
             // form.
             disposables.Add(az);
-            columnBox.SelectedIndexChanged += OnRefreshClicked;
+            timeUnitBox.SelectedIndexChanged += OnRefreshClicked;
         }
 
         /// <summary>
@@ -119,7 +119,7 @@ namespace App.Results
         private void UpdateSummaryLabel()
         {
             if (archiveReader == null) return;
-            string ay = ComponentsEnabledByDefault() ? StringTable.StringAt501() : StringTable.StringAt498() + (autoSyncButton.Enabled ? StringTable.StringAt500() : StringTable.StringAt499());
+            string ay = ComponentsEnabledByDefault() ? StringTable.StringAt501() : StringTable.StringAt498() + (inputPaneButton.Enabled ? StringTable.StringAt500() : StringTable.StringAt499());
             // The extra suffix is added only when the selected unit is at least 30.4375 days,
             // which is 2,629,800 s. That is 365.25 / 12 days, an average month.
             statusLabel2.Text = StringTable.StringAt502() + FormatTime(archiveReader.Manifest.SampleIntervalSeconds) + StringTable.StringAt503() + ay + StringTable.StringAt504()
@@ -142,15 +142,15 @@ namespace App.Results
                 // 1e-12, so a zero duration never produces a zero or negative maximum.
                 CustomChart.SetSeriesPoints(mainChart.Series[0], plotData.Times.Select(ScaleToTime).ToArray(), plotData.Values); mainChart.ChartAreas[0].AxisX.Maximum = Math.Max(1e-12, archiveReader.Manifest.DurationSeconds / SelectedUnitSeconds()); mainChart.ChartAreas[0].AxisX.Title = StringTable.StringAt383() + SelectedUnitSymbol() + StringTable.StringAt384(); ((CustomChart)mainChart).DataChanged();
             }
-            if (loadedData != null && detailChart.Series.Count > 0)
+            if (tagData != null && detailChart.Series.Count > 0)
             {
                 // The cursor position must use the same unit as the rescaled points, or it would
                 // sit at the wrong place on the axis.
-                CustomChart.SetSeriesPoints(detailChart.Series[0], loadedData.Times.Select(ScaleToPixels).ToArray(), loadedData.Values); detailChart.ChartAreas[0].AxisX.Maximum = Math.Max(1e-12, archiveReader.Manifest.DurationSeconds / SelectedUnitSeconds()); detailChart.ChartAreas[0].AxisX.Title = StringTable.StringAt383() + SelectedUnitSymbol() + StringTable.StringAt384(); detailChart.ChartAreas[0].CursorX.Position = currentSample.TimeSeconds / SelectedUnitSeconds(); ((CustomChart)detailChart).DataChanged();
+                CustomChart.SetSeriesPoints(detailChart.Series[0], tagData.Times.Select(ScaleToPixels).ToArray(), tagData.Values); detailChart.ChartAreas[0].AxisX.Maximum = Math.Max(1e-12, archiveReader.Manifest.DurationSeconds / SelectedUnitSeconds()); detailChart.ChartAreas[0].AxisX.Title = StringTable.StringAt383() + SelectedUnitSymbol() + StringTable.StringAt384(); detailChart.ChartAreas[0].CursorX.Position = currentSample.TimeSeconds / SelectedUnitSeconds(); ((CustomChart)detailChart).DataChanged();
             }
-            PlotData(mainChart, plotData); PlotData(detailChart, loadedData);
+            PlotData(mainChart, plotData); PlotData(detailChart, tagData);
             UpdateCursorStripLine();
-            rightPalette.Columns[0].HeaderText = StringTable.StringAt383() + SelectedUnitSymbol() + StringTable.StringAt384(); rightPalette.Invalidate();
+            tagValuesGrid.Columns[0].HeaderText = StringTable.StringAt383() + SelectedUnitSymbol() + StringTable.StringAt384(); tagValuesGrid.Invalidate();
             // Only the part of the hint from the marker onward is kept. The prefix before it is
             // rebuilt with the current time, and if the marker is missing the hint is left
             // unchanged.
@@ -159,9 +159,9 @@ namespace App.Results
             UpdateSummaryLabel();
             // The list is rebuilt on every refresh, so times follow the selected unit. Warnings
             // come first with no time, then events sorted by time.
-            variableList.Items.Clear();
-            foreach (var bb in archiveReader.Manifest.Warnings) variableList.Items.Add(new TimeItem(StringTable.StringAt448() + bb, null));
-            foreach (var be in archiveReader.Manifest.Events.OrderBy(bf => bf.TimeSeconds)) variableList.Items.Add(new TimeItem(FormatTime(be.TimeSeconds) + StringTable.StringAt449() + be.Severity + StringTable.StringAt450() + be.Message, be.TimeSeconds));
+            eventList.Items.Clear();
+            foreach (var bb in archiveReader.Manifest.Warnings) eventList.Items.Add(new TimeItem(StringTable.StringAt448() + bb, null));
+            foreach (var be in archiveReader.Manifest.Events.OrderBy(bf => bf.TimeSeconds)) eventList.Items.Add(new TimeItem(FormatTime(be.TimeSeconds) + StringTable.StringAt449() + be.Severity + StringTable.StringAt450() + be.Message, be.TimeSeconds));
         }
 
         /// <summary>
@@ -176,7 +176,7 @@ namespace App.Results
             {
                 // The variable is chosen in priority order: the current row of the main tab grid,
                 // then a cell in the components table, then the sample grid.
-                if (mainTab != null && ReferenceEquals(((TabControl)mainTab.Parent).SelectedTab, mainTab) && gridView.CurrentCell != null && gridView.CurrentCell.RowIndex < annotations.Count)
+                if (tagsTab != null && ReferenceEquals(((TabControl)tagsTab.Parent).SelectedTab, tagsTab) && gridView.CurrentCell != null && gridView.CurrentCell.RowIndex < annotations.Count)
                     ay = annotations[gridView.CurrentCell.RowIndex].Variable;
                 else if (activeGroup.Section == StringTable.StringAt513() && activeGroup.Components.CurrentCell != null)
                 {
@@ -188,7 +188,7 @@ namespace App.Results
                     // to a variable.
                     if (cell.ColumnIndex > 0 && cell.RowIndex < activeGroup.ComponentRows.Count
                         && double.TryParse(Convert.ToString(activeGroup.ComponentRows[cell.RowIndex][0]), NumberStyles.Float, CultureInfo.InvariantCulture, out aperture)
-                        && axisGroups.TryGetValue(Diagram.SelectedId, out entries) && markersByGroup.TryGetValue(activeGroup.Kind + StringTable.StringAt514() + Diagram.SelectedId, out regs))
+                        && variablesByOwner.TryGetValue(Diagram.SelectedId, out entries) && sizesByGroup.TryGetValue(activeGroup.Kind + StringTable.StringAt514() + Diagram.SelectedId, out regs))
                     {
                         // 「開度」列の数値と一致するレジスタを特定する
                         SizeEntry reg = regs.FirstOrDefault(q => Math.Abs(q.Size - aperture) < 0.000005);
@@ -207,9 +207,9 @@ namespace App.Results
                         }
                     }
                 }
-                else if (sampleGrid.CurrentCell != null && sampleGrid.CurrentCell.RowIndex < pendingMarks.Count)
+                else if (sampleGrid.CurrentCell != null && sampleGrid.CurrentCell.RowIndex < activeRows.Count)
                 {
-                    var row = pendingMarks[sampleGrid.CurrentCell.RowIndex];
+                    var row = activeRows[sampleGrid.CurrentCell.RowIndex];
                     // In this section, column 3 shows the secondary variable, falling back to the
                     // primary one when it is null.
                     ay = activeGroup.Section == StringTable.StringAt293() && sampleGrid.CurrentCell.ColumnIndex == 3
@@ -218,7 +218,7 @@ namespace App.Results
             }
             // With no variable, the window still opens for the diagram's selected component.
             var ownerId = (ay != null ? ay.OwnerId : null) ?? Diagram.SelectedId;
-            var window = new HistogramForm(archiveSession.Path, archiveReader.Manifest, ay?.Id, ownerId, autoSyncButton.Checked, columnBox.SelectedIndex);
+            var window = new HistogramForm(archiveSession.Path, archiveReader.Manifest, ay?.Id, ownerId, inputPaneButton.Checked, timeUnitBox.SelectedIndex);
             // 表示期間を本体の時間範囲と揃える。
             window.SetTimeRange(timeRange.RangeStart, timeRange.RangeEnd);
             window.PlotSaved += m => AddSavedPlot(m);
@@ -274,17 +274,17 @@ namespace App.Results
         /// </summary>
         private void SetPanelsCollapsed(bool ay)
         {
-            foreach (AnalysisPane pane in new[] { leftPane, bottomGroup })
+            foreach (AnalysisPane pane in new[] { inputPane, outputPane })
             {
                 pane.Split.Panel1Collapsed = ay;
                 // Minimums are re-checked only when expanding, because the height may have changed
                 // while the panel was collapsed.
                 if (!ay) EnforceSplitMinimums(pane.Split);
             }
-            if (playButton != null)
+            if (collapsePanelsButton != null)
             {
-                playButton.Checked = ay;
-                playButton.ToolTipText = playButton.AccessibleName = playButton.Text = ay ? StringTable.StringAt517() : StringTable.StringAt516();
+                collapsePanelsButton.Checked = ay;
+                collapsePanelsButton.ToolTipText = collapsePanelsButton.AccessibleName = collapsePanelsButton.Text = ay ? StringTable.StringAt517() : StringTable.StringAt516();
             }
         }
 
@@ -296,22 +296,22 @@ namespace App.Results
             TabPage ba = new TabPage(StringTable.StringAt518());
             ba.Controls.Add(overviewChart); ba.Controls.Add(hintLabel);
             ToolStrip bc = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden, Dock = DockStyle.Top };
-            playButton = WidgetFactory.CreateToolButton(StringTable.StringAt516(), StringTable.StringAt519(), (be, bb) => SetPanelsCollapsed(playButton.Checked)); playButton.CheckOnClick = true;
-            bc.Items.Add(playButton);
-            ToolStripComboBox units = zoomBox = new ToolStripComboBox { DropDownStyle = ComboBoxStyle.DropDownList, AutoSize = false, Width = 110 };
+            collapsePanelsButton = WidgetFactory.CreateToolButton(StringTable.StringAt516(), StringTable.StringAt519(), (be, bb) => SetPanelsCollapsed(collapsePanelsButton.Checked)); collapsePanelsButton.CheckOnClick = true;
+            bc.Items.Add(collapsePanelsButton);
+            ToolStripComboBox units = sizeUnitBox = new ToolStripComboBox { DropDownStyle = ComboBoxStyle.DropDownList, AutoSize = false, Width = 110 };
             units.Items.AddRange(new object[] { StringTable.StringAt306(), StringTable.StringAt308() }); units.SelectedIndex = 0;
-            ToolStripButton components = pauseButton = WidgetFactory.CreateToolButton(StringTable.StringAt513(), StringTable.StringAt520(), null); components.CheckOnClick = true;
+            ToolStripButton components = componentCurvesButton = WidgetFactory.CreateToolButton(StringTable.StringAt513(), StringTable.StringAt520(), null); components.CheckOnClick = true;
             components.ToolTipText = StringTable.StringAt521();
-            // The units combo switches the size axis (isDirty) and the toggle the component curves
+            // The units combo switches the size axis (sizesInMva) and the toggle the component curves
             // (aggregateMode); both are saved in the layout as SizesInMillimeters and ComponentCurves.
             AnalysisHandlers handlers = new AnalysisHandlers { owner9 = this, units = units, components = components, analyses = analyses };
             units.SelectedIndexChanged += handlers.OnUnitsChanged;
             components.CheckedChanged += handlers.OnComponentsToggled;
             bc.Items.Add(units); bc.Items.Add(components);
-            menuButton = new ToolStripDropDownButton(StringTable.StringAt522()) { Enabled = false, ToolTipText = StringTable.StringAt523() };
+            overviewSeriesButton = new ToolStripDropDownButton(StringTable.StringAt522()) { Enabled = false, ToolTipText = StringTable.StringAt523() };
             // Images on drop-down items are disposed along with the button.
-            menuButton.Disposed += (be, bb) => { foreach (ToolStripItem item in menuButton.DropDownItems) if (item.Image != null) item.Image.Dispose(); };
-            bc.Items.Add(menuButton);
+            overviewSeriesButton.Disposed += (be, bb) => { foreach (ToolStripItem item in overviewSeriesButton.DropDownItems) if (item.Image != null) item.Image.Dispose(); };
+            bc.Items.Add(overviewSeriesButton);
             ba.Controls.Add(bc);
             TabPage trendTab = new TabPage(StringTable.StringAt524());
             trendTab.Controls.Add(mainChart);
@@ -319,7 +319,7 @@ namespace App.Results
             trendTab.Controls.Add(bd);
             BuildToolStrip(bd);
             analyses.TabPages.Add(ba); analyses.TabPages.Add(trendTab);
-            foreach (AnalysisPane pane in new[] { leftPane, bottomGroup })
+            foreach (AnalysisPane pane in new[] { inputPane, outputPane })
             {
                 pane.TableHost = new Panel { Dock = DockStyle.Fill };
                 pane.TableHost.Controls.Add(pane.Grid); pane.TableHost.Controls.Add(pane.Empty);
@@ -347,7 +347,7 @@ namespace App.Results
                 pane.Page.Controls.Add(pane.Split);
             }
             activeGroup.ChartHost.Controls.Add(analyses); sideSplitter = activeGroup.Split;
-            foreach (AnalysisPane pane in new[] { leftPane, bottomGroup })
+            foreach (AnalysisPane pane in new[] { inputPane, outputPane })
             {
                 pane.Grid.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) OpenPlotWindow(null as ResultVariable); };
             }
@@ -361,7 +361,7 @@ namespace App.Results
             List<ResultEntry> entries;
             List<SizeEntry> sizes;
             // Without entries or sizes for this component, the table is emptied.
-            if (!axisGroups.TryGetValue(az, out entries) || !markersByGroup.TryGetValue(ay.Kind + StringTable.StringAt514() + az, out sizes)) { ay.Components.RowCount = 0; return; }
+            if (!variablesByOwner.TryGetValue(az, out entries) || !sizesByGroup.TryGetValue(ay.Kind + StringTable.StringAt514() + az, out sizes)) { ay.Components.RowCount = 0; return; }
             // Only ids with exactly seven path segments are used, since segments 3, 4 and 5 are
             // read below.
             var groups = entries.Where(q => SectionMatches(ay.Section, q.Variable.Id))
@@ -425,12 +425,12 @@ namespace App.Results
         {
             // The flag stops value-change handlers triggered by these assignments from running
             // this sync again.
-            if (exportMenuItem == null || isRefreshing) return;
+            if (showGridItem == null || isRefreshing) return;
             isRefreshing = true;
             try
             {
-                exportMenuItem.Checked = Diagram.ShowGrid;
-                minorGridToggle.Checked = Diagram.Snap;
+                showGridItem.Checked = Diagram.ShowGrid;
+                snapItem.Checked = Diagram.Snap;
                 // The value is clamped to the control's range, because NumericUpDown throws when
                 // the value is outside Minimum..Maximum.
                 gridSizeInput.Value = Math.Max(gridSizeInput.Minimum, Math.Min(gridSizeInput.Maximum, (decimal)Diagram.GridSize));

@@ -22,19 +22,19 @@ namespace App.Results
         /// </summary>
         private async Task<bool> ConfirmCloseAsync()
         {
-            if (pendingConfirm != null)
+            if (pendingSave != null)
             {
-                return await pendingConfirm;
+                return await pendingSave;
             }
             Task<bool> p = SaveAsync();
-            pendingConfirm = p;
+            pendingSave = p;
             try
             {
                 return await p;
             }
             finally
             {
-                if (pendingConfirm == p) pendingConfirm = null;
+                if (pendingSave == p) pendingSave = null;
             }
         }
 
@@ -44,7 +44,7 @@ namespace App.Results
             global::Charting.ResultArchive session = archiveSession;
             // Saving is refused while no archive is open or another operation or refresh is in
             // progress; the caller sees false, the same as a failed save.
-            if (session == null || isBusy || isRefreshPending) return false;
+            if (session == null || isBusy || isOnlineBusy) return false;
             try
             {
                 // The layout is serialized before isBusy is set, so a serialization failure still
@@ -61,7 +61,7 @@ namespace App.Results
                 // The archive may have been replaced or the form closed while the write ran on the
                 // pool; in that case the fingerprint and status must not be updated for a session
                 // that is no longer current.
-                if (isClosing2 || !ReferenceEquals(session, archiveSession)) return false;
+                if (isShuttingDown || !ReferenceEquals(session, archiveSession)) return false;
                 // Recording the saved bytes marks this layout as the stored state; only a
                 // successful write reaches this point.
                 UpdateFingerprint(bytes);
@@ -74,7 +74,7 @@ namespace App.Results
                 await CreateContext();
                 // After closing starts the status controls may already be gone, so the error is
                 // only shown while the form is still open.
-                if (!isClosing2)
+                if (!isShuttingDown)
                 {
                     statusLabel2.Text = StringTable.mz() + ex.Message;
                     activeDocument?.SaveStatus(statusLabel2.Text);
@@ -98,15 +98,15 @@ namespace App.Results
             await CreateContext();
             ResetPlayback();
             // Each load takes a new operation number; any older load that resumes later compares
-            // against loadProgress and backs out, so only the latest request installs its archive.
-            int operation = Interlocked.Increment(ref loadProgress);
-            Interlocked.Increment(ref cancelCount);
+            // against loadGeneration and backs out, so only the latest request installs its archive.
+            int operation = Interlocked.Increment(ref loadGeneration);
+            Interlocked.Increment(ref seekVersion);
             // Cancels an export still running against the previous archive before it is replaced.
-            if (exportCancellation != null) exportCancellation.Cancel();
+            if (trendLoadCancellation != null) trendLoadCancellation.Cancel();
             global::Charting.ResultArchive candidate = null;
             PlotSessionState placement = null;
             bool nativeInstalled = false, successful = false, restored = true;
-            isAttached = true;
+            isLoadingArchive = true;
             SetControlsEnabled(false);
             statusLabel2.Text = StringTable.NA();
             try
@@ -128,7 +128,7 @@ namespace App.Results
                 await CreateContext();
                 // A newer load or a close happened during the awaits; the candidate is retired
                 // here because it was never installed.
-                if (isClosing2 || IsDisposed || operation != loadProgress) { candidate.Retire(); return; }
+                if (isShuttingDown || IsDisposed || operation != loadGeneration) { candidate.Retire(); return; }
                 ReportStatus?.Invoke(StringTable.Na());
                 // The current workspace is captured first so that a failure after the swap can put
                 // it back; its windows are disabled until the finally restores their saved Enabled
@@ -146,12 +146,12 @@ namespace App.Results
                 }
                 // A load superseded during the trend restore is turned into a cancellation so the
                 // catch path rolls the workspace back.
-                if (isClosing2 || IsDisposed || operation != loadProgress) throw new OperationCanceledException();
+                if (isShuttingDown || IsDisposed || operation != loadGeneration) throw new OperationCanceledException();
                 RestoreNativeView(placement);
                 ReportStatus?.Invoke(StringTable.NB());
                 UpdateFingerprint(null);
                 successful = true;
-                legendView.AddRecent(path);
+                recentFiles.AddRecent(path);
                 // The old plots, chart window, session and view are released only after the new
                 // state is fully in place, so a failure before this point can still restore them.
                 CloseAllPlots();
@@ -165,7 +165,7 @@ namespace App.Results
                 // A superseded or closing load rolls back its own install if it is still live,
                 // cleans up only its own candidate and reports nothing, because the newer
                 // operation owns the status line.
-                if (isClosing2 || IsDisposed || operation != loadProgress)
+                if (isShuttingDown || IsDisposed || operation != loadGeneration)
                 {
                     if (nativeInstalled && !successful && ReferenceEquals(candidate, archiveSession))
                     {
@@ -183,7 +183,7 @@ namespace App.Results
                 // The candidate is retired unless it became the live session; after a rollback it
                 // is no longer the live one.
                 if (candidate != null && !ReferenceEquals(candidate, archiveSession)) candidate.Retire();
-                if (isClosing2 || operation != loadProgress) return;
+                if (isShuttingDown || operation != loadGeneration) return;
                 // Three cases: the failure came after the load completed, the rollback succeeded,
                 // or the rollback failed and only the raw message is shown.
                 statusLabel2.Text = successful ? StringTable.Nc() + ex.Message : restored ? StringTable.NC() + ex.Message : ex.Message;
@@ -191,7 +191,7 @@ namespace App.Results
             }
             finally
             {
-                isAttached = false;
+                isLoadingArchive = false;
                 isLoading = false;
                 if (placement != null)
                 {
@@ -200,7 +200,7 @@ namespace App.Results
                 }
                 // Controls are enabled again only when an archive is loaded, which may be the
                 // previous one after a rollback.
-                if (!IsDisposed && !isClosing2) SetControlsEnabled(archiveReader != null);
+                if (!IsDisposed && !isShuttingDown) SetControlsEnabled(archiveReader != null);
             }
         }
 
@@ -213,15 +213,15 @@ namespace App.Results
             if (archiveReader == null) return;
             // At the last sample, playback first returns to the start.
             if (timeRange.Value == timeRange.Maximum) await ResumeAsync(0, null, false);
-            if (archiveReader == null || currentSample == null || isClosing2 || operation != playbackIndex) return;
+            if (archiveReader == null || currentSample == null || isShuttingDown || operation != playbackIndex) return;
             // Playback time restarts from the shown sample, and the stopwatch measures how far it
             // has moved since.
             currentTime = currentSample.TimeSeconds;
             playClock.Restart();
             isPlaying = true;
-            openButton.Text = StringTable.ND();
+            playPauseButton.Text = StringTable.ND();
             UpdatePlayImage();
-            refreshTimer.Start();
+            playbackTimer.Start();
         }
 
         private sealed class FormHandlers
@@ -285,15 +285,15 @@ namespace App.Results
             {
                 // Selector index meanings: 0 hides stream summaries, 2 shows all of them, 3 uses
                 // the project flyout visibility.
-                playerForm.Diagram.UseProjectFlyoutVisibility = playerForm.connectionSelector.SelectedIndex == 3;
-                playerForm.Diagram.ShowStreamSummaries = playerForm.connectionSelector.SelectedIndex != 0;
-                playerForm.Diagram.ShowAllStreamSummaries = playerForm.connectionSelector.SelectedIndex == 2;
+                playerForm.Diagram.UseProjectFlyoutVisibility = playerForm.flyoutModeBox.SelectedIndex == 3;
+                playerForm.Diagram.ShowStreamSummaries = playerForm.flyoutModeBox.SelectedIndex != 0;
+                playerForm.Diagram.ShowAllStreamSummaries = playerForm.flyoutModeBox.SelectedIndex == 2;
                 playerForm.Diagram.Invalidate();
             }
 
             internal void ItemSelected(object sender, EventArgs e)
             {
-                IdItem id = playerForm.modeBox.SelectedItem as IdItem;
+                IdItem id = playerForm.selectionBox.SelectedItem as IdItem;
                 // Skipped while loading and when the item is already selected, so programmatic
                 // changes to the box do not trigger a second redraw.
                 if (!playerForm.isLoading && id != null && playerForm.Diagram.SelectedId != id.Id)
@@ -307,13 +307,13 @@ namespace App.Results
             {
                 if (e.KeyCode == Keys.Return)
                 {
-                    string query = playerForm.modeBox.Text.Trim();
+                    string query = playerForm.selectionBox.Text.Trim();
                     // The first item whose text contains the query, ignoring case, wins. An empty
                     // query matches the first item.
-                    IdItem selected = playerForm.modeBox.Items.Cast<IdItem>().FirstOrDefault(item => item.ToString().IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0);
+                    IdItem selected = playerForm.selectionBox.Items.Cast<IdItem>().FirstOrDefault(item => item.ToString().IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0);
                     if (selected != null)
                     {
-                        playerForm.modeBox.SelectedItem = selected;
+                        playerForm.selectionBox.SelectedItem = selected;
                     }
                     // Suppressing the key stops the combo box from handling Enter itself.
                     e.SuppressKeyPress = true;
@@ -323,7 +323,7 @@ namespace App.Results
             internal void ClearSelectionChanged(object sender, EventArgs e)
             {
                 // When the box has no selection, the diagram's selection is written back into it.
-                if (playerForm.modeBox.SelectedIndex < 0) playerForm.SelectUnit(playerForm.Diagram.SelectedId);
+                if (playerForm.selectionBox.SelectedIndex < 0) playerForm.SelectUnit(playerForm.Diagram.SelectedId);
             }
 
             internal void RefreshSelectionChanged(object sender, EventArgs e)
@@ -333,7 +333,7 @@ namespace App.Results
 
             internal void SeekToSelectedTime(object sender, EventArgs e)
             {
-                TimeItem item = playerForm.variableList.SelectedItem as TimeItem;
+                TimeItem item = playerForm.eventList.SelectedItem as TimeItem;
                 if (item != null && item.TimeSeconds.HasValue) playerForm.RunUntilAsync(item.TimeSeconds.Value);
             }
 
@@ -367,8 +367,8 @@ namespace App.Results
                 }
                 AnalysisPane[] array = new AnalysisPane[2]
                 {
-                    owner3.leftPane,
-                    owner3.bottomGroup
+                    owner3.inputPane,
+                    owner3.outputPane
                 };
                 foreach (AnalysisPane pane in array)
                 {
@@ -404,7 +404,7 @@ namespace App.Results
                 {
                     item.Dispose();
                 }
-                playerForm.refreshTimer.Stop();
+                playerForm.playbackTimer.Stop();
                 playerForm.ReleaseResources();
                 if (playerForm.Diagram.Icons != null)
                 {
@@ -522,14 +522,14 @@ namespace App.Results
 
             internal void OnSummaryToggled(object sender, EventArgs e)
             {
-                owner9.SetPanelsCollapsed(owner9.playButton.Checked);
+                owner9.SetPanelsCollapsed(owner9.collapsePanelsButton.Checked);
             }
 
             internal void OnUnitsChanged(object sender, EventArgs e)
             {
-                // Index 1 of the units box sets isDirty. Clearing previousSample makes the next
+                // Index 1 of the units box sets sizesInMva. Clearing previousSample makes the next
                 // redraw rebuild the display instead of reusing the last sample.
-                owner9.isDirty = units.SelectedIndex == 1;
+                owner9.sizesInMva = units.SelectedIndex == 1;
                 owner9.previousSample = null;
                 if (owner9.currentSample != null) owner9.RequestRedraw();
             }

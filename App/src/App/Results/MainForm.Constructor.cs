@@ -28,7 +28,7 @@ namespace App.Results
 				GridColor = global::System.Drawing.Color.FromArgb(225, 231, 238),
 				EnableHeadersVisualStyles = false
 			};
-			this.statusLabel = new global::System.Windows.Forms.Label
+			this.emptyLabel = new global::System.Windows.Forms.Label
 			{
 				Dock = global::System.Windows.Forms.DockStyle.Fill,
 				TextAlign = global::System.Drawing.ContentAlignment.MiddleCenter,
@@ -37,7 +37,7 @@ namespace App.Results
 				Visible = false,
 				Text = global::App.Strings.StringTable.StringAt395()
 			};
-			this.timeLabel = new global::System.Windows.Forms.Label
+			this.selectionLabel = new global::System.Windows.Forms.Label
 			{
 				Dock = global::System.Windows.Forms.DockStyle.Top,
 				Height = 30,
@@ -55,12 +55,12 @@ namespace App.Results
 				AutoSize = true,
 				Padding = new global::System.Windows.Forms.Padding(6, 5, 0, 0)
 			};
-			this.variableList = new global::System.Windows.Forms.ListBox
+			this.eventList = new global::System.Windows.Forms.ListBox
 			{
 				Dock = global::System.Windows.Forms.DockStyle.Fill,
 				HorizontalScrollbar = true
 			};
-			this.valueGrid = new global::System.Windows.Forms.DataGridView
+			this.manifestGrid = new global::System.Windows.Forms.DataGridView
 			{
 				Dock = global::System.Windows.Forms.DockStyle.Fill,
 				ReadOnly = true,
@@ -90,12 +90,12 @@ namespace App.Results
 				Minimum = 0,
 				Maximum = 0
 			};
-			this.openButton = new global::System.Windows.Forms.Button
+			this.playPauseButton = new global::System.Windows.Forms.Button
 			{
 				Text = global::App.Strings.StringTable.StringAt397(),
 				AutoSize = true
 			};
-			this.closeButton = new global::System.Windows.Forms.Button
+			this.stepBackButton = new global::System.Windows.Forms.Button
 			{
 				Text = global::App.Strings.StringTable.StringAt398(),
 				AutoSize = true
@@ -105,17 +105,17 @@ namespace App.Results
 				Text = global::App.Strings.StringTable.StringAt399(),
 				AutoSize = true
 			};
-			this.chartTypeBox = new global::System.Windows.Forms.ComboBox
+			this.speedBox = new global::System.Windows.Forms.ComboBox
 			{
 				DropDownStyle = global::System.Windows.Forms.ComboBoxStyle.DropDownList,
 				Width = 85
 			};
-			this.connectionSelector = new global::System.Windows.Forms.ComboBox
+			this.flyoutModeBox = new global::System.Windows.Forms.ComboBox
 			{
 				DropDownStyle = global::System.Windows.Forms.ComboBoxStyle.DropDownList,
 				Width = 88
 			};
-			this.modeBox = new global::System.Windows.Forms.ComboBox
+			this.selectionBox = new global::System.Windows.Forms.ComboBox
 			{
 				Dock = global::System.Windows.Forms.DockStyle.Fill,
 				DropDownStyle = global::System.Windows.Forms.ComboBoxStyle.DropDown,
@@ -123,14 +123,14 @@ namespace App.Results
 				AutoCompleteSource = global::System.Windows.Forms.AutoCompleteSource.ListItems,
 				AccessibleName = global::App.Strings.StringTable.StringAt400()
 			};
-			this.refreshTimer = new global::System.Windows.Forms.Timer
+			this.playbackTimer = new global::System.Windows.Forms.Timer
 			{
 				Interval = 100
 			};
 			this.playClock = new global::System.Diagnostics.Stopwatch();
 			this.cachedSeries = new global::System.Collections.Generic.Dictionary<string, global::App.Results.MainForm.PlotOption[]>(global::System.StringComparer.Ordinal);
 			this.decimalPlaces = 6;
-			this.columnBox = new global::System.Windows.Forms.ComboBox
+			this.timeUnitBox = new global::System.Windows.Forms.ComboBox
 			{
 				DropDownStyle = global::System.Windows.Forms.ComboBoxStyle.DropDownList,
 				Width = 100,
@@ -148,17 +148,17 @@ namespace App.Results
 				TextAlign = global::System.Drawing.ContentAlignment.MiddleLeft
 			};
 			this.legendIcons = new global::System.Collections.Generic.List<global::System.Drawing.Image>();
-			this.pendingMarks = new global::System.Collections.Generic.List<global::App.Results.MainForm.GridRow>();
-			this.selectedPlotIndex = -1;
-			this.axisGroups = new global::System.Collections.Generic.Dictionary<string, global::System.Collections.Generic.List<global::App.Results.MainForm.ResultEntry>>(global::System.StringComparer.Ordinal);
+			this.activeRows = new global::System.Collections.Generic.List<global::App.Results.MainForm.GridRow>();
+			this.sortColumn = -1;
+			this.variablesByOwner = new global::System.Collections.Generic.Dictionary<string, global::System.Collections.Generic.List<global::App.Results.MainForm.ResultEntry>>(global::System.StringComparer.Ordinal);
 			this.inputsByGroup = new global::System.Collections.Generic.Dictionary<string, global::System.Collections.Generic.List<global::FENTEVIK.Exchange.ResultConfiguredInput>>(global::System.StringComparer.Ordinal);
-			this.markersByGroup = new global::System.Collections.Generic.Dictionary<string, global::System.Collections.Generic.List<global::App.Results.MainForm.SizeEntry>>(global::System.StringComparer.Ordinal);
+			this.sizesByGroup = new global::System.Collections.Generic.Dictionary<string, global::System.Collections.Generic.List<global::App.Results.MainForm.SizeEntry>>(global::System.StringComparer.Ordinal);
 			this.connectionsByGroup = new global::System.Collections.Generic.Dictionary<string, global::System.Collections.Generic.List<global::FENTEVIK.Exchange.ResultConnection>>(global::System.StringComparer.Ordinal);
 			this.labelsByKey = new global::System.Collections.Generic.Dictionary<string, string>(global::System.StringComparer.Ordinal);
 			this.overlays = new global::System.Collections.Generic.List<global::App.Results.MainForm.SampleValue>();
 			this.annotations = new global::System.Collections.Generic.List<global::App.Results.MainForm.SampleValue>();
 			this.gridView = MainForm.CreateGrid(global::App.Strings.StringTable.StringAt404());
-			this.rightPalette = MainForm.CreateGrid(global::App.Strings.StringTable.StringAt405());
+			this.tagValuesGrid = MainForm.CreateGrid(global::App.Strings.StringTable.StringAt405());
 			this.detailChart = MainForm.CreateTrendChart(global::App.Strings.StringTable.StringAt402(), global::App.Strings.StringTable.StringAt406(), false);
 			this.searchBox = new global::System.Windows.Forms.TextBox
 			{
@@ -171,7 +171,7 @@ namespace App.Results
 				AutoEllipsis = true
 			};
 			this.currentIndex = -1;
-			this.maxRows = global::System.Threading.Thread.CurrentThread.ManagedThreadId;
+			this.uiThreadId = global::System.Threading.Thread.CurrentThread.ManagedThreadId;
 			this.plotSeries = new global::System.Collections.Generic.List<global::App.Results.MainForm.ComparedTrend>();
 			this.cursorLine = new global::System.Windows.Forms.DataVisualization.Charting.StripLine
 			{
@@ -180,7 +180,7 @@ namespace App.Results
 				BorderColor = global::System.Drawing.Color.FromArgb(224, 117, 30),
 				BorderDashStyle = global::System.Windows.Forms.DataVisualization.Charting.ChartDashStyle.Solid
 			};
-			this.gridCheck = new global::System.Windows.Forms.CheckBox
+			this.loopCheck = new global::System.Windows.Forms.CheckBox
 			{
 				Text = global::App.Strings.StringTable.StringAt407(),
 				Appearance = global::System.Windows.Forms.Appearance.Button,
@@ -189,7 +189,7 @@ namespace App.Results
 				AccessibleName = global::App.Strings.StringTable.StringAt408(),
 				Margin = new global::System.Windows.Forms.Padding(6, 2, 6, 2)
 			};
-			this.legendView = new global::Charting.RecentFiles(global::System.IO.Path.Combine(global::System.Environment.GetFolderPath(global::System.Environment.SpecialFolder.LocalApplicationData), global::App.Strings.StringTable.StringAt12(), global::App.Strings.StringTable.StringAt216(), global::App.Strings.StringTable.StringAt409()));
+			this.recentFiles = new global::Charting.RecentFiles(global::System.IO.Path.Combine(global::System.Environment.GetFolderPath(global::System.Environment.SpecialFolder.LocalApplicationData), global::App.Strings.StringTable.StringAt12(), global::App.Strings.StringTable.StringAt216(), global::App.Strings.StringTable.StringAt409()));
 			// One handler object holds the state the event handlers share: the initial path, the
 			// form and the split container. Its fields must be set before any event can fire.
 			global::App.Results.MainForm.FormHandlers handlers = new global::App.Results.MainForm.FormHandlers();
@@ -226,10 +226,10 @@ namespace App.Results
 			button2.Click += new global::System.EventHandler(handlers.FitDiagramClick);
 			button3.Click += new global::System.EventHandler(handlers.ZoomOutClick);
 			button4.Click += new global::System.EventHandler(handlers.ZoomInClick);
-			this.closeButton.Click += new global::System.EventHandler(handlers.StepBackClick);
+			this.stepBackButton.Click += new global::System.EventHandler(handlers.StepBackClick);
 			this.nextButton.Click += new global::System.EventHandler(handlers.StepForwardClick);
-			this.openButton.Click += new global::System.EventHandler(handlers.PlayPauseClick);
-			this.chartTypeBox.Items.AddRange(new object[]
+			this.playPauseButton.Click += new global::System.EventHandler(handlers.PlayPauseClick);
+			this.speedBox.Items.AddRange(new object[]
 			{
 				global::App.Strings.StringTable.StringAt416(),
 				global::App.Strings.StringTable.StringAt417(),
@@ -237,17 +237,17 @@ namespace App.Results
 				global::App.Strings.StringTable.StringAt419(),
 				global::App.Strings.StringTable.StringAt420()
 			});
-			this.chartTypeBox.SelectedIndex = 0;
-			this.chartTypeBox.SelectedIndexChanged += new global::System.EventHandler(handlers.SyncTimeClick);
-			this.connectionSelector.Items.AddRange(new object[]
+			this.speedBox.SelectedIndex = 0;
+			this.speedBox.SelectedIndexChanged += new global::System.EventHandler(handlers.SyncTimeClick);
+			this.flyoutModeBox.Items.AddRange(new object[]
 			{
 				global::App.Strings.StringTable.StringAt421(),
 				global::App.Strings.StringTable.StringAt422(),
 				global::App.Strings.StringTable.StringAt423(),
 				global::App.Strings.StringTable.StringAt148()
 			});
-			this.connectionSelector.SelectedIndex = 3;
-			this.connectionSelector.SelectedIndexChanged += new global::System.EventHandler(handlers.ViewOptionsChanged);
+			this.flyoutModeBox.SelectedIndex = 3;
+			this.flyoutModeBox.SelectedIndexChanged += new global::System.EventHandler(handlers.ViewOptionsChanged);
 			global::System.Windows.Forms.TableLayoutPanel tableLayoutPanel = new global::System.Windows.Forms.TableLayoutPanel
 			{
 				Dock = global::System.Windows.Forms.DockStyle.Top,
@@ -265,8 +265,8 @@ namespace App.Results
 			global::System.Windows.Forms.Control[] value = new global::System.Windows.Forms.Control[]
 			{
 				button,
-				this.closeButton,
-				this.openButton,
+				this.stepBackButton,
+				this.playPauseButton,
 				this.nextButton,
 				new global::System.Windows.Forms.Label
 				{
@@ -274,7 +274,7 @@ namespace App.Results
 					AutoSize = true,
 					Padding = new global::System.Windows.Forms.Padding(3, 7, 0, 0)
 				},
-				this.chartTypeBox,
+				this.speedBox,
 				this.captionLabel
 			};
 			flowLayoutPanel.Controls.AddRange(value);
@@ -301,7 +301,7 @@ namespace App.Results
 					AutoSize = true,
 					Padding = new global::System.Windows.Forms.Padding(12, 7, 0, 0)
 				},
-				this.connectionSelector
+				this.flyoutModeBox
 			};
 			flowLayoutPanel2.Controls.AddRange(value2);
 			tableLayoutPanel.Controls.Add(flowLayoutPanel, 0, 0);
@@ -325,21 +325,21 @@ namespace App.Results
 			// The grid and the status label both fill the same panel. The label starts hidden, and
 			// visibility decides which one shows.
 			panel.Controls.Add(this.sampleGrid);
-			panel.Controls.Add(this.statusLabel);
+			panel.Controls.Add(this.emptyLabel);
 			tabPage.Controls.Add(panel);
-			this.timeLabel.Visible = false;
+			this.selectionLabel.Visible = false;
 			global::System.Windows.Forms.TabPage tabPage2 = new global::System.Windows.Forms.TabPage(global::App.Strings.StringTable.StringAt428())
 			{
 				Controls = 
 				{
-					this.variableList
+					this.eventList
 				}
 			};
 			global::System.Windows.Forms.TabPage tabPage3 = new global::System.Windows.Forms.TabPage(global::App.Strings.StringTable.StringAt429())
 			{
 				Controls = 
 				{
-					this.valueGrid
+					this.manifestGrid
 				}
 			};
 			dock.TabPages.Add(tabPage);
@@ -364,7 +364,7 @@ namespace App.Results
 				AutoSize = true,
 				Anchor = global::System.Windows.Forms.AnchorStyles.Left
 			}, 0, 0);
-			tableLayoutPanel2.Controls.Add(this.modeBox, 1, 0);
+			tableLayoutPanel2.Controls.Add(this.selectionBox, 1, 0);
 			tableLayoutPanel2.Controls.Add(new global::System.Windows.Forms.Label
 			{
 				Text = global::App.Strings.StringTable.StringAt431(),
@@ -394,23 +394,23 @@ namespace App.Results
 			this.sampleGrid.Columns[1].MinimumWidth = 100;
 			this.sampleGrid.Columns[4].MinimumWidth = 90;
 			this.sampleGrid.AlternatingRowsDefaultCellStyle.BackColor = global::System.Drawing.Color.FromArgb(248, 250, 252);
-			this.valueGrid.AlternatingRowsDefaultCellStyle.BackColor = global::System.Drawing.Color.FromArgb(248, 250, 252);
-			this.sampleGrid.ColumnHeadersDefaultCellStyle.BackColor = (this.valueGrid.ColumnHeadersDefaultCellStyle.BackColor = global::System.Drawing.Color.FromArgb(239, 243, 248));
+			this.manifestGrid.AlternatingRowsDefaultCellStyle.BackColor = global::System.Drawing.Color.FromArgb(248, 250, 252);
+			this.sampleGrid.ColumnHeadersDefaultCellStyle.BackColor = (this.manifestGrid.ColumnHeadersDefaultCellStyle.BackColor = global::System.Drawing.Color.FromArgb(239, 243, 248));
 			this.sampleGrid.Columns[2].ToolTipText = global::App.Strings.StringTable.StringAt440();
 			this.sampleGrid.Columns[1].HeaderCell.ToolTipText = global::App.Strings.StringTable.StringAt441();
 			this.sampleGrid.Columns[4].HeaderCell.ToolTipText = global::App.Strings.StringTable.StringAt442();
-			this.valueGrid.Columns.Add(global::App.Strings.StringTable.StringAt443(), global::App.Strings.StringTable.StringAt444());
-			this.valueGrid.Columns.Add(global::App.Strings.StringTable.StringAt445(), global::App.Strings.StringTable.StringAt403());
-			this.valueGrid.Columns[0].FillWeight = 35f;
-			this.valueGrid.Columns[1].FillWeight = 65f;
+			this.manifestGrid.Columns.Add(global::App.Strings.StringTable.StringAt443(), global::App.Strings.StringTable.StringAt444());
+			this.manifestGrid.Columns.Add(global::App.Strings.StringTable.StringAt445(), global::App.Strings.StringTable.StringAt403());
+			this.manifestGrid.Columns[0].FillWeight = 35f;
+			this.manifestGrid.Columns[1].FillWeight = 65f;
 			this.AttachView(this.Diagram);
-			this.modeBox.SelectedIndexChanged += new global::System.EventHandler(handlers.ItemSelected);
-			this.modeBox.KeyDown += new global::System.Windows.Forms.KeyEventHandler(handlers.SearchKeyDown);
-			this.modeBox.Leave += new global::System.EventHandler(handlers.ClearSelectionChanged);
+			this.selectionBox.SelectedIndexChanged += new global::System.EventHandler(handlers.ItemSelected);
+			this.selectionBox.KeyDown += new global::System.Windows.Forms.KeyEventHandler(handlers.SearchKeyDown);
+			this.selectionBox.Leave += new global::System.EventHandler(handlers.ClearSelectionChanged);
 			this.filterBox.TextChanged += new global::System.EventHandler(handlers.RefreshSelectionChanged);
-			this.variableList.DoubleClick += new global::System.EventHandler(handlers.SeekToSelectedTime);
+			this.eventList.DoubleClick += new global::System.EventHandler(handlers.SeekToSelectedTime);
 			this.timeRange.AddValueChanged(new global::System.EventHandler(handlers.ApplyFrameChanged));
-			this.refreshTimer.Tick += new global::System.EventHandler(handlers.ResetClick);
+			this.playbackTimer.Tick += new global::System.EventHandler(handlers.ResetClick);
 			global::System.Windows.Forms.TableLayoutPanel tableLayoutPanel3 = new global::System.Windows.Forms.TableLayoutPanel
 			{
 				Dock = global::System.Windows.Forms.DockStyle.Bottom,
@@ -462,7 +462,7 @@ namespace App.Results
 			// previous archive stays in the charts.
 			this.composition2 = null;
 			this.savedPlots.Clear();
-			this.exportName = null;
+			this.layoutPath = null;
 			this.currentSample = package.Sample;
 			this.mainChart.Series.Clear();
 			((global::Charting.CustomChart)this.mainChart).savedPlot = null;
@@ -470,14 +470,14 @@ namespace App.Results
 			this.selectedVariable = null;
 			this.plotData = null;
 			this.plotSeries.Clear();
-			this.isEditing = false;
+			this.keepComparison = false;
 			this.UpdateSeriesDropDown();
 			this.independentScales = false;
-			if (this.copyButton != null)
+			if (this.stackedLayoutButton != null)
 			{
-				this.copyButton.Checked = false;
+				this.stackedLayoutButton.Checked = false;
 			}
-			this.savedPlot = null;
+			this.trendAppearance = null;
 			// The flag stays true while lists, grids and selection are refilled. It is cleared
 			// before ShowSample, so that call runs with it false.
 			this.isLoading = true;
@@ -512,7 +512,7 @@ namespace App.Results
 			this.SyncGridControls();
 			this.RebuildUnitList();
 			// Back to the same default connection view the constructor sets.
-			this.connectionSelector.SelectedIndex = 3;
+			this.flyoutModeBox.SelectedIndex = 3;
 			this.RebuildIndexes();
 			this.UpdateComponentsToggle();
 			this.LoadTags();
@@ -531,18 +531,18 @@ namespace App.Results
 			string selection = text;
 			this.Diagram.SetSelection(selectionId ?? selection);
 			this.SelectUnit(selectionId ?? selection);
-			this.variableList.Items.Clear();
+			this.eventList.Items.Clear();
 			// Warnings carry no time, so they cannot be used to seek. Events are sorted by time
 			// before they are listed.
 			foreach (string text2 in this.archiveReader.Manifest.Warnings)
 			{
-				this.variableList.Items.Add(new global::App.Results.MainForm.TimeItem(global::App.Strings.StringTable.StringAt448() + text2, null));
+				this.eventList.Items.Add(new global::App.Results.MainForm.TimeItem(global::App.Strings.StringTable.StringAt448() + text2, null));
 			}
 			foreach (global::FENTEVIK.Exchange.ResultEvent resultEvent in from e in this.archiveReader.Manifest.Events
 			orderby e.TimeSeconds
 			select e)
 			{
-				this.variableList.Items.Add(new global::App.Results.MainForm.TimeItem(this.FormatTime(resultEvent.TimeSeconds) + global::App.Strings.StringTable.StringAt449() + resultEvent.Severity + global::App.Strings.StringTable.StringAt450() + resultEvent.Message, new double?(resultEvent.TimeSeconds)));
+				this.eventList.Items.Add(new global::App.Results.MainForm.TimeItem(this.FormatTime(resultEvent.TimeSeconds) + global::App.Strings.StringTable.StringAt449() + resultEvent.Severity + global::App.Strings.StringTable.StringAt450() + resultEvent.Message, new double?(resultEvent.TimeSeconds)));
 			}
 			this.FillManifestRows();
 			this.UpdateSummaryLabel();
@@ -585,24 +585,24 @@ namespace App.Results
 		{
 			// BeginUpdate pairs with EndUpdate in finally, so an exception cannot leave the box
 			// frozen.
-			this.modeBox.BeginUpdate();
+			this.selectionBox.BeginUpdate();
 			try
 			{
-				this.modeBox.Items.Clear();
+				this.selectionBox.Items.Clear();
 				foreach (global::FENTEVIK.Exchange.ResultUnit resultUnit in this.archiveReader.Manifest.Units)
 				{
 					// The display name falls back from Name to ModelKey to Id, so every entry has
 					// text.
-					this.modeBox.Items.Add(new global::App.Results.MainForm.IdItem(resultUnit.Id, global::App.Strings.StringTable.StringAt454() + ((resultUnit.Name ?? resultUnit.ModelKey) ?? resultUnit.Id)));
+					this.selectionBox.Items.Add(new global::App.Results.MainForm.IdItem(resultUnit.Id, global::App.Strings.StringTable.StringAt454() + ((resultUnit.Name ?? resultUnit.ModelKey) ?? resultUnit.Id)));
 				}
 				foreach (global::FENTEVIK.Exchange.ResultConnection resultConnection in this.archiveReader.Manifest.Connections)
 				{
-					this.modeBox.Items.Add(new global::App.Results.MainForm.IdItem(resultConnection.Id, global::App.Strings.StringTable.StringAt455() + (resultConnection.Name ?? resultConnection.Id)));
+					this.selectionBox.Items.Add(new global::App.Results.MainForm.IdItem(resultConnection.Id, global::App.Strings.StringTable.StringAt455() + (resultConnection.Name ?? resultConnection.Id)));
 				}
 			}
 			finally
 			{
-				this.modeBox.EndUpdate();
+				this.selectionBox.EndUpdate();
 			}
 		}
 
@@ -611,14 +611,14 @@ namespace App.Results
 			global::App.Results.MainForm.IdFilter idFilter = new global::App.Results.MainForm.IdFilter();
 			idFilter.id = id;
 			// The Cast holds because RebuildUnitList adds only IdItem entries.
-			global::App.Results.MainForm.IdItem item = this.modeBox.Items.Cast<global::App.Results.MainForm.IdItem>().FirstOrDefault(idFilter.MatchesId);
+			global::App.Results.MainForm.IdItem item = this.selectionBox.Items.Cast<global::App.Results.MainForm.IdItem>().FirstOrDefault(idFilter.MatchesId);
 			if (item != null)
 			{
-				this.modeBox.SelectedItem = item;
+				this.selectionBox.SelectedItem = item;
 				return;
 			}
 			// An unknown or null id clears the selection instead of keeping a stale one.
-			this.modeBox.SelectedIndex = -1;
+			this.selectionBox.SelectedIndex = -1;
 		}
 
 		private void RebuildScripts()
@@ -738,29 +738,29 @@ namespace App.Results
 
 		private void FillManifestRows()
 		{
-			this.valueGrid.Rows.Clear();
+			this.manifestGrid.Rows.Clear();
 			global::FENTEVIK.Exchange.ResultManifest manifest = this.archiveReader.Manifest;
-			this.valueGrid.Rows.Add(new object[]
+			this.manifestGrid.Rows.Add(new object[]
 			{
 				global::App.Strings.StringTable.StringAt148(),
 				manifest.ProjectName ?? global::App.Strings.StringTable.StringAt23()
 			});
-			this.valueGrid.Rows.Add(new object[]
+			this.manifestGrid.Rows.Add(new object[]
 			{
 				global::App.Strings.StringTable.StringAt468(),
 				manifest.ProjectId
 			});
-			this.valueGrid.Rows.Add(new object[]
+			this.manifestGrid.Rows.Add(new object[]
 			{
 				global::App.Strings.StringTable.StringAt469(),
 				manifest.RunId
 			});
-			this.valueGrid.Rows.Add(new object[]
+			this.manifestGrid.Rows.Add(new object[]
 			{
 				global::App.Strings.StringTable.StringAt470(),
 				string.IsNullOrEmpty(manifest.SourceStudySha256) ? global::App.Strings.StringTable.StringAt471() : manifest.SourceStudySha256
 			});
-			global::System.Windows.Forms.DataGridViewRowCollection rows = this.valueGrid.Rows;
+			global::System.Windows.Forms.DataGridViewRowCollection rows = this.manifestGrid.Rows;
 			object[] array = new object[2];
 			array[0] = global::App.Strings.StringTable.StringAt472();
 			object[] array2 = array;
@@ -781,48 +781,48 @@ namespace App.Results
 			}
 			array2[num] = text;
 			rows.Add(array);
-			this.valueGrid.Rows.Add(new object[]
+			this.manifestGrid.Rows.Add(new object[]
 			{
 				global::App.Strings.StringTable.StringAt475(),
 				manifest.EngineVersion ?? global::App.Strings.StringTable.StringAt474()
 			});
-			this.valueGrid.Rows.Add(new object[]
+			this.manifestGrid.Rows.Add(new object[]
 			{
 				global::App.Strings.StringTable.StringAt476(),
 				manifest.ModelVersions ?? global::App.Strings.StringTable.StringAt474()
 			});
-			this.valueGrid.Rows.Add(new object[]
+			this.manifestGrid.Rows.Add(new object[]
 			{
 				global::App.Strings.StringTable.StringAt477(),
 				manifest.StepSeconds.ToString(global::App.Strings.StringTable.StringAt478(), global::System.Globalization.CultureInfo.InvariantCulture) + global::App.Strings.StringTable.StringAt479()
 			});
-			this.valueGrid.Rows.Add(new object[]
+			this.manifestGrid.Rows.Add(new object[]
 			{
 				global::App.Strings.StringTable.StringAt480(),
 				manifest.DurationSeconds.ToString(global::App.Strings.StringTable.StringAt478(), global::System.Globalization.CultureInfo.InvariantCulture) + global::App.Strings.StringTable.StringAt479()
 			});
-			this.valueGrid.Rows.Add(new object[]
+			this.manifestGrid.Rows.Add(new object[]
 			{
 				global::App.Strings.StringTable.StringAt481(),
 				manifest.SampleIntervalSeconds.ToString(global::App.Strings.StringTable.StringAt478(), global::System.Globalization.CultureInfo.InvariantCulture) + global::App.Strings.StringTable.StringAt479()
 			});
-			this.valueGrid.Rows.Add(new object[]
+			this.manifestGrid.Rows.Add(new object[]
 			{
 				global::App.Strings.StringTable.StringAt482(),
 				manifest.SampleCount.ToString(global::System.Globalization.CultureInfo.InvariantCulture)
 			});
-			this.valueGrid.Rows.Add(new object[]
+			this.manifestGrid.Rows.Add(new object[]
 			{
 				global::App.Strings.StringTable.StringAt483(),
 				manifest.Variables.Count.ToString(global::System.Globalization.CultureInfo.InvariantCulture)
 			});
-			this.valueGrid.Rows.Add(new object[]
+			this.manifestGrid.Rows.Add(new object[]
 			{
 				global::App.Strings.StringTable.StringAt484(),
 				manifest.ConfiguredInputs.Count.ToString(global::System.Globalization.CultureInfo.InvariantCulture)
 			});
 			// Tooltips repeat the full value because Fill-sized columns can cut long text short.
-			foreach (global::System.Windows.Forms.DataGridViewRow dataGridViewRow in this.valueGrid.Rows)
+			foreach (global::System.Windows.Forms.DataGridViewRow dataGridViewRow in this.manifestGrid.Rows)
 			{
 				if (!dataGridViewRow.IsNewRow)
 				{
@@ -830,7 +830,7 @@ namespace App.Results
 				}
 			}
 			// Leaves the summary grid without a highlighted row after it is refilled.
-			this.valueGrid.ClearSelection();
+			this.manifestGrid.ClearSelection();
 		}
 
 		private void SetIntervalFromSeconds(double sourceStepSeconds)
@@ -861,10 +861,10 @@ namespace App.Results
 					num2 = i;
 				}
 			}
-			// The five presets line up with the five entries added to chartTypeBox in the
+			// The five presets line up with the five entries added to speedBox in the
 			// constructor. Setting SelectedIndex here also raises its SelectedIndexChanged
 			// handler.
-			this.chartTypeBox.SelectedIndex = num2;
+			this.speedBox.SelectedIndex = num2;
 		}
 	}
 }

@@ -662,9 +662,9 @@ namespace App.Results
             /// </summary>
             internal void OnPlaybackReset(object sender, EventArgs e)
             {
-                ChartForm.animationTimer.Stop();
+                ChartForm.redrawTimer.Stop();
                 ChartForm.PlotData(ChartForm.mainChart, ChartForm.plotData);
-                ChartForm.PlotData(ChartForm.detailChart, ChartForm.loadedData);
+                ChartForm.PlotData(ChartForm.detailChart, ChartForm.tagData);
             }
 
             /// <summary>
@@ -678,11 +678,11 @@ namespace App.Results
                 if (!ChartForm.IsHandleCreated)
                 {
                     ChartForm.PlotData(ChartForm.mainChart, ChartForm.plotData);
-                    ChartForm.PlotData(ChartForm.detailChart, ChartForm.loadedData);
+                    ChartForm.PlotData(ChartForm.detailChart, ChartForm.tagData);
                     return;
                 }
-                ChartForm.animationTimer.Stop();
-                ChartForm.animationTimer.Start();
+                ChartForm.redrawTimer.Stop();
+                ChartForm.redrawTimer.Start();
             }
 
             internal void UpdateZoomTooltip(object sender, EventArgs e)
@@ -831,7 +831,7 @@ namespace App.Results
                     IsTimeSeries = true,
                     FromSeconds = ChartForm.timeRange.RangeStart,
                     ToSeconds = ChartForm.timeRange.RangeEnd,
-                    TimeUnitIndex = ChartForm.columnBox.SelectedIndex,
+                    TimeUnitIndex = ChartForm.timeUnitBox.SelectedIndex,
                     XTitle = StringTable.StringAt383() + ChartForm.SelectedUnitSymbol() + StringTable.StringAt384(),
                     Source = StringTable.PanelTitle()
                 };
@@ -861,7 +861,7 @@ namespace App.Results
             if (panel.Series.Count >= 64 || candidates.Count == 0)
                 throw new InvalidOperationException(StringTable.NoSeriesAvailable());
             List<SeriesCandidate> selection;
-            using (SelectionDialog dialog = new SelectionDialog(candidates, autoSyncButton.Checked, panel.FromSeconds, panel.ToSeconds, panel.TimeUnitIndex))
+            using (SelectionDialog dialog = new SelectionDialog(candidates, inputPaneButton.Checked, panel.FromSeconds, panel.ToSeconds, panel.TimeUnitIndex))
             {
                 if (dialog.ShowDialog(owner) != DialogResult.OK)
                     return null;

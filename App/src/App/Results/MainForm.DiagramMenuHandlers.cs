@@ -377,13 +377,13 @@ namespace App.Results
 			internal void ShowFlyoutWithTab(object sender, EventArgs e)
 			{
 				owner10.Diagram.SetFlyoutVisibility(true, true);
-				owner10.connectionSelector.SelectedIndex = 3;
+				owner10.flyoutModeBox.SelectedIndex = 3;
 			}
 
 			internal void HideFlyoutWithTab(object sender, EventArgs e)
 			{
 				owner10.Diagram.SetFlyoutVisibility(false, true);
-				owner10.connectionSelector.SelectedIndex = 3;
+				owner10.flyoutModeBox.SelectedIndex = 3;
 			}
 
 			internal void ResetFlyoutPositionsDocked(object sender, EventArgs e)
@@ -398,7 +398,7 @@ namespace App.Results
 
 			internal void ApplyCheckedOption(object sender, EventArgs e)
 			{
-				owner10.SetComponentsVisible(owner10.autoSyncButton.Checked);
+				owner10.SetComponentsVisible(owner10.inputPaneButton.Checked);
 			}
 
 			internal void RecalculateLayoutNow(object sender, EventArgs e)
@@ -424,13 +424,13 @@ namespace App.Results
 			internal void ShowFlyoutSilently(object sender, EventArgs e)
 			{
 				owner10.Diagram.SetFlyoutVisibility(true, false);
-				owner10.connectionSelector.SelectedIndex = 3;
+				owner10.flyoutModeBox.SelectedIndex = 3;
 			}
 
 			internal void HideFlyoutSilently(object sender, EventArgs e)
 			{
 				owner10.Diagram.SetFlyoutVisibility(false, false);
-				owner10.connectionSelector.SelectedIndex = 3;
+				owner10.flyoutModeBox.SelectedIndex = 3;
 			}
 
 			internal void AddConnectionPointAtCursor(object sender, EventArgs e)
@@ -591,26 +591,26 @@ namespace App.Results
 
 		/// <summary>
 		/// Returns true only when the current workspace may be discarded: nothing unsaved, the user
-		/// declined to save, or the save succeeded and left nothing unsaved. isDragging guards
+		/// declined to save, or the save succeeded and left nothing unsaved. isConfirmingDiscard guards
 		/// against re-entry, so a second caller during the prompt gets false.
 		/// </summary>
 		private async Task<bool> ConfirmCloseAsync2()
 		{
-			if (isDragging)
+			if (isConfirmingDiscard)
 			{
 				return false;
 			}
-			isDragging = true;
+			isConfirmingDiscard = true;
 			try
 			{
 				// An earlier pending confirmation that answered false vetoes this one too.
-				if (pendingConfirm != null && !await pendingConfirm)
+				if (pendingSave != null && !await pendingSave)
 				{
 					return false;
 				}
 				// While busy or a refresh is pending the workspace cannot be released, so the
 				// request is refused with a status message.
-				if (isBusy || isRefreshPending)
+				if (isBusy || isOnlineBusy)
 				{
 					statusLabel2.Text = StringTable.Nk();
 					return false;
@@ -649,7 +649,7 @@ namespace App.Results
 			}
 			finally
 			{
-				isDragging = false;
+				isConfirmingDiscard = false;
 			}
 		}
 
@@ -660,16 +660,16 @@ namespace App.Results
 		/// </summary>
 		private async void HandleFormClosingAsync(object sender, FormClosingEventArgs e)
 		{
-			// Once isFirstShow is set, the following close request goes straight through, which
+			// Once closeConfirmed is set, the following close request goes straight through, which
 			// avoids prompting again for the close started below.
-			if (isFirstShow)
+			if (closeConfirmed)
 			{
 				e.Cancel = false;
 				return;
 			}
 			e.Cancel = true;
 			// While a workspace is being opened, closing is refused with a status message.
-			if (isClosing)
+			if (isOpeningWorkspace)
 			{
 				statusLabel2.Text = StringTable.NM();
 				return;
@@ -678,7 +678,7 @@ namespace App.Results
 			bool decidedNow = confirmation.IsCompleted;
 			if (await confirmation)
 			{
-				isFirstShow = true;
+				closeConfirmed = true;
 				CloseAllPlots();
 				UpdatePlotWindow();
 				if (decidedNow)
@@ -695,16 +695,16 @@ namespace App.Results
 		}
 
 		/// <summary>
-		/// isClosing blocks overlapping opens and also makes the closing handler refuse to close
+		/// isOpeningWorkspace blocks overlapping opens and also makes the closing handler refuse to close
 		/// meanwhile; it is reset in finally so a failed load does not leave it set.
 		/// </summary>
 		private async Task SaveWorkspaceAsync(string path, bool workspaceAlreadySaved)
 		{
-			if (isClosing)
+			if (isOpeningWorkspace)
 			{
 				return;
 			}
-			isClosing = true;
+			isOpeningWorkspace = true;
 			try
 			{
 				// The prompt is skipped when the caller reports the workspace as already saved.
@@ -715,7 +715,7 @@ namespace App.Results
 			}
 			finally
 			{
-				isClosing = false;
+				isOpeningWorkspace = false;
 			}
 		}
 
@@ -764,20 +764,20 @@ namespace App.Results
 		{
 			// Ticks are ignored during export, while a previous tick is still seeking, when not
 			// playing, with no session, or while the form is shutting down.
-			if (exportCount > 0 || isDirtyView || !isPlaying || archiveSession == null || isClosing2)
+			if (seekCount > 0 || isTickSeeking || !isPlaying || archiveSession == null || isShuttingDown)
 			{
 				return;
 			}
 			// Speed items are strings with a trailing '×' (for example "2×"); the suffix is
 			// trimmed and the rest parsed with the invariant culture, so "2×" gives 2.0 on any
 			// locale. An item without a number throws here.
-			double speed = double.Parse(((string)chartTypeBox.SelectedItem).TrimEnd('×'), CultureInfo.InvariantCulture);
+			double speed = double.Parse(((string)speedBox.SelectedItem).TrimEnd('×'), CultureInfo.InvariantCulture);
 			// Position is the time at the last restart of the clock plus wall time scaled by
 			// speed, e.g. currentTime 10 s, 3 s elapsed at 2× gives 16 s.
 			double time = currentTime + playClock.Elapsed.TotalSeconds * speed;
 			// Set before the await so timer ticks that arrive while the seek is pending return
 			// early instead of starting a second seek.
-			isDirtyView = true;
+			isTickSeeking = true;
 			try
 			{
 				await ResumeAsync(null, time, false);
@@ -785,7 +785,7 @@ namespace App.Results
 				{
 					// Looping only restarts when the duration is positive; with a zero duration
 					// every tick would reach the end again and restart forever.
-					if (gridCheck.Checked && archiveReader.Manifest.DurationSeconds > 0.0)
+					if (loopCheck.Checked && archiveReader.Manifest.DurationSeconds > 0.0)
 					{
 						// Seek back to zero first, then reset currentTime and the clock, so the
 						// next tick measures from the new start rather than from the old one.
@@ -803,7 +803,7 @@ namespace App.Results
 			{
 				// Cleared in finally so a failed seek does not leave playback stuck with every
 				// later tick skipped.
-				isDirtyView = false;
+				isTickSeeking = false;
 			}
 		}
 	}

@@ -22,7 +22,7 @@ namespace App.Results
         /// </summary>
         private void RequestRedraw()
         {
-            if (this.isClosing2 || this.IsDisposed || this.refreshPending)
+            if (this.isShuttingDown || this.IsDisposed || this.refreshPending)
             {
                 return;
             }
@@ -95,14 +95,14 @@ namespace App.Results
         /// </summary>
         private void ReleaseResources()
         {
-            this.isClosing2 = true;
+            this.isShuttingDown = true;
             // Both counters are bumped atomically; work that captured an earlier value can compare
             // it against the current one to see that it has been superseded.
-            Interlocked.Increment(ref this.loadProgress);
-            Interlocked.Increment(ref this.cancelCount);
+            Interlocked.Increment(ref this.loadGeneration);
+            Interlocked.Increment(ref this.seekVersion);
             // Each token source is copied to a local before the null check, so a field cleared by
             // another path between the check and the call cannot cause a null dereference.
-            CancellationTokenSource cancellationTokenSource = this.exportCancellation;
+            CancellationTokenSource cancellationTokenSource = this.trendLoadCancellation;
             if (cancellationTokenSource != null)
             {
                 cancellationTokenSource.Cancel();
@@ -251,7 +251,7 @@ namespace App.Results
             menu.DropDownItems.Add(handlers.visuals);
             // Starts disabled and unchecked; toggling it runs ApplyCheckedOption through
             // CheckedChanged.
-            this.autoSyncButton = new ToolStripButton("重演")
+            this.inputPaneButton = new ToolStripButton("重演")
             {
                 CheckOnClick = true,
                 Checked = false,
@@ -259,8 +259,8 @@ namespace App.Results
                 ToolTipText = "让结果按倍率从当前位置重新播放"
             };
 
-            this.autoSyncButton.CheckedChanged += new EventHandler(handlers.ApplyCheckedOption);
-            this.toolStrip.Items.Add(this.autoSyncButton);
+            this.inputPaneButton.CheckedChanged += new EventHandler(handlers.ApplyCheckedOption);
+            this.toolStrip.Items.Add(this.inputPaneButton);
             handlers.context = new ContextMenuStrip();
             handlers.context.Items.Add("显示图片标签", null, new EventHandler(handlers.RecalculateLayoutNow));
             handlers.context.Items.Add("导出或公开（Ctrl+Shift+E）...", null, new EventHandler(handlers.ShowSidePanel));
@@ -304,7 +304,7 @@ namespace App.Results
             this.ResetPlayback();
             if (this.Diagram.ConfigureFlyouts(this, enable))
             {
-                this.connectionSelector.SelectedIndex = 3;
+                this.flyoutModeBox.SelectedIndex = 3;
             }
         }
 

@@ -28,7 +28,7 @@ private sealed partial class ComponentGridSource
         // the table host.
         if (Form.owner9.activeGroup == pane)
         {
-            Form.owner9.pendingSample = null;
+            Form.owner9.rowsSample = null;
             if (Form.owner9.archiveReader != null && Form.owner9.currentSample != null)
                 Form.owner9.RequestRedraw();
         }
@@ -49,7 +49,7 @@ private sealed class CellClickHandler
     {
         // Clicks are ignored during a selection so changing the selection from code does not open
         // trends.
-        if (Form.owner9.isSelecting)
+        if (Form.owner9.isDraggingRow)
             return;
         if (Form.owner9.archiveReader == null || e.RowIndex < 0 || e.RowIndex >= pane.Rows.Count)
             return;
@@ -184,7 +184,7 @@ private sealed class NameKindFilter
         catch (Exception ex)
         {
             // Other errors are shown only while the form is not closing.
-            if (!isClosing2)
+            if (!isShuttingDown)
             {
                 ShowError(ex);
             }
@@ -272,8 +272,8 @@ private sealed class NameKindFilter
 
             // Clicking the same header again flips the sort direction; clicking a different column
             // always starts ascending.
-            Form.isReady = Form.selectedPlotIndex == e.ColumnIndex && !Form.isReady;
-            Form.selectedPlotIndex = e.ColumnIndex;
+            Form.sortDescending = Form.sortColumn == e.ColumnIndex && !Form.sortDescending;
+            Form.sortColumn = e.ColumnIndex;
             Form.SortRows();
             grid.Invalidate();
         }
@@ -308,7 +308,7 @@ private sealed class NameKindFilter
                          : StringComparer.CurrentCultureIgnoreCase
                                  .Compare(firstText, secondText);
             // The direction flag negates the comparison, so one comparer serves both sort orders.
-            return Form.isReady ? -result : result;
+            return Form.sortDescending ? -result : result;
         }
     }
 
@@ -369,7 +369,7 @@ private sealed class NameKindFilter
 
         internal void OnRefreshRequested(object sender, EventArgs e)
         {
-            if (!Form.isCancelling)
+            if (!Form.isRebuildingTagList)
             {
                 Form.RenderSeriesAsync();
             }
@@ -380,26 +380,26 @@ private sealed class NameKindFilter
             // Column 0 shows the time divided by the selected unit's seconds and other columns
             // show the value, both formatted with the invariant culture. Rows outside the loaded
             // data get the placeholder string.
-            return Form.loadedData != null && row >= 0 &&
-                           row < Form.loadedData.Times.Length
+            return Form.tagData != null && row >= 0 &&
+                           row < Form.tagData.Times.Length
                        ? (column == 0
-                              ? Form.loadedData.Times[row] / Form.SelectedUnitSeconds()
-                              : Form.loadedData.Values[row])
+                              ? Form.tagData.Times[row] / Form.SelectedUnitSeconds()
+                              : Form.tagData.Values[row])
                              .ToString(StringTable.FF(), CultureInfo.InvariantCulture)
                        : StringTable.StringAt23();
         }
 
         internal void OnTimeValueNeeded(object sender, DataGridViewCellValueEventArgs e)
         {
-            e.Value = Form.rightPalette.CellValueGetter.Invoke(e.RowIndex, e.ColumnIndex);
+            e.Value = Form.tagValuesGrid.CellValueGetter.Invoke(e.RowIndex, e.ColumnIndex);
         }
 
         internal void OnTimeCellClicked(object sender, DataGridViewCellEventArgs e)
         {
-            if (Form.loadedData != null &&
-                e.RowIndex >= 0 && e.RowIndex < Form.loadedData.Times.Length)
+            if (Form.tagData != null &&
+                e.RowIndex >= 0 && e.RowIndex < Form.tagData.Times.Length)
             {
-                Form.RunUntilAsync(Form.loadedData.Times[e.RowIndex]);
+                Form.RunUntilAsync(Form.tagData.Times[e.RowIndex]);
             }
         }
 
@@ -415,7 +415,7 @@ private sealed class NameKindFilter
 
         internal void OnInspectorTabChanged(object sender, EventArgs e)
         {
-            if (inspector.SelectedTab == Form.mainTab)
+            if (inspector.SelectedTab == Form.tagsTab)
             {
                 Form.UpdateCursor();
                 Form.RenderSeriesAsync();
@@ -463,8 +463,8 @@ private sealed class NameKindFilter
     {
         // The series is rendered only while the main tab is showing and a grid cell is selected;
         // otherwise the call does nothing.
-        if (mainTab == null ||
-            ((TabControl)mainTab.Parent).SelectedTab != mainTab ||
+        if (tagsTab == null ||
+            ((TabControl)tagsTab.Parent).SelectedTab != tagsTab ||
             gridView.CurrentCell == null)
         {
             return;
@@ -482,7 +482,7 @@ private sealed class NameKindFilter
         }
         catch (Exception ex)
         {
-            if (!isClosing2)
+            if (!isShuttingDown)
             {
                 ShowError(ex);
             }
@@ -499,7 +499,7 @@ private sealed class NameKindFilter
 
         // A new load starts only when the tag changes; asking again for the tag already loaded or
         // loading does nothing.
-        if (currentKey != tag.Tag.Id)
+        if (loadedTagId != tag.Tag.Id)
         {
             if (loadCancellation != null)
             {
@@ -510,11 +510,11 @@ private sealed class NameKindFilter
 
             loadCancellation = new CancellationTokenSource();
             CancellationToken token = loadCancellation.Token;
-            currentKey = tag.Tag.Id;
+            loadedTagId = tag.Tag.Id;
             // The view is cleared before the await so a slow read never leaves the previous tag's
             // data under the new title.
-            loadedData = null;
-            rightPalette.RowCount = 0;
+            tagData = null;
+            tagValuesGrid.RowCount = 0;
             detailChart.Series.Clear();
             detailChart.Titles.Clear();
             detailChart.Titles.Add(tag.Tag.Name);
@@ -524,15 +524,15 @@ private sealed class NameKindFilter
                 ResultArchive.TrendSeries data = await archive.ReadTrendAsync(tag.Value, token);
                 // The archive, the key and the token are all checked again after the await because
                 // the user may have picked another tag or archive while it ran.
-                if (token.IsCancellationRequested || isClosing2 || IsDisposed ||
-                    archive != archiveSession || currentKey != tag.Tag.Id)
+                if (token.IsCancellationRequested || isShuttingDown || IsDisposed ||
+                    archive != archiveSession || loadedTagId != tag.Tag.Id)
                 {
                     return;
                 }
 
-                loadedData = data;
-                rightPalette.RowCount = data.Times.Length;
-                rightPalette.Invalidate();
+                tagData = data;
+                tagValuesGrid.RowCount = data.Times.Length;
+                tagValuesGrid.Invalidate();
                 var series = new Dv.Series(tag.Tag.Name)
                 {
                     ChartType =
@@ -581,9 +581,9 @@ private sealed class NameKindFilter
             {
                 // The key is reset on failure only if it still belongs to this call, so selecting
                 // the same tag again retries the read; a newer request's key is left alone.
-                if (archive == archiveSession && currentKey == tag.Tag.Id)
+                if (archive == archiveSession && loadedTagId == tag.Tag.Id)
                 {
-                    currentKey = null;
+                    loadedTagId = null;
                 }
 
                 throw;
@@ -595,14 +595,14 @@ private sealed class NameKindFilter
     {
         // The counter stays raised for the whole seek and is lowered in finally even when the
         // resume throws.
-        exportCount++;
+        seekCount++;
         try
         {
             await ResumeAsync(index, null, true);
         }
         finally
         {
-            exportCount--;
+            seekCount--;
         }
     }
 
@@ -610,7 +610,7 @@ private sealed class NameKindFilter
            bool resetClock = false)
     {
         ResultArchive archive = archiveSession;
-        if (archive == null || isClosing2)
+        if (archive == null || isShuttingDown)
         {
             return;
         }
@@ -618,20 +618,20 @@ private sealed class NameKindFilter
         // Each call takes a new version; the cancel callback and every later check compare against
         // it, so a newer seek makes this read stop early and its result, error and status line be
         // dropped.
-        int version = Interlocked.Increment(ref cancelCount);
+        int version = Interlocked.Increment(ref seekVersion);
         bool statusShown = false;
         try
         {
             Task<ResultArchive.IndexedSample> read = archive.ReadAsync(
-                index, targetTime, () => Volatile.Read(ref cancelCount) != version);
+                index, targetTime, () => Volatile.Read(ref seekVersion) != version);
             // The status line appears only if the read is still running after 150 ms and this call
             // is still the latest for the same archive, so fast reads never flash it.
             if (!read.IsCompleted &&
                 await Task.WhenAny(read,
                                    Task.Delay(150)) !=
                 read &&
-                !isClosing2 && !IsDisposed && archive == archiveSession &&
-                cancelCount == version)
+                !isShuttingDown && !IsDisposed && archive == archiveSession &&
+                seekVersion == version)
             {
                 captionLabel.Text =
                     StringTable.Nj() + (currentSample == null
@@ -644,8 +644,8 @@ private sealed class NameKindFilter
             ResultArchive.IndexedSample sample = await read;
             // A null sample, a closing or disposed form, a swapped archive or a newer version all
             // mean this result is stale and is discarded without touching the view.
-            if (sample == null || isClosing2 || IsDisposed ||
-                archive != archiveSession || cancelCount != version)
+            if (sample == null || isShuttingDown || IsDisposed ||
+                archive != archiveSession || seekVersion != version)
             {
                 return;
             }
@@ -662,7 +662,7 @@ private sealed class NameKindFilter
         {
             // Errors from superseded reads or a replaced archive are not shown, so only the newest
             // request can raise a message.
-            if (!isClosing2 && archive == archiveSession && cancelCount == version)
+            if (!isShuttingDown && archive == archiveSession && seekVersion == version)
             {
                 ShowError(ex);
             }
@@ -671,8 +671,8 @@ private sealed class NameKindFilter
         {
             // The status text is restored only by the call that set it, and only while that call
             // is still current; a newer call owns the caption from then on.
-            if (statusShown && !isClosing2 && !IsDisposed && archive == archiveSession &&
-                cancelCount == version)
+            if (statusShown && !isShuttingDown && !IsDisposed && archive == archiveSession &&
+                seekVersion == version)
             {
                 UpdateStatusText();
             }

@@ -16,7 +16,7 @@ namespace App.Results
     {
         private void RebuildSeriesMenu()
         {
-            if (menuButton == null)
+            if (overviewSeriesButton == null)
             {
                 return;
             }
@@ -24,17 +24,17 @@ namespace App.Results
             var series = overviewChart.Series.Cast<System.Windows.Forms.DataVisualization.Charting.Series>().ToArray();
             // The menu is rebuilt only when the item count differs or IsSeriesChecked fails for
             // some series.
-            if (menuButton.DropDownItems.Count == series.Length && series.Select(IsSeriesChecked).All(matches => matches))
+            if (overviewSeriesButton.DropDownItems.Count == series.Length && series.Select(IsSeriesChecked).All(matches => matches))
             {
                 return;
             }
             // Items are copied to an array before disposing, because disposing an item can remove
             // it from the collection being enumerated.
-            foreach (var item in menuButton.DropDownItems.Cast<ToolStripItem>().ToArray())
+            foreach (var item in overviewSeriesButton.DropDownItems.Cast<ToolStripItem>().ToArray())
             {
                 item.Dispose();
             }
-            menuButton.DropDownItems.Clear();
+            overviewSeriesButton.DropDownItems.Clear();
             // The legend bitmaps are owned by this form and are disposed before being replaced, so
             // the menu items never reference disposed images afterward.
             foreach (var image in legendIcons)
@@ -53,10 +53,10 @@ namespace App.Results
                 }
                 legendIcons.Add(image);
                 // Each item's Tag stores the ARGB value of its series color.
-                menuButton.DropDownItems.Add(new ToolStripMenuItem(item.LegendText, image) { Tag = item.Color.ToArgb(), ToolTipText = item.LegendText });
+                overviewSeriesButton.DropDownItems.Add(new ToolStripMenuItem(item.LegendText, image) { Tag = item.Color.ToArgb(), ToolTipText = item.LegendText });
             }
-            menuButton.Text = "&Series (" + series.Length.ToString(CultureInfo.InvariantCulture) + ")";
-            menuButton.Enabled = series.Length > 0;
+            overviewSeriesButton.Text = "&Series (" + series.Length.ToString(CultureInfo.InvariantCulture) + ")";
+            overviewSeriesButton.Enabled = series.Length > 0;
         }
 
         private void RefreshChart()
@@ -66,18 +66,18 @@ namespace App.Results
             // cancels any running export.
             if (lastKey != selectionKey)
             {
-                if (!isEditing)
+                if (!keepComparison)
                 {
                     ResetPlot();
                 }
                 lastKey = selectionKey;
-                if (exportCancellation != null) exportCancellation.Cancel();
+                if (trendLoadCancellation != null) trendLoadCancellation.Cancel();
             }
             RefreshIfResultChanged();
             var selected = new List<SeriesData>();
             foreach (var connection in GetConnectionsForSelection())
             {
-                if (markersByGroup.TryGetValue(activeGroup.Kind + StringTable.StringAt514() + connection.Id, out List<SizeEntry> sizes))
+                if (sizesByGroup.TryGetValue(activeGroup.Kind + StringTable.StringAt514() + connection.Id, out List<SizeEntry> sizes))
                 {
                     var xs = new List<double>();
                     var ys = new List<double>();
@@ -102,14 +102,14 @@ namespace App.Results
                     if (aggregateMode && sizes.All(DelegateCache.Instance.IsExact)) AddAggregatedSeries(selected, connection, sizes);
                 }
             }
-            // When isDirty is set, sizes are divided by 1000, matching the switch of the axis
+            // When sizesInMva is set, sizes are divided by 1000, matching the switch of the axis
             // title from kVA to MVA below. This scaling runs after the arrays are built, so the
             // source entries are not changed.
-            if (isDirty)
+            if (sizesInMva)
                 foreach (var series in selected)
                     for (int i = 0; i < series.X.Length; i++) series.X[i] *= 0.001;
             var area = overviewChart.ChartAreas[0];
-            area.AxisX.Title = isDirty ? "Component level [MVA]" : "Component level [kVA]";
+            area.AxisX.Title = sizesInMva ? "Component level [MVA]" : "Component level [kVA]";
             overviewChart.Series.SuspendUpdates();
             try
             {
@@ -162,7 +162,7 @@ namespace App.Results
 
         private void AddAggregatedSeries(List<SeriesData> selected, ResultConnection connection, List<SizeEntry> sizes)
         {
-            if (!axisGroups.TryGetValue(connection.Id, out List<ResultEntry> entries)) return;
+            if (!variablesByOwner.TryGetValue(connection.Id, out List<ResultEntry> entries)) return;
             var matching = entries.Where(MatchesSectionKind).ToArray();
             // ToDictionary throws if two matching entries give the same segment key.
             var filterIndexes = matching.Where(DelegateCache.Instance.HasFilterPair).ToDictionary(DelegateCache.Instance.GetSegmentThree, DelegateCache.Instance.GetIndex);
@@ -220,24 +220,24 @@ namespace App.Results
         {
             mainSplit = split;
             toolStrip = new ToolStrip { Name = "toolStrip1", AccessibleName = "Result diagram commands", Dock = DockStyle.Top, GripStyle = ToolStripGripStyle.Hidden, Padding = new Padding(4, 3, 4, 3), ImageScalingSize = new Size(20, 20) }; var openButton = new ToolStripButton("Open Results", LoadIcon(StringTable.StringAt140()), OnUpdateRequested) { ToolTipText = "Opens a result folder, color case video, result package, or benchmark archive." };
-            var datasets = new ToolStripDropDownButton("Traces", LoadIcon(StringTable.FU())); datasets.DropDownItems.Add("Compare Datasets...", null, OnFitDiagram); datasets.DropDownItems.Add("Track Solver Trajectory...", null, OnExportRequested); datasets.DropDownItems.Add(new ToolStripSeparator()); autoFitItem = new ToolStripMenuItem("Evolution for Selected Current Branches") { Checked = true, CheckOnClick = true }; autoFitItem.CheckedChanged += OnDetailsToggled; datasets.DropDownItems.Add(autoFitItem); datasets.DropDownItems.Add("Clear Solver Trajectories", null, OnSaveRequested);
+            var datasets = new ToolStripDropDownButton("Traces", LoadIcon(StringTable.FU())); datasets.DropDownItems.Add("Compare Datasets...", null, OnFitDiagram); datasets.DropDownItems.Add("Track Solver Trajectory...", null, OnExportRequested); datasets.DropDownItems.Add(new ToolStripSeparator()); showAnalysisItem = new ToolStripMenuItem("Evolution for Selected Current Branches") { Checked = true, CheckOnClick = true }; showAnalysisItem.CheckedChanged += OnDetailsToggled; datasets.DropDownItems.Add(showAnalysisItem); datasets.DropDownItems.Add("Clear Solver Trajectories", null, OnSaveRequested);
             toolStrip.Items.Add(openButton); toolStrip.Items.Add(new ToolStripSeparator()); toolStrip.Items.Add(datasets);
             toolStrip.Items.Add(new ToolStripButton("Fit Diagram", LoadIcon(StringTable.Fw()), OnFitDiagramClicked));
             toolStrip.Items.Add(new ToolStripButton(StringTable.dc(), LoadIcon(StringTable.dD()), OnZoomOutClicked) { ToolTipText = StringTable.dc() });
             toolStrip.Items.Add(new ToolStripButton(StringTable.db(), LoadIcon(StringTable.dC()), OnZoomInClicked) { ToolTipText = StringTable.db() });
             toolStrip.Items.Add(new ToolStripSeparator());
-            exportMenuItem = new ToolStripMenuItem("Grid Lines", LoadIcon(StringTable.Fx())) { CheckOnClick = true, ToolTipText = "Grid Lines" }; minorGridToggle = new ToolStripMenuItem("Cut Out of Range", LoadIcon(StringTable.Fy())) { CheckOnClick = true, ToolTipText = "Excludes samples whose curve or grid coordinates are outside the current axis window." }; gridSizeInput = new NumericUpDown { Minimum = 1, Maximum = 1000, Value = 8, Width = 52, AccessibleName = "Grid Line Spacing" };
-            exportMenuItem.CheckedChanged += OnShowGridChanged; minorGridToggle.CheckedChanged += OnSnapChanged; gridSizeInput.ValueChanged += OnGridSizeChanged;
-            datasets.DropDownItems.Add(new ToolStripSeparator()); exportMenuItem.ShortcutKeyDisplayString = ""; minorGridToggle.ShortcutKeyDisplayString = ""; datasets.DropDownItems.Add(exportMenuItem); datasets.DropDownItems.Add(minorGridToggle);
-            // connectionSelector is taken out of the audits panel before it is hosted in the menu,
+            showGridItem = new ToolStripMenuItem("Grid Lines", LoadIcon(StringTable.Fx())) { CheckOnClick = true, ToolTipText = "Grid Lines" }; snapItem = new ToolStripMenuItem("Cut Out of Range", LoadIcon(StringTable.Fy())) { CheckOnClick = true, ToolTipText = "Excludes samples whose curve or grid coordinates are outside the current axis window." }; gridSizeInput = new NumericUpDown { Minimum = 1, Maximum = 1000, Value = 8, Width = 52, AccessibleName = "Grid Line Spacing" };
+            showGridItem.CheckedChanged += OnShowGridChanged; snapItem.CheckedChanged += OnSnapChanged; gridSizeInput.ValueChanged += OnGridSizeChanged;
+            datasets.DropDownItems.Add(new ToolStripSeparator()); showGridItem.ShortcutKeyDisplayString = ""; snapItem.ShortcutKeyDisplayString = ""; datasets.DropDownItems.Add(showGridItem); datasets.DropDownItems.Add(snapItem);
+            // flyoutModeBox is taken out of the audits panel before it is hosted in the menu,
             // because a control can have only one parent.
-            var gridSpacing = new ToolStripMenuItem("Grid Line Spacing"); gridSpacing.DropDownItems.Add(new ToolStripControlHost(gridSizeInput)); datasets.DropDownItems.Add(gridSpacing); audits.Controls.Remove(connectionSelector);
-            var inputsMenu = new ToolStripMenuItem("Input Library"); inputsMenu.DropDownItems.Add(new ToolStripControlHost(connectionSelector)); datasets.DropDownItems.Add(inputsMenu);
+            var gridSpacing = new ToolStripMenuItem("Grid Line Spacing"); gridSpacing.DropDownItems.Add(new ToolStripControlHost(gridSizeInput)); datasets.DropDownItems.Add(gridSpacing); audits.Controls.Remove(flyoutModeBox);
+            var inputsMenu = new ToolStripMenuItem("Input Library"); inputsMenu.DropDownItems.Add(new ToolStripControlHost(flyoutModeBox)); datasets.DropDownItems.Add(inputsMenu);
             toolStrip.Items.Insert(1, new ToolStripButton("Result Browser", LoadIcon(StringTable.fc()), OnDetailsHidden) { DisplayStyle = ToolStripItemDisplayStyle.ImageAndText, ToolTipText = "Shows the original directory-based discovery of manifests with one radio button per result case." }); toolStrip.Items.Insert(2, new ToolStripButton("Resources", LoadIcon(StringTable.StringAt140()), OnReloadClicked) { ToolTipText = "Opens the archive resources viewer." });
             // Every button except the two inserted text buttons shows only its image.
             BuildToolsMenu(datasets); foreach (ToolStripItem resource in toolStrip.Items) if (resource is ToolStripButton && resource.Image != null && resource.Text != "Result Browser" && resource.Text != "Resources") resource.DisplayStyle = ToolStripItemDisplayStyle.Image;
             foreach (ToolStripItem resource in toolStrip.Items) if (resource is ToolStripDropDownItem) foreach (ToolStripItem item in ((ToolStripDropDownItem)resource).DropDownItems) { if (item.Text.StartsWith("&Curves")) item.Image = LoadIcon(StringTable.fc()); if (item.Text.StartsWith("Save Solver")) item.Image = LoadIcon(StringTable.StringAt140()); }
-            // The audits panel is disposed here, so connectionSelector must already be re-parented
+            // The audits panel is disposed here, so flyoutModeBox must already be re-parented
             // above or it would be disposed with it.
             buttons.Controls.Remove(open); open.Dispose(); layout.Controls.Remove(audits); audits.Dispose(); layout.RowCount = 1; Controls.Add(toolStrip);
             var menu = new MenuStrip(); menu.Items.Add(AppInitializer.A(this, StringTable.StringAt216())); Controls.Add(menu); MainMenuStrip = menu; BuildUnitSelector(buttons); WireUpControls();
@@ -262,14 +262,14 @@ namespace App.Results
 
         private void FitPanelsToWidth()
         {
-            autoFitItem.Checked = true;
+            showAnalysisItem.Checked = true;
             int width = mainSplit.ClientSize.Width;
             // A splitter is moved only when the container is wider than both minimum sizes plus
             // the splitter. Otherwise setting SplitterDistance could throw. The right panel keeps
             // at least 500 pixels or its minimum size, whichever is larger.
             if (width > mainSplit.Panel1MinSize + mainSplit.Panel2MinSize + mainSplit.SplitterWidth)
                 mainSplit.SplitterDistance = Math.Max(mainSplit.Panel1MinSize, width - Math.Max(mainSplit.Panel2MinSize, 500));
-            foreach (var areaPanel in new[] { leftPane, bottomGroup })
+            foreach (var areaPanel in new[] { inputPane, outputPane })
             {
                 int height = areaPanel.Split.ClientSize.Height;
                 if (height > areaPanel.Split.Panel1MinSize + areaPanel.Split.Panel2MinSize + areaPanel.Split.SplitterWidth)
@@ -283,8 +283,8 @@ namespace App.Results
             if (keyData == (Keys.O | Keys.Control)) { OpenResultDialog(); return true; }
             if (keyData == (Keys.S | Keys.Control)) { SaveLayout(false); return true; }
             if (keyData == (Keys.S | Keys.Shift | Keys.Control)) { SaveArchiveAsAsync(); return true; }
-            if (keyData == (Keys.G | Keys.Control)) { exportMenuItem.Checked = !exportMenuItem.Checked; return true; }
-            if (keyData == (Keys.G | Keys.Shift | Keys.Control)) { minorGridToggle.Checked = !minorGridToggle.Checked; return true; }
+            if (keyData == (Keys.G | Keys.Control)) { showGridItem.Checked = !showGridItem.Checked; return true; }
+            if (keyData == (Keys.G | Keys.Shift | Keys.Control)) { snapItem.Checked = !snapItem.Checked; return true; }
             return base.ProcessCmdKey(ref msg, keyData);
         }
 

@@ -17,7 +17,7 @@ namespace App.Results
         private async Task UploadRecordingAsync()
         {
             var session = this.archiveSession;
-            if (session == null || this.isBusy || this.isRefreshPending || !this.EnsureSignedIn()) return;
+            if (session == null || this.isBusy || this.isOnlineBusy || !this.EnsureSignedIn()) return;
             using (var dialog = new RenameDialog(this.archiveReader.Manifest.ProjectName))
             {
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
@@ -36,7 +36,7 @@ namespace App.Results
                     var recording = await this.serverClient.SaveRecording(
                         this.controller.Session, snapshotPath, dialog.RecordingTitle, projectId, runId,
                         Guid.NewGuid().ToString("N"), this.cancellation.Token);
-                    if (!this.isClosing2) this.statusLabel2.Text = "Uploaded “" + recording.title + "” (#" + recording.id + ") as a read-only recording.";
+                    if (!this.isShuttingDown) this.statusLabel2.Text = "Uploaded “" + recording.title + "” (#" + recording.id + ") as a read-only recording.";
                 }
                 catch (Exception caught) { this.HandleError(caught); }
                 finally
@@ -55,7 +55,7 @@ namespace App.Results
         /// </summary>
         private async Task DownloadRecordingAsync()
         {
-            if (this.isRefreshPending || !this.EnsureSignedIn()) return;
+            if (this.isOnlineBusy || !this.EnsureSignedIn()) return;
             this.SetBusy(true);
             try
             {
@@ -98,13 +98,13 @@ namespace App.Results
                     // a warning after the file opens.
                     try { await this.serverClient.ConfirmRecordingDownload(this.controller.Session, item, this.cancellation.Token); }
                     catch (Exception caught) { warning = "Portal confirmation failed: " + Client.ToUserException(caught).Message; }
-                    if (this.isClosing2) return;
+                    if (this.isShuttingDown) return;
                     // Busy is cleared before opening so the workspace load is not blocked; the
                     // finally clears it again harmlessly.
                     this.SetBusy(false);
                     await this.SaveWorkspaceAsync(localFile, false);
                     // Set after opening so the warning is not overwritten by the load status.
-                    if (warning != null && !this.isClosing2) this.statusLabel2.Text = warning;
+                    if (warning != null && !this.isShuttingDown) this.statusLabel2.Text = warning;
                 }
             }
             catch (Exception caught) { this.HandleError(caught); }

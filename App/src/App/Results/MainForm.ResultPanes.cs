@@ -34,13 +34,13 @@ namespace App.Results
             };
             foreach (DataGridViewColumn column in sampleGrid.Columns)
                 diagrams.Columns.Add((DataGridViewColumn)column.Clone());
-            leftPane = new AnalysisPane
+            inputPane = new AnalysisPane
             {
                 Kind = StringTable.StringAt509(),
                 Grid = (AccessibleDataGridView)sampleGrid,
-                Empty = statusLabel
+                Empty = emptyLabel
             };
-            bottomGroup = new AnalysisPane
+            outputPane = new AnalysisPane
             {
                 Kind = StringTable.StringAt462(),
                 Grid = diagrams,
@@ -59,7 +59,7 @@ namespace App.Results
                 ShowToolTips = true,
                 AccessibleName = StringTable.StringAt594()
             };
-            foreach (var pane in new[] { leftPane, bottomGroup })
+            foreach (var pane in new[] { inputPane, outputPane })
             {
                 ConfigurePane(pane);
                 var target = pane;
@@ -76,10 +76,10 @@ namespace App.Results
                 page.Controls.Add(pane.Empty);
                 // Only the bottom pane's page is added here; the left pane's page is added or
                 // removed later by SetComponentsVisible.
-                if (pane == bottomGroup) detailTabs.TabPages.Add(page);
+                if (pane == outputPane) detailTabs.TabPages.Add(page);
             }
             host.Controls.Add(detailTabs);
-            activeGroup = leftPane;
+            activeGroup = inputPane;
             // The handler is attached before the index is set, so a selection change raised by
             // that assignment already goes through it; SwitchPane is then called directly so the
             // initial pane state is loaded whether or not the event fires.
@@ -95,25 +95,25 @@ namespace App.Results
             // each pane keeps its own sort, filter and row cache across tab switches.
             if (activeGroup != null)
             {
-                activeGroup.Rows = pendingMarks;
-                activeGroup.Sample = pendingSample;
-                activeGroup.Owner = archivePath;
-                activeGroup.Filter = exportPath;
-                activeGroup.SortColumn = selectedPlotIndex;
-                activeGroup.Descending = isReady;
+                activeGroup.Rows = activeRows;
+                activeGroup.Sample = rowsSample;
+                activeGroup.Owner = rowsOwnerId;
+                activeGroup.Filter = rowsFilter;
+                activeGroup.SortColumn = sortColumn;
+                activeGroup.Descending = sortDescending;
             }
             // Tab selection decides the active pane: when the selected tab is the left pane's page
             // the left pane is active, otherwise the bottom pane is, including when the left page
             // has been removed from the tab control.
-            activeGroup = (Equals(detailTabs.SelectedTab, leftPane.Page)) ? leftPane : bottomGroup;
+            activeGroup = (Equals(detailTabs.SelectedTab, inputPane.Page)) ? inputPane : outputPane;
             sampleGrid = activeGroup.Grid;
-            statusLabel = activeGroup.Empty;
-            pendingMarks = activeGroup.Rows;
-            pendingSample = activeGroup.Sample;
-            archivePath = activeGroup.Owner;
-            exportPath = activeGroup.Filter;
-            selectedPlotIndex = activeGroup.SortColumn;
-            isReady = activeGroup.Descending;
+            emptyLabel = activeGroup.Empty;
+            activeRows = activeGroup.Rows;
+            rowsSample = activeGroup.Sample;
+            rowsOwnerId = activeGroup.Owner;
+            rowsFilter = activeGroup.Filter;
+            sortColumn = activeGroup.SortColumn;
+            sortDescending = activeGroup.Descending;
             if (chartTabs != null)
             {
                 activeGroup.ChartHost.Controls.Add(chartTabs);
@@ -126,7 +126,7 @@ namespace App.Results
             UpdateSectionTitle();
             // A running export belongs to the pane being left and is cancelled so it cannot write
             // into the new pane's state.
-            if (exportCancellation != null) exportCancellation.Cancel();
+            if (trendLoadCancellation != null) trendLoadCancellation.Cancel();
             if (archiveReader != null && currentSample != null) RequestRedraw();
         }
 
@@ -136,17 +136,17 @@ namespace App.Results
             {
                 // The bottom page is selected before the left page is removed, so the selection is
                 // never left on a page that is being taken out.
-                detailTabs.SelectedTab = bottomGroup.Page;
-                if (detailTabs.TabPages.Contains(leftPane.Page))
-                    detailTabs.TabPages.Remove(leftPane.Page);
+                detailTabs.SelectedTab = outputPane.Page;
+                if (detailTabs.TabPages.Contains(inputPane.Page))
+                    detailTabs.TabPages.Remove(inputPane.Page);
             }
-            else if (!detailTabs.TabPages.Contains(leftPane.Page))
+            else if (!detailTabs.TabPages.Contains(inputPane.Page))
             {
-                detailTabs.TabPages.Add(leftPane.Page);
+                detailTabs.TabPages.Add(inputPane.Page);
             }
             // Hiding the left page may not raise a tab change on its own, so the switch is forced
             // whenever the left pane is still active.
-            if (!ReferenceEquals(activeGroup, bottomGroup) && !visible) SwitchPane();
+            if (!ReferenceEquals(activeGroup, outputPane) && !visible) SwitchPane();
             detailTabs.Appearance = TabAppearance.FlatButtons;
             detailTabs.SizeMode = TabSizeMode.Fixed;
             // When hidden, the tab headers shrink to 1x1 pixels so the single remaining page fills
@@ -161,19 +161,19 @@ namespace App.Results
             // kind or at least one configured input.
             bool hasVariables = archiveReader.Manifest.Variables.Any(DelegateCache.Instance.IsFirstKind)
                 || archiveReader.Manifest.ConfiguredInputs.Count > 0;
-            autoSyncButton.Enabled = hasVariables;
+            inputPaneButton.Enabled = hasVariables;
             bool show = ComponentsEnabledByDefault();
-            autoSyncButton.Checked = show;
+            inputPaneButton.Checked = show;
             SetComponentsVisible(show);
-            detailTabs.SelectedTab = show ? leftPane.Page : bottomGroup.Page;
-            autoSyncButton.ToolTipText = hasVariables
+            detailTabs.SelectedTab = show ? inputPane.Page : outputPane.Page;
+            inputPaneButton.ToolTipText = hasVariables
                 ? StringTable.StringAt598()
                 : StringTable.StringAt597();
         }
 
         private bool ComponentsEnabledByDefault()
         {
-            if (archiveReader == null || !autoSyncButton.Enabled) return false;
+            if (archiveReader == null || !inputPaneButton.Enabled) return false;
             // Components start shown unless any manifest variable is of the second kind; a missing
             // archive or a disabled toggle always means hidden.
             return !archiveReader.Manifest.Variables.Any(DelegateCache.Instance.IsSecondKind);
@@ -229,13 +229,13 @@ namespace App.Results
             comparer.Form = this;
             // A negative sort column means unsorted: rows stay in build order and the header
             // glyphs are left unchanged.
-            if (selectedPlotIndex < 0) return;
-            comparer.column = selectedPlotIndex;
-            pendingMarks.Sort(comparer.Compare);
+            if (sortColumn < 0) return;
+            comparer.column = sortColumn;
+            activeRows.Sort(comparer.Compare);
             foreach (DataGridViewColumn header in sampleGrid.Columns)
-                header.HeaderCell.SortGlyphDirection = header.Index != selectedPlotIndex
+                header.HeaderCell.SortGlyphDirection = header.Index != sortColumn
                     ? SortOrder.None
-                    : (isReady ? SortOrder.Descending : SortOrder.Ascending);
+                    : (sortDescending ? SortOrder.Descending : SortOrder.Ascending);
         }
 
         private void RefreshIfResultChanged()
@@ -247,15 +247,15 @@ namespace App.Results
 
         private void RebuildIndexes()
         {
-            axisGroups.Clear();
+            variablesByOwner.Clear();
             inputsByGroup.Clear();
-            markersByGroup.Clear();
+            sizesByGroup.Clear();
             connectionsByGroup.Clear();
             labelsByKey.Clear();
             // The loaded reference is recorded before the null check, so a cleared archive is also
             // remembered and the emptied indexes are not rebuilt again.
             loadedArchive = archiveReader;
-            pendingSample = null;
+            rowsSample = null;
             previousSample = null;
             if (archiveReader == null) return;
             ResultManifest manifest = archiveReader.Manifest;
@@ -264,8 +264,8 @@ namespace App.Results
             {
                 ResultVariable variable = manifest.Variables[i];
                 List<ResultEntry> entries;
-                if (!axisGroups.TryGetValue(variable.OwnerId, out entries))
-                    axisGroups.Add(variable.OwnerId, entries = new List<ResultEntry>());
+                if (!variablesByOwner.TryGetValue(variable.OwnerId, out entries))
+                    variablesByOwner.Add(variable.OwnerId, entries = new List<ResultEntry>());
                 entries.Add(new ResultEntry { Index = i, Variable = variable });
                 // A size is read either from an exact seven-part id, taking segment 4 when
                 // segments 2 and 5 match the expected names, or else from the text after the
@@ -278,7 +278,7 @@ namespace App.Results
                     : marker >= 0 ? variable.Id.Substring(marker + StringTable.StringAt603().Length).Split('/')[0] : null;
                 double size;
                 // Only finite positive sizes are kept; ids whose size does not parse are left out
-                // of the size groups but still appear in axisGroups.
+                // of the size groups but still appear in variablesByOwner.
                 if (double.TryParse(sizeText, NumberStyles.Float, CultureInfo.InvariantCulture, out size) &&
                     size > 0 && !double.IsInfinity(size))
                 {
@@ -286,12 +286,12 @@ namespace App.Results
                     // matching the key built from pane kind and selected id in RefreshRows.
                     string key = CanonicalName(variable.Kind) + StringTable.StringAt514() + variable.OwnerId;
                     List<SizeEntry> sizes;
-                    if (!markersByGroup.TryGetValue(key, out sizes))
-                        markersByGroup.Add(key, sizes = new List<SizeEntry>());
+                    if (!sizesByGroup.TryGetValue(key, out sizes))
+                        sizesByGroup.Add(key, sizes = new List<SizeEntry>());
                     sizes.Add(new SizeEntry { Index = i, Size = size, Exact = exact });
                 }
             }
-            foreach (List<SizeEntry> sizes in markersByGroup.Values)
+            foreach (List<SizeEntry> sizes in sizesByGroup.Values)
             {
                 // When a group holds any exact-form entry, the marker-derived entries are dropped
                 // so each size comes from one id form only.
@@ -299,8 +299,8 @@ namespace App.Results
                     sizes.RemoveAll(DelegateCache.Instance.IsNotExactMatch);
                 sizes.Sort(DelegateCache.Instance.CompareSizes);
             }
-            leftPane.Sample = null;
-            bottomGroup.Sample = null;
+            inputPane.Sample = null;
+            outputPane.Sample = null;
             foreach (ResultConfiguredInput input in manifest.ConfiguredInputs)
             {
                 // Configured inputs that are also manifest variables are skipped so the same id is
@@ -363,18 +363,18 @@ namespace App.Results
             // The chart is redrawn only when the sample or the pane/selection key changes,
             // separately from the row cache check below.
             if (!ReferenceEquals(previousSample, currentSample) ||
-                statusText != activeGroup.Kind + StringTable.StringAt514() + selectedId)
+                chartKey != activeGroup.Kind + StringTable.StringAt514() + selectedId)
             {
                 RefreshChart();
                 previousSample = currentSample;
-                statusText = activeGroup.Kind + StringTable.StringAt514() + selectedId;
+                chartKey = activeGroup.Kind + StringTable.StringAt514() + selectedId;
             }
             // Rows are rebuilt only if the sample reference, the selected id or the filter text
             // has changed since the last build.
-            if (ReferenceEquals(pendingSample, currentSample) && archivePath == selectedId && exportPath == text)
+            if (ReferenceEquals(rowsSample, currentSample) && rowsOwnerId == selectedId && rowsFilter == text)
                 return;
             string name;
-            timeLabel.Text = labelsByKey.TryGetValue(selectedId, out name) ? name : StringTable.StringAt396();
+            selectionLabel.Text = labelsByKey.TryGetValue(selectedId, out name) ? name : StringTable.StringAt396();
             bool componentMode = activeGroup.Section == StringTable.StringAt513();
             sampleGrid.Visible = !componentMode;
             activeGroup.Components.Visible = componentMode;
@@ -399,8 +399,8 @@ namespace App.Results
 
             List<SizeEntry> sized;
             List<ResultEntry> candidates;
-            if (source && markersByGroup.TryGetValue(activeGroup.Kind + StringTable.StringAt514() + selectedId, out sized) &&
-                axisGroups.TryGetValue(selectedId, out candidates))
+            if (source && sizesByGroup.TryGetValue(activeGroup.Kind + StringTable.StringAt514() + selectedId, out sized) &&
+                variablesByOwner.TryGetValue(selectedId, out candidates))
             {
                 // ToDictionary throws if two matching candidates share the same segment-four text,
                 // so each area may appear only once in that set.
@@ -451,7 +451,7 @@ namespace App.Results
                 }
             }
             List<ResultEntry> channels;
-            if (!source && axisGroups.TryGetValue(selectedId, out channels))
+            if (!source && variablesByOwner.TryGetValue(selectedId, out channels))
             {
                 foreach (var row in channels)
                 {
@@ -475,38 +475,38 @@ namespace App.Results
             sampleGrid.SuspendLayout();
             try
             {
-                pendingMarks = rows;
-                activeGroup.Rows = pendingMarks;
+                activeRows = rows;
+                activeGroup.Rows = activeRows;
                 SortRows();
                 // RowCount is set after the sort so the virtual grid asks for cells in the new
                 // order.
                 sampleGrid.RowCount = rows.Count;
                 // Scroll back to the top only when the selection changed and the grid has a handle
                 // and visible rows, since setting the first displayed row otherwise can throw.
-                if (archivePath != selectedId && rows.Count > 0 && sampleGrid.IsHandleCreated && sampleGrid.DisplayedRowCount(false) > 0)
+                if (rowsOwnerId != selectedId && rows.Count > 0 && sampleGrid.IsHandleCreated && sampleGrid.DisplayedRowCount(false) > 0)
                     sampleGrid.FirstDisplayedScrollingRowIndex = 0;
                 sampleGrid.Invalidate();
             }
             finally { sampleGrid.ResumeLayout(false); }
             filterLabel.Text = rows.Count.ToString(CultureInfo.InvariantCulture) + StringTable.StringAt175() +
                 matching.ToString(CultureInfo.InvariantCulture);
-            statusLabel.Visible = rows.Count == 0;
-            statusLabel.Text = matching == 0
+            emptyLabel.Visible = rows.Count == 0;
+            emptyLabel.Text = matching == 0
                 ? StringTable.StringAt610()
                 : StringTable.StringAt609();
-            if (statusLabel.Visible) statusLabel.BringToFront();
+            if (emptyLabel.Visible) emptyLabel.BringToFront();
             // In component mode the status label and count reflect the component grid rather than
             // the rows built above.
             if (componentMode)
             {
-                statusLabel.Visible = activeGroup.Components.RowCount == 0;
+                emptyLabel.Visible = activeGroup.Components.RowCount == 0;
                 filterLabel.Text = activeGroup.Components.RowCount + StringTable.StringAt611();
-                if (!statusLabel.Visible) activeGroup.Components.BringToFront();
+                if (!emptyLabel.Visible) activeGroup.Components.BringToFront();
             }
             // These three values form the cache key checked earlier in this method.
-            pendingSample = currentSample;
-            archivePath = selectedId;
-            exportPath = text;
+            rowsSample = currentSample;
+            rowsOwnerId = selectedId;
+            rowsFilter = text;
         }
 
         private static string FormatPercent(string text)
@@ -550,7 +550,7 @@ namespace App.Results
             var handlers = new InspectorHandlers();
             handlers.Form = this;
             handlers.inspector = inspector;
-            mainTab = new TabPage(StringTable.StringAt612());
+            tagsTab = new TabPage(StringTable.StringAt612());
             gridView.Columns.Add(StringTable.StringAt613(), StringTable.StringAt280());
             gridView.Columns.Add(StringTable.StringAt435(), StringTable.StringAt403());
             gridView.Columns.Add(StringTable.StringAt614(), StringTable.StringAt434());
@@ -563,11 +563,11 @@ namespace App.Results
             gridView.CellValueNeeded += handlers.OnValueNeeded;
             gridView.CellToolTipTextNeeded += handlers.OnValueToolTipNeeded;
             gridView.SelectionChanged += handlers.OnRefreshRequested;
-            rightPalette.Columns.Add(StringTable.StringAt615(), StringTable.StringAt402());
-            rightPalette.Columns.Add(StringTable.StringAt435(), StringTable.StringAt403());
-            rightPalette.CellValueGetter = handlers.GetDisplayValue;
-            rightPalette.CellValueNeeded += handlers.OnTimeValueNeeded;
-            rightPalette.CellDoubleClick += handlers.OnTimeCellClicked;
+            tagValuesGrid.Columns.Add(StringTable.StringAt615(), StringTable.StringAt402());
+            tagValuesGrid.Columns.Add(StringTable.StringAt435(), StringTable.StringAt403());
+            tagValuesGrid.CellValueGetter = handlers.GetDisplayValue;
+            tagValuesGrid.CellValueNeeded += handlers.OnTimeValueNeeded;
+            tagValuesGrid.CellDoubleClick += handlers.OnTimeCellClicked;
 
             var filterStrip = new FlowLayoutPanel
             {
@@ -596,7 +596,7 @@ namespace App.Results
             actions.Items.Add(StringTable.StringAt617(), null, handlers.OnClearSelection);
             chartPage.Controls.Add(actions);
             var valuesPage = new TabPage(StringTable.StringAt618());
-            valuesPage.Controls.Add(rightPalette);
+            valuesPage.Controls.Add(tagValuesGrid);
             samplePane.TabPages.Add(valuesPage);
             var sampleHost = new Panel { Dock = DockStyle.Fill };
             sampleHost.Controls.Add(samplePane);
@@ -613,13 +613,13 @@ namespace App.Results
             };
             split.Panel1.Controls.Add(selectionPanel);
             split.Panel2.Controls.Add(sampleHost);
-            mainTab.Controls.Add(split);
+            tagsTab.Controls.Add(split);
             // The new tab is put in second place: the first existing page stays first and the rest
             // follow after it.
             var pages = handlers.inspector.TabPages.Cast<TabPage>().ToArray();
             handlers.inspector.TabPages.Clear();
             handlers.inspector.TabPages.Add(pages[0]);
-            handlers.inspector.TabPages.Add(mainTab);
+            handlers.inspector.TabPages.Add(tagsTab);
             foreach (var page in pages.Skip(1))
                 handlers.inspector.TabPages.Add(page);
             handlers.inspector.SelectedIndex = 0;
@@ -646,9 +646,9 @@ namespace App.Results
         private void LoadTags()
         {
             if (loadCancellation != null) loadCancellation.Cancel();
-            currentKey = null;
-            loadedData = null;
-            rightPalette.RowCount = 0;
+            loadedTagId = null;
+            tagData = null;
+            tagValuesGrid.RowCount = 0;
             detailChart.Series.Clear();
             detailChart.Titles.Clear();
             detailChart.Titles.Add(StringTable.StringAt619());
@@ -681,7 +681,7 @@ namespace App.Results
                 annotations[gridView.CurrentCell.RowIndex].Tag.Id : null;
             // The flag is held while rows and the current cell change, and cleared in finally, so
             // handlers can ignore selection events raised by the rebuild.
-            isCancelling = true;
+            isRebuildingTagList = true;
             try
             {
                 var search = new TagSearchFilter();
@@ -694,16 +694,16 @@ namespace App.Results
                     gridView.CurrentCell = gridView[0, Math.Max(0, keep)];
                 gridView.Invalidate();
             }
-            finally { isCancelling = false; }
+            finally { isRebuildingTagList = false; }
             if (annotations.Count == 0)
             {
                 // With no visible tags the pending load is cancelled and the chart and value table
                 // are cleared, so no stale series remains.
                 if (loadCancellation != null) loadCancellation.Cancel();
-                currentKey = null;
+                loadedTagId = null;
                 detailChart.Series.Clear();
-                loadedData = null;
-                rightPalette.RowCount = 0;
+                tagData = null;
+                tagValuesGrid.RowCount = 0;
                 searchLabel.Text = overlays.Count == 0 ? StringTable.StringAt623() : StringTable.StringAt622();
                 return;
             }
@@ -712,7 +712,7 @@ namespace App.Results
 
         private void UpdateCursor()
         {
-            if (mainTab == null || currentSample == null) return;
+            if (tagsTab == null || currentSample == null) return;
             gridView.Invalidate();
             // The cursor position is the sample time divided by the selected unit's length in
             // seconds, for example 120 s with a 60 s unit gives 2.

@@ -18,7 +18,7 @@ namespace App.Results
             request.session = this.archiveSession;
             // Does nothing while another operation runs or a refresh is pending, so two writes
             // never overlap.
-            if (request.session == null || this.isBusy || this.isRefreshPending) return;
+            if (request.session == null || this.isBusy || this.isOnlineBusy) return;
             request.dialog = new SaveFileDialog
             {
                 Title = StringTable.SaveArchiveTitle(),
@@ -55,7 +55,7 @@ namespace App.Results
                     await Task.Run(new Action(request.SaveFile));
                     // The archive may have been closed or replaced during the await; the status
                     // and workspace switch apply only if the same session is still open.
-                    if (!this.isClosing2 && ReferenceEquals(request.session, this.archiveSession))
+                    if (!this.isShuttingDown && ReferenceEquals(request.session, this.archiveSession))
                     {
                         this.statusLabel2.Text = StringTable.SavedArchiveStatus() + request.dialog.FileName;
                         await this.SaveWorkspaceAsync(request.dialog.FileName, true);
@@ -63,7 +63,7 @@ namespace App.Results
                 }
                 catch (Exception caught)
                 {
-                    if (!this.isClosing2) this.ShowError(caught);
+                    if (!this.isShuttingDown) this.ShowError(caught);
                 }
                 finally
                 {

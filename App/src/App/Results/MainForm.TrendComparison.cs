@@ -47,7 +47,7 @@ namespace App.Results
         {
             // Each grid gets its own handler object, so the mouse-down start point and the pending
             // drag are tracked per grid.
-            foreach (AnalysisPane pane in new[]{leftPane, bottomGroup})
+            foreach (AnalysisPane pane in new[]{inputPane, outputPane})
             {
                 GridDragHandlers gridHandlers = new GridDragHandlers();
                 gridHandlers.Editor = this;
@@ -76,15 +76,15 @@ namespace App.Results
         }
         private void UpdateSeriesDropDown()
         {
-            if (moreButton == null) { return; }
-            moreButton.Text = StringTable.StringAt552() + plotSeries.Count + StringTable.StringAt384();
-            moreButton.Enabled = clearSeriesButton.Enabled = plotSeries.Count > 0;
+            if (comparedSeriesButton == null) { return; }
+            comparedSeriesButton.Text = StringTable.StringAt552() + plotSeries.Count + StringTable.StringAt384();
+            comparedSeriesButton.Enabled = clearSeriesButton.Enabled = plotSeries.Count > 0;
         }
         private void ClearSeriesMenu()
         {
             // The items are copied to an array first, because disposing an item removes it from
             // the DropDownItems collection that is being enumerated.
-            foreach (ToolStripItem item in moreButton.DropDownItems.Cast<ToolStripItem>().ToArray())
+            foreach (ToolStripItem item in comparedSeriesButton.DropDownItems.Cast<ToolStripItem>().ToArray())
             {
                 item.Dispose();
             }
@@ -115,7 +115,7 @@ namespace App.Results
                 item.DropDownItems.Add(handlers.series.Visible ? StringTable.StringAt741() : StringTable.StringAt740(), null, new EventHandler(handlers.OnToggleVisibleClicked));
                 item.DropDownItems.Add(handlers.series.Right ? StringTable.StringAt743() : StringTable.StringAt742(), null, new EventHandler(handlers.OnToggleRightAxisClicked));
                 item.DropDownItems.Add(StringTable.StringAt744(), null, new EventHandler(handlers.OnRemoveVariableClicked));
-                moreButton.DropDownItems.Add(item);
+                comparedSeriesButton.DropDownItems.Add(item);
             }
         }
         private void RemoveSeriesById(string id)
@@ -123,7 +123,7 @@ namespace App.Results
             SeriesIdMatcher matcher = new SeriesIdMatcher();
             matcher.Id2 = id;
             // Any running export is cancelled before the list it reads from is changed.
-            exportCancellation?.Cancel();
+            trendLoadCancellation?.Cancel();
             plotSeries.RemoveAll(matcher.Matches);
             // Removing the last series goes through a full reset, so titles, bindings and the
             // cursor are cleared, not just redrawn.
@@ -134,7 +134,7 @@ namespace App.Results
         {
             // The export is cancelled first, because the series list and the plot data it may be
             // using are cleared right after.
-            exportCancellation?.Cancel();
+            trendLoadCancellation?.Cancel();
             plotSeries.Clear();
             ((CustomChart)mainChart).savedPlot = null;
             ((CustomChart)mainChart).areaBindings.Clear();
@@ -143,11 +143,11 @@ namespace App.Results
             mainChart.Titles.Add(StringTable.StringAt526());
             plotData = null;
             selectedVariable = null;
-            isEditing = false;
-            savedPlot = null;
+            keepComparison = false;
+            trendAppearance = null;
             UpdateCursorStripLine();
             UpdateSeriesDropDown();
-            foreach (AnalysisPane pane in new[] { leftPane, bottomGroup })
+            foreach (AnalysisPane pane in new[] { inputPane, outputPane })
             {
                 pane.Grid.Invalidate();
             }
@@ -158,8 +158,8 @@ namespace App.Results
             handlers.Editor = this;
             ToolStripButton exportButton = WidgetFactory.CreateToolButton(StringTable.StringAt745(), StringTable.StringAt414(), new EventHandler(handlers.OnExportDialogClicked));
 
-            moreButton = new ToolStripDropDownButton(StringTable.StringAt522()) { ToolTipText = StringTable.StringAt746() };
-            moreButton.DropDownOpening += new EventHandler(handlers.OnSettingsClicked);
+            comparedSeriesButton = new ToolStripDropDownButton(StringTable.StringAt522()) { ToolTipText = StringTable.StringAt746() };
+            comparedSeriesButton.DropDownOpening += new EventHandler(handlers.OnSettingsClicked);
 
             clearSeriesButton = new ToolStripButton(StringTable.StringAt747(), MenuIcons.GetMenuIcon(StringTable.StringAt135()),
                 new EventHandler(handlers.OnClearClicked)) { DisplayStyle = ToolStripItemDisplayStyle.Image, ToolTipText = StringTable.StringAt748() };
@@ -177,17 +177,17 @@ namespace App.Results
             ToolStripButton refreshButton = WidgetFactory.CreateToolButton(StringTable.StringAt617(), StringTable.StringAt754(), new EventHandler(handlers.OnRefreshClicked));
             ToolStripButton splitButton = WidgetFactory.CreateToolButton(StringTable.StringAt755(), StringTable.StringAt756(), new EventHandler(handlers.OnToggleSplitClicked));
             ToolStripButton syncButton = WidgetFactory.CreateToolButton(StringTable.StringAt751(), StringTable.StringAt757(), new EventHandler(handlers.OnSyncClicked));
-            copyButton = WidgetFactory.CreateToolButton(StringTable.StringAt758(), StringTable.StringAt759(), new EventHandler(handlers.OnToggleFlagClicked)); copyButton.Name = StringTable.StringAt760();
+            stackedLayoutButton = WidgetFactory.CreateToolButton(StringTable.StringAt758(), StringTable.StringAt759(), new EventHandler(handlers.OnToggleFlagClicked)); stackedLayoutButton.Name = StringTable.StringAt760();
             ToolStripButton operationButton = WidgetFactory.CreateToolButton(StringTable.StringAt752(), StringTable.StringAt761(), new EventHandler(handlers.OnPlotOperationThreeClicked));
             ToolStripButton exportSeriesButton = WidgetFactory.CreateToolButton(StringTable.StringAt390(), StringTable.StringAt393(), new EventHandler(handlers.OnExportWithSeriesClicked));
 
             toolStrip.Items.AddRange(new ToolStripItem[]
             {
                 exportButton,
-                moreButton,
+                comparedSeriesButton,
                 clearSeriesButton,
                 new ToolStripSeparator(),
-                copyButton,
+                stackedLayoutButton,
                 handlers.chart,
                 syncButton,
                 operationButton,
@@ -218,8 +218,8 @@ namespace App.Results
             // The copy button shows the stacked-layout state of the chart, so its check mark and
             // tooltip are updated on every redraw.
             bool stacked = ((CustomChart)mainChart).stackedLayout;
-            copyButton.Checked = stacked;
-            copyButton.ToolTipText = copyButton.AccessibleName = stacked ? StringTable.StringAt763() : StringTable.StringAt762();
+            stackedLayoutButton.Checked = stacked;
+            stackedLayoutButton.ToolTipText = stackedLayoutButton.AccessibleName = stacked ? StringTable.StringAt763() : StringTable.StringAt762();
             UpdateSeriesDropDown();
             // With nothing plotted only the button states above are refreshed. The chart keeps
             // whatever ResetPlot left behind.
@@ -234,7 +234,7 @@ namespace App.Results
 
             // The user's saved layout is cloned so that this preview pass can overwrite its series
             // and axis range without changing the stored copy.
-            SavedPlot plot = savedPlot?.Clone() ?? new SavedPlot
+            SavedPlot plot = trendAppearance?.Clone() ?? new SavedPlot
             {
                 Title = StringTable.StringAt764() + plotSeries.Count + StringTable.StringAt765(),
                 FontSize = 9, LegendPosition = Docking.Bottom,
@@ -251,7 +251,7 @@ namespace App.Results
             }
             plot.Series.Clear();
             plot.IsTimeSeries = true;
-            plot.TimeUnitIndex = Math.Max(0, columnBox.SelectedIndex);
+            plot.TimeUnitIndex = Math.Max(0, timeUnitBox.SelectedIndex);
             plot.FromSeconds = range.from; plot.ToSeconds = range.to; plot.IndependentScales = independentScales;
             // The preview time axis is the current time selection, so keep
             // auto-fit off (a stale saved value must not widen the axis past the
@@ -263,7 +263,7 @@ namespace App.Results
             // The axis titles are generated only when there is no saved layout. A saved X title
             // that still has the generated prefix is treated as generated and rebuilt with the
             // current unit symbol, so any other saved title is kept as it is.
-            if (savedPlot == null) // default display metadata; comes from the user's edits afterwards
+            if (trendAppearance == null) // default display metadata; comes from the user's edits afterwards
             {
                 plot.XTitle = StringTable.StringAt383() + SelectedUnitSymbol() + StringTable.StringAt384();
                 plot.YTitle = string.Join(StringTable.StringAt175(), plotSeries.Where(DelegateCache.Instance.IsLeftSide)
@@ -322,7 +322,7 @@ namespace App.Results
             // The cursor is placed again after rendering, because rendering can rebuild the chart
             // areas and series.
             UpdateCursorStripLine();
-            foreach (AnalysisPane pane in new[] { leftPane, bottomGroup })
+            foreach (AnalysisPane pane in new[] { inputPane, outputPane })
             {
                 pane.Grid.Invalidate();
             }
@@ -376,7 +376,7 @@ namespace App.Results
                 button.Height = 28;
                 button.Margin = new Padding(2);
                 button.Padding = new Padding(5, 0, 5, 0);
-                string icon = button == closeButton ? StringTable.StringAt365() : (button == nextButton ? StringTable.StringAt366()
+                string icon = button == stepBackButton ? StringTable.StringAt365() : (button == nextButton ? StringTable.StringAt366()
                     : (button.Text.Contains(StringTable.StringAt766()) ? (button.Text.StartsWith(StringTable.StringAt766())
                         ? StringTable.StringAt768() : StringTable.StringAt767()) : null));
                 // Buttons without a matching icon keep their text and their automatic size.
@@ -392,24 +392,24 @@ namespace App.Results
                 button.Width = 34;
                 button.AccessibleName = icon + StringTable.StringAt769();
             }
-            normalIcon = CreateFilledIcon(StringTable.StringAt770()); hoverIcon = CreateFilledIcon(StringTable.StringAt771());
-            disposables.Add(normalIcon); disposables.Add(hoverIcon);
-            openButton.TextImageRelation = TextImageRelation.ImageBeforeText; openButton.AutoSize = false; openButton.Width = 96;
-            openButton.BackColor = Color.FromArgb(24, 126, 102); openButton.ForeColor = Color.White; openButton.FlatAppearance.BorderSize = 0;
-            gridCheck.FlatStyle = FlatStyle.Flat; gridCheck.FlatAppearance.BorderColor = Color.FromArgb(208, 219, 230);
-            gridCheck.FlatAppearance.CheckedBackColor = Color.FromArgb(207, 238, 228); gridCheck.BackColor = Color.White; gridCheck.Height = 28;
+            playIcon = CreateFilledIcon(StringTable.StringAt770()); pauseIcon = CreateFilledIcon(StringTable.StringAt771());
+            disposables.Add(playIcon); disposables.Add(pauseIcon);
+            playPauseButton.TextImageRelation = TextImageRelation.ImageBeforeText; playPauseButton.AutoSize = false; playPauseButton.Width = 96;
+            playPauseButton.BackColor = Color.FromArgb(24, 126, 102); playPauseButton.ForeColor = Color.White; playPauseButton.FlatAppearance.BorderSize = 0;
+            loopCheck.FlatStyle = FlatStyle.Flat; loopCheck.FlatAppearance.BorderColor = Color.FromArgb(208, 219, 230);
+            loopCheck.FlatAppearance.CheckedBackColor = Color.FromArgb(207, 238, 228); loopCheck.BackColor = Color.White; loopCheck.Height = 28;
             Bitmap gridImage = CreateOutlineIcon(StringTable.StringAt772());
             disposables.Add(gridImage);
-            gridCheck.Image = gridImage;
-            gridCheck.TextImageRelation = TextImageRelation.ImageBeforeText;
+            loopCheck.Image = gridImage;
+            loopCheck.TextImageRelation = TextImageRelation.ImageBeforeText;
             // The check box is inserted at position 5, or at the end when the panel holds fewer
             // controls.
-            panel.Controls.Add(gridCheck); panel.Controls.SetChildIndex(gridCheck, Math.Min(5, panel.Controls.Count - 1));
+            panel.Controls.Add(loopCheck); panel.Controls.SetChildIndex(loopCheck, Math.Min(5, panel.Controls.Count - 1));
             UpdatePlayImage();
-            ToolTip toolTip = new ToolTip(); toolTip.SetToolTip(gridCheck, StringTable.StringAt773());
+            ToolTip toolTip = new ToolTip(); toolTip.SetToolTip(loopCheck, StringTable.StringAt773());
             foreach (Button button in panel.Controls.OfType<Button>())
             {
-                toolTip.SetToolTip(button, button == openButton ? StringTable.StringAt774() : button.AccessibleName);
+                toolTip.SetToolTip(button, button == playPauseButton ? StringTable.StringAt774() : button.AccessibleName);
             }
             // The tooltip is added to the disposables list together with the generated bitmaps, so
             // all of them are released in the same place.
@@ -536,7 +536,7 @@ namespace App.Results
         {
             // The icons only exist after StyleButtons has run, so calling this earlier does
             // nothing.
-            if (normalIcon != null) { openButton.Image = isPlaying ? hoverIcon : normalIcon; }
+            if (playIcon != null) { playPauseButton.Image = isPlaying ? pauseIcon : playIcon; }
         }
     }
 }

@@ -21,7 +21,7 @@ namespace App.Results
             // Independent scales can be switched on by a draft but never switched off by one; the
             // copy button then mirrors the combined flag.
             this.independentScales = this.independentScales || draft.IndependentScales;
-            if (this.copyButton != null) this.copyButton.Checked = this.independentScales;
+            if (this.stackedLayoutButton != null) this.stackedLayoutButton.Checked = this.independentScales;
             // A draft series with a blank variable id is refused before any variable is loaded, so
             // a rejected draft leaves the chart as it was.
             if (draft.Series.Any(series => string.IsNullOrWhiteSpace(series.VariableId)))
@@ -51,9 +51,9 @@ namespace App.Results
             }
             // The stored copy keeps the draft's settings but has no series; the live series in
             // plotSeries carry the styling from here on.
-            this.savedPlot = draft.Clone();
-            this.savedPlot.Series.Clear();
-            this.isEditing = true;
+            this.trendAppearance = draft.Clone();
+            this.trendAppearance.Series.Clear();
+            this.keepComparison = true;
             RenderPlot();
         }
 
@@ -94,8 +94,8 @@ namespace App.Results
                     await Editor.AddVariablesAsync(new[] { x.Id }, false);
                     // Replacing drops the saved-plot link, so later edits are no longer tied to a
                     // restored draft.
-                    Editor.savedPlot = null;
-                    Editor.isEditing = true;
+                    Editor.trendAppearance = null;
+                    Editor.keepComparison = true;
                     Editor.RenderPlot();
                     Editor.chartTabs.SelectedIndex = 1;
                 }
@@ -160,7 +160,7 @@ namespace App.Results
                 // A press with any button clears the pending drag data, so a move after a right
                 // click or a click outside the rows never starts a drag.
                 this.pending = null;
-                this.Editor.isSelecting = false;
+                this.Editor.isDraggingRow = false;
                 if (e.Button != MouseButtons.Left)
                 {
                     return;
@@ -202,7 +202,7 @@ namespace App.Results
                 // so later mouse moves in the same press cannot start a second drag.
                 DataObject data = pending;
                 pending = null;
-                this.Editor.isSelecting = true;
+                this.Editor.isDraggingRow = true;
                 this.pane.Grid.DoDragDrop(data, DragDropEffects.Copy);
             }
 
@@ -320,7 +320,7 @@ namespace App.Results
                 // The dialog needs the open archive's manifest, so nothing happens until an
                 // archive is loaded.
                 if (this.Editor.archiveReader == null) return;
-                SelectionDialog form = new SelectionDialog(ResultLabeling.Create(this.Editor.archiveReader.Manifest), this.Editor.autoSyncButton.Checked, this.Editor.timeRange.RangeStart, this.Editor.timeRange.RangeEnd, this.Editor.columnBox.SelectedIndex);
+                SelectionDialog form = new SelectionDialog(ResultLabeling.Create(this.Editor.archiveReader.Manifest), this.Editor.inputPaneButton.Checked, this.Editor.timeRange.RangeStart, this.Editor.timeRange.RangeEnd, this.Editor.timeUnitBox.SelectedIndex);
                 using (form)
                 {
                     if (form.ShowDialog(this.Editor) != DialogResult.OK) return;
@@ -389,7 +389,7 @@ namespace App.Results
 
             internal void OnToggleSplitClicked(object sender, EventArgs e)
             {
-                this.Editor.SetPanelsCollapsed(!this.Editor.bottomGroup.Split.Panel1Collapsed);
+                this.Editor.SetPanelsCollapsed(!this.Editor.outputPane.Split.Panel1Collapsed);
             }
 
             internal async void OnSyncClicked(object sender, EventArgs e)

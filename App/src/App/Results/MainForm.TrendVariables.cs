@@ -71,7 +71,7 @@ namespace App.Results {
             {
                 // The panel width is the bottom panel width less a 40 pixel margin, held between
                 // 220 and 430; an 800 pixel panel yields 430, a 200 pixel panel yields 220.
-                int save = Math.Min(430, Math.Max(220, Owner2.bottomPanel.ClientSize.Width - 40));
+                int save = Math.Min(430, Math.Max(220, Owner2.welcomePanel.ClientSize.Width - 40));
                 headline.Width = save - 6;
                 description.Width = actions.Width = save - 6;
                 foreach (Control element in recent.Controls)
@@ -87,7 +87,7 @@ namespace App.Results {
                 welcome.PerformLayout();
                 // The panel is centred but never placed nearer than 20 pixels to the left edge or
                 // 24 pixels to the top.
-                welcome.Location = new Point(Math.Max(20, (Owner2.bottomPanel.ClientSize.Width - welcome.Width) / 2), Math.Max(24, (Owner2.bottomPanel.ClientSize.Height - welcome.Height) / 2));
+                welcome.Location = new Point(Math.Max(20, (Owner2.welcomePanel.ClientSize.Width - welcome.Width) / 2), Math.Max(24, (Owner2.welcomePanel.ClientSize.Height - welcome.Height) / 2));
             }
         }
         sealed class OpenFileHandler
@@ -162,9 +162,9 @@ namespace App.Results {
             // Starting a new load cancels any earlier one still running, so only the most recent
             // request can reach the plot; the old token source is replaced without being disposed
             // here.
-            exportCancellation?.Cancel();
-            exportCancellation = new CancellationTokenSource();
-            var token = exportCancellation.Token;
+            trendLoadCancellation?.Cancel();
+            trendLoadCancellation = new CancellationTokenSource();
+            var token = trendLoadCancellation.Token;
             // Reader and session are captured before any await so each loaded variable can later
             // be checked against the archive that is current at that moment.
             var reader = archiveReader;
@@ -222,7 +222,7 @@ namespace App.Results {
                 // Each await gives a chance for the archive to be swapped or the form to start
                 // closing; if so, the partly built list is dropped rather than mixed with the new
                 // archive.
-                if ((object)reader != archiveReader || (object)session != archiveSession || isClosing2)
+                if ((object)reader != archiveReader || (object)session != archiveSession || isShuttingDown)
                 {
                     return;
                 }
@@ -235,14 +235,14 @@ namespace App.Results {
             // This check compares only the reader, since a session change is already caught inside
             // the loop; when ids holds nothing new, the loop body never runs and this is the only
             // guard.
-            if ((object)reader != archiveReader || isClosing2)
+            if ((object)reader != archiveReader || isShuttingDown)
             {
                 return;
             }
             plotSeries.Clear();
             plotSeries.AddRange(series);
             // Edit mode stays on after an append even when only one series results.
-            isEditing = append || series.Count > 1;
+            keepComparison = append || series.Count > 1;
             // With an empty result these become null and RenderPlot receives no data.
             plotData = series.FirstOrDefault()?.Data;
             selectedVariable = series.FirstOrDefault()?.Variable;

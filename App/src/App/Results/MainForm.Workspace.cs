@@ -16,24 +16,24 @@ namespace App.Results
         private PlayerLayout BuildLayout()
         {
             var layout = Diagram.CaptureLayout(archiveReader.Manifest);
-            layout.FlyoutMode = connectionSelector.SelectedIndex;
+            layout.FlyoutMode = flyoutModeBox.SelectedIndex;
             layout.AnalysisVisible = !mainSplit.Panel2Collapsed;
             layout.AnalysisWidth = mainSplit.Panel2.Width;
             layout.TimelineCollapsed = isCollapsed;
-            layout.LoopPlayback = gridCheck.Checked;
+            layout.LoopPlayback = loopCheck.Checked;
             layout.TrendIndependentScales = independentScales;
             layout.TimelineViewStartSeconds = timeRange.ViewStart;
             layout.TimelineViewEndSeconds = timeRange.ViewEnd;
             if (plotSeries.Count > 0 && mainChart.Series.Count > 0)
                 layout.DisplayedTrend = SavedPlot.Capture(mainChart, StringTable.CommonName(), timeRange.RangeStart, timeRange.RangeEnd);
             layout.DisplaySignificantDigits = decimalPlaces;
-            layout.InspectorChartExpanded = bottomGroup.Split.Panel1Collapsed;
-            layout.InputHeight = leftPane.Split.SplitterDistance;
-            layout.OutputHeight = bottomGroup.Split.SplitterDistance;
-            layout.SizesInMillimeters = isDirty;
+            layout.InspectorChartExpanded = outputPane.Split.Panel1Collapsed;
+            layout.InputHeight = inputPane.Split.SplitterDistance;
+            layout.OutputHeight = outputPane.Split.SplitterDistance;
+            layout.SizesInMillimeters = sizesInMva;
             layout.ComponentCurves = aggregateMode;
-            layout.ShowExperimentalData = autoSyncButton.Checked;
-            layout.TimeUnitIndex = columnBox.SelectedIndex;
+            layout.ShowExperimentalData = inputPaneButton.Checked;
+            layout.TimeUnitIndex = timeUnitBox.SelectedIndex;
             layout.TrendStartSeconds = timeRange.RangeStart;
             layout.TrendEndSeconds = timeRange.RangeEnd;
             layout.Charts = savedPlots;
@@ -50,13 +50,13 @@ namespace App.Results
         {
             if (applyEquipment)
                 Diagram.ApplyLayout(layout, archiveReader.Manifest);
-            connectionSelector.SelectedIndex = layout.FlyoutMode;
+            flyoutModeBox.SelectedIndex = layout.FlyoutMode;
             SyncGridControls();
-            autoFitItem.Checked = layout.AnalysisVisible;
+            showAnalysisItem.Checked = layout.AnalysisVisible;
             SetCollapsed(layout.TimelineCollapsed);
-            gridCheck.Checked = layout.LoopPlayback;
+            loopCheck.Checked = layout.LoopPlayback;
             independentScales = layout.TrendIndependentScales;
-            if (copyButton != null) copyButton.Checked = independentScales;
+            if (stackedLayoutButton != null) stackedLayoutButton.Checked = independentScales;
             ApplyDecimalPlaces(layout.DisplaySignificantDigits);
             SetPanelsCollapsed(layout.InspectorChartExpanded);
             // The stored value is the width of the right panel, so the splitter distance is
@@ -67,7 +67,7 @@ namespace App.Results
             // on a wider window is skipped here instead of throwing from SplitterDistance.
             if (analysisWidth >= mainSplit.Panel1MinSize && mainSplit.ClientSize.Width - analysisWidth - mainSplit.SplitterWidth >= mainSplit.Panel2MinSize)
                 mainSplit.SplitterDistance = analysisWidth;
-            foreach (var pair in new[] { Tuple.Create(leftPane, layout.InputHeight), Tuple.Create(bottomGroup, layout.OutputHeight) })
+            foreach (var pair in new[] { Tuple.Create(inputPane, layout.InputHeight), Tuple.Create(outputPane, layout.OutputHeight) })
             {
                 var distance = pair.Item2;
                 // The same minimum-size guard is used for the two vertical splitters. A stored
@@ -76,11 +76,11 @@ namespace App.Results
                     pair.Item1.Split.ClientSize.Height - distance - pair.Item1.Split.SplitterWidth >= pair.Item1.Split.Panel2MinSize)
                     pair.Item1.Split.SplitterDistance = distance;
             }
-            zoomBox.SelectedIndex = layout.SizesInMillimeters ? 1 : 0;
-            pauseButton.Checked = layout.ComponentCurves;
-            autoSyncButton.Checked = autoSyncButton.Enabled && (layout.ShowExperimentalData || ComponentsEnabledByDefault());
-            if (ComponentsEnabledByDefault()) detailTabs.SelectedTab = leftPane.Page;
-            columnBox.SelectedIndex = layout.TimeUnitIndex;
+            sizeUnitBox.SelectedIndex = layout.SizesInMillimeters ? 1 : 0;
+            componentCurvesButton.Checked = layout.ComponentCurves;
+            inputPaneButton.Checked = inputPaneButton.Enabled && (layout.ShowExperimentalData || ComponentsEnabledByDefault());
+            if (ComponentsEnabledByDefault()) detailTabs.SelectedTab = inputPane.Page;
+            timeUnitBox.SelectedIndex = layout.TimeUnitIndex;
             // The range has to be set before UpdateRangeControls and before the view window.
             // Missing values fall back to the whole recording, from 0 to Duration.
             timeRange.SetRange(layout.TrendStartSeconds ?? 0, layout.TrendEndSeconds ?? timeRange.Duration);
@@ -112,7 +112,7 @@ namespace App.Results
             }
             try
             {
-                var path = exportName;
+                var path = layoutPath;
                 if (ask || string.IsNullOrEmpty(path))
                 {
                     using (var save = new SaveFileDialog { Title = StringTable.FileSaveTitle(), Filter = StringTable.FileLayoutFilter(), DefaultExt = StringTable.FileLayoutExtension(), FileName = archiveSession == null ? StringTable.FileWorkspaceDefault() : Path.GetFileNameWithoutExtension(archiveSession.Path) + StringTable.FileLayoutSuffix() })
@@ -127,8 +127,8 @@ namespace App.Results
                 // failed check throws into the catch and no file is written.
                 LayoutFile.Validate(completeLayout, archiveReader.Manifest);
                 LayoutFile.Write(path, completeLayout);
-                // exportName and the status text change only after a successful write.
-                exportName = path;
+                // layoutPath and the status text change only after a successful write.
+                layoutPath = path;
                 statusLabel2.Text = StringTable.DefaultWorkspace() + path;
             }
             catch (Exception ex)
@@ -150,7 +150,7 @@ namespace App.Results
                         ResetPlayback();
                         var layout = LayoutFile.Read(open.FileName);
                         ApplyLayout(layout);
-                        exportName = open.FileName;
+                        layoutPath = open.FileName;
                         statusLabel2.Text = StringTable.DefaultOpened() + open.FileName;
                     }
                     catch (Exception ex)
@@ -162,7 +162,7 @@ namespace App.Results
 
         /// <summary>
         /// The layout bytes are hashed with SHA-256 and stored as Base64. This hash, kept in
-        /// selectedName, is what unsaved-change detection compares against.
+        /// layoutFingerprint, is what unsaved-change detection compares against.
         /// </summary>
         private static string ComputeFingerprint(byte[] bytes)
         {
@@ -176,7 +176,7 @@ namespace App.Results
         /// </summary>
         private void UpdateFingerprint(byte[] bytes = null)
         {
-            selectedName = ComputeFingerprint(bytes ?? PlayerLayoutStore.Serialize(BuildLayout()));
+            layoutFingerprint = ComputeFingerprint(bytes ?? PlayerLayoutStore.Serialize(BuildLayout()));
         }
 
         /// <summary>
@@ -190,7 +190,7 @@ namespace App.Results
             if (activeDocument != null && activeDocument.HasUnsavedEdits()) return true;
             try
             {
-                return selectedName == null || selectedName != ComputeFingerprint(PlayerLayoutStore.Serialize(BuildLayout()));
+                return layoutFingerprint == null || layoutFingerprint != ComputeFingerprint(PlayerLayoutStore.Serialize(BuildLayout()));
             }
             catch (InvalidDataException)
             {
@@ -238,15 +238,15 @@ namespace App.Results
             snapshot.Session = archiveSession;
             snapshot.Reader = archiveReader;
             snapshot.Selection = Diagram.SelectedId;
-            snapshot.LayoutPath = exportName;
+            snapshot.LayoutPath = layoutPath;
             // plotSeries is copied into a new list because RestoreWorkspace clears and refills
             // plotSeries from this list.
             snapshot.ComparedTrends = new List<ComparedTrend>(plotSeries);
-            snapshot.KeepComparison = isEditing;
-            snapshot.TrendAppearance = savedPlot;
-            snapshot.Fingerprint = selectedName;
+            snapshot.KeepComparison = keepComparison;
+            snapshot.TrendAppearance = trendAppearance;
+            snapshot.Fingerprint = layoutFingerprint;
             snapshot.Title = Text;
-            snapshot.Speed = chartTypeBox.SelectedIndex;
+            snapshot.Speed = speedBox.SelectedIndex;
             snapshot.ChartWindow = activeDocument;
             snapshot.NativeView = Diagram;
             snapshot.NativeParent = Diagram.Parent;
@@ -255,8 +255,8 @@ namespace App.Results
             snapshot.NativeIndex = Diagram.Parent.Controls.GetChildIndex(Diagram);
             snapshot.TrendVariable = selectedVariable;
             snapshot.TrendData = plotData;
-            snapshot.TagData = loadedData;
-            snapshot.HistoryTag = currentKey;
+            snapshot.TagData = tagData;
+            snapshot.HistoryTag = loadedTagId;
             snapshot.Windows = panelList
                 .Cast<Form>()
                 .Concat(activeDocument == null ? new Form[0] : new Form[] { activeDocument })
@@ -318,11 +318,11 @@ namespace App.Results
                 state.NativeParent.Controls.Remove(state.NativeView);
                 state.NativeParent.Controls.Add(Diagram);
                 state.NativeParent.Controls.SetChildIndex(Diagram, state.NativeIndex);
-                if (bottomPanel != null)
+                if (welcomePanel != null)
                 {
-                    state.NativeView.Controls.Remove(bottomPanel);
-                    Diagram.Controls.Add(bottomPanel);
-                    bottomPanel.BringToFront();
+                    state.NativeView.Controls.Remove(welcomePanel);
+                    Diagram.Controls.Add(welcomePanel);
+                    welcomePanel.BringToFront();
                 }
                 // graphHost must point at the control that is now on screen.
                 if (graphHost != null) graphHost.GraphControl = Diagram;
@@ -344,13 +344,13 @@ namespace App.Results
                 // Disposing the same instance would destroy the view being restored.
                 if (!ReferenceEquals(restoredView, Diagram))
                 {
-                    // bottomPanel is moved out before restoredView is disposed. Otherwise it would
+                    // welcomePanel is moved out before restoredView is disposed. Otherwise it would
                     // be disposed along with its parent.
-                    if (bottomPanel != null && bottomPanel.Parent == restoredView)
+                    if (welcomePanel != null && welcomePanel.Parent == restoredView)
                     {
-                        restoredView.Controls.Remove(bottomPanel);
-                        Diagram.Controls.Add(bottomPanel);
-                        bottomPanel.BringToFront();
+                        restoredView.Controls.Remove(welcomePanel);
+                        Diagram.Controls.Add(welcomePanel);
+                        welcomePanel.BringToFront();
                     }
                     if (restoredView.Parent != null) restoredView.Parent.Controls.Remove(restoredView);
                     if (Diagram.Parent == null)
@@ -370,22 +370,22 @@ namespace App.Results
                     plotData = state.TrendData;
                     plotSeries.Clear();
                     plotSeries.AddRange(state.ComparedTrends);
-                    isEditing = state.KeepComparison;
+                    keepComparison = state.KeepComparison;
                     UpdateSeriesDropDown();
-                    savedPlot = state.TrendAppearance;
-                    loadedData = state.TagData;
-                    currentKey = state.HistoryTag;
+                    trendAppearance = state.TrendAppearance;
+                    tagData = state.TagData;
+                    loadedTagId = state.HistoryTag;
                     if (state.TrendPlot != null) PlotRenderer.Render(mainChart, state.TrendPlot);
                     if (state.TagPlot != null) PlotRenderer.Render(detailChart, state.TagPlot);
-                    rightPalette.RowCount = loadedData == null ? 0 : loadedData.Times.Length;
+                    tagValuesGrid.RowCount = tagData == null ? 0 : tagData.Times.Length;
                     int selected = annotations.FindIndex(r => r.Tag.Id == state.SelectedTag);
                     if (selected >= 0)
                     {
-                        // isCancelling is set while the current cell changes, and cleared in
+                        // isRebuildingTagList is set while the current cell changes, and cleared in
                         // finally even if the assignment throws.
-                        isCancelling = true;
+                        isRebuildingTagList = true;
                         try { gridView.CurrentCell = gridView[0, selected]; }
-                        finally { isCancelling = false; }
+                        finally { isRebuildingTagList = false; }
                     }
                 }
                 else
@@ -397,9 +397,9 @@ namespace App.Results
                     savedPlots.Clear();
                     timeRange.Maximum = 0;
                     timeRange.Reset(0);
-                    modeBox.Items.Clear();
-                    variableList.Items.Clear();
-                    foreach (var pane in new[] { leftPane, bottomGroup })
+                    selectionBox.Items.Clear();
+                    eventList.Items.Clear();
+                    foreach (var pane in new[] { inputPane, outputPane })
                     {
                         pane.Rows.Clear();
                         pane.Grid.RowCount = 0;
@@ -409,7 +409,7 @@ namespace App.Results
                     overlays.Clear();
                     annotations.Clear();
                     gridView.RowCount = 0;
-                    rightPalette.RowCount = 0;
+                    tagValuesGrid.RowCount = 0;
                     mainChart.Series.Clear();
                     detailChart.Series.Clear();
                 }
@@ -424,12 +424,12 @@ namespace App.Results
                 composition2 = state.Layout == null ? null : state.Layout.Composition;
                 currentSample = state.Frame == null ? null : state.Frame.Sample;
                 activeDocument = state.ChartWindow;
-                exportName = state.LayoutPath;
-                selectedName = state.Fingerprint;
+                layoutPath = state.LayoutPath;
+                layoutFingerprint = state.Fingerprint;
                 Text = state.Title;
                 // A negative saved index means there was no selection, so the combo box keeps its
                 // current value.
-                if (state.Speed >= 0) chartTypeBox.SelectedIndex = state.Speed;
+                if (state.Speed >= 0) speedBox.SelectedIndex = state.Speed;
             }
         }
 

@@ -21,7 +21,7 @@ namespace App.Results
         NumericUpDown endUpDown;
         Label unitLabel;
         bool isSyncingRange;
-        Timer animationTimer;
+        Timer redrawTimer;
         TableLayoutPanel mainLayout;
         Control rangePanel;
         Button toggleButton;
@@ -35,22 +35,22 @@ namespace App.Results
         bool isBusy;
         FlowsheetView Diagram;
         DataGridView sampleGrid;
-        Label statusLabel;
-        readonly Label timeLabel;
+        Label emptyLabel;
+        readonly Label selectionLabel;
         readonly TextBox filterBox;
         readonly Label filterLabel;
-        readonly ListBox variableList;
-        readonly DataGridView valueGrid;
+        readonly ListBox eventList;
+        readonly DataGridView manifestGrid;
         readonly Label statusLabel2;
         readonly Label captionLabel;
         readonly TimelineControl timeRange;
-        readonly Button openButton;
-        readonly Button closeButton;
+        readonly Button playPauseButton;
+        readonly Button stepBackButton;
         readonly Button nextButton;
-        readonly ComboBox chartTypeBox;
-        readonly ComboBox connectionSelector;
-        readonly ComboBox modeBox;
-        readonly Timer refreshTimer;
+        readonly ComboBox speedBox;
+        readonly ComboBox flyoutModeBox;
+        readonly ComboBox selectionBox;
+        readonly Timer playbackTimer;
         readonly Stopwatch playClock;
         readonly Dictionary<string, PlotOption[]> cachedSeries;
         ResultArchiveReader archiveReader;
@@ -60,7 +60,7 @@ namespace App.Results
         int playbackIndex;
         bool isLoading;
         int decimalPlaces;
-        readonly ComboBox columnBox;
+        readonly ComboBox timeUnitBox;
         ResultArchive.TrendSeries plotData;
         readonly List<IDisposable> disposables;
         readonly List<HistogramForm> panelList;
@@ -71,98 +71,98 @@ namespace App.Results
         string lastKey;
         TabControl chartTabs;
         bool aggregateMode;
-        bool isDirty;
-        ToolStripComboBox zoomBox;
-        ToolStripButton pauseButton;
-        ToolStripDropDownButton menuButton;
+        bool sizesInMva;
+        ToolStripComboBox sizeUnitBox;
+        ToolStripButton componentCurvesButton;
+        ToolStripDropDownButton overviewSeriesButton;
         readonly List<Image> legendIcons;
-        ToolStripButton playButton;
-        ToolStripMenuItem exportMenuItem;
-        ToolStripMenuItem minorGridToggle;
+        ToolStripButton collapsePanelsButton;
+        ToolStripMenuItem showGridItem;
+        ToolStripMenuItem snapItem;
         NumericUpDown gridSizeInput;
         bool isRefreshing;
         ToolStrip toolStrip;
         SplitContainer mainSplit;
         SplitContainer sideSplitter;
-        ToolStripMenuItem autoFitItem;
+        ToolStripMenuItem showAnalysisItem;
         ToolStripButton scriptsButton;
-        List<GridRow> pendingMarks;
-        int selectedPlotIndex;
-        bool isReady;
-        AnalysisPane leftPane;
-        AnalysisPane bottomGroup;
+        List<GridRow> activeRows;
+        int sortColumn;
+        bool sortDescending;
+        AnalysisPane inputPane;
+        AnalysisPane outputPane;
         AnalysisPane activeGroup;
         TabControl detailTabs;
-        ToolStripButton autoSyncButton;
-        readonly Dictionary<string, List<ResultEntry>> axisGroups;
+        ToolStripButton inputPaneButton;
+        readonly Dictionary<string, List<ResultEntry>> variablesByOwner;
         readonly Dictionary<string, List<ResultConfiguredInput>> inputsByGroup;
-        readonly Dictionary<string, List<SizeEntry>> markersByGroup;
+        readonly Dictionary<string, List<SizeEntry>> sizesByGroup;
         readonly Dictionary<string, List<ResultConnection>> connectionsByGroup;
         readonly Dictionary<string, string> labelsByKey;
         ResultArchiveReader loadedArchive;
-        ResultSample pendingSample;
+        ResultSample rowsSample;
         ResultSample previousSample;
-        string archivePath;
-        string exportPath;
-        string statusText;
+        string rowsOwnerId;
+        string rowsFilter;
+        string chartKey;
         readonly List<SampleValue> overlays;
         readonly List<SampleValue> annotations;
         readonly AccessibleDataGridView gridView;
-        readonly AccessibleDataGridView rightPalette;
+        readonly AccessibleDataGridView tagValuesGrid;
         readonly Chart detailChart;
         readonly TextBox searchBox;
         readonly Label searchLabel;
-        TabPage mainTab;
-        ResultArchive.TrendSeries loadedData;
-        string currentKey;
+        TabPage tagsTab;
+        ResultArchive.TrendSeries tagData;
+        string loadedTagId;
         CancellationTokenSource loadCancellation;
-        bool isCancelling;
+        bool isRebuildingTagList;
         ResultArchive archiveSession;
-        int loadProgress;
-        int cancelCount;
+        int loadGeneration;
+        int seekVersion;
         int currentIndex;
-        bool isClosing2;
+        bool isShuttingDown;
         bool refreshPending;
-        bool isDirtyView;
-        int exportCount;
-        CancellationTokenSource exportCancellation;
+        bool isTickSeeking;
+        int seekCount;
+        CancellationTokenSource trendLoadCancellation;
         Point lastMouse;
-        string exportName;
-        string selectedName;
-        bool isDragging;
-        bool isClosing;
-        bool isFirstShow;
-        Task<bool> pendingConfirm;
+        string layoutPath;
+        string layoutFingerprint;
+        bool isConfirmingDiscard;
+        bool isOpeningWorkspace;
+        bool closeConfirmed;
+        Task<bool> pendingSave;
         internal Func<DialogResult> ConfirmResult;
         internal Action<Exception> ReportError;
         internal Action<string> ReportStatus;
-        bool isAttached;
+        bool isLoadingArchive;
         GraphView graphHost;
-        readonly int maxRows;
-        SavedPlot savedPlot;
-        bool isSelecting;
+        readonly int uiThreadId;
+        SavedPlot trendAppearance;
+        bool isDraggingRow;
         readonly List<ComparedTrend> plotSeries;
-        bool isEditing;
-        ToolStripDropDownButton moreButton;
+        bool keepComparison;
+        ToolStripDropDownButton comparedSeriesButton;
         ToolStripButton clearSeriesButton;
-        ToolStripButton copyButton;
+        ToolStripButton stackedLayoutButton;
         bool independentScales;
         readonly StripLine cursorLine;
-        readonly CheckBox gridCheck;
+        readonly CheckBox loopCheck;
         TabPage chartTab;
-        Image normalIcon;
-        Image hoverIcon;
-        Panel bottomPanel;
-        readonly RecentFiles legendView;
+        Image playIcon;
+        Image pauseIcon;
+        Panel welcomePanel;
+        readonly RecentFiles recentFiles;
         Client controller;
         ExchangeClient serverClient;
         CancellationTokenSource cancellation;
-        bool isRefreshPending;
+        bool isOnlineBusy;
         ToolStripDropDownButton accountMenu;
-        ToolStripButton copyButton2;
-        ToolStripButton newButton;
-        ToolStripItem signOutItem;
-        bool canRefresh;
+        ToolStripButton publishButton;
+        ToolStripButton accountButton;
+        ToolStripItem manageDevicesItem;
+        bool controlsEnabled;
         ToolStripLabel connectionLabel;
         Timer pollTimer;
         void RefreshLayout()
@@ -276,8 +276,8 @@ namespace App.Results
             labels.Controls.Add(captionLabel, 0, 0); labels.Controls.Add(statusLabel2, 0, 1); host.Controls.Add(rangeRow, 0, 1); host.Controls.Add(timeRange, 0, 2); host.Controls.Add(labels, 0, 3);
             // The timer is added to the disposables list so that it is released together with the
             // form's other owned resources.
-            host.ResumeLayout(); animationTimer = new Timer { Interval = 80 }; disposables.Add(animationTimer);
-            animationTimer.Tick += controls.OnPlaybackReset;
+            host.ResumeLayout(); redrawTimer = new Timer { Interval = 80 }; disposables.Add(redrawTimer);
+            redrawTimer.Tick += controls.OnPlaybackReset;
             // FormatTime is assigned before UpdateRangeControls, which formats the view bounds
             // through it.
             timeRange.FormatTime = FormatTime; timeRange.AddPositionCommitted(RunUntilAsync); timeRange.AddRangeChanged(controls.OnRefreshTimerTick);
@@ -406,10 +406,10 @@ namespace App.Results
         {
             get
             {
-                // When mainTab is absent or is not the selected tab, the chart is chosen by the
+                // When tagsTab is absent or is not the selected tab, the chart is chosen by the
                 // chartTabs index: index 0 gives the overview chart, and any other index gives the
                 // main chart.
-                if (mainTab == null || ((TabControl)mainTab.Parent).SelectedTab != mainTab)
+                if (tagsTab == null || ((TabControl)tagsTab.Parent).SelectedTab != tagsTab)
                 {
                     if (chartTabs.SelectedIndex != 0)
                     {
@@ -459,7 +459,7 @@ namespace App.Results
             PanelBuilder builder = new PanelBuilder { ChartForm = this };
             // Does nothing without an open archive, or while the form is closing, busy, or has a
             // refresh pending.
-            if (archiveReader == null || isClosing || isBusy || isRefreshPending)
+            if (archiveReader == null || isOpeningWorkspace || isBusy || isOnlineBusy)
             {
                 return;
             }
@@ -493,7 +493,7 @@ namespace App.Results
             // activated afterwards.
             if (activeDocument == null)
             {
-                activeDocument = new PlotEditorForm(savedPlots, CaptureSavedPlot, ConfirmCloseDeferred, archiveSession.Path, archiveReader.Manifest, GetTimeRangeState, autoSyncButton.Checked);
+                activeDocument = new PlotEditorForm(savedPlots, CaptureSavedPlot, ConfirmCloseDeferred, archiveSession.Path, archiveReader.Manifest, GetTimeRangeState, inputPaneButton.Checked);
                 activeDocument.FormClosed += OnFormClosed;
                 activeDocument.Show(this);
                 return;
