@@ -111,7 +111,7 @@ namespace App.Results
             FlowLayoutPanel actions = new FlowLayoutPanel { Width = 420, Height = 48 };
             Button open = new Button { Text = StringTable.OpenResults(), AutoSize = true, Height = 34 };
             Button back = new Button { Text = StringTable.BackToEditor(), AutoSize = true, Height = 34 };
-            open.Click += new WelcomePanelHandlers { Owner2 = this }.OnSecondaryAction;
+            open.Click += new WelcomePanelHandlers { MainWindow = this }.OnOpenClicked;
             back.Click += delegate { Close(); };
             actions.Controls.Add(open);
             actions.Controls.Add(back);
@@ -146,7 +146,7 @@ namespace App.Results
                 Button item = new Button { Text = Path.GetFileName(path) + Environment.NewLine + Path.GetDirectoryName(path), Width = 414, Height = 46, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true, UseMnemonic = false, AccessibleName = StringTable.OpenResultsPage() + path, Margin = new Padding(0, 0, 0, 4) };
                 tips.SetToolTip(item, path);
                 // Each button gets its own handler holding its path.
-                item.Click += new OpenFileHandler { path = path, Owner13 = this }.OnOpenAsync;
+                item.Click += new OpenFileHandler { path = path, MainWindow = this }.OnOpenAsync;
                 panel.Controls.Add(item);
             }
             ControlTheme.StyleControls(panel);
@@ -203,7 +203,7 @@ namespace App.Results
             accountMenu.DropDownItems.Add(new ToolStripSeparator());
             ToolStripMenuItem signIn = new ToolStripMenuItem(StringTable.SignIn());
             // The item signs out a signed-in account and signs in otherwise (guests sign in).
-            SignInMenuHandlers handlers = new SignInMenuHandlers { Owner4 = this, signIn = signIn };
+            SignInMenuHandlers handlers = new SignInMenuHandlers { MainWindow = this, signIn = signIn };
             signIn.Click += handlers.OnSignInToggleAsync;
             accountMenu.DropDownItems.Add(signIn);
             // Text and visibility are recomputed on every opening, so they follow sign-ins made
@@ -235,7 +235,7 @@ namespace App.Results
                     // throws.
                     publishButton = (ToolStripButton)item;
                     // It shares the open result as a recording (UploadRecordingAsync).
-                    publishButton.Click += handlers.OnReloadAsync;
+                    publishButton.Click += handlers.OnPublishAsync;
                     item.ToolTipText = StringTable.ReleaseModeHint();
                 }
             }
@@ -330,15 +330,15 @@ namespace App.Results
         {
             OpenPlotWindow();
         }
-        private void OnReconnectRequested(object sender, EventArgs e)
+        private void OnCompositionClicked(object sender, EventArgs e)
         {
-            SaveComposition();
+            EditComposition();
         }
         private Tuple<double, double, int> GetTimeRangeState()
         {
             return Tuple.Create(timeRange.RangeStart, timeRange.RangeEnd, timeUnitBox.SelectedIndex);
         }
-        private void OnFormClosed(object sender, FormClosedEventArgs e)
+        private void OnPlotWindowClosed(object sender, FormClosedEventArgs e)
         {
             activeDocument = null;
         }
@@ -382,15 +382,15 @@ namespace App.Results
         {
             Diagram.FitDiagram();
         }
-        private void OnExportRequested(object sender, EventArgs e)
+        private void OnReloadDiagramClicked(object sender, EventArgs e)
         {
-            ReloadDiagram();
+            ShowCanvasSettingsClick();
         }
         private void OnDetailsToggled(object sender, EventArgs e)
         {
             mainSplit.Panel2Collapsed = !showAnalysisItem.Checked;
         }
-        private void OnSaveRequested(object sender, EventArgs e)
+        private void OnFitPanelsClicked(object sender, EventArgs e)
         {
             FitPanelsToWidth();
         }
@@ -421,11 +421,11 @@ namespace App.Results
         {
             if (!isRefreshing) Diagram.GridSize = (int)gridSizeInput.Value;
         }
-        private void OnDetailsHidden(object sender, EventArgs e)
+        private void OnSaveLayoutClicked(object sender, EventArgs e)
         {
             SaveLayout(false);
         }
-        private void OnReloadClicked(object sender, EventArgs e)
+        private void OnOpenLayoutClicked(object sender, EventArgs e)
         {
             OpenLayout();
         }
@@ -438,7 +438,7 @@ namespace App.Results
             if (archiveReader != null && archiveReader.Manifest.ScriptsIncluded)
             using (ScriptViewerForm dialog = new ScriptViewerForm(archiveReader.Manifest)) dialog.ShowDialog(this);
         }
-        private void OnRunClicked(object sender, EventArgs e)
+        private void OnPaneTabChanged(object sender, EventArgs e)
         {
             SwitchPane();
         }

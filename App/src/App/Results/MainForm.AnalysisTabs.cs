@@ -291,7 +291,7 @@ namespace App.Results
         private void BuildAnalysisTabs(TabPage ay, FlowLayoutPanel az)
         {
             Diagram.CanMoveUnits = true;
-            BuildLayout2();
+            BuildAnalysisPanes();
             TabControl analyses = chartTabs = new TabControl { Dock = DockStyle.Fill };
             TabPage ba = new TabPage(StringTable.StringAt518());
             ba.Controls.Add(overviewChart); ba.Controls.Add(hintLabel);
@@ -304,7 +304,7 @@ namespace App.Results
             components.ToolTipText = StringTable.StringAt521();
             // The units combo switches the size axis (sizesInMva) and the toggle the component curves
             // (aggregateMode); both are saved in the layout as SizesInMillimeters and ComponentCurves.
-            AnalysisHandlers handlers = new AnalysisHandlers { owner9 = this, units = units, components = components, analyses = analyses };
+            AnalysisHandlers handlers = new AnalysisHandlers { mainForm = this, units = units, components = components, analyses = analyses };
             units.SelectedIndexChanged += handlers.OnUnitsChanged;
             components.CheckedChanged += handlers.OnComponentsToggled;
             bc.Items.Add(units); bc.Items.Add(components);

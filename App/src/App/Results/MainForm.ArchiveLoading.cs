@@ -20,7 +20,7 @@ namespace App.Results
         /// instead of starting another write. The slot is cleared only if it still holds this task,
         /// so a newer request is never wiped by an older one finishing.
         /// </summary>
-        private async Task<bool> ConfirmCloseAsync()
+        private async Task<bool> SaveSharedAsync()
         {
             if (pendingSave != null)
             {
@@ -40,7 +40,7 @@ namespace App.Results
 
         private async Task<bool> SaveAsync()
         {
-            await CreateContext();
+            await SwitchToUiThread();
             global::Charting.ResultArchive session = archiveSession;
             // Saving is refused while no archive is open or another operation or refresh is in
             // progress; the caller sees false, the same as a failed save.
@@ -57,7 +57,7 @@ namespace App.Results
                 activeDocument?.SaveStatus(statusLabel2.Text);
                 string runId = archiveReader.Manifest.RunId;
                 await Task.Run(() => global::Charting.PlayerLayoutStore.Save(session.Path, runId, bytes));
-                await CreateContext();
+                await SwitchToUiThread();
                 // The archive may have been replaced or the form closed while the write ran on the
                 // pool; in that case the fingerprint and status must not be updated for a session
                 // that is no longer current.
@@ -71,7 +71,7 @@ namespace App.Results
             }
             catch (Exception ex)
             {
-                await CreateContext();
+                await SwitchToUiThread();
                 // After closing starts the status controls may already be gone, so the error is
                 // only shown while the form is still open.
                 if (!isShuttingDown)
@@ -90,12 +90,12 @@ namespace App.Results
 
         private async void LoadResultAsync(string path)
         {
-            await SaveWorkspaceAsync(path, false);
+            await OpenWorkspaceAsync(path, false);
         }
 
         private async Task LoadPathAsync(string path)
         {
-            await CreateContext();
+            await SwitchToUiThread();
             ResetPlayback();
             // Each load takes a new operation number; any older load that resumes later compares
             // against loadGeneration and backs out, so only the latest request installs its archive.
@@ -125,7 +125,7 @@ namespace App.Results
                     }
                     return loaded;
                 });
-                await CreateContext();
+                await SwitchToUiThread();
                 // A newer load or a close happened during the awaits; the candidate is retired
                 // here because it was never installed.
                 if (isShuttingDown || IsDisposed || operation != loadGeneration) { candidate.Retire(); return; }
@@ -161,7 +161,7 @@ namespace App.Results
             }
             catch (Exception ex)
             {
-                await CreateContext();
+                await SwitchToUiThread();
                 // A superseded or closing load rolls back its own install if it is still live,
                 // cleans up only its own candidate and reports nothing, because the newer
                 // operation owns the status line.
@@ -204,7 +204,7 @@ namespace App.Results
             }
         }
 
-        private async void InitializeAsync()
+        private async void StartPlayback()
         {
             // Each call takes a new playback token; a stop or another start during the await
             // changes playbackIndex, and this call then quits without starting the timer.
@@ -212,7 +212,7 @@ namespace App.Results
             int operation = playbackIndex;
             if (archiveReader == null) return;
             // At the last sample, playback first returns to the start.
-            if (timeRange.Value == timeRange.Maximum) await ResumeAsync(0, null, false);
+            if (timeRange.Value == timeRange.Maximum) await SeekAsync(0, null, false);
             if (archiveReader == null || currentSample == null || isShuttingDown || operation != playbackIndex) return;
             // Playback time restarts from the shown sample, and the stopwatch measures how far it
             // has moved since.
@@ -269,10 +269,10 @@ namespace App.Results
             internal void PlayPauseClick(object sender, EventArgs e)
             {
                 if (playerForm.isPlaying) playerForm.ResetPlayback();
-                else playerForm.InitializeAsync();
+                else playerForm.StartPlayback();
             }
 
-            internal void SyncTimeClick(object sender, EventArgs e)
+            internal void SpeedChanged(object sender, EventArgs e)
             {
                 if (playerForm.isPlaying)
                 {
@@ -320,13 +320,13 @@ namespace App.Results
                 }
             }
 
-            internal void ClearSelectionChanged(object sender, EventArgs e)
+            internal void SelectionBoxLeave(object sender, EventArgs e)
             {
                 // When the box has no selection, the diagram's selection is written back into it.
                 if (playerForm.selectionBox.SelectedIndex < 0) playerForm.SelectUnit(playerForm.Diagram.SelectedId);
             }
 
-            internal void RefreshSelectionChanged(object sender, EventArgs e)
+            internal void FilterTextChanged(object sender, EventArgs e)
             {
                 playerForm.RequestRedraw();
             }
@@ -334,10 +334,10 @@ namespace App.Results
             internal void SeekToSelectedTime(object sender, EventArgs e)
             {
                 TimeItem item = playerForm.eventList.SelectedItem as TimeItem;
-                if (item != null && item.TimeSeconds.HasValue) playerForm.RunUntilAsync(item.TimeSeconds.Value);
+                if (item != null && item.TimeSeconds.HasValue) playerForm.SeekToTime(item.TimeSeconds.Value);
             }
 
-            internal void ApplyFrameChanged(object sender, EventArgs e)
+            internal void TimelineValueChanged(object sender, EventArgs e)
             {
                 if (!playerForm.isLoading && playerForm.archiveReader != null)
                 {
@@ -352,12 +352,12 @@ namespace App.Results
                 }
             }
 
-            internal void ResetClick(object sender, EventArgs e)
+            internal void PlaybackTimerTick(object sender, EventArgs e)
             {
                 playerForm.OnPlaybackTick(sender, e);
             }
 
-            internal void OnFormLoad(object sender, EventArgs e)
+            internal void FormShown(object sender, EventArgs e)
             {
                 // On short windows (under 650 px of client height) the panes start collapsed.
                 if (owner3.ClientSize.Height < 650)
@@ -395,10 +395,10 @@ namespace App.Results
                 }
             }
 
-            internal void OnFormClosed(object sender, FormClosedEventArgs e)
+            internal void OnPlotWindowClosed(object sender, FormClosedEventArgs e)
             {
                 owner3.CloseAllPlots();
-                owner3.UpdatePlotWindow();
+                owner3.ClosePlotWindow();
                 owner3.savedPlots.Clear();
                 foreach (IDisposable item in owner3.disposables)
                 {
@@ -443,23 +443,23 @@ namespace App.Results
 
         private sealed class WindowHandlers
         {
-            public MainForm owner7;
+            public MainForm mainForm;
 
             public HistogramForm window;
 
             internal bool MatchesVariable(ResultEntry entry)
             {
-                return MainForm.CanonicalName(entry.Variable.Kind) == owner7.activeGroup.Kind && entry.Variable.Id.Contains(StringTable.Fl());
+                return MainForm.CanonicalName(entry.Variable.Kind) == mainForm.activeGroup.Kind && entry.Variable.Id.Contains(StringTable.Fl());
             }
 
             internal void ApplySavedPlot(FENTEVIK.Player.SavedPlot plot)
             {
-                owner7.AddSavedPlot(plot);
+                mainForm.AddSavedPlot(plot);
             }
 
             internal void OnWindowClosed(object sender, FormClosedEventArgs e)
             {
-                owner7.panelList.Remove(window);
+                mainForm.panelList.Remove(window);
             }
         }
 
@@ -489,13 +489,13 @@ namespace App.Results
 
         private sealed class GridHandlers
         {
-            public MainForm owner8;
+            public MainForm mainForm;
 
             public DataGridView grid;
 
             internal void ClearSelection(object sender, EventArgs e)
             {
-                owner8.OpenPlotWindow(null);
+                mainForm.OpenPlotWindow(null);
             }
 
             internal void SelectCellUnderCursor(object sender, System.ComponentModel.CancelEventArgs e)
@@ -510,7 +510,7 @@ namespace App.Results
 
         private sealed class AnalysisHandlers
         {
-            public MainForm owner9;
+            public MainForm mainForm;
 
             public ToolStripComboBox units;
 
@@ -522,32 +522,32 @@ namespace App.Results
 
             internal void OnSummaryToggled(object sender, EventArgs e)
             {
-                owner9.SetPanelsCollapsed(owner9.collapsePanelsButton.Checked);
+                mainForm.SetPanelsCollapsed(mainForm.collapsePanelsButton.Checked);
             }
 
             internal void OnUnitsChanged(object sender, EventArgs e)
             {
                 // Index 1 of the units box sets sizesInMva. Clearing previousSample makes the next
                 // redraw rebuild the display instead of reusing the last sample.
-                owner9.sizesInMva = units.SelectedIndex == 1;
-                owner9.previousSample = null;
-                if (owner9.currentSample != null) owner9.RequestRedraw();
+                mainForm.sizesInMva = units.SelectedIndex == 1;
+                mainForm.previousSample = null;
+                if (mainForm.currentSample != null) mainForm.RequestRedraw();
             }
 
             internal void OnComponentsToggled(object sender, EventArgs e)
             {
-                owner9.aggregateMode = components.Checked;
-                owner9.previousSample = null;
-                if (owner9.currentSample != null) owner9.RequestRedraw();
+                mainForm.aggregateMode = components.Checked;
+                mainForm.previousSample = null;
+                if (mainForm.currentSample != null) mainForm.RequestRedraw();
             }
 
             internal void OnClearIcons(object sender, EventArgs e)
             {
-                foreach (Image icon in owner9.legendIcons)
+                foreach (Image icon in mainForm.legendIcons)
                 {
                     icon.Dispose();
                 }
-                owner9.legendIcons.Clear();
+                mainForm.legendIcons.Clear();
             }
         }
 

@@ -9,9 +9,9 @@ namespace App.Results
         /// Async void because it is an event handler; exceptions escaping here are not observed by
         /// any caller.
         /// </summary>
-        private async void OnChartExportRequested(object sender, ChartElementEventArgs e)
+        private async void OnChartActivated(object sender, ChartElementEventArgs e)
         {
-            await this.ExportChartAsync((Chart)sender, e.GetElementOrder(), e);
+            await this.EditChartAsync((Chart)sender, e.GetElementOrder(), e);
         }
     }
 }

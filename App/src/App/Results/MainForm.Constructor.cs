@@ -238,7 +238,7 @@ namespace App.Results
 				global::App.Strings.StringTable.StringAt420()
 			});
 			this.speedBox.SelectedIndex = 0;
-			this.speedBox.SelectedIndexChanged += new global::System.EventHandler(handlers.SyncTimeClick);
+			this.speedBox.SelectedIndexChanged += new global::System.EventHandler(handlers.SpeedChanged);
 			this.flyoutModeBox.Items.AddRange(new object[]
 			{
 				global::App.Strings.StringTable.StringAt421(),
@@ -406,11 +406,11 @@ namespace App.Results
 			this.AttachView(this.Diagram);
 			this.selectionBox.SelectedIndexChanged += new global::System.EventHandler(handlers.ItemSelected);
 			this.selectionBox.KeyDown += new global::System.Windows.Forms.KeyEventHandler(handlers.SearchKeyDown);
-			this.selectionBox.Leave += new global::System.EventHandler(handlers.ClearSelectionChanged);
-			this.filterBox.TextChanged += new global::System.EventHandler(handlers.RefreshSelectionChanged);
+			this.selectionBox.Leave += new global::System.EventHandler(handlers.SelectionBoxLeave);
+			this.filterBox.TextChanged += new global::System.EventHandler(handlers.FilterTextChanged);
 			this.eventList.DoubleClick += new global::System.EventHandler(handlers.SeekToSelectedTime);
-			this.timeRange.AddValueChanged(new global::System.EventHandler(handlers.ApplyFrameChanged));
-			this.playbackTimer.Tick += new global::System.EventHandler(handlers.ResetClick);
+			this.timeRange.AddValueChanged(new global::System.EventHandler(handlers.TimelineValueChanged));
+			this.playbackTimer.Tick += new global::System.EventHandler(handlers.PlaybackTimerTick);
 			global::System.Windows.Forms.TableLayoutPanel tableLayoutPanel3 = new global::System.Windows.Forms.TableLayoutPanel
 			{
 				Dock = global::System.Windows.Forms.DockStyle.Bottom,
@@ -435,8 +435,8 @@ namespace App.Results
 			this.SetControlsEnabled(false);
 			// Initial work is tied to Shown, not to the constructor, so it runs once the window is
 			// on screen.
-			base.Shown += new global::System.EventHandler(handlers.OnFormLoad);
-			base.FormClosed += new global::System.Windows.Forms.FormClosedEventHandler(handlers.OnFormClosed);
+			base.Shown += new global::System.EventHandler(handlers.FormShown);
+			base.FormClosed += new global::System.Windows.Forms.FormClosedEventHandler(handlers.OnPlotWindowClosed);
 		}
 
 		private void OpenResultDialog()
@@ -488,7 +488,7 @@ namespace App.Results
 			// Value is assigned after Maximum and Reset, so the index is checked against the new
 			// range.
 			this.timeRange.Value = package.Index;
-			this.SetIntervalFromSeconds(this.archiveReader.Manifest.SampleIntervalSeconds);
+			this.SelectSpeedForInterval(this.archiveReader.Manifest.SampleIntervalSeconds);
 			if (resetView)
 			{
 				this.Diagram.SetManifest(this.archiveReader.Manifest, package.Sample);
@@ -833,7 +833,7 @@ namespace App.Results
 			this.manifestGrid.ClearSelection();
 		}
 
-		private void SetIntervalFromSeconds(double sourceStepSeconds)
+		private void SelectSpeedForInterval(double sourceStepSeconds)
 		{
 			double[] array = new double[]
 			{

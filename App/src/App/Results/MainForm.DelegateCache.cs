@@ -550,7 +550,7 @@ namespace App.Results
             public FlowLayoutPanel playback;
             public ToolTip tip;
 
-            internal void TogglePlayback(object sender, EventArgs e)
+            internal void ToggleCollapsed(object sender, EventArgs e)
             {
                 ChartForm.SetCollapsed(!ChartForm.isCollapsed);
             }
@@ -627,7 +627,7 @@ namespace App.Results
                 ChartForm.timeRange.FocusPlayhead();
             }
 
-            internal void HandleZoomToFit(object sender, EventArgs e)
+            internal void OnWindowChanged(object sender, EventArgs e)
             {
                 ChartForm.UpdateRangeLabel();
             }
@@ -660,7 +660,7 @@ namespace App.Results
             /// The timer is stopped first so that a pending tick cannot redraw over the freshly
             /// reset plots.
             /// </summary>
-            internal void OnPlaybackReset(object sender, EventArgs e)
+            internal void OnRedrawTimerTick(object sender, EventArgs e)
             {
                 ChartForm.redrawTimer.Stop();
                 ChartForm.PlotData(ChartForm.mainChart, ChartForm.plotData);
@@ -672,7 +672,7 @@ namespace App.Results
             /// a single redraw once the changes stop. Without a window handle the timer cannot
             /// drive the redraw, so both charts are plotted at once instead.
             /// </summary>
-            internal void OnRefreshTimerTick(object sender, EventArgs e)
+            internal void OnRangeChanged(object sender, EventArgs e)
             {
                 ChartForm.UpdateRangeControls();
                 if (!ChartForm.IsHandleCreated)
@@ -685,12 +685,12 @@ namespace App.Results
                 ChartForm.redrawTimer.Start();
             }
 
-            internal void UpdateZoomTooltip(object sender, EventArgs e)
+            internal void UpdateCaptionTooltip(object sender, EventArgs e)
             {
                 tip.SetToolTip(ChartForm.captionLabel, ChartForm.captionLabel.Text);
             }
 
-            internal void UpdateScrollTooltip(object sender, EventArgs e)
+            internal void UpdateStatusTooltip(object sender, EventArgs e)
             {
                 tip.SetToolTip(ChartForm.statusLabel2, ChartForm.statusLabel2.Text);
             }
@@ -749,9 +749,9 @@ namespace App.Results
             /// Exceptions from an async void handler cannot be caught by the caller and are raised
             /// on the UI thread.
             /// </summary>
-            internal async void ExportTrendAsync(object sender, EventArgs e)
+            internal async void EditTrendChartAsync(object sender, EventArgs e)
             {
-                await ChartForm.ExportChartAsync(target, 0, null);
+                await ChartForm.EditChartAsync(target, 0, null);
             }
 
             internal void CaptureTrendPlot(object sender, EventArgs e)
@@ -780,9 +780,9 @@ namespace App.Results
                 }
             }
 
-            internal async void ExportTagAsync(object sender, EventArgs e)
+            internal async void EditTagChartAsync(object sender, EventArgs e)
             {
-                await ChartForm.ExportChartAsync(target, 0, null);
+                await ChartForm.EditChartAsync(target, 0, null);
             }
 
             internal void CaptureTagPlot(object sender, EventArgs e)
@@ -879,9 +879,9 @@ namespace App.Results
         /// <summary>
         /// This is fire-and-forget, so callers continue before the close confirmation finishes.
         /// </summary>
-        private async void ConfirmCloseDeferred()
+        private async void SaveInBackground()
         {
-            await ConfirmCloseAsync();
+            await SaveSharedAsync();
         }
     }
 }

@@ -70,9 +70,9 @@ namespace App.Results
 				{
 					return;
 				}
-				if (colorSetters.options.Background == CanvasBackgroundTypes.Image && colorSetters.owner11.Diagram.CanvasImage != null)
+				if (colorSetters.options.Background == CanvasBackgroundTypes.Image && colorSetters.mainForm.Diagram.CanvasImage != null)
 				{
-					e.Graphics.DrawImage(colorSetters.owner11.Diagram.CanvasImage, clientRectangle);
+					e.Graphics.DrawImage(colorSetters.mainForm.Diagram.CanvasImage, clientRectangle);
 				}
 				else if (colorSetters.options.Background == CanvasBackgroundTypes.Gradient)
 				{
@@ -168,7 +168,7 @@ namespace App.Results
 
 		private sealed class ContextMenuHandlers
 		{
-			public MainForm owner10;
+			public MainForm mainForm;
 
 			public ToolStripMenuItem arrangeTools;
 
@@ -184,68 +184,68 @@ namespace App.Results
 
 			internal void FitSelectionPlain(object sender, EventArgs e)
 			{
-				owner10.Diagram.FitSelection(false);
+				mainForm.Diagram.FitSelection(false);
 			}
 
 			internal void FitSelectionWithMargin(object sender, EventArgs e)
 			{
-				owner10.Diagram.FitSelection(true);
+				mainForm.Diagram.FitSelection(true);
 			}
 
-			internal void DisableDisplayOption(object sender, EventArgs e)
+			internal void SaveLayoutClick(object sender, EventArgs e)
 			{
-				owner10.SaveLayout(false);
+				mainForm.SaveLayout(false);
 			}
 
-			internal void EnableDisplayOption(object sender, EventArgs e)
+			internal void SaveLayoutAsClick(object sender, EventArgs e)
 			{
-				owner10.SaveLayout(true);
+				mainForm.SaveLayout(true);
 			}
 
-			internal void ResetDiagramView(object sender, EventArgs e)
+			internal void OpenLayoutClick(object sender, EventArgs e)
 			{
-				owner10.OpenLayout();
+				mainForm.OpenLayout();
 			}
 
-			internal void RefreshDiagram(object sender, EventArgs e)
+			internal void SaveCanvasImageClick(object sender, EventArgs e)
 			{
-				owner10.SaveCanvasImage();
+				mainForm.SaveCanvasImage();
 			}
 
-			internal void ApplyDefaults(object sender, EventArgs e)
+			internal void PrintCanvasClick(object sender, EventArgs e)
 			{
-				owner10.PrintCanvas();
+				mainForm.PrintCanvas();
 			}
 
 			internal void SelectEditableItems(object sender, EventArgs e)
 			{
-				owner10.Diagram.SelectEditableItems();
+				mainForm.Diagram.SelectEditableItems();
 			}
 
 			internal void SelectShapesOnly(object sender, EventArgs e)
 			{
-				owner10.Diagram.SelectShapesOnly();
+				mainForm.Diagram.SelectShapesOnly();
 			}
 
 			internal void SelectConnectionsOnly(object sender, EventArgs e)
 			{
-				owner10.Diagram.SelectConnectionsOnly();
+				mainForm.Diagram.SelectConnectionsOnly();
 			}
 
 			internal void InvertSelection(object sender, EventArgs e)
 			{
-				owner10.Diagram.InvertSelection();
+				mainForm.Diagram.InvertSelection();
 			}
 
 			internal void ClearSelection(object sender, EventArgs e)
 			{
-				owner10.Diagram.Deselect();
-				owner10.Diagram.Invalidate();
+				mainForm.Diagram.Deselect();
+				mainForm.Diagram.Invalidate();
 			}
 
 			internal void UpdateArrangeMenuEnabled(object sender, EventArgs e)
 			{
-				int selectedCount = owner10.Diagram.SelectedEquipment.Count;
+				int selectedCount = mainForm.Diagram.SelectedEquipment.Count;
 				foreach (ToolStripItem dropDownItem in arrangeTools.DropDownItems)
 				{
 					// Items whose text starts with the distribute prefix (the one ArrangeSelection
@@ -254,62 +254,62 @@ namespace App.Results
 				}
 			}
 
-			internal void RecalculateLayout(object sender, EventArgs e)
+			internal void EditSelectionStyleClick(object sender, EventArgs e)
 			{
-				owner10.EditSelectionStyle();
+				mainForm.EditSelectionStyle();
 			}
 
 			internal void ResetSelectedAppearance(object sender, EventArgs e)
 			{
-				owner10.Diagram.ResetSelectedAppearance();
+				mainForm.Diagram.ResetSelectedAppearance();
 			}
 
-			internal void ReloadDiagram(object sender, EventArgs e)
+			internal void ShowCanvasSettingsClick(object sender, EventArgs e)
 			{
-				owner10.ShowCanvasSettings();
+				mainForm.ShowCanvasSettings();
 			}
 
-			internal void ShowDiagramSettings(object sender, EventArgs e)
+			internal void ImportCanvasImageClick(object sender, EventArgs e)
 			{
-				owner10.ImportCanvasImage();
+				mainForm.ImportCanvasImage();
 			}
 
 			internal void ResetCanvasBackground(object sender, EventArgs e)
 			{
 				// Clears the image and falls back to a flat colour so no background type is left
 				// pointing at a missing image.
-				owner10.Diagram.SetCanvasImage(null);
-				owner10.Diagram.BackgroundType = CanvasBackgroundTypes.FlatColor;
+				mainForm.Diagram.SetCanvasImage(null);
+				mainForm.Diagram.BackgroundType = CanvasBackgroundTypes.FlatColor;
 			}
 
 			internal void FlipSelection(object sender, EventArgs e)
 			{
-				owner10.Diagram.FlipSelection();
+				mainForm.Diagram.FlipSelection();
 			}
 
-			internal void OpenDiagramProperties(object sender, EventArgs e)
+			internal void EditIconScaleClick(object sender, EventArgs e)
 			{
-				owner10.EditIconScale();
+				mainForm.EditIconScale();
 			}
 
-			internal void ShowStatistics(object sender, EventArgs e)
+			internal void ImportEquipmentIconClick(object sender, EventArgs e)
 			{
-				owner10.ImportEquipmentIcon();
+				mainForm.ImportEquipmentIcon();
 			}
 
 			internal void ResetSelectedIcons(object sender, EventArgs e)
 			{
-				owner10.Diagram.ResetSelectedIcons();
+				mainForm.Diagram.ResetSelectedIcons();
 			}
 
-			internal void ShowToolbox(object sender, EventArgs e)
+			internal void EditConnectorsClick(object sender, EventArgs e)
 			{
-				owner10.EditConnectors();
+				mainForm.EditConnectors();
 			}
 
 			internal void ToggleLabels(object sender, EventArgs e)
 			{
-				List<Shape> selectedEquipment = owner10.Diagram.SelectedEquipment;
+				List<Shape> selectedEquipment = mainForm.Diagram.SelectedEquipment;
 				// All selected shapes take the opposite of the first one's state, so a mixed
 				// selection becomes uniform; an empty selection does nothing.
 				bool showLabel = selectedEquipment.Count > 0 && !selectedEquipment[0].ShowLabel;
@@ -317,12 +317,12 @@ namespace App.Results
 				{
 					item.ShowLabel = showLabel;
 				}
-				owner10.Diagram.Invalidate();
+				mainForm.Diagram.Invalidate();
 			}
 
 			internal void ToggleBufferIndicators(object sender, EventArgs e)
 			{
-				List<Shape> selectedEquipment = owner10.Diagram.SelectedEquipment;
+				List<Shape> selectedEquipment = mainForm.Diagram.SelectedEquipment;
 				// Same rule as labels: the first shape's state decides the new value for all of
 				// them.
 				bool showBufferIndicator = selectedEquipment.Count > 0 && !selectedEquipment[0].ShowBufferIndicator;
@@ -330,130 +330,130 @@ namespace App.Results
 				{
 					item.ShowBufferIndicator = showBufferIndicator;
 				}
-				owner10.Diagram.Invalidate();
+				mainForm.Diagram.Invalidate();
 			}
 
 			internal void ApplyResizableSetting(object sender, EventArgs e)
 			{
-				foreach (Shape equipmentShape in owner10.Diagram.EquipmentShapes)
+				foreach (Shape equipmentShape in mainForm.Diagram.EquipmentShapes)
 				{
 					equipmentShape.Resizable = resize.Checked;
 				}
-				owner10.Diagram.Invalidate();
+				mainForm.Diagram.Invalidate();
 			}
 
 			internal void AddConnectionPointToStreams(object sender, EventArgs e)
 			{
-				foreach (Connection selectedStream in owner10.Diagram.SelectedStreams)
+				foreach (Connection selectedStream in mainForm.Diagram.SelectedStreams)
 				{
 					selectedStream.AddConnectionPointAtLongestSegment();
 				}
-				owner10.Diagram.Invalidate();
+				mainForm.Diagram.Invalidate();
 			}
 
 			internal void RemoveConnectionPointFromStreams(object sender, EventArgs e)
 			{
-				foreach (Connection selectedStream in owner10.Diagram.SelectedStreams)
+				foreach (Connection selectedStream in mainForm.Diagram.SelectedStreams)
 				{
 					selectedStream.RemoveConnectionPointNearestCenter();
 				}
-				owner10.Diagram.Invalidate();
+				mainForm.Diagram.Invalidate();
 			}
 
 			internal void UpdateMenuEnabledStates(object sender, EventArgs e)
 			{
-				equipment.Enabled = owner10.Diagram.SelectedEquipment.Count > 0;
-				streams.Enabled = owner10.Diagram.SelectedStreams.Count > 0;
+				equipment.Enabled = mainForm.Diagram.SelectedEquipment.Count > 0;
+				streams.Enabled = mainForm.Diagram.SelectedStreams.Count > 0;
 				// The first two visual items are enabled whenever either equipment or streams are
 				// selected.
 				visuals.DropDownItems[0].Enabled = (visuals.DropDownItems[1].Enabled = equipment.Enabled || streams.Enabled);
 			}
 
-			internal void ShowToolPanel(object sender, EventArgs e)
+			internal void ApplyFlyoutsClick(object sender, EventArgs e)
 			{
-				owner10.ApplyFlyouts(true);
+				mainForm.ApplyFlyouts(true);
 			}
 
 			internal void ShowFlyoutWithTab(object sender, EventArgs e)
 			{
-				owner10.Diagram.SetFlyoutVisibility(true, true);
-				owner10.flyoutModeBox.SelectedIndex = 3;
+				mainForm.Diagram.SetFlyoutVisibility(true, true);
+				mainForm.flyoutModeBox.SelectedIndex = 3;
 			}
 
 			internal void HideFlyoutWithTab(object sender, EventArgs e)
 			{
-				owner10.Diagram.SetFlyoutVisibility(false, true);
-				owner10.flyoutModeBox.SelectedIndex = 3;
+				mainForm.Diagram.SetFlyoutVisibility(false, true);
+				mainForm.flyoutModeBox.SelectedIndex = 3;
 			}
 
 			internal void ResetFlyoutPositionsDocked(object sender, EventArgs e)
 			{
-				owner10.Diagram.ResetFlyoutPositions(false);
+				mainForm.Diagram.ResetFlyoutPositions(false);
 			}
 
 			internal void ResetFlyoutPositionsFloating(object sender, EventArgs e)
 			{
-				owner10.Diagram.ResetFlyoutPositions(true);
+				mainForm.Diagram.ResetFlyoutPositions(true);
 			}
 
-			internal void ApplyCheckedOption(object sender, EventArgs e)
+			internal void InputPaneToggled(object sender, EventArgs e)
 			{
-				owner10.SetComponentsVisible(owner10.inputPaneButton.Checked);
+				mainForm.SetComponentsVisible(mainForm.inputPaneButton.Checked);
 			}
 
-			internal void RecalculateLayoutNow(object sender, EventArgs e)
+			internal void EditSelectionStyleContextClick(object sender, EventArgs e)
 			{
-				owner10.EditSelectionStyle();
+				mainForm.EditSelectionStyle();
 			}
 
-			internal void ShowSidePanel(object sender, EventArgs e)
+			internal void ApplyFlyoutsContextClick(object sender, EventArgs e)
 			{
-				owner10.ApplyFlyouts(true);
+				mainForm.ApplyFlyouts(true);
 			}
 
 			internal void MoveFlyoutToPoint(object sender, EventArgs e)
 			{
-				owner10.Diagram.MoveSelectedFlyout(owner10.lastMouse);
+				mainForm.Diagram.MoveSelectedFlyout(mainForm.lastMouse);
 			}
 
 			internal void ResetFlyoutPositionsAll(object sender, EventArgs e)
 			{
-				owner10.Diagram.ResetFlyoutPositions(false);
+				mainForm.Diagram.ResetFlyoutPositions(false);
 			}
 
 			internal void ShowFlyoutSilently(object sender, EventArgs e)
 			{
-				owner10.Diagram.SetFlyoutVisibility(true, false);
-				owner10.flyoutModeBox.SelectedIndex = 3;
+				mainForm.Diagram.SetFlyoutVisibility(true, false);
+				mainForm.flyoutModeBox.SelectedIndex = 3;
 			}
 
 			internal void HideFlyoutSilently(object sender, EventArgs e)
 			{
-				owner10.Diagram.SetFlyoutVisibility(false, false);
-				owner10.flyoutModeBox.SelectedIndex = 3;
+				mainForm.Diagram.SetFlyoutVisibility(false, false);
+				mainForm.flyoutModeBox.SelectedIndex = 3;
 			}
 
 			internal void AddConnectionPointAtCursor(object sender, EventArgs e)
 			{
-				foreach (Connection selectedStream in owner10.Diagram.SelectedStreams)
+				foreach (Connection selectedStream in mainForm.Diagram.SelectedStreams)
 				{
-					selectedStream.AddConnectionPoint(owner10.ToCanvasPoint());
+					selectedStream.AddConnectionPoint(mainForm.ToCanvasPoint());
 				}
-				owner10.Diagram.Invalidate();
+				mainForm.Diagram.Invalidate();
 			}
 
 			internal void RemoveNearestPointFromStreams(object sender, EventArgs e)
 			{
-				foreach (Connection selectedStream in owner10.Diagram.SelectedStreams)
+				foreach (Connection selectedStream in mainForm.Diagram.SelectedStreams)
 				{
 					selectedStream.RemoveConnectionPointNearestCenter();
 				}
-				owner10.Diagram.Invalidate();
+				mainForm.Diagram.Invalidate();
 			}
 
 			internal void FlipSelectionCommand(object sender, EventArgs e)
 			{
-				owner10.Diagram.FlipSelection();
+				mainForm.Diagram.FlipSelection();
 			}
 
 			/// <summary>
@@ -463,14 +463,14 @@ namespace App.Results
 			/// </summary>
 			internal void PrepareContextMenu(object sender, CancelEventArgs e)
 			{
-				owner10.lastMouse = owner10.Diagram.PointToClient(System.Windows.Forms.Cursor.Position);
-				bool hasSelectedStreams = owner10.Diagram.SelectedStreams.Count > 0;
+				mainForm.lastMouse = mainForm.Diagram.PointToClient(System.Windows.Forms.Cursor.Position);
+				bool hasSelectedStreams = mainForm.Diagram.SelectedStreams.Count > 0;
 				int[] array = new int[7] { 1, 2, 3, 4, 5, 7, 8 };
 				foreach (int num in array)
 				{
 					context.Items[num].Enabled = hasSelectedStreams;
 				}
-				context.Items[9].Enabled = owner10.Diagram.SelectedEquipment.Count > 0;
+				context.Items[9].Enabled = mainForm.Diagram.SelectedEquipment.Count > 0;
 				context.Items[0].Enabled = hasSelectedStreams || context.Items[9].Enabled;
 			}
 		}
@@ -483,7 +483,7 @@ namespace App.Results
 
 			internal void ArrangeSelection(object sender, EventArgs e)
 			{
-				menu.owner10.Diagram.ArrangeSelection(command);
+				menu.mainForm.Diagram.ArrangeSelection(command);
 			}
 		}
 
@@ -495,11 +495,11 @@ namespace App.Results
 
 			internal void ApplyLineEnd(object sender, EventArgs e)
 			{
-				foreach (Connection selectedStream in menu.owner10.Diagram.SelectedStreams)
+				foreach (Connection selectedStream in menu.mainForm.Diagram.SelectedStreams)
 				{
 					selectedStream.LineEnd = value;
 				}
-				menu.owner10.Diagram.Invalidate();
+				menu.mainForm.Diagram.Invalidate();
 			}
 		}
 
@@ -507,7 +507,7 @@ namespace App.Results
 		{
 			public CanvasSettings options;
 
-			public MainForm owner11;
+			public MainForm mainForm;
 
 			public Action<Color> backgroundSetter;
 
@@ -576,15 +576,15 @@ namespace App.Results
 		{
 			public FlowsheetView view;
 
-			public MainForm owner15;
+			public MainForm mainForm;
 
-			internal void ApplyText(string text)
+			internal void OnDiagramSelectionChanged(string text)
 			{
 				// Only acts when the event comes from the main diagram; other views are ignored.
-				if (view == owner15.Diagram)
+				if (view == mainForm.Diagram)
 				{
-					owner15.SelectUnit(text);
-					owner15.RequestRedraw();
+					mainForm.SelectUnit(text);
+					mainForm.RequestRedraw();
 				}
 			}
 		}
@@ -594,7 +594,7 @@ namespace App.Results
 		/// declined to save, or the save succeeded and left nothing unsaved. isConfirmingDiscard guards
 		/// against re-entry, so a second caller during the prompt gets false.
 		/// </summary>
-		private async Task<bool> ConfirmCloseAsync2()
+		private async Task<bool> ConfirmUnsavedChangesAsync()
 		{
 			if (isConfirmingDiscard)
 			{
@@ -629,7 +629,7 @@ namespace App.Results
 				{
 					return false;
 				}
-				if (!await ConfirmCloseAsync())
+				if (!await SaveSharedAsync())
 				{
 					return false;
 				}
@@ -674,13 +674,13 @@ namespace App.Results
 				statusLabel2.Text = StringTable.NM();
 				return;
 			}
-			Task<bool> confirmation = ConfirmCloseAsync2();
+			Task<bool> confirmation = ConfirmUnsavedChangesAsync();
 			bool decidedNow = confirmation.IsCompleted;
 			if (await confirmation)
 			{
 				closeConfirmed = true;
 				CloseAllPlots();
-				UpdatePlotWindow();
+				ClosePlotWindow();
 				if (decidedNow)
 				{
 					e.Cancel = false;
@@ -698,7 +698,7 @@ namespace App.Results
 		/// isOpeningWorkspace blocks overlapping opens and also makes the closing handler refuse to close
 		/// meanwhile; it is reset in finally so a failed load does not leave it set.
 		/// </summary>
-		private async Task SaveWorkspaceAsync(string path, bool workspaceAlreadySaved)
+		private async Task OpenWorkspaceAsync(string path, bool workspaceAlreadySaved)
 		{
 			if (isOpeningWorkspace)
 			{
@@ -708,7 +708,7 @@ namespace App.Results
 			try
 			{
 				// The prompt is skipped when the caller reports the workspace as already saved.
-				if (workspaceAlreadySaved || await ConfirmCloseAsync2())
+				if (workspaceAlreadySaved || await ConfirmUnsavedChangesAsync())
 				{
 					await LoadPathAsync(path);
 				}
@@ -723,7 +723,7 @@ namespace App.Results
 		/// Only charts that have series and an open archive can be edited; playback is reset before
 		/// the modal editor so ticks do not redraw the chart under it.
 		/// </summary>
-		private async Task ExportChartAsync(Chart target, int tab, ChartElementEventArgs request)
+		private async Task EditChartAsync(Chart target, int tab, ChartElementEventArgs request)
 		{
 			if (archiveReader == null || target.Series.Count == 0)
 			{
@@ -780,7 +780,7 @@ namespace App.Results
 			isTickSeeking = true;
 			try
 			{
-				await ResumeAsync(null, time, false);
+				await SeekAsync(null, time, false);
 				if (time >= archiveReader.Manifest.DurationSeconds && isPlaying)
 				{
 					// Looping only restarts when the duration is positive; with a zero duration
@@ -789,7 +789,7 @@ namespace App.Results
 					{
 						// Seek back to zero first, then reset currentTime and the clock, so the
 						// next tick measures from the new start rather than from the old one.
-						await ResumeAsync(0, null, false);
+						await SeekAsync(0, null, false);
 						currentTime = 0.0;
 						playClock.Restart();
 					}

@@ -136,18 +136,18 @@ namespace App.Results
         private void BuildToolsMenu(ToolStripDropDownButton menu)
         {
             ContextMenuHandlers handlers = new ContextMenuHandlers();
-            handlers.owner10 = this;
+            handlers.mainForm = this;
             // Inserted at positions 2 and 3, so the menu must already hold at least two items,
             // otherwise Insert throws ArgumentOutOfRangeException.
             menu.DropDownItems.Insert(2, new ToolStripMenuItem("注入连线模型（Ctrl+Shift+O）", null, new EventHandler(handlers.FitSelectionPlain)));
             menu.DropDownItems.Insert(3, new ToolStripMenuItem("选择模型输入...", null, new EventHandler(handlers.FitSelectionWithMargin)));
             menu.DropDownItems.Add(new ToolStripSeparator());
-            menu.DropDownItems.Add("切换全屏（F11）", null, new EventHandler(handlers.DisableDisplayOption));
-            menu.DropDownItems.Add("重新载入结果（F5）", null, new EventHandler(handlers.EnableDisplayOption));
-            menu.DropDownItems.Add("原地重演", null, new EventHandler(handlers.ResetDiagramView));
+            menu.DropDownItems.Add("切换全屏（F11）", null, new EventHandler(handlers.SaveLayoutClick));
+            menu.DropDownItems.Add("重新载入结果（F5）", null, new EventHandler(handlers.SaveLayoutAsClick));
+            menu.DropDownItems.Add("原地重演", null, new EventHandler(handlers.OpenLayoutClick));
             menu.DropDownItems.Add(new ToolStripSeparator());
-            menu.DropDownItems.Add("回到结果起点（Home）", null, new EventHandler(handlers.RefreshDiagram));
-            menu.DropDownItems.Add("运行至结果终点（End）", null, new EventHandler(handlers.ApplyDefaults));
+            menu.DropDownItems.Add("回到结果起点（Home）", null, new EventHandler(handlers.SaveCanvasImageClick));
+            menu.DropDownItems.Add("运行至结果终点（End）", null, new EventHandler(handlers.PrintCanvasClick));
             ToolStripMenuItem zoomMenu = new ToolStripMenuItem("缩放");
             // graphHost is assigned inside the initializer, so the Size initializer on the host
             // wrapper reads the new GraphView's size. AutoSize is off so the host keeps that fixed
@@ -197,18 +197,18 @@ namespace App.Results
             // selection at that moment.
             handlers.arrangeTools.DropDownOpening += new EventHandler(handlers.UpdateArrangeMenuEnabled);
             handlers.visuals = new ToolStripMenuItem("视觉效果");
-            handlers.visuals.DropDownItems.Add("显示图片标签", null, new EventHandler(handlers.RecalculateLayout));
+            handlers.visuals.DropDownItems.Add("显示图片标签", null, new EventHandler(handlers.EditSelectionStyleClick));
             handlers.visuals.DropDownItems.Add("物理环境配置", null, new EventHandler(handlers.ResetSelectedAppearance));
-            handlers.visuals.DropDownItems.Add("打开连线 XML", null, new EventHandler(handlers.ReloadDiagram));
-            handlers.visuals.DropDownItems.Add("保存连线位置", null, new EventHandler(handlers.ShowDiagramSettings));
+            handlers.visuals.DropDownItems.Add("打开连线 XML", null, new EventHandler(handlers.ShowCanvasSettingsClick));
+            handlers.visuals.DropDownItems.Add("保存连线位置", null, new EventHandler(handlers.ImportCanvasImageClick));
             handlers.visuals.DropDownItems.Add("模型兼容性检查", null, new EventHandler(handlers.ResetCanvasBackground));
             handlers.visuals.DropDownItems.Add(new ToolStripSeparator());
             handlers.equipment = new ToolStripMenuItem("设备样式");
             handlers.equipment.DropDownItems.Add("设备 Label", null, new EventHandler(handlers.FlipSelection));
-            handlers.equipment.DropDownItems.Add("设置样式...", null, new EventHandler(handlers.OpenDiagramProperties));
-            handlers.equipment.DropDownItems.Add("节点 Pin 序号", null, new EventHandler(handlers.ShowStatistics));
+            handlers.equipment.DropDownItems.Add("设置样式...", null, new EventHandler(handlers.EditIconScaleClick));
+            handlers.equipment.DropDownItems.Add("节点 Pin 序号", null, new EventHandler(handlers.ImportEquipmentIconClick));
             handlers.equipment.DropDownItems.Add("注入不兼容原因", null, new EventHandler(handlers.ResetSelectedIcons));
-            handlers.equipment.DropDownItems.Add("端口配置", null, new EventHandler(handlers.ShowToolbox));
+            handlers.equipment.DropDownItems.Add("端口配置", null, new EventHandler(handlers.EditConnectorsClick));
             handlers.equipment.DropDownItems.Add("选择设备图片...", null, new EventHandler(handlers.ToggleLabels));
             handlers.equipment.DropDownItems.Add("重载原始设备图", null, new EventHandler(handlers.ToggleBufferIndicators));
             // CheckOnClick makes the item a toggle, and ApplyResizableSetting runs on every change
@@ -239,7 +239,7 @@ namespace App.Results
             handlers.visuals.DropDownItems.Add(handlers.streams);
             handlers.visuals.DropDownOpening += new EventHandler(handlers.UpdateMenuEnabledStates);
             ToolStripMenuItem exportMenu = new ToolStripMenuItem("导出");
-            exportMenu.DropDownItems.Add("导出或公开（Ctrl+Shift+E）...", null, new EventHandler(handlers.ShowToolPanel));
+            exportMenu.DropDownItems.Add("导出或公开（Ctrl+Shift+E）...", null, new EventHandler(handlers.ApplyFlyoutsClick));
             exportMenu.DropDownItems.Add("带参数注入导出（Ctrl+Shift+P）...", null, new EventHandler(handlers.ShowFlyoutWithTab));
             exportMenu.DropDownItems.Add("保存源文件（Ctrl+S）", null, new EventHandler(handlers.HideFlyoutWithTab));
             exportMenu.DropDownItems.Add("导出图片（Ctrl+Shift+I）...", null, new EventHandler(handlers.ResetFlyoutPositionsDocked));
@@ -249,7 +249,7 @@ namespace App.Results
             this.toolStrip.Items.Add(sourceButton);
             menu.DropDownItems.Add(handlers.arrangeTools);
             menu.DropDownItems.Add(handlers.visuals);
-            // Starts disabled and unchecked; toggling it runs ApplyCheckedOption through
+            // Starts disabled and unchecked; toggling it runs InputPaneToggled through
             // CheckedChanged.
             this.inputPaneButton = new ToolStripButton("重演")
             {
@@ -259,11 +259,11 @@ namespace App.Results
                 ToolTipText = "让结果按倍率从当前位置重新播放"
             };
 
-            this.inputPaneButton.CheckedChanged += new EventHandler(handlers.ApplyCheckedOption);
+            this.inputPaneButton.CheckedChanged += new EventHandler(handlers.InputPaneToggled);
             this.toolStrip.Items.Add(this.inputPaneButton);
             handlers.context = new ContextMenuStrip();
-            handlers.context.Items.Add("显示图片标签", null, new EventHandler(handlers.RecalculateLayoutNow));
-            handlers.context.Items.Add("导出或公开（Ctrl+Shift+E）...", null, new EventHandler(handlers.ShowSidePanel));
+            handlers.context.Items.Add("显示图片标签", null, new EventHandler(handlers.EditSelectionStyleContextClick));
+            handlers.context.Items.Add("导出或公开（Ctrl+Shift+E）...", null, new EventHandler(handlers.ApplyFlyoutsContextClick));
             handlers.context.Items.Add("设置设备图片...", null, new EventHandler(handlers.MoveFlyoutToPoint));
             handlers.context.Items.Add("设备缩放", null, new EventHandler(handlers.ResetFlyoutPositionsAll));
             handlers.context.Items.Add("节点 Pin 序号", null, new EventHandler(handlers.ShowFlyoutSilently));
@@ -484,7 +484,7 @@ namespace App.Results
         {
             ColorSetters setters = new ColorSetters
             {
-                owner11 = this,
+                mainForm = this,
                 options = new CanvasSettings
                 {
                     Background = this.Diagram.BackgroundType,

@@ -26,11 +26,11 @@ private sealed partial class ComponentGridSource
         pane.Sections.SelectedTab.Controls.Add(pane.TableHost);
         // Only the active pane clears the pending sample and redraws; an inactive pane just takes
         // the table host.
-        if (Form.owner9.activeGroup == pane)
+        if (Form.mainForm.activeGroup == pane)
         {
-            Form.owner9.rowsSample = null;
-            if (Form.owner9.archiveReader != null && Form.owner9.currentSample != null)
-                Form.owner9.RequestRedraw();
+            Form.mainForm.rowsSample = null;
+            if (Form.mainForm.archiveReader != null && Form.mainForm.currentSample != null)
+                Form.mainForm.RequestRedraw();
         }
     }
 internal void OnSplitChanged(object sender, System.EventArgs e)
@@ -49,9 +49,9 @@ private sealed class CellClickHandler
     {
         // Clicks are ignored during a selection so changing the selection from code does not open
         // trends.
-        if (Form.owner9.isDraggingRow)
+        if (Form.mainForm.isDraggingRow)
             return;
-        if (Form.owner9.archiveReader == null || e.RowIndex < 0 || e.RowIndex >= pane.Rows.Count)
+        if (Form.mainForm.archiveReader == null || e.RowIndex < 0 || e.RowIndex >= pane.Rows.Count)
             return;
         var row = pane.Rows[e.RowIndex];
         // In that section, column 3 opens the secondary variable, falling back to the primary one
@@ -60,7 +60,7 @@ private sealed class CellClickHandler
             e.ColumnIndex == 3 ? row.SecondaryVariable ?? row.Variable : row.Variable;
         if (variable == null)
             return;
-        Form.owner9.ReadVariableAsync(variable);
+        Form.mainForm.AddVariableAsync(variable);
         Form.analyses.SelectedTab = Form.trendTab;
     }
 }
@@ -80,16 +80,16 @@ private sealed class KindFilter
 private sealed class NameKindFilter
 {
     public string name;
-    public KindFilter Filter2;
+    public KindFilter kindFilter;
     public NameKindFilter()
     {
     }
     internal bool Matches(ResultEntry entry)
     {
         return
-              MainForm.CanonicalName(entry.Variable.Kind) == Filter2.pane.Kind &&
+              MainForm.CanonicalName(entry.Variable.Kind) == kindFilter.pane.Kind &&
                  entry.Variable.Id.Contains(StringTable.FL()) &&
-                 entry.Variable.Id.EndsWith(StringTable.StringAt223() + name + StringTable.Nd() + Filter2.pane.Kind.ToLowerInvariant(), StringComparison.Ordinal);
+                 entry.Variable.Id.EndsWith(StringTable.StringAt223() + name + StringTable.Nd() + kindFilter.pane.Kind.ToLowerInvariant(), StringComparison.Ordinal);
     }
 }
     private sealed class ConnectionIdMatcher
@@ -170,7 +170,7 @@ private sealed class NameKindFilter
         }
     }
 
-    private async void ReadVariableAsync(ResultVariable variable)
+    private async void AddVariableAsync(ResultVariable variable)
     {
         selectedVariable = variable;
         try
@@ -367,11 +367,11 @@ private sealed class NameKindFilter
             }
         }
 
-        internal void OnRefreshRequested(object sender, EventArgs e)
+        internal void OnTagSelectionChanged(object sender, EventArgs e)
         {
             if (!Form.isRebuildingTagList)
             {
-                Form.RenderSeriesAsync();
+                Form.LoadSelectedTagAsync();
             }
         }
 
@@ -399,7 +399,7 @@ private sealed class NameKindFilter
             if (Form.tagData != null &&
                 e.RowIndex >= 0 && e.RowIndex < Form.tagData.Times.Length)
             {
-                Form.RunUntilAsync(Form.tagData.Times[e.RowIndex]);
+                Form.SeekToTime(Form.tagData.Times[e.RowIndex]);
             }
         }
 
@@ -418,7 +418,7 @@ private sealed class NameKindFilter
             if (inspector.SelectedTab == Form.tagsTab)
             {
                 Form.UpdateCursor();
-                Form.RenderSeriesAsync();
+                Form.LoadSelectedTagAsync();
             }
         }
     }
@@ -459,7 +459,7 @@ private sealed class NameKindFilter
         }
     }
 
-    private async void RenderSeriesAsync()
+    private async void LoadSelectedTagAsync()
     {
         // The series is rendered only while the main tab is showing and a grid cell is selected;
         // otherwise the call does nothing.
@@ -478,7 +478,7 @@ private sealed class NameKindFilter
 
         try
         {
-            await OpenArchiveAsync(annotations[row]);
+            await LoadTagHistoryAsync(annotations[row]);
         }
         catch (Exception ex)
         {
@@ -489,7 +489,7 @@ private sealed class NameKindFilter
         }
     }
 
-    private async Task OpenArchiveAsync(SampleValue tag)
+    private async Task LoadTagHistoryAsync(SampleValue tag)
     {
         ResultArchive archive = archiveSession;
         if (archive == null)
@@ -598,7 +598,7 @@ private sealed class NameKindFilter
         seekCount++;
         try
         {
-            await ResumeAsync(index, null, true);
+            await SeekAsync(index, null, true);
         }
         finally
         {
@@ -606,7 +606,7 @@ private sealed class NameKindFilter
         }
     }
 
-    private async Task ResumeAsync(int? index, double? targetTime,
+    private async Task SeekAsync(int? index, double? targetTime,
            bool resetClock = false)
     {
         ResultArchive archive = archiveSession;
@@ -679,11 +679,11 @@ private sealed class NameKindFilter
         }
     }
 
-    private async void RunUntilAsync(double target)
+    private async void SeekToTime(double target)
     {
         // Playback is reset before the time-based seek so the resume starts from a stopped state.
         ResetPlayback();
-        await ResumeAsync(null, target);
+        await SeekAsync(null, target);
     }
 }
 }

@@ -14,7 +14,7 @@ namespace App.Results
 {
     internal sealed partial class MainForm : Form
     {
-        private void RebuildSeriesMenu()
+        private void RebuildOverviewSeriesMenu()
         {
             if (overviewSeriesButton == null)
             {
@@ -154,7 +154,7 @@ namespace App.Results
                 overviewChart.Series.ResumeUpdates();
                 ((CustomChart)overviewChart).DataChanged();
             }
-            RebuildSeriesMenu();
+            RebuildOverviewSeriesMenu();
             hintLabel.Text = selected.Count == 0
                 ? StringTable.Fr()
                 : (activeGroup.Kind == StringTable.StringAt509() ? StringTable.StringAt511() : StringTable.StringAt510()) + StringTable.StringAt512() + FormatTime(currentSample.TimeSeconds) + StringTable.StringAt508() + (GetConnectionsForSelection().Any(MatchesSelectedConnection) ? StringTable.FR() : StringTable.Fq());
@@ -220,7 +220,7 @@ namespace App.Results
         {
             mainSplit = split;
             toolStrip = new ToolStrip { Name = "toolStrip1", AccessibleName = "Result diagram commands", Dock = DockStyle.Top, GripStyle = ToolStripGripStyle.Hidden, Padding = new Padding(4, 3, 4, 3), ImageScalingSize = new Size(20, 20) }; var openButton = new ToolStripButton("Open Results", LoadIcon(StringTable.StringAt140()), OnUpdateRequested) { ToolTipText = "Opens a result folder, color case video, result package, or benchmark archive." };
-            var datasets = new ToolStripDropDownButton("Traces", LoadIcon(StringTable.FU())); datasets.DropDownItems.Add("Compare Datasets...", null, OnFitDiagram); datasets.DropDownItems.Add("Track Solver Trajectory...", null, OnExportRequested); datasets.DropDownItems.Add(new ToolStripSeparator()); showAnalysisItem = new ToolStripMenuItem("Evolution for Selected Current Branches") { Checked = true, CheckOnClick = true }; showAnalysisItem.CheckedChanged += OnDetailsToggled; datasets.DropDownItems.Add(showAnalysisItem); datasets.DropDownItems.Add("Clear Solver Trajectories", null, OnSaveRequested);
+            var datasets = new ToolStripDropDownButton("Traces", LoadIcon(StringTable.FU())); datasets.DropDownItems.Add("Compare Datasets...", null, OnFitDiagram); datasets.DropDownItems.Add("Track Solver Trajectory...", null, OnReloadDiagramClicked); datasets.DropDownItems.Add(new ToolStripSeparator()); showAnalysisItem = new ToolStripMenuItem("Evolution for Selected Current Branches") { Checked = true, CheckOnClick = true }; showAnalysisItem.CheckedChanged += OnDetailsToggled; datasets.DropDownItems.Add(showAnalysisItem); datasets.DropDownItems.Add("Clear Solver Trajectories", null, OnFitPanelsClicked);
             toolStrip.Items.Add(openButton); toolStrip.Items.Add(new ToolStripSeparator()); toolStrip.Items.Add(datasets);
             toolStrip.Items.Add(new ToolStripButton("Fit Diagram", LoadIcon(StringTable.Fw()), OnFitDiagramClicked));
             toolStrip.Items.Add(new ToolStripButton(StringTable.dc(), LoadIcon(StringTable.dD()), OnZoomOutClicked) { ToolTipText = StringTable.dc() });
@@ -233,7 +233,7 @@ namespace App.Results
             // because a control can have only one parent.
             var gridSpacing = new ToolStripMenuItem("Grid Line Spacing"); gridSpacing.DropDownItems.Add(new ToolStripControlHost(gridSizeInput)); datasets.DropDownItems.Add(gridSpacing); audits.Controls.Remove(flyoutModeBox);
             var inputsMenu = new ToolStripMenuItem("Input Library"); inputsMenu.DropDownItems.Add(new ToolStripControlHost(flyoutModeBox)); datasets.DropDownItems.Add(inputsMenu);
-            toolStrip.Items.Insert(1, new ToolStripButton("Result Browser", LoadIcon(StringTable.fc()), OnDetailsHidden) { DisplayStyle = ToolStripItemDisplayStyle.ImageAndText, ToolTipText = "Shows the original directory-based discovery of manifests with one radio button per result case." }); toolStrip.Items.Insert(2, new ToolStripButton("Resources", LoadIcon(StringTable.StringAt140()), OnReloadClicked) { ToolTipText = "Opens the archive resources viewer." });
+            toolStrip.Items.Insert(1, new ToolStripButton("Result Browser", LoadIcon(StringTable.fc()), OnSaveLayoutClicked) { DisplayStyle = ToolStripItemDisplayStyle.ImageAndText, ToolTipText = "Shows the original directory-based discovery of manifests with one radio button per result case." }); toolStrip.Items.Insert(2, new ToolStripButton("Resources", LoadIcon(StringTable.StringAt140()), OnOpenLayoutClicked) { ToolTipText = "Opens the archive resources viewer." });
             // Every button except the two inserted text buttons shows only its image.
             BuildToolsMenu(datasets); foreach (ToolStripItem resource in toolStrip.Items) if (resource is ToolStripButton && resource.Image != null && resource.Text != "Result Browser" && resource.Text != "Resources") resource.DisplayStyle = ToolStripItemDisplayStyle.Image;
             foreach (ToolStripItem resource in toolStrip.Items) if (resource is ToolStripDropDownItem) foreach (ToolStripItem item in ((ToolStripDropDownItem)resource).DropDownItems) { if (item.Text.StartsWith("&Curves")) item.Image = LoadIcon(StringTable.fc()); if (item.Text.StartsWith("Save Solver")) item.Image = LoadIcon(StringTable.StringAt140()); }
@@ -247,7 +247,7 @@ namespace App.Results
             InitializeLayout();
         }
 
-        private void ReloadDiagram()
+        private void ShowCanvasSettingsClick()
         {
             if (archiveReader == null) return;
             string selected = Diagram.SelectedId;

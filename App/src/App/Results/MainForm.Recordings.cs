@@ -102,7 +102,7 @@ namespace App.Results
                     // Busy is cleared before opening so the workspace load is not blocked; the
                     // finally clears it again harmlessly.
                     this.SetBusy(false);
-                    await this.SaveWorkspaceAsync(localFile, false);
+                    await this.OpenWorkspaceAsync(localFile, false);
                     // Set after opening so the warning is not overwritten by the load status.
                     if (warning != null && !this.isShuttingDown) this.statusLabel2.Text = warning;
                 }

@@ -12,7 +12,7 @@ namespace App.Results
 {
     internal sealed partial class MainForm : Form
     {
-        private void BuildLayout2()
+        private void BuildAnalysisPanes()
         {
             Control host = sampleGrid.Parent;
             var diagrams = new AccessibleDataGridView
@@ -83,7 +83,7 @@ namespace App.Results
             // The handler is attached before the index is set, so a selection change raised by
             // that assignment already goes through it; SwitchPane is then called directly so the
             // initial pane state is loaded whether or not the event fires.
-            detailTabs.SelectedIndexChanged += OnRunClicked;
+            detailTabs.SelectedIndexChanged += OnPaneTabChanged;
             detailTabs.SelectedIndex = 0;
             SwitchPane();
         }
@@ -562,7 +562,7 @@ namespace App.Results
             gridView.ContextMenuStrip.Items.Add(StringTable.StringAt600(), null, handlers.OnCopyValueClicked);
             gridView.CellValueNeeded += handlers.OnValueNeeded;
             gridView.CellToolTipTextNeeded += handlers.OnValueToolTipNeeded;
-            gridView.SelectionChanged += handlers.OnRefreshRequested;
+            gridView.SelectionChanged += handlers.OnTagSelectionChanged;
             tagValuesGrid.Columns.Add(StringTable.StringAt615(), StringTable.StringAt402());
             tagValuesGrid.Columns.Add(StringTable.StringAt435(), StringTable.StringAt403());
             tagValuesGrid.CellValueGetter = handlers.GetDisplayValue;
@@ -707,7 +707,7 @@ namespace App.Results
                 searchLabel.Text = overlays.Count == 0 ? StringTable.StringAt623() : StringTable.StringAt622();
                 return;
             }
-            RenderSeriesAsync();
+            LoadSelectedTagAsync();
         }
 
         private void UpdateCursor()

@@ -40,7 +40,7 @@ namespace App.Results
                 // instead, since the source would be read and overwritten at once.
                 if (string.Equals(Path.GetFullPath(request.dialog.FileName), request.session.Path, StringComparison.OrdinalIgnoreCase))
                 {
-                    await this.ConfirmCloseAsync();
+                    await this.SaveSharedAsync();
                     return;
                 }
                 try
@@ -58,7 +58,7 @@ namespace App.Results
                     if (!this.isShuttingDown && ReferenceEquals(request.session, this.archiveSession))
                     {
                         this.statusLabel2.Text = StringTable.SavedArchiveStatus() + request.dialog.FileName;
-                        await this.SaveWorkspaceAsync(request.dialog.FileName, true);
+                        await this.OpenWorkspaceAsync(request.dialog.FileName, true);
                     }
                 }
                 catch (Exception caught)

@@ -89,7 +89,7 @@ namespace App.Results
                 item.Dispose();
             }
         }
-        private void RebuildSeriesMenu2()
+        private void RebuildComparedSeriesMenu()
         {
             ClearSeriesMenu();
             foreach (ComparedTrend trend in plotSeries)
@@ -111,7 +111,7 @@ namespace App.Results
                 // Each menu item owns its own bitmap, so the bitmap is disposed together with the
                 // item when ClearSeriesMenu runs.
                 item.Disposed += disposer.DisposeSwatch; // release the per-item swatch with the item
-                item.DropDownItems.Add(StringTable.StringAt739(), null, new EventHandler(handlers.OnRemoveSeriesClicked));
+                item.DropDownItems.Add(StringTable.StringAt739(), null, new EventHandler(handlers.OnEditSeriesClicked));
                 item.DropDownItems.Add(handlers.series.Visible ? StringTable.StringAt741() : StringTable.StringAt740(), null, new EventHandler(handlers.OnToggleVisibleClicked));
                 item.DropDownItems.Add(handlers.series.Right ? StringTable.StringAt743() : StringTable.StringAt742(), null, new EventHandler(handlers.OnToggleRightAxisClicked));
                 item.DropDownItems.Add(StringTable.StringAt744(), null, new EventHandler(handlers.OnRemoveVariableClicked));
@@ -156,19 +156,19 @@ namespace App.Results
         {
             StartupTasks handlers = new StartupTasks();
             handlers.Editor = this;
-            ToolStripButton exportButton = WidgetFactory.CreateToolButton(StringTable.StringAt745(), StringTable.StringAt414(), new EventHandler(handlers.OnExportDialogClicked));
+            ToolStripButton exportButton = WidgetFactory.CreateToolButton(StringTable.StringAt745(), StringTable.StringAt414(), new EventHandler(handlers.OnAddSeriesClicked));
 
             comparedSeriesButton = new ToolStripDropDownButton(StringTable.StringAt522()) { ToolTipText = StringTable.StringAt746() };
-            comparedSeriesButton.DropDownOpening += new EventHandler(handlers.OnSettingsClicked);
+            comparedSeriesButton.DropDownOpening += new EventHandler(handlers.OnSeriesMenuOpening);
 
             clearSeriesButton = new ToolStripButton(StringTable.StringAt747(), MenuIcons.GetMenuIcon(StringTable.StringAt135()),
                 new EventHandler(handlers.OnClearClicked)) { DisplayStyle = ToolStripItemDisplayStyle.Image, ToolTipText = StringTable.StringAt748() };
 
             handlers.chart = new ToolStripDropDownButton(StringTable.StringAt749(), WidgetFactory.RenderGlyph(StringTable.StringAt391()))
             { DisplayStyle = ToolStripItemDisplayStyle.Image };
-            handlers.chart.DropDownItems.Add(StringTable.StringAt750(), null, new EventHandler(handlers.OnResetChartClicked));
-            handlers.chart.DropDownItems.Add(StringTable.StringAt751(), null, new EventHandler(handlers.OnFitChartClicked));
-            handlers.chart.DropDownItems.Add(StringTable.StringAt752(), null, new EventHandler(handlers.OnPlotOperationThreeClicked));
+            handlers.chart.DropDownItems.Add(StringTable.StringAt750(), null, new EventHandler(handlers.OnEditDocumentClicked));
+            handlers.chart.DropDownItems.Add(StringTable.StringAt751(), null, new EventHandler(handlers.OnAppearanceItemClicked));
+            handlers.chart.DropDownItems.Add(StringTable.StringAt752(), null, new EventHandler(handlers.OnEditLegendClicked));
             handlers.chart.DropDownItems.Add(new ToolStripSeparator());
             handlers.chart.DropDownItems.Add(StringTable.StringAt753(), null, new EventHandler(handlers.OnCaptureClicked));
             handlers.chart.DropDownItems.Add(StringTable.StringAt390(), null, new EventHandler(handlers.OnExportImageClicked));
@@ -176,9 +176,9 @@ namespace App.Results
 
             ToolStripButton refreshButton = WidgetFactory.CreateToolButton(StringTable.StringAt617(), StringTable.StringAt754(), new EventHandler(handlers.OnRefreshClicked));
             ToolStripButton splitButton = WidgetFactory.CreateToolButton(StringTable.StringAt755(), StringTable.StringAt756(), new EventHandler(handlers.OnToggleSplitClicked));
-            ToolStripButton syncButton = WidgetFactory.CreateToolButton(StringTable.StringAt751(), StringTable.StringAt757(), new EventHandler(handlers.OnSyncClicked));
-            stackedLayoutButton = WidgetFactory.CreateToolButton(StringTable.StringAt758(), StringTable.StringAt759(), new EventHandler(handlers.OnToggleFlagClicked)); stackedLayoutButton.Name = StringTable.StringAt760();
-            ToolStripButton operationButton = WidgetFactory.CreateToolButton(StringTable.StringAt752(), StringTable.StringAt761(), new EventHandler(handlers.OnPlotOperationThreeClicked));
+            ToolStripButton syncButton = WidgetFactory.CreateToolButton(StringTable.StringAt751(), StringTable.StringAt757(), new EventHandler(handlers.OnAppearanceButtonClicked));
+            stackedLayoutButton = WidgetFactory.CreateToolButton(StringTable.StringAt758(), StringTable.StringAt759(), new EventHandler(handlers.OnToggleStackedClicked)); stackedLayoutButton.Name = StringTable.StringAt760();
+            ToolStripButton operationButton = WidgetFactory.CreateToolButton(StringTable.StringAt752(), StringTable.StringAt761(), new EventHandler(handlers.OnEditLegendClicked));
             ToolStripButton exportSeriesButton = WidgetFactory.CreateToolButton(StringTable.StringAt390(), StringTable.StringAt393(), new EventHandler(handlers.OnExportWithSeriesClicked));
 
             toolStrip.Items.AddRange(new ToolStripItem[]
@@ -197,7 +197,7 @@ namespace App.Results
             });
             // The handlers are tied to the tool strip's lifetime, so the close handler runs when
             // the strip is disposed.
-            toolStrip.Disposed += new EventHandler(handlers.OnCloseClicked);
+            toolStrip.Disposed += new EventHandler(handlers.OnToolStripDisposed);
             UpdateSeriesDropDown();
             // The cursor strip line is first placed on the first chart area. UpdateCursorStripLine
             // moves it later if the plot gets more areas.
@@ -214,7 +214,7 @@ namespace App.Results
         private void RenderPlot() // redraws the preview from the plotted series
         {
             TimeRange range = new TimeRange();
-            range.Owner22 = this;
+            range.MainWindow = this;
             // The copy button shows the stacked-layout state of the chart, so its check mark and
             // tooltip are updated on every redraw.
             bool stacked = ((CustomChart)mainChart).stackedLayout;

@@ -81,7 +81,7 @@ namespace App.Results
                 if (x == null) return;
                 // The returned task is not awaited, so the tab switches before the variable has
                 // loaded.
-                Editor.ReadVariableAsync(x);
+                Editor.AddVariableAsync(x);
                 Editor.chartTabs.SelectedIndex = 1;
             }
 
@@ -261,14 +261,14 @@ namespace App.Results
             public ComparedTrend series;
             public MainForm Editor;
 
-            internal async void OnRemoveSeriesClicked(object sender, EventArgs e)
+            internal async void OnEditSeriesClicked(object sender, EventArgs e)
             {
                 int index = this.Editor.plotSeries.IndexOf(this.series);
                 if (index < 0) return;
-                // Removal goes through ExportChartAsync with operation 1, pointing at the series
+                // Removal goes through EditChartAsync with operation 1, pointing at the series
                 // by its index in plotSeries; the index check above stops a series already removed
                 // from being sent as -1.
-                await this.Editor.ExportChartAsync(this.Editor.mainChart, 1, new ChartElementEventArgs { Element = global::Charting.ChartElement.Series, ElementIndex = index });
+                await this.Editor.EditChartAsync(this.Editor.mainChart, 1, new ChartElementEventArgs { Element = global::Charting.ChartElement.Series, ElementIndex = index });
             }
 
             internal void OnToggleVisibleClicked(object sender, EventArgs e)
@@ -315,7 +315,7 @@ namespace App.Results
             public MainForm Editor;
             public ToolStripDropDownButton chart;
 
-            internal async void OnExportDialogClicked(object sender, EventArgs e)
+            internal async void OnAddSeriesClicked(object sender, EventArgs e)
             {
                 // The dialog needs the open archive's manifest, so nothing happens until an
                 // archive is loaded.
@@ -333,9 +333,9 @@ namespace App.Results
                 }
             }
 
-            internal void OnSettingsClicked(object sender, EventArgs e)
+            internal void OnSeriesMenuOpening(object sender, EventArgs e)
             {
-                this.Editor.RebuildSeriesMenu2();
+                this.Editor.RebuildComparedSeriesMenu();
             }
 
             internal void OnClearClicked(object sender, EventArgs e)
@@ -343,19 +343,19 @@ namespace App.Results
                 this.Editor.ResetPlot();
             }
 
-            internal async void OnResetChartClicked(object sender, EventArgs e)
+            internal async void OnEditDocumentClicked(object sender, EventArgs e)
             {
-                await this.Editor.ExportChartAsync(this.Editor.mainChart, 0, null);
+                await this.Editor.EditChartAsync(this.Editor.mainChart, 0, null);
             }
 
-            internal async void OnFitChartClicked(object sender, EventArgs e)
+            internal async void OnAppearanceItemClicked(object sender, EventArgs e)
             {
-                await this.Editor.ExportChartAsync(this.Editor.mainChart, 2, null);
+                await this.Editor.EditChartAsync(this.Editor.mainChart, 2, null);
             }
 
-            internal async void OnPlotOperationThreeClicked(object sender, EventArgs e)
+            internal async void OnEditLegendClicked(object sender, EventArgs e)
             {
-                await this.Editor.ExportChartAsync(this.Editor.mainChart, 3, null);
+                await this.Editor.EditChartAsync(this.Editor.mainChart, 3, null);
             }
 
             internal void OnCaptureClicked(object sender, EventArgs e)
@@ -392,12 +392,12 @@ namespace App.Results
                 this.Editor.SetPanelsCollapsed(!this.Editor.outputPane.Split.Panel1Collapsed);
             }
 
-            internal async void OnSyncClicked(object sender, EventArgs e)
+            internal async void OnAppearanceButtonClicked(object sender, EventArgs e)
             {
-                await this.Editor.ExportChartAsync(this.Editor.mainChart, 2, null);
+                await this.Editor.EditChartAsync(this.Editor.mainChart, 2, null);
             }
 
-            internal void OnToggleFlagClicked(object sender, EventArgs e)
+            internal void OnToggleStackedClicked(object sender, EventArgs e)
             {
                 ((CustomChart)this.Editor.mainChart).stackedLayout = !((CustomChart)this.Editor.mainChart).stackedLayout;
                 // Changing the stacked layout forces independent scales on; switching back to the
@@ -416,7 +416,7 @@ namespace App.Results
                 catch (Exception ex) { this.Editor.ShowError(ex); }
             }
 
-            internal void OnCloseClicked(object sender, EventArgs e)
+            internal void OnToolStripDisposed(object sender, EventArgs e)
             {
                 // Only the images of these two items are disposed; the items themselves remain in
                 // use.

@@ -20,7 +20,7 @@ namespace App.Results {
         sealed class TimeRange
         {
             public double from, to;
-            public MainForm Owner22;
+            public MainForm MainWindow;
         }
         sealed class TrendSeriesView
         {
@@ -40,7 +40,7 @@ namespace App.Results {
             {
                 // Times are stored in seconds and divided by the selected unit for display, so 120
                 // seconds shown in minutes gives 2.
-                return item.Data.Times[index] / Range.Owner22.SelectedUnitSeconds();
+                return item.Data.Times[index] / Range.MainWindow.SelectedUnitSeconds();
             }
         }
         sealed class SeriesValueReader
@@ -55,23 +55,23 @@ namespace App.Results {
         }
         sealed class WelcomePanelHandlers
         {
-            public MainForm Owner2;
+            public MainForm MainWindow;
             public Label headline;
             public Label description;
             public FlowLayoutPanel actions;
             public FlowLayoutPanel recent;
             public FlowLayoutPanel welcome;
-            internal void OnPrimaryAction(object sender, EventArgs e) { Owner2.ShowDecimalsDialog(); }
+            internal void OnPrimaryAction(object sender, EventArgs e) { MainWindow.ShowDecimalsDialog(); }
 
-            internal void OnSecondaryAction(object sender, EventArgs e) { Owner2.OpenResultDialog(); }
+            internal void OnOpenClicked(object sender, EventArgs e) { MainWindow.OpenResultDialog(); }
 
-            internal async void OnLoadedAsync(object sender, EventArgs e) { await Owner2.DownloadRecordingAsync(); }
+            internal async void OnLoadedAsync(object sender, EventArgs e) { await MainWindow.DownloadRecordingAsync(); }
 
             internal void OnLayoutChanged(object sender, EventArgs e)
             {
                 // The panel width is the bottom panel width less a 40 pixel margin, held between
                 // 220 and 430; an 800 pixel panel yields 430, a 200 pixel panel yields 220.
-                int save = Math.Min(430, Math.Max(220, Owner2.welcomePanel.ClientSize.Width - 40));
+                int save = Math.Min(430, Math.Max(220, MainWindow.welcomePanel.ClientSize.Width - 40));
                 headline.Width = save - 6;
                 description.Width = actions.Width = save - 6;
                 foreach (Control element in recent.Controls)
@@ -87,60 +87,60 @@ namespace App.Results {
                 welcome.PerformLayout();
                 // The panel is centred but never placed nearer than 20 pixels to the left edge or
                 // 24 pixels to the top.
-                welcome.Location = new Point(Math.Max(20, (Owner2.welcomePanel.ClientSize.Width - welcome.Width) / 2), Math.Max(24, (Owner2.welcomePanel.ClientSize.Height - welcome.Height) / 2));
+                welcome.Location = new Point(Math.Max(20, (MainWindow.welcomePanel.ClientSize.Width - welcome.Width) / 2), Math.Max(24, (MainWindow.welcomePanel.ClientSize.Height - welcome.Height) / 2));
             }
         }
         sealed class OpenFileHandler
         {
             public string path;
-            public MainForm Owner13;
-            internal async void OnOpenAsync(object sender, EventArgs e) { await Owner13.SaveWorkspaceAsync(path, false); }
+            public MainForm MainWindow;
+            internal async void OnOpenAsync(object sender, EventArgs e) { await MainWindow.OpenWorkspaceAsync(path, false); }
 
         }
         sealed class SignInMenuHandlers
         {
-            public MainForm Owner4;
+            public MainForm MainWindow;
             public ToolStripMenuItem signIn;
-            internal async void OnRefreshAsync(object sender, EventArgs e) { await Owner4.DownloadRecordingAsync(); }
+            internal async void OnRefreshAsync(object sender, EventArgs e) { await MainWindow.DownloadRecordingAsync(); }
 
-            internal async void OnReloadAsync(object sender, EventArgs e) { await Owner4.UploadRecordingAsync(); }
+            internal async void OnPublishAsync(object sender, EventArgs e) { await MainWindow.UploadRecordingAsync(); }
 
             internal async void OnSignInToggleAsync(object sender, EventArgs e)
             {
-                if (Owner4.controller.SignedIn && !Owner4.controller.IsGuest)
+                if (MainWindow.controller.SignedIn && !MainWindow.controller.IsGuest)
                 {
-                    await Owner4.controller.SignOut();
+                    await MainWindow.controller.SignOut();
                 }
                 else
                 {
-                    Owner4.EnsureSignedIn();
+                    MainWindow.EnsureSignedIn();
                 }
             }
 
             internal void UpdateSignInText(object sender, EventArgs e)
             {
-                signIn.Text = Owner4.controller.SignedIn && !Owner4.controller.IsGuest ? StringTable.SignedInAsPrefix() + Owner4.controller.Session.user.display_name : StringTable.SignInText();
+                signIn.Text = MainWindow.controller.SignedIn && !MainWindow.controller.IsGuest ? StringTable.SignedInAsPrefix() + MainWindow.controller.Session.user.display_name : StringTable.SignInText();
             }
-            internal async void OnCheckConnectionAsync(object sender, EventArgs e) { await Owner4.controller.CheckConnection(); }
+            internal async void OnCheckConnectionAsync(object sender, EventArgs e) { await MainWindow.controller.CheckConnection(); }
 
-            internal async void OnRecheckConnectionAsync(object sender, EventArgs e) { await Owner4.controller.CheckConnection(); }
+            internal async void OnRecheckConnectionAsync(object sender, EventArgs e) { await MainWindow.controller.CheckConnection(); }
 
-            internal async void OnLoadAccountAsync(object sender, EventArgs e) { await Owner4.SaveArchiveAsAsync(); }
+            internal async void OnLoadAccountAsync(object sender, EventArgs e) { await MainWindow.SaveArchiveAsAsync(); }
 
-            internal void OnFormClosed(object sender, FormClosedEventArgs e)
+            internal void OnPlotWindowClosed(object sender, FormClosedEventArgs e)
             {
-                Owner4.pollTimer.Stop();
-                Owner4.pollTimer.Dispose();
+                MainWindow.pollTimer.Stop();
+                MainWindow.pollTimer.Dispose();
                 // Unsubscribing first keeps status callbacks from reaching the form while it is
                 // being torn down.
-                Owner4.controller.StateChanged -= Owner4.UpdateConnectionStatus;
+                MainWindow.controller.StateChanged -= MainWindow.UpdateConnectionStatus;
                 // Cancelling comes before disposing the controller and client so pending work sees
                 // cancellation before the objects it uses are released; the source itself is
                 // disposed last.
-                Owner4.cancellation.Cancel();
-                Owner4.controller.Dispose();
-                Owner4.serverClient.Dispose();
-                Owner4.cancellation.Dispose();
+                MainWindow.cancellation.Cancel();
+                MainWindow.controller.Dispose();
+                MainWindow.serverClient.Dispose();
+                MainWindow.cancellation.Dispose();
             }
         }
         sealed class ExportRequest

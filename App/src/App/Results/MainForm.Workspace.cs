@@ -103,11 +103,11 @@ namespace App.Results
         private void SaveLayout(bool ask)
         {
             if (archiveReader == null) return;
-            // Passing false skips the dialog and hands off to ConfirmCloseDeferred. Only passing true
+            // Passing false skips the dialog and hands off to SaveInBackground. Only passing true
             // reaches the file-writing path below.
             if (!ask)
             {
-                ConfirmCloseDeferred();
+                SaveInBackground();
                 return;
             }
             try
@@ -222,7 +222,7 @@ namespace App.Results
             }
         }
 
-        private FormAwaiter CreateContext()
+        private FormAwaiter SwitchToUiThread()
         {
             return new FormAwaiter(this);
         }
@@ -285,8 +285,8 @@ namespace App.Results
         {
             var handler = new ViewRefreshHandler();
             handler.view = view;
-            handler.owner15 = this;
-            handler.view.SelectionChanged += handler.ApplyText;
+            handler.mainForm = this;
+            handler.view.SelectionChanged += handler.OnDiagramSelectionChanged;
         }
 
         /// <summary>

@@ -243,7 +243,7 @@ namespace App.Results
             // because RefreshLayout returns early while they are null.
             mainLayout = host; rangePanel = rangeRow; playbackPanel = playback;
             toggleButton = new Button { Text = StringTable.StringAt354(), AutoSize = true, Height = 26, Anchor = AnchorStyles.Right, Margin = new Padding(6, 0, 0, 0), AccessibleName = StringTable.StringAt356() };
-            toggleButton.Click += controls.TogglePlayback; header.Controls.Add(toggleButton, 1, 0); StyleButton(toggleButton, StringTable.StringAt357());
+            toggleButton.Click += controls.ToggleCollapsed; header.Controls.Add(toggleButton, 1, 0); StyleButton(toggleButton, StringTable.StringAt357());
             rangeRow.Controls.Add(new Label { Text = StringTable.StringAt358(), AutoSize = true, Padding = new Padding(3, 5, 7, 0) });
             // Maximum is set to decimal.MaxValue so that large times in coarse units are never
             // clamped by the default maximum of 100.
@@ -264,7 +264,7 @@ namespace App.Results
             addButton(StringTable.StringAt372(), StringTable.StringAt373(), controls.RestoreWindow);
             addButton(StringTable.StringAt374(), StringTable.StringAt375(), controls.FocusPlayheadCommand);
             viewRangeLabel = new Label { AutoSize = true, Padding = new Padding(8, 5, 0, 0), ForeColor = Color.DimGray }; rangeRow.Controls.Add(viewRangeLabel);
-            timeRange.AddWindowChanged(controls.HandleZoomToFit);
+            timeRange.AddWindowChanged(controls.OnWindowChanged);
             rangeRow.Controls.Add(new Label { Text = StringTable.StringAt376(), AutoSize = true, ForeColor = Color.FromArgb(113, 133, 156), Padding = new Padding(12, 5, 0, 0) });
             rangeRow.Controls.Add(new Label { Text = StringTable.StringAt377(), AutoSize = true, ForeColor = Color.FromArgb(19, 139, 111), Padding = new Padding(8, 5, 0, 0) });
             // ValueChanged is wired only after the controls are built. UpdateRangeControls sets
@@ -277,13 +277,13 @@ namespace App.Results
             // The timer is added to the disposables list so that it is released together with the
             // form's other owned resources.
             host.ResumeLayout(); redrawTimer = new Timer { Interval = 80 }; disposables.Add(redrawTimer);
-            redrawTimer.Tick += controls.OnPlaybackReset;
+            redrawTimer.Tick += controls.OnRedrawTimerTick;
             // FormatTime is assigned before UpdateRangeControls, which formats the view bounds
             // through it.
-            timeRange.FormatTime = FormatTime; timeRange.AddPositionCommitted(RunUntilAsync); timeRange.AddRangeChanged(controls.OnRefreshTimerTick);
+            timeRange.FormatTime = FormatTime; timeRange.AddPositionCommitted(SeekToTime); timeRange.AddRangeChanged(controls.OnRangeChanged);
             UpdateRangeControls();
             controls.tip = new ToolTip(); controls.tip.SetToolTip(timeRange, StringTable.StringAt378());
-            captionLabel.TextChanged += controls.UpdateZoomTooltip; statusLabel2.TextChanged += controls.UpdateScrollTooltip;
+            captionLabel.TextChanged += controls.UpdateCaptionTooltip; statusLabel2.TextChanged += controls.UpdateStatusTooltip;
             disposables.Add(controls.tip);
             playback.SizeChanged += controls.RefreshPanels; rangeRow.SizeChanged += controls.RefreshPanelsOnResize;
             // This runs last, after ResumeLayout, so that the row heights reflect the final child
@@ -429,14 +429,14 @@ namespace App.Results
         {
             FormClosing += HandleFormClosingAsync;
             toolStrip.Items.Add(new ToolStripButton(StringTable.StringAt386(), null, OnSessionChanged));
-            toolStrip.Items.Add(new ToolStripButton(StringTable.StringAt387(), null, OnReconnectRequested));
+            toolStrip.Items.Add(new ToolStripButton(StringTable.StringAt387(), null, OnCompositionClicked));
             foreach (Chart chart in new[] { overviewChart, mainChart, detailChart })
             {
                 ExportHandlers handlers = new ExportHandlers { ChartForm = this };
-                ((CustomChart)chart).AddActivated(OnChartExportRequested);
+                ((CustomChart)chart).AddActivated(OnChartActivated);
                 handlers.target = chart;
                 ContextMenuStrip menu = new ContextMenuStrip();
-                menu.Items.Add(StringTable.StringAt388(), null, handlers.ExportTrendAsync);
+                menu.Items.Add(StringTable.StringAt388(), null, handlers.EditTrendChartAsync);
                 menu.Items.Add(StringTable.StringAt389(), null, handlers.CaptureTrendPlot);
                 menu.Items.Add(StringTable.StringAt390(), null, handlers.ExportImage);
                 chart.ContextMenuStrip = menu;
@@ -446,7 +446,7 @@ namespace App.Results
                     foreach (Control control in tab.Controls)
                         if (control is ToolStrip bar)
                         {
-                            bar.Items.Add(WidgetFactory.CreateToolButton(StringTable.StringAt388(), StringTable.StringAt391(), handlers.ExportTagAsync));
+                            bar.Items.Add(WidgetFactory.CreateToolButton(StringTable.StringAt388(), StringTable.StringAt391(), handlers.EditTagChartAsync));
                             bar.Items.Add(WidgetFactory.CreateToolButton(StringTable.StringAt389(), StringTable.StringAt392(), handlers.CaptureTagPlot));
                             bar.Items.Add(WidgetFactory.CreateToolButton(StringTable.StringAt390(), StringTable.StringAt393(), handlers.ExportTagImage));
                             break;
@@ -454,7 +454,7 @@ namespace App.Results
             }
         }
 
-        void SaveComposition()
+        void EditComposition()
         {
             PanelBuilder builder = new PanelBuilder { ChartForm = this };
             // Does nothing without an open archive, or while the form is closing, busy, or has a
@@ -493,8 +493,8 @@ namespace App.Results
             // activated afterwards.
             if (activeDocument == null)
             {
-                activeDocument = new PlotEditorForm(savedPlots, CaptureSavedPlot, ConfirmCloseDeferred, archiveSession.Path, archiveReader.Manifest, GetTimeRangeState, inputPaneButton.Checked);
-                activeDocument.FormClosed += OnFormClosed;
+                activeDocument = new PlotEditorForm(savedPlots, CaptureSavedPlot, SaveInBackground, archiveSession.Path, archiveReader.Manifest, GetTimeRangeState, inputPaneButton.Checked);
+                activeDocument.FormClosed += OnPlotWindowClosed;
                 activeDocument.Show(this);
                 return;
             }
@@ -519,6 +519,6 @@ namespace App.Results
             }
         }
 
-        void UpdatePlotWindow() => activeDocument?.CloseDialog();
+        void ClosePlotWindow() => activeDocument?.CloseDialog();
     }
 }

@@ -769,11 +769,11 @@ namespace App.Strings
         internal static string StringAt413() => "StringAt413";
         internal static string StringAt414() => "StringAt414";
         internal static string StringAt415() => "StringAt415";
-        internal static string StringAt416() => "1×"; // caller: MainForm.DiagramMenuHandlers.cs: playback speed, parsed after TrimEnd('×'); the presets of SetIntervalFromSeconds
-        internal static string StringAt417() => "10×"; // caller: MainForm.DiagramMenuHandlers.cs: playback speed, parsed after TrimEnd('×'); the presets of SetIntervalFromSeconds
-        internal static string StringAt418() => "60×"; // caller: MainForm.DiagramMenuHandlers.cs: playback speed, parsed after TrimEnd('×'); the presets of SetIntervalFromSeconds
-        internal static string StringAt419() => "300×"; // caller: MainForm.DiagramMenuHandlers.cs: playback speed, parsed after TrimEnd('×'); the presets of SetIntervalFromSeconds
-        internal static string StringAt420() => "3600×"; // caller: MainForm.DiagramMenuHandlers.cs: playback speed, parsed after TrimEnd('×'); the presets of SetIntervalFromSeconds
+        internal static string StringAt416() => "1×"; // caller: MainForm.DiagramMenuHandlers.cs: playback speed, parsed after TrimEnd('×'); the presets of SelectSpeedForInterval
+        internal static string StringAt417() => "10×"; // caller: MainForm.DiagramMenuHandlers.cs: playback speed, parsed after TrimEnd('×'); the presets of SelectSpeedForInterval
+        internal static string StringAt418() => "60×"; // caller: MainForm.DiagramMenuHandlers.cs: playback speed, parsed after TrimEnd('×'); the presets of SelectSpeedForInterval
+        internal static string StringAt419() => "300×"; // caller: MainForm.DiagramMenuHandlers.cs: playback speed, parsed after TrimEnd('×'); the presets of SelectSpeedForInterval
+        internal static string StringAt420() => "3600×"; // caller: MainForm.DiagramMenuHandlers.cs: playback speed, parsed after TrimEnd('×'); the presets of SelectSpeedForInterval
         internal static string StringAt421() => "StringAt421";
         internal static string StringAt422() => "StringAt422";
         internal static string StringAt423() => "StringAt423";
