@@ -101,7 +101,7 @@ namespace FENTEVIK.Player
             Bitmap b = new Bitmap(1700, head + 310 * Math.Max(1, Panels.Count) + 130);
             try
             {
-                using (Graphics g = Graphics.FromImage(b)) using (Font title = new Font(Shapes.PythonPlotLayout.SansFamily, 24, FontStyle.Bold)) using (Font sub = new Font(Shapes.PythonPlotLayout.SansFamily, 13)) using (SolidBrush ink = new SolidBrush(Color.FromArgb(28, 45, 65))) using (StringFormat center = new StringFormat { Alignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter })
+                using (Graphics g = Graphics.FromImage(b)) using (Font title = new Font(FontFamily.GenericSansSerif, 24, FontStyle.Bold)) using (Font sub = new Font(FontFamily.GenericSansSerif, 13)) using (SolidBrush ink = new SolidBrush(Color.FromArgb(28, 45, 65))) using (StringFormat center = new StringFormat { Alignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter })
                 {
                 g.Clear(Color.White);
                 g.DrawString(Title ?? "", title, ink, new RectangleF(35, 18, 1630, 44), center);
@@ -318,7 +318,7 @@ namespace FENTEVIK.Player
                     measure.AutoX = false; measure.XMinimum = low; measure.XMaximum = high; measure.ShowTitle = false; measure.ShowLegend = false;
                     foreach (SavedPlotSeries s in measure.Series) { s.Visible = true; s.Color = System.Drawing.Color.Transparent; s.Marker = MarkerStyle.None; s.ShowValues = false; s.Trendline = PlotTrendline.None; }
                     using (CustomChart view = new CustomChart { Size = new Size(1652, 570) }) using (MemoryStream ms = new MemoryStream())
-                    { PlotRenderer.Render(view, measure); view.BackColor = System.Drawing.Color.Transparent; ChartArea area = view.ChartAreas[0]; area.BackColor = System.Drawing.Color.Transparent; area.BorderWidth = 0; area.Position = new ElementPosition(0, 0, 100, 100); area.InnerPlotPosition = new ElementPosition(3, 3, 94, 85); area.AxisX.Title = xTitle; area.AxisX.TitleFont = new Font(Shapes.PythonPlotLayout.SansFamily, Math.Max(12, measure.FontSize)); area.AxisX.LabelStyle.Font = new Font(Shapes.PythonPlotLayout.SansFamily, Math.Max(11, measure.FontSize - 1)); area.AxisX.MajorGrid.Enabled = area.AxisX.MinorGrid.Enabled = false; foreach (Axis axis in new Axis[] { area.AxisY, area.AxisY2, area.AxisX2 }) ConfigureAxis(axis); view.SaveImage(ms, ChartImageFormat.Png); ms.Position = 0; using (Image img = Image.FromStream(ms)) charts.Add(new Bitmap(img)); }
+                    { PlotRenderer.Render(view, measure); view.BackColor = System.Drawing.Color.Transparent; ChartArea area = view.ChartAreas[0]; area.BackColor = System.Drawing.Color.Transparent; area.BorderWidth = 0; area.Position = new ElementPosition(0, 0, 100, 100); area.InnerPlotPosition = new ElementPosition(3, 3, 94, 85); area.AxisX.Title = xTitle; area.AxisX.TitleFont = new Font(FontFamily.GenericSansSerif, Math.Max(12, measure.FontSize)); area.AxisX.LabelStyle.Font = new Font(FontFamily.GenericSansSerif, Math.Max(11, measure.FontSize - 1)); area.AxisX.MajorGrid.Enabled = area.AxisX.MinorGrid.Enabled = false; foreach (Axis axis in new Axis[] { area.AxisY, area.AxisY2, area.AxisX2 }) ConfigureAxis(axis); view.SaveImage(ms, ChartImageFormat.Png); ms.Position = 0; using (Image img = Image.FromStream(ms)) charts.Add(new Bitmap(img)); }
                 }
                 for (int pi = 0; pi < plots.Length; pi++)
                 {
@@ -362,7 +362,7 @@ namespace FENTEVIK.Player
                 Bitmap result = new Bitmap(1700, height);
                 try
                 {
-                using (Graphics g = Graphics.FromImage(result)) using (Font title = new Font(Shapes.PythonPlotLayout.SansFamily, 24, FontStyle.Bold)) using (Font item = new Font(Shapes.PythonPlotLayout.SansFamily, 13)) using (Font small = new Font(Shapes.PythonPlotLayout.SansFamily, 10)) using (SolidBrush ink = new SolidBrush(WidgetFactory.Ink)) using (StringFormat center = new StringFormat { Alignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter })
+                using (Graphics g = Graphics.FromImage(result)) using (Font title = new Font(FontFamily.GenericSansSerif, 24, FontStyle.Bold)) using (Font item = new Font(FontFamily.GenericSansSerif, 13)) using (Font small = new Font(FontFamily.GenericSansSerif, 10)) using (SolidBrush ink = new SolidBrush(WidgetFactory.Ink)) using (StringFormat center = new StringFormat { Alignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter })
                 {
                     g.Clear(Color.White); g.DrawString(Title ?? "", title, ink, new RectangleF(35, 18, 1630, 44), center); if (!string.IsNullOrWhiteSpace(Subtitle)) g.DrawString(Subtitle, item, ink, new RectangleF(35, 63, 1630, 30), center);
                     // Every layer is drawn at the same spot, with its transparent background
