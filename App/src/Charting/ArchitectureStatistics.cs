@@ -43,7 +43,7 @@ namespace Charting
 
     /// <summary>
     /// Bounded reader-based statistics over full result precision.
-    /// The computation never retains a variable series or writes the ERES container.
+    /// The computation never retains a variable series or writes the result archive.
     /// </summary>
     internal static class ResultAnalysis
     {

@@ -55,7 +55,7 @@ namespace Charting
                                 button.Text == StringTable.id() ? StringTable.dn() :
                                 button.Text.StartsWith(StringTable.NY()) ? StringTable.NZ() :
                                 button.Text.StartsWith(StringTable.Ny()) ? StringTable.HO() : null;
-                            // These two texts take a bitmap from r.A ahead of any glyph match.
+                            // These two texts take a bitmap from MenuIcons.GetMenuIcon ahead of any glyph match.
                             if (button.Text == StringTable.iH())
                             {
                                 button.Image = MenuIcons.GetMenuIcon(StringTable.fc());
