@@ -4,12 +4,10 @@ using App.Strings;
 namespace App.Results
 {
     /// <summary>
-    /// Builds the main menu's items.
+    /// Builds the main tool strip's shared command items.
     /// </summary>
     internal static class AppInitializer
     {
-        internal static ToolStripMenuItem A(MainForm form, string product) => WindowIconHelper.CreateAboutMenuItem(form, product);
-
         /// <summary>
         /// Puts the shared command items on the tool strip before MainForm.InitializeConnection
         /// looks for them: it turns ReleaseMode into the public-result button (publishButton, so it

@@ -240,7 +240,7 @@ namespace App.Results
             // The audits panel is disposed here, so flyoutModeBox must already be re-parented
             // above or it would be disposed with it.
             buttons.Controls.Remove(open); open.Dispose(); layout.Controls.Remove(audits); audits.Dispose(); layout.RowCount = 1; Controls.Add(toolStrip);
-            var menu = new MenuStrip(); menu.Items.Add(AppInitializer.A(this, StringTable.StringAt216())); Controls.Add(menu); MainMenuStrip = menu; BuildUnitSelector(buttons); WireUpControls();
+            var menu = new MenuStrip(); menu.Items.Add(WindowIconHelper.CreateAboutMenuItem(this, StringTable.StringAt216())); Controls.Add(menu); MainMenuStrip = menu; BuildUnitSelector(buttons); WireUpControls();
             toolStrip.Items.Add(new ToolStripButton(StringTable.ff(), null, OnClearSelection) { ToolTipText = "Save the current diagram as a PNG image." });
             // The shared command items must be on the strip before InitializeConnection looks for them.
             AppInitializer.Initialize(toolStrip); InitializeConnection(); AddScriptsButton();
