@@ -30,9 +30,9 @@ namespace Charting
         /// </summary>
         internal int? timeUnitIndex;
         /// <summary>
-        /// The saved plot being displayed.
+        /// The plot drawn with independent panes; null after any other render.
         /// </summary>
-        internal object savedPlot;
+        internal SavedPlot independentPlot;
         /// <summary>
         /// True to show each plot in a separate, stacked area.
         /// </summary>
@@ -168,7 +168,7 @@ namespace Charting
         /// </summary>        
         internal void LayoutAreas()
         {
-            if (savedPlot == null) { return; }
+            if (independentPlot == null) { return; }
             if (stackedLayout && areaBindings.Count > 0)
             {
                 // In the stacked layout, the areas share 88 percent of the height below an 8
@@ -189,7 +189,7 @@ namespace Charting
                     // read as one shared X axis.
                     area.AxisX.MajorTickMark.Enabled = i == areaBindings.Count - 1;
                     area.AxisX.LabelStyle.Enabled = i == areaBindings.Count - 1;
-                    area.AxisX.Title = i == areaBindings.Count - 1 ? ((SavedPlot)savedPlot).XTitle : StringTable.StringAt23();
+                    area.AxisX.Title = i == areaBindings.Count - 1 ? independentPlot.XTitle : StringTable.StringAt23();
                 }
             }
             else
@@ -353,7 +353,7 @@ namespace Charting
         {
             // Labels are drawn once per paint, after the last plot area, so later areas do not
             // paint over them.
-            if (savedPlot != null && areaBindings.Count > 0 && e.ChartElement == areaBindings[areaBindings.Count - 1].chartArea)
+            if (independentPlot != null && areaBindings.Count > 0 && e.ChartElement == areaBindings[areaBindings.Count - 1].chartArea)
             {
                 DrawAxisLabels(e.ChartGraphics.Graphics);
             }

@@ -73,7 +73,7 @@ namespace Charting
             // RenderIndependent with a modified clone.
             Validate(new List<SavedPlot> { plot });
             if (plot.IndependentScales) { RenderIndependent((CustomChart)chart, plot); return; }
-            ((CustomChart)chart).savedPlot = null;
+            ((CustomChart)chart).independentPlot = null;
             ((CustomChart)chart).areaBindings.Clear();
 
             SavedPlot source = plot;
@@ -303,9 +303,9 @@ namespace Charting
                 using (var image = new CustomChart { Size = new Size((int)width.Value, (int)height.Value) })
                 {
                     // The chart is drawn again from a captured definition at the requested size
-                    // instead of scaling the on-screen bitmap. A non-null savedPlot marks a chart
+                    // instead of scaling the on-screen bitmap. A non-null independentPlot marks a chart
                     // drawn with independent panes.
-                    if ((source as CustomChart)?.savedPlot != null)
+                    if ((source as CustomChart)?.independentPlot != null)
                         RenderIndependent(image, SavedPlot.Capture(source, StringTable.CaptureLegendName(), 0, 0));
                     else
                         Render(image, SavedPlot.Capture(source, StringTable.CaptureLegendName(), 0, 0));
@@ -337,7 +337,7 @@ namespace Charting
             // stops Render from calling back into this method.
             SavedPlot source = plot.Clone();
             source.IndependentScales = false; source.ShowLegend = false;
-            // Render resets savedPlot and areaBindings, so both must be set after this call, not
+            // Render resets independentPlot and areaBindings, so both must be set after this call, not
             // before.
             Render(chart, source); // validate, clear, and create shared x-axis
             chart.Legends.Clear();
@@ -345,7 +345,7 @@ namespace Charting
             // the matching renderer.
             SavedPlot stored = plot.Clone();
             stored.IndependentScales = true;
-            chart.savedPlot = stored;
+            chart.independentPlot = stored;
             ChartArea primary = chart.ChartAreas[0];
             // Only one pane shows the shared x-axis title, labels and ticks. That pane belongs to
             // the first visible curve, or to the first curve when none is visible.

@@ -465,7 +465,7 @@ namespace App.Results
 			this.layoutPath = null;
 			this.currentSample = package.Sample;
 			this.mainChart.Series.Clear();
-			((global::Charting.CustomChart)this.mainChart).savedPlot = null;
+			((global::Charting.CustomChart)this.mainChart).independentPlot = null;
 			((global::Charting.CustomChart)this.mainChart).areaBindings.Clear();
 			this.selectedVariable = null;
 			this.plotData = null;

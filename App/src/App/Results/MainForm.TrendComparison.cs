@@ -136,7 +136,7 @@ namespace App.Results
             // using are cleared right after.
             trendLoadCancellation?.Cancel();
             plotSeries.Clear();
-            ((CustomChart)mainChart).savedPlot = null;
+            ((CustomChart)mainChart).independentPlot = null;
             ((CustomChart)mainChart).areaBindings.Clear();
             mainChart.Series.Clear();
             mainChart.Titles.Clear();

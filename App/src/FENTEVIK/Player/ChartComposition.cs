@@ -335,10 +335,10 @@ namespace FENTEVIK.Player
                         foreach (bool right in new[] { false, true })
                         {
                             Axis axis = right ? area.AxisY2 : area.AxisY; axis.Title = ""; axis.LabelStyle.Enabled = false; axis.MajorGrid.Enabled = axis.MinorGrid.Enabled = false; axis.MajorTickMark.Enabled = axis.MinorTickMark.Enabled = false; axis.LineWidth = 0;
-                            // Label falls back to the panel's text. HasGaps is true when any point
+                            // Label falls back to the panel's text. HasData is true when any point
                             // is not marked empty; without such a point the legend shows no
                             // number.
-                            foreach (SavedPlotSeries s in p.Series.Where(s => s.Visible && s.RightAxis == right).ToArray()) legend.Add(new LegendEntry { Axis = axis, LabelText = s.Label ?? panels[pi].ToString(), UnitText = s.Unit ?? "", LineColor = s.Color, HasGaps = s.Empty.Any(v => !v), IsReversed = axis.IsReversed });
+                            foreach (SavedPlotSeries s in p.Series.Where(s => s.Visible && s.RightAxis == right).ToArray()) legend.Add(new LegendEntry { Axis = axis, LabelText = s.Label ?? panels[pi].ToString(), UnitText = s.Unit ?? "", LineColor = s.Color, HasData = s.Empty.Any(v => !v), IsReversed = axis.IsReversed });
                         }
                         // Bands are added only on the first layer, so overlapping layers do not
                         // darken the shading.
@@ -392,13 +392,13 @@ namespace FENTEVIK.Player
                 // The upper row shows the axis maximum unless the axis is reversed, since the top
                 // then holds the minimum.
                 bool showMax = upper != entry.IsReversed; double value = showMax ? entry.ViewMax : entry.ViewMin;
-                string range = entry.HasGaps && Finite(value) ? (showMax ? TextTranslator.Translate("annArrowAscend") : TextTranslator.Translate("annArrowDescend")) + value.ToString(StringTable.StringAt353(), System.Globalization.CultureInfo.CurrentCulture) + (string.IsNullOrEmpty(entry.UnitText) ? "" : TextTranslator.Translate("unitParen") + entry.UnitText) : TextTranslator.Translate("compNoNumericData");
+                string range = entry.HasData && Finite(value) ? (showMax ? TextTranslator.Translate("annArrowAscend") : TextTranslator.Translate("annArrowDescend")) + value.ToString(StringTable.StringAt353(), System.Globalization.CultureInfo.CurrentCulture) + (string.IsNullOrEmpty(entry.UnitText) ? "" : TextTranslator.Translate("unitParen") + entry.UnitText) : TextTranslator.Translate("compNoNumericData");
                 // With more than one column, the last column is right-aligned so its text ends at
                 // the image edge.
                 using (SolidBrush brush = new SolidBrush(entry.LineColor)) using (StringFormat format = new StringFormat { Alignment = k % columns == columns - 1 && columns > 1 ? StringAlignment.Far : StringAlignment.Near, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
                 { graphics.DrawString(entry.LabelText, font, brush, new RectangleF(x, y, columnWidth - 12, 22), format); graphics.DrawString(range, font, brush, new RectangleF(x, y + 22, columnWidth - 12, 23), format); }
             }
         }
-        private sealed class LegendEntry { internal string LabelText, UnitText; internal Axis Axis; internal double ViewMin, ViewMax; internal Color LineColor; internal bool HasGaps, IsReversed; }
+        private sealed class LegendEntry { internal string LabelText, UnitText; internal Axis Axis; internal double ViewMin, ViewMax; internal Color LineColor; internal bool HasData, IsReversed; }
     }
 }

@@ -107,7 +107,7 @@ namespace FENTEVIK.Player
 		/// seeded from the chart itself.</summary>
 		public static SavedPlot Capture(Chart chart, string source, double from, double to)
 		{
-			var format = (chart as CustomChart)?.savedPlot as SavedPlot;
+			var format = (chart as CustomChart)?.independentPlot;
 			if (format != null)
 			{
 				// A chart that carries a saved format is cloned rather than shared, so editing the
