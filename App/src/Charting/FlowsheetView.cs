@@ -32,7 +32,7 @@ namespace Charting
         private readonly Dictionary<string, StreamWarp> streamById = new Dictionary<string, StreamWarp>(StringComparer.Ordinal);
         private readonly Dictionary<string, Connection> edgeById = new Dictionary<string, Connection>(StringComparer.Ordinal);
         private readonly Dictionary<string, bool> flyoutVisibility = new Dictionary<string, bool>(StringComparer.Ordinal);
-        private readonly Dictionary<string, string> portDirectionByUnit = new Dictionary<string, string>(StringComparer.Ordinal);
+        private readonly Dictionary<string, string> defaultIconModeByUnit = new Dictionary<string, string>(StringComparer.Ordinal);
         private readonly List<Bitmap> imageResources = new List<Bitmap>();
         private readonly List<SampleBinding> variableBindings = new List<SampleBinding>();
         private bool suppress;
@@ -122,7 +122,7 @@ namespace Charting
                 streamById.Clear();
                 edgeById.Clear();
                 flyoutVisibility.Clear();
-                portDirectionByUnit.Clear();
+                defaultIconModeByUnit.Clear();
                 SetCanvasImage(null);
                 var presentation = manifest.Presentation;
                 BackgroundType = CanvasBackgroundTypes.FlatColor;
@@ -166,7 +166,7 @@ namespace Charting
                     // The icon mode that was first assigned is remembered per unit, so that
                     // resetting icons or applying a layout can restore it after a custom icon has
                     // replaced it.
-                    portDirectionByUnit[unit.Id] = wrapper.IconMode;
+                    defaultIconModeByUnit[unit.Id] = wrapper.IconMode;
                     // Ports whose direction matches the first key sort ahead of all others and
                     // keep their Order inside each group. Connectors are then assigned to ports by
                     // position, so this ordering decides which connector each port gets.
@@ -809,7 +809,7 @@ namespace Charting
                 EquipmentWarp wrapper = (EquipmentWarp)shape.Tag;
                 wrapper.CustomImage = null;
                 wrapper.IconScale = 1f;
-                wrapper.IconMode = portDirectionByUnit[wrapper.Id];
+                wrapper.IconMode = defaultIconModeByUnit[wrapper.Id];
             }
             Invalidate();
         }
@@ -887,7 +887,7 @@ namespace Charting
                     shape.Rectangle = new RectangleF(item.X, item.Y, item.Width, item.Height);
                     shape.ShowLabel = item.ShowLabel; shape.ShowBufferIndicator = item.ShowBuffer;
                     shape.UseCustomVisualStyle = true; shape.FontSize = item.FontSize; shape.TextColor = Color.FromArgb(item.TextColor); shape.Flip = item.Flip; shape.Resizable = item.Resizable;
-                    w.FlowsheetLabel = item.Label; w.IconScale = item.IconScale; w.FlipValue = item.Flip ? 1 : 0; w.CustomImage = null; w.IconMode = portDirectionByUnit[item.Id];
+                    w.FlowsheetLabel = item.Label; w.IconScale = item.IconScale; w.FlipValue = item.Flip ? 1 : 0; w.CustomImage = null; w.IconMode = defaultIconModeByUnit[item.Id];
                     if (icons[item.Id] != null)
                     {
                         Bitmap icon = new Bitmap(icons[item.Id]);

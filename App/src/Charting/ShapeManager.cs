@@ -283,7 +283,7 @@ namespace Charting
                     if (root == null || root.Name != StringTable.RecentFilesRoot()) return new string[0];
                     // Entries are filtered before Distinct and Take, so invalid or repeated paths
                     // do not use up any of the six slots.
-                    return root.Elements(StringTable.StringAt160()).Select(entry => (string)entry).Where(IsSavedShape).Distinct(StringComparer.OrdinalIgnoreCase).Take(6).ToArray();
+                    return root.Elements(StringTable.StringAt160()).Select(entry => (string)entry).Where(IsResultPath).Distinct(StringComparer.OrdinalIgnoreCase).Take(6).ToArray();
                 }
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is System.Security.SecurityException || ex is XmlException || ex is ArgumentException) { return new string[0]; }
@@ -292,19 +292,19 @@ namespace Charting
         /// <summary>
         /// Moves a file path to the front of the recent-files list and saves the list.
         /// </summary>
-        /// <param name="shapeFilePath">Path to record.</param>
-        internal void AddRecent(string shapeFilePath)
+        /// <param name="resultPath">Path to record.</param>
+        internal void AddRecent(string resultPath)
         {
             string temporaryPath = null;
             try
             {
                 // Paths are normalized first so that the same file reached in two ways is
                 // deduplicated. Invalid paths throw an exception that is caught below.
-                shapeFilePath = Path.GetFullPath(shapeFilePath);
-                if (!IsSavedShape(shapeFilePath)) return;
+                resultPath = Path.GetFullPath(resultPath);
+                if (!IsResultPath(resultPath)) return;
                 // The new path comes first and Distinct keeps the first occurrence, so an existing
                 // entry moves to the front. The list is capped at 6 entries.
-                IEnumerable<string> values = new[] { shapeFilePath }.Concat(this.ReadEntries()).Distinct(StringComparer.OrdinalIgnoreCase).Take(6);
+                IEnumerable<string> values = new[] { resultPath }.Concat(this.ReadEntries()).Distinct(StringComparer.OrdinalIgnoreCase).Take(6);
                 // The settings directory may not exist yet when the first entry is recorded.
                 Directory.CreateDirectory(Path.GetDirectoryName(_filePath));
                 temporaryPath = _filePath + StringTable.StringAt94() + Guid.NewGuid().ToString(StringTable.StringAt18()) + StringTable.StringAt99();
@@ -324,7 +324,7 @@ namespace Charting
         /// <summary>Checks that persisted text is a rooted path with the expected extension.</summary>
         /// <param name="value">Candidate element text from the settings file.</param>
         /// <returns><c>true</c> for a rooted path with the expected extension.</returns>
-        private static bool IsSavedShape(string value)
+        private static bool IsResultPath(string value)
         {
             // On .NET Framework, GetExtension and IsPathRooted throw ArgumentException for invalid
             // path characters, so such text is treated as not a saved path.
