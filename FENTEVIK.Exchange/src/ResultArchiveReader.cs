@@ -37,8 +37,8 @@ namespace FENTEVIK.Exchange
                 // leaveOpen is false, so disposing the archive also closes the file stream;
                 // Dispose relies on this.
                 archive = new ZipArchive(file, ZipArchiveMode.Read, false);
-                ArchiveSafety.ValidateNames(archive, 10002);
-                Manifest = ArchiveSafety.ReadXml<ResultManifest>(ArchiveSafety.Required(archive, "manifest.xml"), 16777216L);
+                ArchiveSafety.ValidateNames(archive, ResultArchiveWriter.MaxBlocks + 2);
+                Manifest = ArchiveSafety.ReadXml<ResultManifest>(ArchiveSafety.Required(archive, "manifest.xml"), ResultArchiveWriter.MaxManifestBytes);
                 ResultValidation.ValidateMetadata(Manifest, true);
                 var blockCount = Manifest.Blocks.Count;
                 if (archive.GetEntry("player/layout.xml") is ZipArchiveEntry layout && layout.Length > 33554432L)
@@ -59,7 +59,7 @@ namespace FENTEVIK.Exchange
                 for (var i = 0; i < blockCount; i++)
                 {
                     blockStarts[i + 1] = checked(blockStarts[i] + Manifest.Blocks[i].SampleCount);
-                    if (ArchiveSafety.Required(archive, ResultArchiveWriter.BlockName(i)).Length > 33554432L)
+                    if (ArchiveSafety.Required(archive, ResultArchiveWriter.BlockName(i)).Length > ResultArchiveWriter.MaxBlockBytes)
                     {
                         throw new InvalidDataException("Result block is too large.");
                     }
@@ -237,7 +237,7 @@ namespace FENTEVIK.Exchange
         /// </summary>
         private void LoadBlock(int index)
         {
-            var bytes = ArchiveSafety.ReadBytes(ArchiveSafety.Required(archive, ResultArchiveWriter.BlockName(index)), 33554432L);
+            var bytes = ArchiveSafety.ReadBytes(ArchiveSafety.Required(archive, ResultArchiveWriter.BlockName(index)), ResultArchiveWriter.MaxBlockBytes);
             var blockLimit = Manifest.Blocks[index].SampleCount;
             var samples = new List<ResultSample>(blockLimit);
             // throwOnInvalidBytes is true, so malformed UTF-8 raises an exception instead of being
@@ -246,7 +246,7 @@ namespace FENTEVIK.Exchange
             using (var memory = new MemoryStream(bytes, false))
             using (var reader = new BinaryReader(memory, encoding))
             {
-                if (reader.ReadInt32() != 827478852)
+                if (reader.ReadInt32() != ResultArchiveWriter.BlockMagic)
                 {
                     throw new InvalidDataException("Unsupported sample block.");
                 }
@@ -269,7 +269,7 @@ namespace FENTEVIK.Exchange
                         // null. Lengths are capped at 16384 and at the bytes remaining, before
                         // anything is read.
                         var length = reader.ReadInt32();
-                        if (length < -1 || length > 16384 || length > memory.Length - memory.Position)
+                        if (length < -1 || length > ResultArchiveWriter.MaxValueBytes || length > memory.Length - memory.Position)
                         {
                             throw new InvalidDataException("Invalid sample value length.");
                         }
@@ -374,7 +374,7 @@ namespace FENTEVIK.Exchange
             {
                 throw new InvalidDataException("Invalid recording data selection.");
             }
-            if (m.Units == null || m.Connections == null || m.Variables == null || m.ConfiguredInputs == null || m.Events == null || m.Warnings == null || m.Blocks == null || m.Variables.Count > 100000 || m.Units.Count > 10000 || m.Connections.Count > 50000 || m.Events.Count > 100000 || m.ConfiguredInputs.Count > 50000 || m.Blocks.Count > 10000 || (complete && (m.SampleCount < 2 || m.SampleCount > 2560000)))
+            if (m.Units == null || m.Connections == null || m.Variables == null || m.ConfiguredInputs == null || m.Events == null || m.Warnings == null || m.Blocks == null || m.Variables.Count > ResultArchiveWriter.MaxVariables || m.Units.Count > 10000 || m.Connections.Count > 50000 || m.Events.Count > 100000 || m.ConfiguredInputs.Count > 50000 || m.Blocks.Count > ResultArchiveWriter.MaxBlocks || (complete && (m.SampleCount < 2 || m.SampleCount > ResultArchiveWriter.SamplesPerBlock * ResultArchiveWriter.MaxBlocks)))
             {
                 throw new InvalidDataException("Invalid result collection size.");
             }
@@ -382,7 +382,7 @@ namespace FENTEVIK.Exchange
             {
                 // Version 1 fixes blocks at 256 samples, so the block count is the ceiling of
                 // SampleCount/256. 600 samples give 3 blocks of 256, 256 and 88.
-                if (m.Version == 1 && m.Blocks.Count != (m.SampleCount + 256 - 1) / 256)
+                if (m.Version == 1 && m.Blocks.Count != (m.SampleCount + ResultArchiveWriter.SamplesPerBlock - 1) / ResultArchiveWriter.SamplesPerBlock)
                 {
                     throw new InvalidDataException("Invalid sample block index.");
                 }
@@ -392,10 +392,10 @@ namespace FENTEVIK.Exchange
                 {
                     var b = m.Blocks[i];
                     // Used only for the version 1 size check.
-                    var maximum = Math.Min(256, m.SampleCount - (i * 256));
+                    var maximum = Math.Min(ResultArchiveWriter.SamplesPerBlock, m.SampleCount - (i * ResultArchiveWriter.SamplesPerBlock));
                     // Each block must start strictly after the previous block's last time, and
                     // block 0 must start at 0.
-                    if (b == null || b.SampleCount < 1 || b.SampleCount > 256 || (m.Version == 1 && b.SampleCount != maximum) || double.IsNaN(b.FirstTimeSeconds) || double.IsInfinity(b.FirstTimeSeconds) || double.IsNaN(b.LastTimeSeconds) || double.IsInfinity(b.LastTimeSeconds) || b.FirstTimeSeconds <= previousLast || b.LastTimeSeconds < b.FirstTimeSeconds || (i == 0 && b.FirstTimeSeconds != 0))
+                    if (b == null || b.SampleCount < 1 || b.SampleCount > ResultArchiveWriter.SamplesPerBlock || (m.Version == 1 && b.SampleCount != maximum) || double.IsNaN(b.FirstTimeSeconds) || double.IsInfinity(b.FirstTimeSeconds) || double.IsNaN(b.LastTimeSeconds) || double.IsInfinity(b.LastTimeSeconds) || b.FirstTimeSeconds <= previousLast || b.LastTimeSeconds < b.FirstTimeSeconds || (i == 0 && b.FirstTimeSeconds != 0))
                     {
                         throw new InvalidDataException("Invalid sample block times.");
                     }

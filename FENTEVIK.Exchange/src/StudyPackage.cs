@@ -147,7 +147,7 @@ namespace FENTEVIK.Exchange
                     {
                         if (entry.FullName == "manifest.xml")
                             ArchiveSafety.WriteEntry(replacement, "manifest.xml",
-                                ArchiveSafety.SerializeXml(result, 16777216L));
+                                ArchiveSafety.SerializeXml(result, ResultArchiveWriter.MaxManifestBytes));
                         else using (var source = entry.Open())
                         using (var destination = replacement.CreateEntry(entry.FullName,
                             System.IO.Compression.CompressionLevel.Optimal).Open())
