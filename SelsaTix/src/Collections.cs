@@ -29,11 +29,11 @@ public void Insert(int index, BezierHandle handle){InnerList.Insert(index, handl
 /// <summary>
 /// An item of another type reads as null. An index out of range still throws.
 /// </summary>
-public BezierHandle this[int index]{get{return	InnerList[index] as BezierHandle==null?(BezierHandle)null:(BezierHandle)InnerList[index];}}
+public BezierHandle this[int index]{get{return	InnerList[index] as BezierHandle;}}
 #endregion
 }
 #region Connection Collection class
-[Serializable]public class ConnectionCollection:System.Collections.CollectionBase{public ConnectionCollection(){}public Connection this[int index]{get{return InnerList[index] as Connection==null?(Connection)null:(Connection)InnerList[index];}}
+[Serializable]public class ConnectionCollection:System.Collections.CollectionBase{public ConnectionCollection(){}public Connection this[int index]{get{return InnerList[index] as Connection;}}
 public int Add(Connection connection){return InnerList.Add(connection);}
 public bool Contains(object connection){return connection is Connection?InnerList.Contains(connection):false;}
 public void Remove(Connection connection){InnerList.Remove(connection);}}
@@ -44,12 +44,12 @@ public void AddRange(ConnectorCollection collection){InnerList.AddRange(collecti
 /// <summary>
 /// Assigning null is ignored, so a slot cannot be cleared through the indexer.
 /// </summary>
-public Connector this[int index]{get{return InnerList[index] as Connector==null?(Connector)null:(Connector)InnerList[index];}set{if(value==null)return;InnerList[index]=value;}}
+public Connector this[int index]{get{return InnerList[index] as Connector;}set{if(value==null)return;InnerList[index]=value;}}
 /// <summary>
 /// Returns the first connector whose Text matches exactly and case-sensitively, or null when none
 /// matches.
 /// </summary>
-public Connector this[string name]{get{for(int i=0;i<this.InnerList.Count;i++){if((InnerList[i] as Connector).Text==name)return InnerList[i] as Connector==null?(Connector)null:(Connector)InnerList[i];}return null;}}}
+public Connector this[string name]{get{for(int i=0;i<this.InnerList.Count;i++){if((InnerList[i] as Connector).Text==name)return InnerList[i] as Connector;}return null;}}}
 #endregion
 #region ShapeCollection class
 /// <summary>
@@ -60,7 +60,7 @@ public int Add(Shape shape){return InnerList.Add(shape);}
 /// <summary>
 /// Unlike the other indexers, an out-of-range index returns null instead of throwing.
 /// </summary>
-public Shape this[int index]{get{if(index>-1&&index<this.InnerList.Count)return InnerList[index] as Shape==null?(Shape)null:(Shape)InnerList[index];return null;}}
+public Shape this[int index]{get{if(index>-1&&index<this.InnerList.Count)return InnerList[index] as Shape;return null;}}
 public bool Contains(object shape){return shape is Shape?InnerList.Contains(shape):false;}
 public void Remove(Shape shape){InnerList.Remove(shape);}}
 #endregion

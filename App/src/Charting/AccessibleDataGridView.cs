@@ -180,8 +180,8 @@ namespace Charting
             {
                 get
                 {
-                    return (AccessibleStates)(AccessibleStates.Selectable | AccessibleStates.ReadOnly
-                        | (AccessibleDataGridView.IsRowDisplayed(gridAccessible.Grid, rowIndex) ? 0 : AccessibleStates.Offscreen));
+                    return AccessibleStates.Selectable | AccessibleStates.ReadOnly
+                        | (AccessibleDataGridView.IsRowDisplayed(gridAccessible.Grid, rowIndex) ? 0 : AccessibleStates.Offscreen);
                 }
             }
 
