@@ -127,7 +127,7 @@ namespace FENTEVIK.Player
 			// The time unit: declared by the chart when it knows it, otherwise derived from
 			// the axis title.
 			int? timeUnit = (chart as CustomChart)?.timeUnitIndex;
-			var copyPlot = new SavedPlot
+			var plot = new SavedPlot
 			{
 				Name = chart.Titles.Count == 0 ? source : chart.Titles[0].Text,
 				Title = chart.Titles.Count == 0 ? source : chart.Titles[0].Text,
@@ -157,19 +157,19 @@ namespace FENTEVIK.Player
 			};
 			// Auto-log may reject invalid finite bounds while the live chart remains
 			// linear. Preserve positive finite values if enough data were available.
-			if (copyPlot.LogX && !area.AxisX.IsLogarithmic && area.AxisX.Minimum <= 0)
-				copyPlot.AutoX = true;
-			copyPlot.XFormat = PlotAxisFormat.FromAxis(area.AxisX);
-			copyPlot.YFormat = PlotAxisFormat.FromAxis(area.AxisY);
-			copyPlot.Y2Format = PlotAxisFormat.FromAxis(area.AxisY2);
+			if (plot.LogX && !area.AxisX.IsLogarithmic && area.AxisX.Minimum <= 0)
+				plot.AutoX = true;
+			plot.XFormat = PlotAxisFormat.FromAxis(area.AxisX);
+			plot.YFormat = PlotAxisFormat.FromAxis(area.AxisY);
+			plot.Y2Format = PlotAxisFormat.FromAxis(area.AxisY2);
 			// Colours are kept as ARGB integers so they survive XML serialization and cloning.
-			copyPlot.ChartFill = chart.BackColor.ToArgb();
-			copyPlot.PlotFill = area.BackColor.ToArgb();
-			if (chart.Titles.Count > 0) copyPlot.TitleColor = chart.Titles[0].ForeColor.ToArgb();
+			plot.ChartFill = chart.BackColor.ToArgb();
+			plot.PlotFill = area.BackColor.ToArgb();
+			if (chart.Titles.Count > 0) plot.TitleColor = chart.Titles[0].ForeColor.ToArgb();
 			if (chart.Legends.Count > 0)
 			{
-				copyPlot.LegendFill = chart.Legends[0].BackColor.ToArgb();
-				copyPlot.LegendInside = chart.Legends[0].IsDockedInsideChartArea;
+				plot.LegendFill = chart.Legends[0].BackColor.ToArgb();
+				plot.LegendInside = chart.Legends[0].IsDockedInsideChartArea;
 			}
 			foreach (var s in chart.Series)
 			{
@@ -178,10 +178,10 @@ namespace FENTEVIK.Player
 				if (s is TrendlineSeries) continue;
 				// The match is by reference on Tag, so a trendline belongs to exactly the series
 				// object it was created for.
-				var peak = chart.Series.OfType<TrendlineSeries>().FirstOrDefault(p => p.Tag == (object)s);
-				copyPlot.Series.Add(new SavedPlotSeries
+				var trendline = chart.Series.OfType<TrendlineSeries>().FirstOrDefault(p => p.Tag == s);
+				plot.Series.Add(new SavedPlotSeries
 				{
-					VariableId = copyPlot.IsTimeSeries
+					VariableId = plot.IsTimeSeries
 						? ((s.Tag as FENTEVIK.Exchange.ResultVariable)?.Id ?? s.Tag as string) : null,
 					Label = string.IsNullOrEmpty(s.LegendText) ? s.Name : s.LegendText,
 					Type = (PlotSeriesStyle)Enum.Parse(typeof(PlotSeriesStyle), s.ChartType.ToString()),
@@ -189,8 +189,8 @@ namespace FENTEVIK.Player
 					Width = Math.Max(1, s.BorderWidth),
 					Dash = s.BorderDashStyle,
 					ShowValues = s.IsValueShownAsLabel,
-					Trendline = peak == null ? PlotTrendline.None : peak.Trendline,
-					MovingAveragePeriod = peak == null ? 5 : peak.Period,
+					Trendline = trendline == null ? PlotTrendline.None : trendline.Trendline,
+					MovingAveragePeriod = trendline == null ? 5 : trendline.Period,
 					MarkerSize = s.MarkerSize,
 					Marker = s.MarkerStyle,
 					Visible = s.Enabled,
@@ -204,8 +204,8 @@ namespace FENTEVIK.Player
 			}
 			// A recorded plot must reconstruct, so a malformed one is caught now, when the
 			// message names the capture rather than a later load of the file.
-			PlotRenderer.Validate(new List<SavedPlot> { copyPlot });
-			return copyPlot;
+			PlotRenderer.Validate(new List<SavedPlot> { plot });
+			return plot;
 		}
 
 		/// <summary>A deep, independent copy of this plot, for placing it somewhere else without
