@@ -42,10 +42,10 @@ namespace Charting
         readonly NumericUpDown YMaximum;
         readonly NumericUpDown Y2Minimum;
         readonly NumericUpDown Y2Maximum;
-        readonly NumericUpDown Width;
+        readonly NumericUpDown LineWidth;
         readonly NumericUpDown MarkerSize;
         readonly NumericUpDown FontSize;
-        readonly CheckBox Visible;
+        readonly CheckBox SeriesVisible;
         readonly Button SeriesColor;
         readonly Button Apply;
         readonly Label Message;
@@ -84,10 +84,10 @@ namespace Charting
             AutoX = new CheckBox { Text = TextTranslator.Translate("Auto-scale X"), AutoSize = true };
             XMinimum = WidgetFactory.Number(decimal.MinValue, decimal.MaxValue, 9);
             XMaximum = WidgetFactory.Number(decimal.MinValue, decimal.MaxValue, 9);
-            Width = WidgetFactory.Number(new decimal(1), new decimal(12));
+            LineWidth = WidgetFactory.Number(new decimal(1), new decimal(12));
             FontSize = WidgetFactory.Number(new decimal(6), new decimal(48));
             MarkerSize = WidgetFactory.Number(decimal.Zero, new decimal(30));
-            Visible = new CheckBox { Text = TextTranslator.Translate("Visible"), AutoSize = true };
+            SeriesVisible = new CheckBox { Text = TextTranslator.Translate("Visible"), AutoSize = true };
             ShowLegend = new CheckBox { Text = TextTranslator.Translate("Legend"), AutoSize = true };
             LegendInside = new CheckBox { Text = TextTranslator.Translate("Region"), AutoSize = true };
             AutoY = new CheckBox { Text = TextTranslator.Translate("Auto-scale"), AutoSize = true };
@@ -119,14 +119,14 @@ namespace Charting
             WidgetFactory.Field(documentFields, TextTranslator.Translate("Title"), Title);
             WidgetFactory.Field(documentFields, TextTranslator.Translate("Font Size"), FontSize);
             documentFields.Controls.Add(WidgetFactory.Section(TextTranslator.Translate("Colors")));
-            Dc(documentFields, TextTranslator.Translate("Marker"), () => Plot.TitleColor, value => Plot.TitleColor = value, Color.Black);
-            Dc(documentFields, TextTranslator.Translate("Mark"), () => Plot.ChartFill, value => Plot.ChartFill = value, Color.White);
-            Dc(documentFields, TextTranslator.Translate("Marker"), () => Plot.PlotFill, value => Plot.PlotFill = value, Color.White);
+            AddColorButton(documentFields, TextTranslator.Translate("Marker"), () => Plot.TitleColor, value => Plot.TitleColor = value, Color.Black);
+            AddColorButton(documentFields, TextTranslator.Translate("Mark"), () => Plot.ChartFill, value => Plot.ChartFill = value, Color.White);
+            AddColorButton(documentFields, TextTranslator.Translate("Marker"), () => Plot.PlotFill, value => Plot.PlotFill = value, Color.White);
             document.Controls.Add(documentFields);
             var legendFields = WidgetFactory.Stack();
             legendFields.Controls.Add(ShowLegend);
             legendFields.Controls.Add(LegendInside);
-            Dc(legendFields, TextTranslator.Translate("Color"), () => Plot.LegendFill, value => Plot.LegendFill = value, Color.White);
+            AddColorButton(legendFields, TextTranslator.Translate("Color"), () => Plot.LegendFill, value => Plot.LegendFill = value, Color.White);
             WidgetFactory.Field(legendFields, TextTranslator.Translate("Position"), LegendPosition);
             legendFields.Controls.Add(new Label { Text = TextTranslator.Translate("Legend settings apply to the saved plot."), AutoSize = true, ForeColor = WidgetFactory.Muted });
             legend.Controls.Add(legendFields);
@@ -147,7 +147,7 @@ namespace Charting
                 move.Click += (_, __) => MoveSelected(direction); toolbar.Controls.Add(move);
             }
             dataSplit.Panel1.Controls.Add(SeriesList); dataSplit.Panel1.Controls.Add(toolbar); dataSplit.Panel1.Controls.Add(new Label { Text = TextTranslator.Translate("Data"), Dock = DockStyle.Top, Height = 32, Padding = new Padding(6) });
-            var panel = WidgetFactory.Stack(); panel.Controls.Add(SeriesSubtitle); WidgetFactory.Field(panel, TextTranslator.Translate("Name"), SeriesLabel); SeriesAxis.Items.AddRange(new object[] { TextTranslator.Translate("Left"), TextTranslator.Translate("Right") }); WidgetFactory.Field(panel, TextTranslator.Translate("Axis"), SeriesAxis); panel.Controls.Add(Visible); WidgetFactory.Field(panel, TextTranslator.Translate("Type"), SeriesType); WidgetFactory.Field(panel, TextTranslator.Translate("Color"), SeriesColor); WidgetFactory.Field(panel, TextTranslator.Translate("Thickness"), Width); WidgetFactory.Field(panel, TextTranslator.Translate("Marker"), Marker); WidgetFactory.Field(panel, TextTranslator.Translate("Marker Size"), MarkerSize); WidgetFactory.Field(panel, TextTranslator.Translate("Line"), Dash); panel.Controls.Add(Values); WidgetFactory.Field(panel, TextTranslator.Translate("Trend"), Trendline); WidgetFactory.Field(panel, TextTranslator.Translate("Marker"), MovingAverage); dataSplit.Panel2.Controls.Add(panel);
+            var panel = WidgetFactory.Stack(); panel.Controls.Add(SeriesSubtitle); WidgetFactory.Field(panel, TextTranslator.Translate("Name"), SeriesLabel); SeriesAxis.Items.AddRange(new object[] { TextTranslator.Translate("Left"), TextTranslator.Translate("Right") }); WidgetFactory.Field(panel, TextTranslator.Translate("Axis"), SeriesAxis); panel.Controls.Add(SeriesVisible); WidgetFactory.Field(panel, TextTranslator.Translate("Type"), SeriesType); WidgetFactory.Field(panel, TextTranslator.Translate("Color"), SeriesColor); WidgetFactory.Field(panel, TextTranslator.Translate("Thickness"), LineWidth); WidgetFactory.Field(panel, TextTranslator.Translate("Marker"), Marker); WidgetFactory.Field(panel, TextTranslator.Translate("Marker Size"), MarkerSize); WidgetFactory.Field(panel, TextTranslator.Translate("Line"), Dash); panel.Controls.Add(Values); WidgetFactory.Field(panel, TextTranslator.Translate("Trend"), Trendline); WidgetFactory.Field(panel, TextTranslator.Translate("Marker"), MovingAverage); dataSplit.Panel2.Controls.Add(panel);
             data.Controls.Add(dataSplit);
             var statistics = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2 };
             statistics.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
@@ -197,8 +197,8 @@ namespace Charting
             LegendInside.Checked = Plot.LegendInside;
             LogX.Checked = Plot.LogX;
             AutoX.Checked = Plot.AutoX;
-            XMinimum.Value = N(Plot.XMinimum);
-            XMaximum.Value = N(Plot.XMaximum);
+            XMinimum.Value = ToDecimalClamped(Plot.XMinimum);
+            XMaximum.Value = ToDecimalClamped(Plot.XMaximum);
             LegendPosition.SelectedItem = Plot.LegendPosition;
             AutoY.Checked = Plot.AutoY;
             AutoY2.Checked = Plot.AutoY2;
@@ -209,7 +209,7 @@ namespace Charting
             loading = false;
             // The edits for the previously selected series are committed before selected changes.
             // Without that, Load would overwrite the fields and the edits would be lost.
-            SeriesList.SelectedIndexChanged += (_, __) => { if (loading) return; CommitSeries(); selected = SeriesList.SelectedItem as SavedPlotSeries; Load(); };
+            SeriesList.SelectedIndexChanged += (_, __) => { if (loading) return; CommitSeries(); selected = SeriesList.SelectedItem as SavedPlotSeries; LoadSelectedSeries(); };
             SeriesList.DrawItem += (_, e) =>
             {
                 // DrawItem can be raised with index -1, for example when the list is empty, so
@@ -227,10 +227,10 @@ namespace Charting
                 e.DrawFocusRectangle();
             };
             SeriesColor.Click += (_, __) => { if (selected == null) return; using (var dialog = new ColorDialog { Color = selected.Color, FullOpen = true }) { if (dialog.ShowDialog(this) == DialogResult.OK) { selected.Color = dialog.Color; WidgetFactory.ColorButton(SeriesColor, dialog.Color); Commit(); } } };
-            var changed = new EventHandler((_, __) => Refresh());
+            var changed = new EventHandler((_, __) => ScheduleRender());
             // Every editor feeds the same debounced Refresh. A control added to the form but left
             // out of this list will not update the preview.
-            foreach (Control control in new Control[] { Trendline, MovingAverage, Dash, Values, ShowTitle, LogX, AutoX, XMinimum, XMaximum, Title, XTitle, YTitle, Y2Title, SeriesLabel, FontSize, ShowLegend, LegendPosition, AutoY, SeriesAxis, SeriesType, Marker, Width, MarkerSize, Visible, LegendInside, AutoY2, YMinimum, YMaximum, Y2Minimum, Y2Maximum })
+            foreach (Control control in new Control[] { Trendline, MovingAverage, Dash, Values, ShowTitle, LogX, AutoX, XMinimum, XMaximum, Title, XTitle, YTitle, Y2Title, SeriesLabel, FontSize, ShowLegend, LegendPosition, AutoY, SeriesAxis, SeriesType, Marker, LineWidth, MarkerSize, SeriesVisible, LegendInside, AutoY2, YMinimum, YMaximum, Y2Minimum, Y2Maximum })
             {
                 var text = control as TextBox; var number = control as NumericUpDown; var check = control as CheckBox; var combo = control as ComboBox;
                 if (text != null) text.TextChanged += changed; else if (number != null) number.ValueChanged += changed; else if (check != null) check.CheckedChanged += changed; else if (combo != null) combo.SelectedIndexChanged += changed;
@@ -276,10 +276,10 @@ namespace Charting
         }
 
         /// <summary>
-        /// Load runs with loading set, so filling the fields does not trigger Refresh or
+        /// LoadSelectedSeries runs with loading set, so filling the fields does not trigger ScheduleRender or
         /// CommitSeries. The finally block clears the flag on the early return as well.
         /// </summary>
-        void Load()
+        void LoadSelectedSeries()
         {
             loading = true;
             try
@@ -290,9 +290,9 @@ namespace Charting
                 SeriesAxis.SelectedIndex = selected.RightAxis ? 1 : 0;
                 SeriesType.SelectedItem = selected.Type;
                 Marker.SelectedItem = selected.Marker;
-                Width.Value = selected.Width;
+                LineWidth.Value = selected.Width;
                 MarkerSize.Value = selected.MarkerSize;
-                Visible.Checked = selected.Visible;
+                SeriesVisible.Checked = selected.Visible;
                 Dash.SelectedItem = selected.Dash;
                 Values.Checked = selected.ShowValues;
                 Trendline.SelectedItem = selected.Trendline;
@@ -315,9 +315,9 @@ namespace Charting
             selected.RightAxis = SeriesAxis.SelectedIndex == 1;
             selected.Type = (PlotSeriesStyle)SeriesType.SelectedItem;
             selected.Marker = (MarkerStyle)Marker.SelectedItem;
-            selected.Width = (int)Width.Value;
+            selected.Width = (int)LineWidth.Value;
             selected.MarkerSize = (int)MarkerSize.Value;
-            selected.Visible = Visible.Checked;
+            selected.Visible = SeriesVisible.Checked;
             selected.Dash = (ChartDashStyle)Dash.SelectedItem;
             selected.ShowValues = Values.Checked;
             selected.Trendline = (PlotTrendline)Trendline.SelectedItem;
@@ -326,10 +326,10 @@ namespace Charting
         }
 
         /// <summary>
-        /// N converts a double for a NumericUpDown. Casting a double outside the decimal range
+        /// ToDecimalClamped converts a double for a NumericUpDown. Casting a double outside the decimal range
         /// throws, so such values are clamped instead; for example, 1e30 becomes Decimal.MaxValue.
         /// </summary>
-        static decimal N(double value)
+        static decimal ToDecimalClamped(double value)
         {
             if (value >= (double)Decimal.MaxValue) return Decimal.MaxValue;
             if (value <= (double)Decimal.MinValue) return Decimal.MinValue;
@@ -354,11 +354,11 @@ namespace Charting
         }
 
         /// <summary>
-        /// Dc adds a colour button bound to an ARGB int. A null stored colour opens the picker on
+        /// AddColorButton adds a colour button bound to an ARGB int. A null stored colour opens the picker on
         /// the fallback colour. Choosing a colour writes it and commits immediately, bypassing the
         /// debounce timer.
         /// </summary>
-        void Dc(FlowLayoutPanel host, string text, Func<int?> read, Action<int> write, Color fallback)
+        void AddColorButton(FlowLayoutPanel host, string text, Func<int?> read, Action<int> write, Color fallback)
         {
             var button = WidgetFactory.Button(text, false);
             button.Click += (_, __) => { using (var dialog = new ColorDialog { Color = Color.FromArgb(read() ?? fallback.ToArgb()), FullOpen = true }) { if (dialog.ShowDialog(this) == DialogResult.OK) { write(dialog.Color.ToArgb()); Commit(); } } };
@@ -378,15 +378,15 @@ namespace Charting
             ShowCheck(fields, TextTranslator.Translate("Minor"), format.MinorGrid, value => format.MinorGrid = value);
             ShowCheck(fields, TextTranslator.Translate("Reverse"), format.Reversed, value => format.Reversed = value);
             // The interval cannot go below zero. Values are shown with up to 9 decimals.
-            var step = WidgetFactory.Number(Decimal.Zero, Decimal.MaxValue, 9); step.Value = N(format.Interval);
-            step.ValueChanged += (_, __) => { format.Interval = (double)step.Value; Refresh(); };
+            var step = WidgetFactory.Number(Decimal.Zero, Decimal.MaxValue, 9); step.Value = ToDecimalClamped(format.Interval);
+            step.ValueChanged += (_, __) => { format.Interval = (double)step.Value; ScheduleRender(); };
             WidgetFactory.Field(fields, TextTranslator.Translate("Interval"), step);
             // The format box is editable, so any format string up to 40 characters is stored, and
             // not just the listed presets.
             var numberFormat = new ComboBox { MaxLength = 40 };
             numberFormat.Items.AddRange(new object[] { TextTranslator.Translate("0.###"), TextTranslator.Translate("0.0"), TextTranslator.Translate("0"), TextTranslator.Translate("0.00E+00"), TextTranslator.Translate("HH:mm"), TextTranslator.Translate("MM-dd") });
             numberFormat.Text = format.NumberFormat ?? TextTranslator.Translate("");
-            numberFormat.TextChanged += (_, __) => { format.NumberFormat = numberFormat.Text; Refresh(); };
+            numberFormat.TextChanged += (_, __) => { format.NumberFormat = numberFormat.Text; ScheduleRender(); };
             WidgetFactory.Field(fields, TextTranslator.Translate("Format"), numberFormat);
             // The X range and log controls are placed only for plots that are not time series.
             // Commit writes them back only in that case too.
@@ -397,15 +397,15 @@ namespace Charting
         void ShowCheck(FlowLayoutPanel fields, string text, bool value, Action<bool> update)
         {
             var check = new CheckBox { Text = text, Checked = value, AutoSize = true };
-            check.CheckedChanged += (_, __) => { update(check.Checked); Refresh(); };
+            check.CheckedChanged += (_, __) => { update(check.Checked); ScheduleRender(); };
             fields.Controls.Add(check);
         }
 
         /// <summary>
-        /// Refresh restarts the debounce timer. It is ignored during loading, so programmatic field
+        /// ScheduleRender restarts the debounce timer. It is ignored during loading, so programmatic field
         /// updates do not schedule a render.
         /// </summary>
-        void Refresh()
+        void ScheduleRender()
         {
             if (loading) return;
             timer.Stop();
