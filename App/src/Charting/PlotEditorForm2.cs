@@ -276,8 +276,8 @@ namespace Charting
         }
 
         /// <summary>
-        /// LoadSelectedSeries runs with loading set, so filling the fields does not trigger ScheduleRender or
-        /// CommitSeries. The finally block clears the flag on the early return as well.
+        /// LoadSelectedSeries runs with loading set, so filling the fields does not trigger
+        /// ScheduleRender or CommitSeries. The finally block clears the flag on the early return as well.
         /// </summary>
         void LoadSelectedSeries()
         {
