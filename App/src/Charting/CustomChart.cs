@@ -85,46 +85,46 @@ namespace Charting
         /// <summary>
         /// Creates the EventArgs object to send in an activation event.
         /// </summary>
-        internal ChartElementEventArgs BuildHitInfo(HitTestResult d)
+        internal ChartElementEventArgs BuildHitInfo(HitTestResult hit)
         {
-            ChartElementEventArgs e = new ChartElementEventArgs { Element = ChartElement.Chart };
-            if (d == null) { return e; }
-            if (d.ChartElementType == ChartElementType.Title) { e.Element = ChartElement.Title; return e; }
-            Series f = d.Series;
-            LegendItem g = d.Object as LegendItem;
-            if (f == null && g != null && !string.IsNullOrEmpty(g.SeriesName))
+            ChartElementEventArgs args = new ChartElementEventArgs { Element = ChartElement.Chart };
+            if (hit == null) { return args; }
+            if (hit.ChartElementType == ChartElementType.Title) { args.Element = ChartElement.Title; return args; }
+            Series series = hit.Series;
+            LegendItem legendItem = hit.Object as LegendItem;
+            if (series == null && legendItem != null && !string.IsNullOrEmpty(legendItem.SeriesName))
             {
-                f = Series.FindByName(g.SeriesName);
+                series = Series.FindByName(legendItem.SeriesName);
             }
             // A series whose Tag holds another Series stands for that series, so the hit is
             // reported against the tagged series instead.
-            Series h = f?.Tag as Series;
-            if (h != null) { f = h; }
+            Series taggedSeries = series?.Tag as Series;
+            if (taggedSeries != null) { series = taggedSeries; }
             // Series hits take precedence over axis and legend hits, and a legend item resolves to
             // its series by name when the hit itself carries no series.
-            if (f != null) { e.Element = ChartElement.Series; e.ElementIndex = Series.IndexOf(f); return e; }
-            if (d.Axis != null)
+            if (series != null) { args.Element = ChartElement.Series; args.ElementIndex = Series.IndexOf(series); return args; }
+            if (hit.Axis != null)
             {
                 // X and X2 both report as XAxis; any Y axis other than Y2 reports as LeftAxis.
-                e.Element = d.Axis.AxisName == AxisName.X || d.Axis.AxisName == AxisName.X2 ? ChartElement.XAxis : d.Axis.AxisName == AxisName.Y2 ? ChartElement.RightAxis : ChartElement.LeftAxis;
-                return e;
+                args.Element = hit.Axis.AxisName == AxisName.X || hit.Axis.AxisName == AxisName.X2 ? ChartElement.XAxis : hit.Axis.AxisName == AxisName.Y2 ? ChartElement.RightAxis : ChartElement.LeftAxis;
+                return args;
             }
-            if (d.Object is Legend || d.ChartElementType == ChartElementType.LegendArea || d.ChartElementType == ChartElementType.LegendTitle)
+            if (hit.Object is Legend || hit.ChartElementType == ChartElementType.LegendArea || hit.ChartElementType == ChartElementType.LegendTitle)
             {
-                e.Element = ChartElement.Legend;
+                args.Element = ChartElement.Legend;
             }
-            return e;
+            return args;
         }
 
         /// <summary>
         /// Gets the tool tip string describing the element under the mouse.
         /// </summary>
-        internal static string DescribeHit(ChartElementEventArgs d)
+        internal static string DescribeHit(ChartElementEventArgs args)
         {
-            if (d.Element == ChartElement.Series) { return StringTable.KD(); }
-            if (d.Element == ChartElement.Title) { return StringTable.StringAt194(); }
-            if (d.Element == ChartElement.Legend) { return StringTable.Kc(); }
-            if (d.GetElementOrder() != 2) { return StringTable.Kb(); }
+            if (args.Element == ChartElement.Series) { return StringTable.KD(); }
+            if (args.Element == ChartElement.Title) { return StringTable.StringAt194(); }
+            if (args.Element == ChartElement.Legend) { return StringTable.Kc(); }
+            if (args.GetElementOrder() != 2) { return StringTable.Kb(); }
             return StringTable.KC();
         }
 
@@ -174,16 +174,16 @@ namespace Charting
                 // In the stacked layout, the areas share 88 percent of the height below an 8
                 // percent top margin. For example, 4 plots each get 22 percent, placed at 8, 30,
                 // 52 and 74.
-                float size2 = 88f / areaBindings.Count;
+                float areaHeight = 88f / areaBindings.Count;
                 for (int i = 0; i < areaBindings.Count; i++)
                 {
-                    AreaBinding j = areaBindings[i];
-                    ChartArea area = j.chartArea;
-                    area.Position = new ElementPosition(0, 8 + i * size2, 100, size2);
+                    AreaBinding binding = areaBindings[i];
+                    ChartArea area = binding.chartArea;
+                    area.Position = new ElementPosition(0, 8 + i * areaHeight, 100, areaHeight);
                     area.InnerPlotPosition = new ElementPosition(15, 5, 80, 70);
                     area.AxisY.LabelStyle.Enabled = true;
                     area.AxisY.LineWidth = 1;
-                    area.AxisY.Title = j.title + (string.IsNullOrEmpty(j.unit) ? StringTable.StringAt23() : StringTable.Fd() + j.unit + StringTable.dK());
+                    area.AxisY.Title = binding.title + (string.IsNullOrEmpty(binding.unit) ? StringTable.StringAt23() : StringTable.Fd() + binding.unit + StringTable.dK());
                     area.AxisX.LineWidth = 1;
                     // Only the bottom area shows X ticks, labels and title, so the stacked areas
                     // read as one shared X axis.
@@ -235,25 +235,25 @@ namespace Charting
                 using (Font font = new Font(StringTable.StringAt121(), 8))
                 using (StringFormat format = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
                 {
-                    float sz = (Width - 24) / (float)ColumnCount();
+                    float columnWidth = (Width - 24) / (float)ColumnCount();
                     for (int i = 0; i < areaBindings.Count; i++)
                     {
-                        AreaBinding j = areaBindings[i];
-                        float x = 12 + sz * (i % ColumnCount());
-                        int k = i / ColumnCount();
-                        double min = j.valueAxis.ScaleView.ViewMinimum, max = j.valueAxis.ScaleView.ViewMaximum;
-                        using (SolidBrush brush = new SolidBrush(j.color))
+                        AreaBinding binding = areaBindings[i];
+                        float x = 12 + columnWidth * (i % ColumnCount());
+                        int row = i / ColumnCount();
+                        double min = binding.valueAxis.ScaleView.ViewMinimum, max = binding.valueAxis.ScaleView.ViewMaximum;
+                        using (SolidBrush brush = new SolidBrush(binding.color))
                             foreach (bool minmax in new bool[] { true, false })
                             {
                                 // On a reversed axis the top label shows the minimum. The true
                                 // pass draws the top label and the false pass draws the bottom
                                 // label.
-                                bool m = minmax != j.valueAxis.IsReversed;
-                                double val = m ? max : min;
-                                string str = j.title + StringTable.Kd() + (j.showValueText ? (m ? StringTable.KF() : StringTable.Ke()) + val.ToString(StringTable.StringAt353(), CultureInfo.CurrentCulture) + (string.IsNullOrEmpty(j.unit) ? StringTable.StringAt23() : StringTable.eo() + j.unit) : StringTable.KE());
+                                bool isTop = minmax != binding.valueAxis.IsReversed;
+                                double val = isTop ? max : min;
+                                string str = binding.title + StringTable.Kd() + (binding.showValueText ? (isTop ? StringTable.KF() : StringTable.Ke()) + val.ToString(StringTable.StringAt353(), CultureInfo.CurrentCulture) + (string.IsNullOrEmpty(binding.unit) ? StringTable.StringAt23() : StringTable.eo() + binding.unit) : StringTable.KE());
                                 // Top labels start at 26 pixels and bottom labels in the band
                                 // reserved by LayoutAreas, with one 16-pixel line per row.
-                                g.DrawString(str, font, brush, new RectangleF(x, minmax ? 26 + k * 16 : Height - RowCount() * 16 - 3 + k * 16, sz - 8, 16), format);
+                                g.DrawString(str, font, brush, new RectangleF(x, minmax ? 26 + row * 16 : Height - RowCount() * 16 - 3 + row * 16, columnWidth - 8, 16), format);
                             }
                     }
                 }
@@ -264,7 +264,7 @@ namespace Charting
         /// <summary>
         /// Gets whether the X axis is, or is meant to be, logarithmic.
         /// </summary>        
-        internal bool IsLogScaled(ChartArea d) => d.AxisX.IsLogarithmic || pendingLogAxes.Contains(d.AxisX);
+        internal bool IsLogScaled(ChartArea area) => area.AxisX.IsLogarithmic || pendingLogAxes.Contains(area.AxisX);
 
         /// <summary>
         /// Updates the list of log scale axes.
@@ -323,15 +323,15 @@ namespace Charting
         /// <summary>
         /// Fills a series with the given points; values that are not finite become empty points.
         /// </summary>
-        internal static void SetSeriesPoints(Series series, double[] d, double[] e)
+        internal static void SetSeriesPoints(Series series, double[] xs, double[] ys)
         {
             series.Points.Clear();
-            for (int i = 0; i < d.Length; i++)
+            for (int i = 0; i < xs.Length; i++)
             {
                 // NaN and infinite values are added as 0 but flagged empty, so the point keeps its
                 // X position without a value that cannot be plotted.
-                bool infinite = double.IsNaN(e[i]) || double.IsInfinity(e[i]);
-                int k = series.Points.AddXY(d[i], infinite ? 0 : e[i]);
+                bool infinite = double.IsNaN(ys[i]) || double.IsInfinity(ys[i]);
+                int k = series.Points.AddXY(xs[i], infinite ? 0 : ys[i]);
                 series.Points[k].IsEmpty = infinite;
             }
         }
