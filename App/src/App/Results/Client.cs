@@ -68,17 +68,17 @@ namespace App.Results
             EnsureSignedIn();
             var result = new List<StoredFile>();
             string cursor = null;
-            bool advanced = false;
+            bool reachedEnd = false;
             // Paging is capped at 100 requests; a listing longer than that throws instead of
             // returning a partial list.
-            for(int poll = 0; poll < 100; poll++)
+            for(int page = 0; page < 100; page++)
             {
                 FileListing response = await exchange.Files(Session, cursor, cancellation.Token);
                 result.AddRange(response.files);
                 Storage = response.storage;
                 if(response.next_cursor == null)
                 {
-                    advanced = true;
+                    reachedEnd = true;
                     break;
                 }
                 // A cursor that repeats would loop until the cap; it is rejected at once.
@@ -86,7 +86,7 @@ namespace App.Results
                 cursor = response.next_cursor;
             }
             // Reached only when 100 pages all returned a next cursor.
-            if(!advanced) throw new InvalidDataException("Online file server pagination did not reach a complete baseline.");
+            if(!reachedEnd) throw new InvalidDataException("Online file server pagination did not reach a complete baseline.");
             Raise();
             return result;
         }
