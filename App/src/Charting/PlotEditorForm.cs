@@ -105,14 +105,14 @@ namespace Charting
         bool applying;
         SavedPlot selectedPlot => Items.SelectedItem as SavedPlot;
         SavedPlotSeries selectedSeries => CurveList.SelectedItem as SavedPlotSeries;
-        bool changingCurve;
+        bool settingRange;
         /// <summary>
         /// True while a background read is running. Most actions return early while it is set, so
         /// only one read runs at a time.
         /// </summary>
-        bool rangeChanged;
+        bool reading;
         /// <summary>
-        /// The unit that FromTime and ToTime are currently shown in. changeUnit needs it to turn
+        /// The unit that FromTime and ToTime are currently shown in. OnTimeUnitChanged needs it to turn
         /// the shown numbers back into seconds before converting them.
         /// </summary>
         int editedUnit;
@@ -123,7 +123,7 @@ namespace Charting
         bool refreshing;
         Color selectedColor;
         /// <summary>
-        /// Exists only while a read runs. Unavailable(false) disposes it and sets it to null.
+        /// Exists only while a read runs. SetBusy(false) disposes it and sets it to null.
         /// </summary>
         CancellationTokenSource refreshCancellation;
         bool closing;
@@ -153,7 +153,7 @@ namespace Charting
             add.DropDownItems.Add("删除", null, Remove); Tools.Items.Add(add);
             Tools.Items.Add("数据范围", null, ShowRangeTab); Tools.Items.Add("导出图片", null, ExportImage);
             Tools.Items.Add("保存", null, SaveNow);
-            // This must stay the last tool item. Unavailable(bool) shows and hides it by position
+            // This must stay the last tool item. SetBusy(bool) shows and hides it by position
             // and keeps it enabled by its text.
             Tools.Items.Add(new ToolStripButton("停止读取", null, CancelCurrent) { Visible = false });
             var split = new SplitContainer { Dock = DockStyle.Fill, Size = new Size(1360, 720), SplitterDistance = 220,
@@ -171,7 +171,7 @@ namespace Charting
             plotTab.Controls.Add(Plot()); curveTab.Controls.Add(Curve());
             plotTab.Controls.Add(WidgetFactory.Footer(ApplyAppearance, null, null)); curveTab.Controls.Add(WidgetFactory.Footer(ApplyCurve, null, null));
             Tabs.TabPages.Add(plotTab); Tabs.TabPages.Add(curveTab);
-            var rangeTab = new TabPage("数据范围"); rangeTab.Controls.Add(Selection2());
+            var rangeTab = new TabPage("数据范围"); rangeTab.Controls.Add(CreateRangePage());
             rangeTab.Controls.Add(WidgetFactory.Footer(ApplyRange, null, null)); Tabs.TabPages.Add(rangeTab);
             var axisTab = new TabPage("坐标轴"); axisTab.Controls.Add(Axis());
             var applyAxes = WidgetFactory.Button("应用外观", true); applyAxes.Click += (o, p) => ApplyPlot();
@@ -189,7 +189,7 @@ namespace Charting
             AutoX.CheckedChanged += ToggleAutoX; AutoY.CheckedChanged += ToggleAutoY;
             CurveColor.Click += ChooseColor; FormClosing += CheckClose;
             RefreshList();
-            Ranges();
+            WireEditHandlers();
             Preview.AddActivated(SelectSeries);
         }
         Control Plot()
@@ -216,7 +216,7 @@ namespace Charting
             page.Controls.Add(AutoY); WidgetFactory.Field(page, "纵轴最小值", YMinimum); WidgetFactory.Field(page, "纵轴最大值", YMaximum);
             return page;
         }
-        Control Selection2()
+        Control CreateRangePage()
         {
             var page = WidgetFactory.Stack(); page.Controls.Add(WidgetFactory.Section("数据范围"));
             page.Controls.Add(new Label { Text = "选择要读取的时间范围和显示单位。", Width = 258, Height = 65, ForeColor = WidgetFactory.Muted });
@@ -228,10 +228,10 @@ namespace Charting
             Button full = WidgetFactory.Button("完整仿真时间", false); full.Click += (o, p) => UseRange(0, Source.DurationSeconds, Math.Max(0, TimeUnits.SelectedIndex)); page.Controls.Add(full);
             page.Controls.Add(Range);
             page.Controls.Add(new Label { Text = "更改范围后将重新读取绑定运行记录。范围越长，软件可能越慢。", Width = 258, Height = 65, ForeColor = WidgetFactory.Muted });
-            TimeUnits.SelectedIndexChanged += changeUnit;
+            TimeUnits.SelectedIndexChanged += OnTimeUnitChanged;
             return page;
         }
-        void translate()
+        void ShowSelectedRange()
         {
             // Only time data can be re-read, so the apply button depends on IsTimeSeries as well
             // as on a selection.
@@ -259,29 +259,29 @@ namespace Charting
             return page;
         }
         /// <summary>
-        /// Writes the range into the boxes in the given unit. changingCurve keeps changeUnit from
+        /// Writes the range into the boxes in the given unit. settingRange keeps OnTimeUnitChanged from
         /// reacting to the index change made here. For example, 0.5 s shown in a unit of 0.001 s
         /// appears as 500.
         /// </summary>
         void UseRange(double lower, double upper, int unit)
         {
-            changingCurve = true;
+            settingRange = true;
             try
             {
                 editedUnit = unit; TimeUnits.SelectedIndex = unit;
                 FromTime.Value = Clamp(lower / TimeUnit.All[unit].Seconds);
                 ToTime.Value = Clamp(upper / TimeUnit.All[unit].Seconds);
             }
-            finally { changingCurve = false; }
+            finally { settingRange = false; }
         }
         /// <summary>
         /// Enters or leaves the busy state. A new cancellation source is created on entry. The
         /// token is disposed only after the UI is restored, and IsDisposed is checked so a form
         /// closed mid-read is not touched.
         /// </summary>
-        void Unavailable(bool value)
+        void SetBusy(bool value)
         {
-            rangeChanged = value;
+            reading = value;
             if (value)
                 refreshCancellation = new CancellationTokenSource();
             if (!IsDisposed)
@@ -299,7 +299,7 @@ namespace Charting
             // The range is converted to seconds before SavePlotEdits. Saving calls RefreshList,
             // which reloads FromTime and ToTime from the stored plot and would drop the range the
             // user typed.
-            if (rangeChanged || selectedPlot == null) return;
+            if (reading || selectedPlot == null) return;
             SavedPlot target = selectedPlot;
             double lower = (double)FromTime.Value * TimeUnit.All[TimeUnits.SelectedIndex].Seconds,
                    upper = (double)ToTime.Value * TimeUnit.All[TimeUnits.SelectedIndex].Seconds;
@@ -307,7 +307,7 @@ namespace Charting
             if (!SavePlotEdits()) return;
             // selectedPlot is read again because SavePlotEdits may have replaced the library entry
             // with an edited clone.
-            target = selectedPlot; Unavailable(true); SaveStatus("正在重新读取指定时间范围内的 " + target.Series.Count + " 条曲线，同时响应界面和仿真调度任务。");
+            target = selectedPlot; SetBusy(true); SaveStatus("正在重新读取指定时间范围内的 " + target.Series.Count + " 条曲线，同时响应界面和仿真调度任务。");
             // A local copy of the source is kept, because the field is set to null in the finally
             // block.
             CancellationTokenSource token = refreshCancellation;
@@ -330,7 +330,7 @@ namespace Charting
             }
             catch (OperationCanceledException) { if (!IsDisposed) SaveStatus("已停止读取时间范围。"); }
             catch (Exception ex) { if (!IsDisposed) SaveStatus(ex.Message); }
-            finally { Unavailable(false); }
+            finally { SetBusy(false); }
         }
         void DrawPlot(object o, DrawItemEventArgs p)
         {
@@ -358,7 +358,7 @@ namespace Charting
         /// </summary>
         async Task ImportSeriesAsync()
         {
-            if (rangeChanged) return;
+            if (reading) return;
             if (selectedPlot == null) CreateFromTimeRange();
             if (!SavePlotEdits()) return;
             SavedPlot target = selectedPlot; if (target == null) return;
@@ -380,7 +380,7 @@ namespace Charting
             selection = selection.Where(c => !target.Series.Any(s => s.VariableId == c.Variable.Id)).ToList();
             if (selection.Count == 0) { SaveStatus("所选曲线都已在图中。"); return; }
             if (target.Series.Count + selection.Count > 64) { SaveStatus("添加后曲线数量将超过 64 条的上限。"); return; }
-            Unavailable(true); SaveStatus("正在读取 " + selection.Count + " 条曲线，同时响应界面和仿真调度任务。");
+            SetBusy(true); SaveStatus("正在读取 " + selection.Count + " 条曲线，同时响应界面和仿真调度任务。");
             try
             {
                 ReadBatch batch = await SeriesReader.ReadAsync(RecordingPath, Source.RunId, selection, target.FromSeconds, target.ToSeconds,
@@ -392,7 +392,7 @@ namespace Charting
             }
             catch (OperationCanceledException) { if (!IsDisposed) SaveStatus("已停止添加曲线。"); }
             catch (Exception ex) { if (!IsDisposed) SaveStatus(ex.Message); }
-            finally { Unavailable(false); }
+            finally { SetBusy(false); }
         }
         /// <summary>
         /// Places each new curve on the axis that already shows its unit, otherwise on an empty
@@ -458,11 +458,11 @@ namespace Charting
         /// Every editing control reports a change as a pending edit. Fill code therefore runs with
         /// applying set.
         /// </summary>
-        void Ranges() { foreach (Control control in new Control[] { PlotName, Title, XTitle, YTitle, Y2Title, Notes, FontSize, Legend, LegendPosition, LogX, AutoX, AutoY, XMinimum, XMaximum, YMinimum, YMaximum, CurveLabel, Type, LineWidth, MarkerSize, Marker, ShowCurve, RightAxis })
+        void WireEditHandlers() { foreach (Control control in new Control[] { PlotName, Title, XTitle, YTitle, Y2Title, Notes, FontSize, Legend, LegendPosition, LogX, AutoX, AutoY, XMinimum, XMaximum, YMinimum, YMaximum, CurveLabel, Type, LineWidth, MarkerSize, Marker, ShowCurve, RightAxis })
             { TextBox text = control as TextBox; CheckBox check = control as CheckBox; NumericUpDown number = control as NumericUpDown; ComboBox box = control as ComboBox;
-                if (text != null) text.TextChanged += EditPlot; else if (check != null) check.CheckedChanged += EditPlot; else if (number != null) number.ValueChanged += EditPlot; else if (box != null) box.SelectedIndexChanged += EditPlot; } }
+                if (text != null) text.TextChanged += OnFieldEdited; else if (check != null) check.CheckedChanged += OnFieldEdited; else if (number != null) number.ValueChanged += OnFieldEdited; else if (box != null) box.SelectedIndexChanged += OnFieldEdited; } }
         void EditedCurve() { if (applying || editTarget == null) return; Dirty.Add(editTarget); ShowPending(); }
-        void ShowPending() { if (!rangeChanged && editTarget != null && Dirty.Contains(editTarget)) { Heading.Text = editTarget.Name + "（未应用）"; SaveStatus("当前范围内的曲线设置尚未应用。"); } }
+        void ShowPending() { if (!reading && editTarget != null && Dirty.Contains(editTarget)) { Heading.Text = editTarget.Name + "（未应用）"; SaveStatus("当前范围内的曲线设置尚未应用。"); } }
         /// <summary>
         /// A series edit stores a full snapshot of the curve controls, not single changed fields.
         /// </summary>
@@ -497,7 +497,7 @@ namespace Charting
                     YMinimum.Value = Clamp(stored.YMinimum); YMaximum.Value = Clamp(stored.YMaximum);
                     CurveList.Items.AddRange(plot.Series.Cast<object>().ToArray());
                     if (CurveList.Items.Count > 0) CurveList.SelectedIndex = 0; }
-            } finally { applying = false; } ApplyAppearance.Enabled = plot != null; translate(); SelectedCurve(); Unavailable(); ShowPending(); Items.Invalidate(); }
+            } finally { applying = false; } ApplyAppearance.Enabled = plot != null; ShowSelectedRange(); SelectedCurve(); RefreshPreview(); ShowPending(); Items.Invalidate(); }
         void SelectedCurve()
         {
             if (applying) return;
@@ -565,13 +565,13 @@ namespace Charting
         }
         void ApplyPlot() { SavePlotEdits(); }
         void ApplySelectedCurve() { SavePlotEdits(); }
-        internal bool HasUnsavedEdits() { return rangeChanged || Dirty.Count > 0; }
+        internal bool HasUnsavedEdits() { return reading || Dirty.Count > 0; }
         internal void CloseDialog() { closing = true; Close(); }
         /// <summary>
         /// Saving is refused while a range read runs. The form is shown again so the user sees the
         /// reason.
         /// </summary>
-        internal bool ValidateForSave() { bool value = !rangeChanged && SavePlotEdits(); if (!value) { if (!Visible) Show(); Activate(); if (rangeChanged) SaveStatus("请先等待当前时间范围读取完成或点击停止读取。"); } return value; }
+        internal bool ValidateForSave() { bool value = !reading && SavePlotEdits(); if (!value) { if (!Visible) Show(); Activate(); if (reading) SaveStatus("请先等待当前时间范围读取完成或点击停止读取。"); } return value; }
         void MoveSeries(int direction)
         {
             if (selectedSeries == null) return;
@@ -586,7 +586,7 @@ namespace Charting
         /// Redraws the preview and status for the selected plot. A plot with no curves clears the
         /// chart instead of rendering an empty plot.
         /// </summary>
-        void Unavailable()
+        void RefreshPreview()
         {
             SavedPlot plot = selectedPlot;
             if (plot == null) { Preview.Series.Clear(); Preview.Titles.Clear(); Heading.Text="没有绘图"; SaveStatus("新建一条曲线后开始设置。"); return; }
@@ -650,7 +650,7 @@ namespace Charting
         }
         void SelectSeries(object o, ChartElementEventArgs p)
         {
-            if (selectedPlot == null || rangeChanged) return;
+            if (selectedPlot == null || reading) return;
             // Clicking a curve opens the curve tab, clicking an axis opens the axes tab, and
             // anything else opens the plot tab.
             Tabs.SelectedIndex = p.Element == ChartElement.Series ? 1 : p.Element == ChartElement.XAxis || p.Element == ChartElement.LeftAxis || p.Element == ChartElement.RightAxis ? 3 : 0;
@@ -666,9 +666,9 @@ namespace Charting
         /// The boxes are converted back to seconds with the previous unit, then shown in the new
         /// one. For example, 2 in a unit of 60 s becomes 120 s and shows as 120 in a unit of 1 s.
         /// </summary>
-        void changeUnit(object o, EventArgs p)
+        void OnTimeUnitChanged(object o, EventArgs p)
         {
-            if (changingCurve || TimeUnits.SelectedIndex < 0) return;
+            if (settingRange || TimeUnits.SelectedIndex < 0) return;
             double lower = (double)FromTime.Value * TimeUnit.All[editedUnit].Seconds, upper = (double)ToTime.Value * TimeUnit.All[editedUnit].Seconds;
             UseRange(lower, upper, TimeUnits.SelectedIndex);
         }
@@ -681,7 +681,7 @@ namespace Charting
                 FromSeconds = range.Item1, ToSeconds = range.Item2, TimeUnitIndex = range.Item3, XTitle = "时间 (" + unit.Symbol + ")", AutoX = false,
                 XMinimum = range.Item1 / unit.Seconds, XMaximum = Math.Max(range.Item1 / unit.Seconds + 1e-12, range.Item2 / unit.Seconds), FontSize = 10f });
         }
-        void EditPlot(object o, EventArgs p)
+        void OnFieldEdited(object o, EventArgs p)
         { EditedCurve(); }
         /// <summary>
         /// A curve counts as edited only when its original series object is a key in SeriesEdits.
