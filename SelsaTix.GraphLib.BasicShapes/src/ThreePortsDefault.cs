@@ -163,7 +163,7 @@ namespace SelsaTix.GraphLib.BasicShapes
                 using (StringFormat sf = new StringFormat())
                 {
                     sf.Alignment = StringAlignment.Center;
-                    using (SolidBrush backBrush = this.TextBrush as SolidBrush)
+                    using (SolidBrush textBrush = this.TextBrush as SolidBrush)
                     {
                         float textX = EquipmentIconProvider.Default.GetLabelCenterX(this.Tag as SelsaTixWarp.EquipmentWarp, Rectangle);
                         // The label sits one unit below the rectangle. The shared Brushes.White
@@ -171,7 +171,7 @@ namespace SelsaTix.GraphLib.BasicShapes
                         // a light edge.
                         float textY = Rectangle.Y + Rectangle.Height + 1f;
                         g.DrawString(mText, mFont, Brushes.White, textX + 1f, textY + 1f, sf);
-                        g.DrawString(mText, mFont, backBrush, textX, textY, sf);
+                        g.DrawString(mText, mFont, textBrush, textX, textY, sf);
                     }
                 }
             }

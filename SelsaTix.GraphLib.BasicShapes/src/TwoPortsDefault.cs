@@ -140,7 +140,7 @@ namespace SelsaTix.GraphLib.BasicShapes
                 using (StringFormat sf = new StringFormat())
                 {
                     sf.Alignment = StringAlignment.Center;
-                    using (SolidBrush backBrush = this.TextBrush as SolidBrush)
+                    using (SolidBrush textBrush = this.TextBrush as SolidBrush)
                     using (SolidBrush outlineBrush = new SolidBrush(Color.White))
                     {
                         float textX = EquipmentIconProvider.Default.GetLabelCenterX(this.Tag as SelsaTixWarp.EquipmentWarp, Rectangle);
@@ -149,7 +149,7 @@ namespace SelsaTix.GraphLib.BasicShapes
                         // A white copy one unit right and down is drawn first, so the TextBrush
                         // copy on top gets a light edge.
                         g.DrawString(mText, mFont, outlineBrush, textX + 1f, textY + 1f, sf);
-                        g.DrawString(mText, mFont, backBrush, textX, textY, sf);
+                        g.DrawString(mText, mFont, textBrush, textX, textY, sf);
                     }
                 }
             }

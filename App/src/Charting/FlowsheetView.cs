@@ -87,10 +87,10 @@ namespace Charting
             AllowMoveConnection = true;
             EnableContextMenu = false;
             EnableLayout = false;
-            OnSelectionRemoving += delegate (object sender, int fx, int fy) { return false; };
+            OnSelectionRemoving += delegate (object sender, int shapeCount, int connectionCount) { return false; };
             OnShapeRemoving += RejectOrCleanRemove;
             OnNewConnection += RejectOrRegisterConnection;
-            OnSelectionChanged += SelectionChanged2;
+            OnSelectionChanged += OnGraphSelectionChanged;
         }
         public void SetManifest(ResultManifest manifest, object initialSample = null)
         {
@@ -938,7 +938,7 @@ namespace Charting
         /// Connections drawn by hand are refused unless the view is rebuilding.
         /// </summary>
         private bool RejectOrRegisterConnection(object sender, ConnectionEventArgs e) { return suppress || !e.Manual; }
-        private void SelectionChanged2(object sender, EventArgs e)
+        private void OnGraphSelectionChanged(object sender, EventArgs e)
         {
             if (suppress) return;
             Shape shape = SelectedShapes.Cast<Shape>().FirstOrDefault();

@@ -29,8 +29,8 @@ namespace Charting
         private readonly TextBox _search = new TextBox { Width = 210 };
         private readonly CheckBox _complex = new CheckBox { Text = StringTable.ShowComplexVariables(), AutoSize = true };
         private readonly ComboBox _unit = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 120 };
-        private readonly NumericUpDown _from = Editor(), _to = Editor();
-        private readonly NumericUpDown _low = Editor(), _high = Editor(), _bins = new NumericUpDown { Minimum = 1, Maximum = 500, Value = 20, Width = 110 };
+        private readonly NumericUpDown _from = CreateNumberBox(), _to = CreateNumberBox();
+        private readonly NumericUpDown _low = CreateNumberBox(), _high = CreateNumberBox(), _bins = new NumericUpDown { Minimum = 1, Maximum = 500, Value = 20, Width = 110 };
         private readonly CheckBox _auto = new CheckBox { Text = StringTable.AutomaticRangeLabel(), Checked = true, AutoSize = true };
         private readonly CheckBox _cumulative = new CheckBox { Text = StringTable.CumulativeDistribution(), AutoSize = true };
         private readonly ComboBox _scale = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 150 };
@@ -46,7 +46,7 @@ namespace Charting
         private double _unitSeconds = 1.0;
         private bool _busy;
 
-        private static NumericUpDown Editor()
+        private static NumericUpDown CreateNumberBox()
         {
             return new NumericUpDown
             {
@@ -63,7 +63,7 @@ namespace Charting
         /// OverflowException, so such values are clamped to decimal.MaxValue or decimal.MinValue
         /// first.
         /// </summary>
-        private static decimal Decimal(double value)
+        private static decimal ToDecimalClamped(double value)
         {
             if (value >= (double)decimal.MaxValue)
                 return decimal.MaxValue;
@@ -77,8 +77,8 @@ namespace Charting
         {
             // Editors show time in the selected display unit, so seconds are divided by its
             // length; with a unit of 60 seconds, start = 90 shows as 1.5.
-            _from.Value = Decimal(start / _unitSeconds);
-            _to.Value = Decimal(end / _unitSeconds);
+            _from.Value = ToDecimalClamped(start / _unitSeconds);
+            _to.Value = ToDecimalClamped(end / _unitSeconds);
         }
 
         /// <summary>
@@ -146,7 +146,7 @@ namespace Charting
             _unit.SelectedIndex = Math.Max(0, Math.Min(6, timeUnit));
             // Must be set before _to.Value below, which divides by it.
             _unitSeconds = TimeUnit.All[_unit.SelectedIndex].Seconds;
-            _to.Value = Decimal(source.DurationSeconds / _unitSeconds);
+            _to.Value = ToDecimalClamped(source.DurationSeconds / _unitSeconds);
             // Lowering Minimum before assigning values lets the range editors hold negative signal
             // values; _from and _to keep their minimum of 0.
             _low.Minimum = _high.Minimum = decimal.MinValue;
@@ -275,8 +275,8 @@ namespace Charting
                 double start = (double)_from.Value * _unitSeconds;
                 double end = (double)_to.Value * _unitSeconds;
                 _unitSeconds = TimeUnit.All[_unit.SelectedIndex].Seconds;
-                _from.Value = Decimal(start / _unitSeconds);
-                _to.Value = Decimal(end / _unitSeconds);
+                _from.Value = ToDecimalClamped(start / _unitSeconds);
+                _to.Value = ToDecimalClamped(end / _unitSeconds);
             };
             _plot.Click += async (s, e) => await Calculate();
             _export.Click += async (s, e) => await Export();
@@ -404,8 +404,8 @@ namespace Charting
                 // ClearPlot ignores these changes because _busy is still true.
                 if (options.AutomaticRange)
                 {
-                    _low.Value = Decimal(result.Minimum);
-                    _high.Value = Decimal(result.Maximum);
+                    _low.Value = ToDecimalClamped(result.Minimum);
+                    _high.Value = ToDecimalClamped(result.Maximum);
                 }
                 var series = new Series(StringTable.RelativeFrequency())
                 {
