@@ -265,7 +265,7 @@ namespace Charting
         {
             if (source.Series.Count == 0)
                 throw new InvalidOperationException(StringTable.NoSeriesToExportMessage());
-            using (var size = new Form
+            using (var sizeDialog = new Form
             {
                 Text = StringTable.ExportImageTitle(), StartPosition = FormStartPosition.CenterParent,
                 ClientSize = new Size(350, 140), FormBorderStyle = FormBorderStyle.FixedDialog,
@@ -280,12 +280,12 @@ namespace Charting
                     Location = new Point(110, 95), Width = 110 };
                 var cancel = new Button { Text = StringTable.CancelButtonText(), DialogResult = DialogResult.Cancel,
                     Location = new Point(230, 95) };
-                size.Controls.AddRange(new Control[] { new Label { Text = StringTable.WidthLabelText(),
+                sizeDialog.Controls.AddRange(new Control[] { new Label { Text = StringTable.WidthLabelText(),
                     AutoSize = true, Location = new Point(15, 18) },
                     new Label { Text = StringTable.HeightLabelText(), AutoSize = true,
                     Location = new Point(15, 51) }, width, height, export, cancel });
-                size.AcceptButton = export; size.CancelButton = cancel;
-                if (size.ShowDialog(owner) != DialogResult.OK) return;
+                sizeDialog.AcceptButton = export; sizeDialog.CancelButton = cancel;
+                if (sizeDialog.ShowDialog(owner) != DialogResult.OK) return;
             // This caps the image at 16 million pixels. Example: 4000 × 4000 passes, while the
             // dialog maximum of 6000 × 6000 (36 million) is refused.
             if (width.Value * height.Value > 16000000)
@@ -300,22 +300,22 @@ namespace Charting
                 // Only a png extension is accepted, because SaveImage always writes PNG data.
                 if (!Path.GetExtension(dialog.FileName).Equals(StringTable.PngFileExtension(), StringComparison.OrdinalIgnoreCase))
                     throw new System.IO.InvalidDataException(StringTable.ImageNotPngMessage());
-                using (var image = new CustomChart { Size = new Size((int)width.Value, (int)height.Value) })
+                using (var exportChart = new CustomChart { Size = new Size((int)width.Value, (int)height.Value) })
                 {
                     // The chart is drawn again from a captured definition at the requested size
                     // instead of scaling the on-screen bitmap. A non-null independentPlot marks a chart
                     // drawn with independent panes.
                     if ((source as CustomChart)?.independentPlot != null)
-                        RenderIndependent(image, SavedPlot.Capture(source, StringTable.CaptureLegendName(), 0, 0));
+                        RenderIndependent(exportChart, SavedPlot.Capture(source, StringTable.CaptureLegendName(), 0, 0));
                     else
-                        Render(image, SavedPlot.Capture(source, StringTable.CaptureLegendName(), 0, 0));
+                        Render(exportChart, SavedPlot.Capture(source, StringTable.CaptureLegendName(), 0, 0));
                     // The image is written to a unique temporary file first and then swapped in.
                     // An existing target is replaced only after the whole image is saved, and
                     // finally removes any leftover temporary file.
                     string temporary = dialog.FileName + StringTable.StringAt94() + Guid.NewGuid().ToString(StringTable.StringAt18()) + StringTable.StringAt99();
                     try
                     {
-                        image.SaveImage(temporary, ChartImageFormat.Png);
+                        exportChart.SaveImage(temporary, ChartImageFormat.Png);
                         if (File.Exists(dialog.FileName))
                             File.Replace(temporary, dialog.FileName, null);
                         else File.Move(temporary, dialog.FileName);
@@ -349,8 +349,8 @@ namespace Charting
             ChartArea primary = chart.ChartAreas[0];
             // Only one pane shows the shared x-axis title, labels and ticks. That pane belongs to
             // the first visible curve, or to the first curve when none is visible.
-            int xLabel = plot.Series.FindIndex(s => s.Visible);
-            if (xLabel < 0) xLabel = 0;
+            int xAxisPane = plot.Series.FindIndex(s => s.Visible);
+            if (xAxisPane < 0) xAxisPane = 0;
             // With automatic x scaling every pane takes the range of all visible curves, so the
             // panes still share one x-axis; without two distinct values NaN leaves it automatic.
             double[] domain = plot.Series.Where(s => s.Visible).SelectMany(s => s.X).Where(x => !plot.LogX || x > 0).DefaultIfEmpty(double.NaN).ToArray();
@@ -368,10 +368,10 @@ namespace Charting
                 plot.XFormat?.ApplyTo(area.AxisX);
                 PlotAxisFormat format = saved.RightAxis ? plot.Y2Format : plot.YFormat;
                 if (format != null) format.ApplyTo(area.AxisY);
-                area.AxisX.Title = index == xLabel ? plot.XTitle : StringTable.StringAt23();
-                area.AxisX.LabelStyle.Enabled = index == xLabel;
-                area.AxisX.LineWidth = index == xLabel ? 1 : 0;
-                area.AxisX.MajorTickMark.Enabled = index == xLabel;
+                area.AxisX.Title = index == xAxisPane ? plot.XTitle : StringTable.StringAt23();
+                area.AxisX.LabelStyle.Enabled = index == xAxisPane;
+                area.AxisX.LineWidth = index == xAxisPane ? 1 : 0;
+                area.AxisX.MajorTickMark.Enabled = index == xAxisPane;
                 area.AxisX.MinorTickMark.Enabled = false; area.AxisX.MajorGrid.Enabled = area.AxisX.MinorGrid.Enabled = false;
                 area.AxisX.TitleFont = new Font(StringTable.StringAt121(), 8F); area.AxisX.LabelStyle.Font = new Font(StringTable.StringAt121(), 8F);
                 area.AxisY.IsStartedFromZero = false; area.AxisY.Title = StringTable.StringAt23();
@@ -392,10 +392,10 @@ namespace Charting
                 series.Color = color;
                 // Trendlines follow their source series into its pane and take its color. Tag
                 // holds the source Series, as set in AddTrendlineSeries.
-                foreach (TrendlineSeries marker in chart.Series.OfType<TrendlineSeries>().Where(s => s.Tag == series))
+                foreach (TrendlineSeries trendline in chart.Series.OfType<TrendlineSeries>().Where(s => s.Tag == series))
                 {
-                    marker.ChartArea = area.Name; marker.YAxisType = AxisType.Primary;
-                    marker.Color = color; marker.IsVisibleInLegend = false;
+                    trendline.ChartArea = area.Name; trendline.YAxisType = AxisType.Primary;
+                    trendline.Color = color; trendline.IsVisibleInLegend = false;
                 }
                 // Hidden curves get no binding. The value text is requested only when the curve
                 // has at least one non-empty point.
