@@ -78,15 +78,15 @@ internal static class SeriesReader {
         }
         // The window end is clamped to the run duration so the last sample stays inside the
         // recorded data.
-        var first=reader.FindSampleAtOrBefore(from); var last=reader.FindSampleAtOrBefore(Math.Min(to,reader.Manifest.DurationSeconds)); double value;
+        var first=reader.FindSampleAtOrBefore(from); var last=reader.FindSampleAtOrBefore(Math.Min(to,reader.Manifest.DurationSeconds)); double firstTime;
         // The lookup returns the sample at or before `from`, so step past it when its time falls
         // before the window.
-        reader.ReadValue(first,choices[0].Column,out value); if(value<from) first++;
+        reader.ReadValue(first,choices[0].Column,out firstTime); if(firstTime<from) first++;
         // Stride is the ceiling of the sample count over 2000, so each series keeps about 2000
         // points at most; 4500 samples give (4500+1999)/2000 = 3. An empty range still gets stride
         // 1.
-        var series=new ReadBatch{Stride=Math.Max(1,(Math.Max(0,last-first+1)+1999)/2000)};
-        var aggregators=choices.Select(_=>new global::Charting.ResultArchive.TrendDownsampler(series.Stride)).ToArray();
+        var batch=new ReadBatch{Stride=Math.Max(1,(Math.Max(0,last-first+1)+1999)/2000)};
+        var aggregators=choices.Select(_=>new global::Charting.ResultArchive.TrendDownsampler(batch.Stride)).ToArray();
         for(int sample=first;sample<=last;sample++) {
           token.ThrowIfCancellationRequested();
           for(int column=0;column<choices.Count;column++) {
@@ -102,10 +102,10 @@ internal static class SeriesReader {
           var complete=aggregators[column].Complete(); var emptyFlags=complete.Values.Select(double.IsNaN).ToArray();
           // A series with no numeric point is always reported as unavailable, and it is charted
           // only when empty series are requested.
-          if(emptyFlags.All(empty=>empty)) {series.Unavailable.Add(choices[column].Label); if(!keepEmpty) continue;}
+          if(emptyFlags.All(empty=>empty)) {batch.Unavailable.Add(choices[column].Label); if(!keepEmpty) continue;}
           // NaN is drawn as 0, and `Empty` keeps the flags that mark which points had no data.
-          series.Series.Add(new SavedPlotSeries{VariableId=choices[column].Variable.Id,SourceLabel=choices[column].Label,Unit=choices[column].Unit,Label=choices[column].Label,Type=PlotSeriesStyle.Line,ColorArgb=Colors[column%Colors.Length].ToArgb(),Width=2,MarkerSize=4,Marker=MarkerStyle.None,X=complete.Times,Y=complete.Values.Select(v=>double.IsNaN(v)?0:v).ToArray(),Empty=emptyFlags});
+          batch.Series.Add(new SavedPlotSeries{VariableId=choices[column].Variable.Id,SourceLabel=choices[column].Label,Unit=choices[column].Unit,Label=choices[column].Label,Type=PlotSeriesStyle.Line,ColorArgb=Colors[column%Colors.Length].ToArgb(),Width=2,MarkerSize=4,Marker=MarkerStyle.None,X=complete.Times,Y=complete.Values.Select(v=>double.IsNaN(v)?0:v).ToArray(),Empty=emptyFlags});
         }
-        return series; }},token); }
+        return batch; }},token); }
 }
 }
