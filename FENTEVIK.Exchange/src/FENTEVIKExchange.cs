@@ -110,9 +110,9 @@ namespace FENTEVIK.Exchange
             // Strict mode treats any positive fraction as occupied, while lax mode ignores classes
             // at or below 1e-9. Each occupied class needs its component fractions to sum to 1
             // within the same tolerance as the size total.
-            for (int size0 = 0; size0 < sizeCount; size0++)
+            for (int sizeClass = 0; sizeClass < sizeCount; sizeClass++)
                 // Only occupied size classes need a complete composition.
-                if (sizeFractions[size0] > (strict ? 0.0 : 1e-9) && Math.Abs(fractions.Sum(component => component[size0]) - 1.0) > (strict ? 1e-10 : 0.001))
+                if (sizeFractions[sizeClass] > (strict ? 0.0 : 1e-9) && Math.Abs(fractions.Sum(component => component[sizeClass]) - 1.0) > (strict ? 1e-10 : 0.001))
                 throw new InvalidDataException("The initial inventory reference stream component fractions must total 100% in every occupied size class.");
         }
         static double ParseFraction(XElement value)

@@ -158,24 +158,24 @@ namespace Charting
         /// <summary>
         /// Returns a new 24 by 24 bitmap that the caller owns and must dispose.
         /// </summary>
-        internal static Bitmap RenderGlyph(string c)
+        internal static Bitmap RenderGlyph(string glyph)
         {
             var bitmap = new Bitmap(24, 24);
             using (Graphics g = Graphics.FromImage(bitmap))
             using (var font = new Font(StringTable.Ig(), 18, GraphicsUnit.Pixel))
             using (var brush = new SolidBrush(ControlTheme.TextColor))
             using (var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
-                g.DrawString(c, font, brush, new RectangleF(0, 0, 24, 24), format);
+                g.DrawString(glyph, font, brush, new RectangleF(0, 0, 24, 24), format);
             return bitmap;
         }
 
-        internal static System.Windows.Forms.ToolStripButton CreateToolButton(string c, string d, EventHandler e)
+        internal static System.Windows.Forms.ToolStripButton CreateToolButton(string text, string glyph, EventHandler onClick)
         {
-            var button = new System.Windows.Forms.ToolStripButton(c, RenderGlyph(d), e)
+            var button = new System.Windows.Forms.ToolStripButton(text, RenderGlyph(glyph), onClick)
             {
                 DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.Image,
-                ToolTipText = c,
-                AccessibleName = c
+                ToolTipText = text,
+                AccessibleName = text
             };
             // The glyph bitmap made for this button is disposed together with it.
             button.Disposed += (_, __) => button.Image?.Dispose();

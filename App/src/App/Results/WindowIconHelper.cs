@@ -49,11 +49,11 @@ sealed class SplashForm : Form {
    small = new Font(StringTable.StringAt121(), 18F, FontStyle.Bold),
    caption = new Font(StringTable.StringAt121(), 9F))
   using (SolidBrush text = new SolidBrush(Color.FromArgb(43, 43, 43)),
-   green = new SolidBrush(product == StringTable.StringAt216() ? Color.FromArgb(10,109,104) : Color.FromArgb(81,66,160)),
+   productBrush = new SolidBrush(product == StringTable.StringAt216() ? Color.FromArgb(10,109,104) : Color.FromArgb(81,66,160)),
    muted = new SolidBrush(Color.FromArgb(82,91,101)),
    accent = new SolidBrush(Color.FromArgb(255,112,32))) {
    g.DrawString(StringTable.StringAt12(), big, text, 42, 48);
-   g.DrawString(product, small, green, 47, 126);
+   g.DrawString(product, small, productBrush, 47, 126);
    g.InterpolationMode = InterpolationMode.HighQualityBicubic;
    g.PixelOffsetMode = PixelOffsetMode.HighQuality;
    g.DrawImage(image, new Rectangle(390, 60, 72, 72));
