@@ -117,8 +117,7 @@ namespace SelsaTix.GraphLib.BasicShapes
                 // sends 10 to 50 and 50 to 10.
                 graphics.TranslateTransform(iconBounds.Left + iconBounds.Right, 0f);
                 graphics.ScaleTransform(-1f, 1f);
-                RectangleF flippedBounds = new RectangleF(iconBounds.Left, iconBounds.Top, iconBounds.Width, iconBounds.Height);
-                graphics.DrawImage(source, flippedBounds);
+                graphics.DrawImage(source, iconBounds);
             }
             finally
             {

@@ -73,8 +73,7 @@ namespace SelsaTix.GraphLib.BasicShapes
                 graphics.ScaleTransform(sx, sy);
 
                 // Matches SVG initial values: black fill and no stroke.
-                SvgStyle style = SvgStyle.Default;
-                DrawChildren(graphics, root, style);
+                DrawChildren(graphics, root, SvgStyle.Default);
             }
 
             return bitmap;

@@ -216,8 +216,7 @@ namespace SelsaTix.GraphLib.BasicShapes
 
             // For example, side 3 with flipValue 2 gives 5 % 4 = 1. A negative flipValue can give
             // a negative remainder, such as (0 - 1) % 4 = -1, which is no side.
-            int newValue = ((int)currentLocation + flipValue) % 4;
-            return (ConnectorLocations)newValue;
+            return (ConnectorLocations)(((int)currentLocation + flipValue) % 4);
         }
 
         /// <summary>

@@ -42,8 +42,7 @@ namespace Charting
                 if (entry.Length > MaximumXmlBytes)
                     throw new InvalidDataException(StringTable.LayoutTooLarge());
                 using (Stream source = entry.Open())
-                using (Stream stream = source)
-                using (XmlReader reader = XmlReader.Create(stream, new XmlReaderSettings
+                using (XmlReader reader = XmlReader.Create(source, new XmlReaderSettings
                 {
                     DtdProcessing = DtdProcessing.Prohibit,
                     XmlResolver = null,

@@ -133,8 +133,7 @@ namespace App.Results
                 {
                     // The continuation resumes on the UI thread, so the controls can be touched
                     // directly afterwards.
-                    string downloadedPath = await service.DownloadInstallerAsync(decision.Manifest, cancellation.Token);
-                    DownloadedPath = downloadedPath;
+                    DownloadedPath = await service.DownloadInstallerAsync(decision.Manifest, cancellation.Token);
                     // Mono's DialogResult setter raises FormClosing at once; cleared first so the
                     // handler below does not turn this close into a cancel.
                     updating = false;
