@@ -21,7 +21,7 @@ internal sealed class ChartCompositionForm : Form
     private readonly Func<IWin32Window, SavedPlot, CancellationToken, Task<ReadBatch>> selectSeries;
     private readonly Func<SavedPlot, double, double, CancellationToken, Task<PlotLoadResult>> transform;
     private readonly double sessionEnd;
-    private readonly ToolStripButton preview = new ToolStripButton(StringTable.kZ()) { Enabled = false };
+    private readonly ToolStripButton rescaleButton = new ToolStripButton(StringTable.kZ()) { Enabled = false };
     private readonly ListBox panels = new ListBox { Height = 224, IntegralHeight = false, BorderStyle = BorderStyle.FixedSingle };
     private readonly ToolStripDropDownButton seriesButton = new ToolStripDropDownButton(StringTable.FB()) { ToolTipText = StringTable.kz(), Enabled = false };
     private readonly ListBox bands = new ListBox { Height = 180, IntegralHeight = false, BorderStyle = BorderStyle.FixedSingle };
@@ -131,7 +131,7 @@ internal sealed class ChartCompositionForm : Form
             if (index < 0)
                 return;
             this.composition.Panels.RemoveAt(index);
-            Refresh_ComposerForm(index);
+            RefreshLists(index);
         })) { DisplayStyle = ToolStripItemDisplayStyle.Image, AccessibleName = StringTable.LJ(), ToolTipText = StringTable.LJ() };
         remove.Disposed += (_, _) => remove.Image?.Dispose();
         var edit = WidgetFactory.CreateToolButton(StringTable.Lj(), StringTable.dn(), (_, _) => Act(() => EditPlot()));
@@ -182,7 +182,7 @@ internal sealed class ChartCompositionForm : Form
         {
             if (bands.SelectedIndex < 0) return;
             this.composition.Bands.RemoveAt(bands.SelectedIndex);
-            Refresh_ComposerForm(panels.SelectedIndex);
+            RefreshLists(panels.SelectedIndex);
         });
         bandsPage.Controls.Add(panel);
 
@@ -192,9 +192,9 @@ internal sealed class ChartCompositionForm : Form
         split.Panel2.Controls.Add(previewPanel);
         split.Panel2.Controls.Add(status);
         var toolbar = new ToolStrip { Dock = DockStyle.Top };
-        preview.ToolTipText = StringTable.LN();
-        preview.Click += async (_, _) => await RescaleAsync();
-        toolbar.Items.Add(preview);
+        rescaleButton.ToolTipText = StringTable.LN();
+        rescaleButton.Click += async (_, _) => await RescaleAsync();
+        toolbar.Items.Add(rescaleButton);
         toolbar.Items.Add(StringTable.Ln(), null, (_, _) => RefreshPreview());
         toolbar.Items.Add(StringTable.LO(), null, (_, _) => Act(Save));
         split.Panel2.Controls.Add(toolbar);
@@ -202,7 +202,7 @@ internal sealed class ChartCompositionForm : Form
         ControlTheme.StyleControls(this);
         WidgetFactory.Polish(this);
         Disposed += (_, _) => image.Image?.Dispose();
-        Refresh_ComposerForm(0);
+        RefreshLists(0);
     }
 
     private void AddText(FlowLayoutPanel panel, string label, string value, int max, Action<string> change, bool multiline = false)
@@ -235,7 +235,7 @@ internal sealed class ChartCompositionForm : Form
     /// past the end after a removal selects the last item. Nothing is selected when the list is
     /// empty. The rescale button is enabled only when some panel is a time series.
     /// </summary>
-    private void Refresh_ComposerForm(int selected, bool preview = true)
+    private void RefreshLists(int selected, bool preview = true)
     {
         panels.Items.Clear();
         panels.Items.AddRange(composition.Panels.Cast<object>().ToArray());
@@ -245,7 +245,7 @@ internal sealed class ChartCompositionForm : Form
         bands.Items.Clear();
         bands.Items.AddRange(composition.Bands.Cast<object>().ToArray());
         UpdateSeriesCount();
-        this.preview.Enabled = composition.Panels.Any(candidate => candidate.Plot.IsTimeSeries);
+        rescaleButton.Enabled = composition.Panels.Any(candidate => candidate.Plot.IsTimeSeries);
         if (preview) RefreshPreview();
     }
 
@@ -346,7 +346,7 @@ internal sealed class ChartCompositionForm : Form
             foreach (var pair in replacements)
                 pair.Key.Plot = pair.Value;
             SetPreview(bitmap);
-            Refresh_ComposerForm(panels.SelectedIndex, false);
+            RefreshLists(panels.SelectedIndex, false);
             status.Text = StringTable.Ol() + eligible.Length + StringTable.OM() +
                           (skipped == 0 ? StringTable.l() : StringTable.Om() + skipped + StringTable.ON());
         }
@@ -408,7 +408,7 @@ internal sealed class ChartCompositionForm : Form
                 // committing it.
                 PlotRenderer.Validate(composition.Panels.Select(candidate => candidate == panel ? plot : candidate.Plot).ToList());
                 panel.Plot = plot;
-                Refresh_ComposerForm(panels.SelectedIndex);
+                RefreshLists(panels.SelectedIndex);
             }
             status.Text = StringTable.nf() + selected.Series.Count + StringTable.ON() +
                           (selected.Unavailable.Count == 0 ? StringTable.l() : StringTable.nh() + selected.Unavailable.Count + StringTable.nI());
@@ -473,7 +473,7 @@ internal sealed class ChartCompositionForm : Form
         // Stores a clone so later edits in the composer do not change the saved plot or the
         // captured one passed in.
         composition.Panels.Add(new CompositionPanel { Plot = plot.Clone() });
-        Refresh_ComposerForm(composition.Panels.Count - 1);
+        RefreshLists(composition.Panels.Count - 1);
     }
 
     private void EditPlot(int seriesIndex = -1)
@@ -487,7 +487,7 @@ internal sealed class ChartCompositionForm : Form
         if (editor.ShowDialog(this) != DialogResult.OK)
             return;
         selected.Plot = editor.Plot;
-        Refresh_ComposerForm(panels.SelectedIndex);
+        RefreshLists(panels.SelectedIndex);
     }
 
     private void MovePanel(int offset)
@@ -499,7 +499,7 @@ internal sealed class ChartCompositionForm : Form
         var moved = composition.Panels[index];
         composition.Panels.RemoveAt(index);
         composition.Panels.Insert(target, moved);
-        Refresh_ComposerForm(target);
+        RefreshLists(target);
     }
 
     private void EditReference()
@@ -611,7 +611,7 @@ internal sealed class ChartCompositionForm : Form
             EndSeconds = (double)end.Value * seconds,
             ColorArgb = chosen.ToArgb()
         });
-        Refresh_ComposerForm(panels.SelectedIndex);
+        RefreshLists(panels.SelectedIndex);
     }
 
     private bool Show(string title, Action<FlowLayoutPanel> add_action)
