@@ -226,7 +226,7 @@ namespace App.Results
 
         private sealed class FormHandlers
         {
-            public MainForm owner3;
+            public MainForm mainForm;
 
             public string initialPath;
 
@@ -360,15 +360,15 @@ namespace App.Results
             internal void FormShown(object sender, EventArgs e)
             {
                 // On short windows (under 650 px of client height) the panes start collapsed.
-                if (owner3.ClientSize.Height < 650)
+                if (mainForm.ClientSize.Height < 650)
                 {
-                    owner3.SetCollapsed(true);
-                    owner3.SetPanelsCollapsed(true);
+                    mainForm.SetCollapsed(true);
+                    mainForm.SetPanelsCollapsed(true);
                 }
                 AnalysisPane[] array = new AnalysisPane[2]
                 {
-                    owner3.inputPane,
-                    owner3.outputPane
+                    mainForm.inputPane,
+                    mainForm.outputPane
                 };
                 foreach (AnalysisPane pane in array)
                 {
@@ -397,10 +397,10 @@ namespace App.Results
 
             internal void OnPlotWindowClosed(object sender, FormClosedEventArgs e)
             {
-                owner3.CloseAllPlots();
-                owner3.ClosePlotWindow();
-                owner3.savedPlots.Clear();
-                foreach (IDisposable item in owner3.disposables)
+                mainForm.CloseAllPlots();
+                mainForm.ClosePlotWindow();
+                mainForm.savedPlots.Clear();
+                foreach (IDisposable item in mainForm.disposables)
                 {
                     item.Dispose();
                 }

@@ -194,7 +194,7 @@ namespace App.Results
 			// form and the split container. Its fields must be set before any event can fire.
 			global::App.Results.MainForm.FormHandlers handlers = new global::App.Results.MainForm.FormHandlers();
 			handlers.initialPath = initialPath;
-			handlers.owner3 = this;
+			handlers.mainForm = this;
 			handlers.playerForm = this;
 			base.Text = global::App.Strings.StringTable.StringAt410();
 			this.MinimumSize = new global::System.Drawing.Size(800, 550);
