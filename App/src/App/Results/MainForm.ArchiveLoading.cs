@@ -162,19 +162,9 @@ namespace App.Results
             catch (Exception ex)
             {
                 await SwitchToUiThread();
-                // A superseded or closing load rolls back its own install if it is still live,
-                // cleans up only its own candidate and reports nothing, because the newer
-                // operation owns the status line.
-                if (isShuttingDown || IsDisposed || operation != loadGeneration)
-                {
-                    if (nativeInstalled && !successful && ReferenceEquals(candidate, archiveSession))
-                    {
-                        try { RestoreWorkspace(placement); } catch (Exception) { }
-                    }
-                    if (candidate != null && !ReferenceEquals(candidate, archiveSession)) candidate.Retire();
-                    return;
-                }
-                if (nativeInstalled && !successful)
+                // The install is rolled back while it is still the live one, also for a superseded
+                // or closing load; a newer load that has installed its own archive keeps it.
+                if (nativeInstalled && !successful && ReferenceEquals(candidate, archiveSession))
                 {
                     // If rolling back also fails, both errors are combined, and restored=false
                     // selects the message without the rollback prefix.
@@ -183,7 +173,9 @@ namespace App.Results
                 // The candidate is retired unless it became the live session; after a rollback it
                 // is no longer the live one.
                 if (candidate != null && !ReferenceEquals(candidate, archiveSession)) candidate.Retire();
-                if (isShuttingDown || operation != loadGeneration) return;
+                // A superseded or closing load reports nothing, because the newer operation owns
+                // the status line.
+                if (isShuttingDown || IsDisposed || operation != loadGeneration) return;
                 // Three cases: the failure came after the load completed, the rollback succeeded,
                 // or the rollback failed and only the raw message is shown.
                 statusLabel2.Text = successful ? StringTable.Nc() + ex.Message : restored ? StringTable.NC() + ex.Message : ex.Message;
