@@ -125,7 +125,22 @@ namespace Tests
                 {
                     FlowsheetView view = Diagram(form);
                     string file = Path.Combine(directory, "canvas.png");
-                    view.SaveBitmap(file);
+                    // The export dialog takes the file name and saves; any later dialog (an error) is cancelled.
+                    bool named = false;
+                    var timer = new Timer { Interval = 100 };
+                    timer.Tick += delegate
+                    {
+                        foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != form && f.Modal).ToArray())
+                        {
+                            if (named) { dialog.DialogResult = DialogResult.Cancel; continue; }
+                            named = true;
+                            dialog.Controls.OfType<ComboBox>().Single(c => c.Text == "Player模型").Text = file;
+                            dialog.Controls.OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+                        }
+                    };
+                    timer.Start();
+                    Call(form, "SaveCanvasImage");
+                    timer.Dispose();
                     using (Bitmap bitmap = new Bitmap(file))
                         Assert.Equal(view.AutoScrollMinSize, bitmap.Size);
                 }

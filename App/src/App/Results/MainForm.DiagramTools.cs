@@ -728,8 +728,8 @@ namespace App.Results
             this.ResetPlayback();
             using (SaveFileDialog dialog = new SaveFileDialog
             {
-                Title = "导出模型",
-                Filter = "模型导出包|*.dpsimex",
+                Title = "导出模型图片",
+                Filter = "PNG 图片|*.png",
                 FileName = "Player模型"
             })
             {
@@ -737,9 +737,9 @@ namespace App.Results
                 {
                     try
                     {
-                        // Requires the .dpsimex extension and a target different from the open
+                        // Requires the .png extension and a target different from the open
                         // archive's path, so the export cannot overwrite the session file.
-                        this.ValidateSavePath(dialog.FileName, ".dpsimex");
+                        this.ValidateSavePath(dialog.FileName, ".png");
                         if ((long)this.Diagram.DisplayRectangle.Width * (long)this.Diagram.DisplayRectangle.Height > 50000000L)
                         {
                             throw new InvalidOperationException("模型画布超过 50 Mpx；请缩小模型范围后再导出，避免写入超大文件或中断进程。");
